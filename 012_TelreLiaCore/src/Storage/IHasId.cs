@@ -1,0 +1,9 @@
+namespace TelreLia.Core.Storage;
+
+public interface IHasId
+{
+    /// <summary>
+    /// Key used by IRepository for lookup and storage.
+    /// </summary>
+    string Id { get; }
+}
