@@ -14,5 +14,7 @@ public enum ClusterRole
     Member,
     Follower,
     Candidate,
-    Observer
+    Observer,
+    Master,
+    Client
 }

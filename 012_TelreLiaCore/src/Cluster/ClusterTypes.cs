@@ -1,14 +1,6 @@
 namespace TelreLia.Core.Cluster;
 
 /// <summary>
-/// Wipes this node's local configuration, used when a node leaves or is reset out of a cluster.
-/// </summary>
-public interface IClusterConfigResetHandler
-{
-    Task ResetLocalConfigAsync(CancellationToken ct = default);
-}
-
-/// <summary>
 /// previous is null on the first apply, so the implementer must treat every entry in slice as new.
 /// </summary>
 public interface IClusterDesiredStateEndpointApplier

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text.Json;
-using TelreLia.Core.Logging;
 
 namespace TelreLia.Core.Cluster;
 

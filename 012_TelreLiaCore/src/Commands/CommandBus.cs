@@ -15,7 +15,7 @@ public class CommandBus : ICommandBus
     /// Order matters: lookup, then the role check, then the handler. Unknown or denied commands
     /// never reach the handler, and no failure escapes as an exception.
     /// </summary>
-    public async Task<CommandResult> ExecuteAsync(string commandId, Dictionary<string, object> args, ShowContext ctx, CancellationToken ct = default)
+    public async Task<CommandResult> ExecuteAsync(string commandId, Dictionary<string, object?>? args, ShowContext ctx, CancellationToken ct = default)
     {
         var cmd = _registry.Get(commandId);
         if (cmd == null)
@@ -26,7 +26,8 @@ public class CommandBus : ICommandBus
 
         try
         {
-            return await cmd.Handler(ctx, args, ct);
+            // Handlers always get a dictionary: null args arrive as an empty one.
+            return await cmd.Handler(ctx, (args ?? new Dictionary<string, object?>())!, ct);
         }
         catch (Exception ex)
         {

@@ -143,8 +143,11 @@ namespace TelreLia.Core.Dmx
             {
                 // All patches share one buffer in dictionary order, which is unspecified. HTP
                 // takes the maximum, while the other modes can overwrite what earlier patches
-                // wrote.
-                MergeIntoBuffer(patch, outputBuffer);
+                // wrote. A patch in a crossfade writes the blend of its two inputs instead.
+                if (_crossfadeStates.TryGetValue(patch.Id, out var fade))
+                    MergeCrossfade(fade, outputBuffer);
+                else
+                    MergeIntoBuffer(patch, outputBuffer);
             }
 
             // Cloned because the buffer is cleared and refilled on the next input.
@@ -264,6 +267,18 @@ namespace TelreLia.Core.Dmx
         }
 
         /// <summary>
+        /// Blends a crossfade's frozen source frame into its target input's live data by its progress.
+        /// </summary>
+        private static void MergeCrossfade(CrossfadeState fade, byte[] buffer)
+        {
+            var progress = fade.Progress;
+            for (int i = 0; i < 512; i++)
+            {
+                buffer[i] = (byte)Math.Round(fade.FromData[i] + (fade.ToData[i] - fade.FromData[i]) * progress);
+            }
+        }
+
+        /// <summary>
         /// Switches the active input for backup mode with optional crossfade.
         /// </summary>
         public bool SwitchActiveInput(string patchIdOrName, string newInputIdOrName, int fadeDurationMs = 0)
@@ -284,8 +299,13 @@ namespace TelreLia.Core.Dmx
             var currentInput = patch.Inputs.Where(i => !i.IsBackup && i.IsActive).OrderByDescending(i => i.Priority).FirstOrDefault()
                 ?? patch.Inputs.FirstOrDefault(i => i.IsActive);
 
-            // Neither path sets IsActive. FromData is a frozen copy, while ToData shares the new
-            // input's live buffer and keeps following its incoming data.
+            // The new input becomes the only active one on both paths. FromData is a frozen copy,
+            // while ToData shares the new input's live buffer and keeps following its incoming data.
+            foreach (var input in patch.Inputs)
+            {
+                input.IsActive = ReferenceEquals(input, newInput);
+            }
+
             if (fadeDurationMs > 0 && currentInput != null)
             {
                 // Start crossfade

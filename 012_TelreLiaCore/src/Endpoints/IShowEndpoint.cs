@@ -5,9 +5,9 @@ namespace TelreLia.Core.Endpoints;
 /// <summary>
 /// Unknown catches providers that report no recognised kind.
 /// </summary>
-public enum EndpointKind { Dmx, Audio, Timecode, Control, Network, Ai, Media, Unknown }
-public enum EndpointDirection { Input, Output, Bidirectional }
-public enum EndpointHealthState { Unknown, Healthy, Degraded, Failed, Offline }
+public enum EndpointKind { Dmx, Audio, Timecode, Control, Network, Ai, Media, Unknown, AudioGenerationCloud, Llm, Input, AudioInput, AudioOutput, Bridge, Custom, ControlSurface, Ltc, Bidirectional, Osc, Background, Resolume, AudioNetwork, Player, Ip, CloudSfxLibrary, MediaOut }
+public enum EndpointDirection { Input, Output, Bidirectional, Ingress, SourceOutput, Egress, Source, Playback, Recording, Both }
+public enum EndpointHealthState { Unknown, Healthy, Degraded, Failed, Offline, Starting }
 
 /// <summary>
 /// Disposing should release the underlying device as CloseAsync does.

@@ -7,7 +7,7 @@ public static class IntercomSourceShare
 {
     public readonly record struct PublisherHint(
         string Identity,
-        IReadOnlyDictionary<string, string>? Attributes);
+        IReadOnlyDictionary<string, string>? Attributes = null);
 
     /// <summary>
     /// Bridge, monitor, egress and preview identities are never picked as publishers, so a share

@@ -124,3 +124,54 @@ public sealed class MediaProcessorRateLimiter
         _lastAdmitTicks.TryRemove(processorId, out _);
     }
 }
+
+/// <summary>
+/// The standard name lists that processor outputs are keyed by: MediaPipe's pose (33) and hand
+/// (21) landmarks, its gesture recognizer's categories, and ARKit's 52 face blendshapes.
+/// </summary>
+public static class MediaProcessorCatalog
+{
+    /// <summary>MediaPipe pose landmarks, in index order 0-32.</summary>
+    public static IReadOnlyList<string> PoseLandmarkNames { get; } = new[]
+    {
+        "nose", "left_eye_inner", "left_eye", "left_eye_outer", "right_eye_inner", "right_eye",
+        "right_eye_outer", "left_ear", "right_ear", "mouth_left", "mouth_right", "left_shoulder",
+        "right_shoulder", "left_elbow", "right_elbow", "left_wrist", "right_wrist", "left_pinky",
+        "right_pinky", "left_index", "right_index", "left_thumb", "right_thumb", "left_hip",
+        "right_hip", "left_knee", "right_knee", "left_ankle", "right_ankle", "left_heel",
+        "right_heel", "left_foot_index", "right_foot_index",
+    };
+
+    /// <summary>MediaPipe hand landmarks, in index order 0-20.</summary>
+    public static IReadOnlyList<string> HandLandmarkNames { get; } = new[]
+    {
+        "wrist", "thumb_cmc", "thumb_mcp", "thumb_ip", "thumb_tip", "index_finger_mcp",
+        "index_finger_pip", "index_finger_dip", "index_finger_tip", "middle_finger_mcp",
+        "middle_finger_pip", "middle_finger_dip", "middle_finger_tip", "ring_finger_mcp",
+        "ring_finger_pip", "ring_finger_dip", "ring_finger_tip", "pinky_mcp", "pinky_pip",
+        "pinky_dip", "pinky_tip",
+    };
+
+    /// <summary>MediaPipe gesture recognizer categories; "None" is last.</summary>
+    public static IReadOnlyList<string> GestureNames { get; } = new[]
+    {
+        "Closed_Fist", "Open_Palm", "Pointing_Up", "Thumb_Down", "Thumb_Up", "Victory",
+        "ILoveYou", "None",
+    };
+
+    /// <summary>ARKit face blendshapes (52).</summary>
+    public static IReadOnlyList<string> ArkitBlendshapeNames { get; } = new[]
+    {
+        "browDownLeft", "browDownRight", "browInnerUp", "browOuterUpLeft", "browOuterUpRight",
+        "cheekPuff", "cheekSquintLeft", "cheekSquintRight", "eyeBlinkLeft", "eyeBlinkRight",
+        "eyeLookDownLeft", "eyeLookDownRight", "eyeLookInLeft", "eyeLookInRight", "eyeLookOutLeft",
+        "eyeLookOutRight", "eyeLookUpLeft", "eyeLookUpRight", "eyeSquintLeft", "eyeSquintRight",
+        "eyeWideLeft", "eyeWideRight", "jawForward", "jawLeft", "jawOpen", "jawRight",
+        "mouthClose", "mouthDimpleLeft", "mouthDimpleRight", "mouthFrownLeft", "mouthFrownRight",
+        "mouthFunnel", "mouthLeft", "mouthLowerDownLeft", "mouthLowerDownRight", "mouthPressLeft",
+        "mouthPressRight", "mouthPucker", "mouthRight", "mouthRollLower", "mouthRollUpper",
+        "mouthShrugLower", "mouthShrugUpper", "mouthSmileLeft", "mouthSmileRight",
+        "mouthStretchLeft", "mouthStretchRight", "mouthUpperUpLeft", "mouthUpperUpRight",
+        "noseSneerLeft", "noseSneerRight", "tongueOut",
+    };
+}

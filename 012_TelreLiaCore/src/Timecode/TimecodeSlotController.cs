@@ -4,4 +4,4 @@ namespace TelreLia.Core.Timecode;
 /// Following means the slot is chasing an external timecode source.
 /// </summary>
 public enum SlotState { Stopped, Playing, Paused, Following }
-public enum SyncStatus { Offline, Syncing, Synced, Drifting, Lost }
+public enum SyncStatus { Offline, Syncing, Synced, Drifting, Lost, Internal, Locked }

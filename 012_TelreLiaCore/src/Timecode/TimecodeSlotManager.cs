@@ -302,9 +302,9 @@ public class TimecodeSlotManager
         var preset = slot.Presets.FirstOrDefault(p => p.Id == presetId);
         if (preset == null) return false;
         slot.SetTimecode(preset.Timecode);
-        // Any behavior other than SetAndPlay stops the slot at the preset time and marks it
+        // Any behavior other than JumpAndPlay stops the slot at the preset time and marks it
         // offline.
-        if (preset.Behavior == PresetBehavior.SetAndPlay)
+        if (preset.Behavior == PresetBehavior.JumpAndPlay)
             slot.Start();
         else
             slot.Stop();

@@ -169,7 +169,7 @@ public class DmxFlowEngine : IDisposable
         bool hasInput = false;
         foreach (var node in order)
         {
-            if (node.Type != DmxFlowNodeType.DmxInput) continue;
+            if (node.Type != DmxFlowNodeType.UniverseInput) continue;
 
             var nodeEndpointId = GetConfigString(node, "endpointId");
             if (nodeEndpointId != endpointId) continue;
@@ -256,7 +256,7 @@ public class DmxFlowEngine : IDisposable
 
             // DmxInput buffers are filled only by ProcessInput. During Tick they keep the last
             // data that was received.
-            if (node.Type is DmxFlowNodeType.DmxInput)
+            if (node.Type is DmxFlowNodeType.UniverseInput)
                 continue;
 
             // Gather input buffers for this node
