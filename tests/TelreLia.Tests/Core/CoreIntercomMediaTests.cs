@@ -92,4 +92,29 @@ public class CoreIntercomMediaTests
         for (var c = 0; c < 3; c++) frame[10 * 4 + c] ^= 0xFF;
         Assert.False(VideoFrameIdentity.TryRead(frame, 160, 90, out _, out _, out _));
     }
+
+    [Fact]
+    public void Data_channel_packets_parse_from_json_and_binary_and_refuse_other_bytes()
+    {
+        var generator = new DataChannelTestGenerator("probe-a");
+        generator.Next("pkt-0");
+        Assert.True(DataChannelTestPayload.TryParseJson(generator.Next("pkt-1", "route-x").ToJsonUtf8(), out var json));
+        Assert.Equal(("probe-a", 1L, "pkt-1", "route-x"), (json!.GeneratorId, json.Sequence, json.Content, json.RouteHint));
+
+        var binary = new List<byte>();
+        binary.AddRange(BitConverter.GetBytes(DataChannelTestPayload.BinaryMagic));
+        binary.AddRange(BitConverter.GetBytes(7L));
+        binary.AddRange(BitConverter.GetBytes(99L));
+        foreach (var text in new[] { "probe-b", "hello", "" })
+        {
+            binary.AddRange(BitConverter.GetBytes((ushort)text.Length));
+            binary.AddRange(System.Text.Encoding.UTF8.GetBytes(text));
+        }
+        DataChannelTestPayload? parsed = null;
+        Assert.True(DataChannelTestPayload.TryParseBinary(binary.ToArray(), ref parsed));
+        Assert.Equal(("probe-b", 7L, "hello", (string?)null), (parsed!.GeneratorId, parsed.Sequence, parsed.Content, parsed.RouteHint));
+
+        Assert.False(DataChannelTestPayload.TryParseJson("""{"type":"other","generatorId":"x"}"""u8.ToArray(), out _));
+        Assert.False(DataChannelTestPayload.TryParseBinary(binary.Take(30).ToArray(), ref parsed));
+    }
 }
