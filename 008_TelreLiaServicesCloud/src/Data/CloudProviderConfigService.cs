@@ -130,7 +130,7 @@ public sealed class CloudProviderConfigService
 
 		// Loads every provider document at once, so each lookup within the window costs no
 		// database call; concurrent misses may each load.
-		List<CloudProviderConfig> all = await _configs.FindAsync(_ => true, ct);
+		IReadOnlyList<CloudProviderConfig> all = await _configs.FindAsync(_ => true, ct);
 		// Keys are lowercased to match the trimmed, lowercased lookup; two documents whose
 		// provider names differ only by case make ToDictionary throw.
 		var map = all.ToDictionary(x => x.Provider.ToLowerInvariant(), StringComparer.OrdinalIgnoreCase);

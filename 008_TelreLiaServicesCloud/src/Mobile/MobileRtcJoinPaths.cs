@@ -59,7 +59,8 @@ public static class MobileRtcJoinPaths
             if (prop.NameEquals("rtcUrl") && prop.Value.ValueKind == JsonValueKind.String)
             {
                 writer.WriteString("rtcUrl", signaling);
-                writer.WriteString("rtcUrlRelay", signaling);
+                if (!sawRelay)
+                    writer.WriteString("rtcUrlRelay", signaling);
                 sawRelay = true;
             }
             else if (prop.NameEquals("rtcUrlRelay"))

@@ -41,9 +41,16 @@ public sealed class TunnelConnectionRegistry : ITunnelConnectionRegistry
         }
 
         _local[connection.ServerKeyId] = connection;
-        // The handler removes by key, not by instance, so a late Disconnected from a replaced
-        // socket could remove its newer replacement.
-        connection.Disconnected += c => UnregisterLocal(c.ServerKeyId);
+        // The handler removes only this instance, so a late Disconnected from a replaced socket
+        // leaves its newer replacement and its presence alone.
+        connection.Disconnected += c =>
+        {
+            if (_local.TryRemove(new KeyValuePair<string, TunnelConnection>(c.ServerKeyId, c)))
+            {
+                _ = c.DisposeAsync();
+                _ = ClearPresenceAsync(c.ServerKeyId);
+            }
+        };
     }
 
     public void UnregisterLocal(string serverKeyId)

@@ -29,6 +29,18 @@ public sealed class TunnelInboundRpcHandler
         _logger = logger;
     }
 
+    /// <summary>
+    /// Answers the connection's inbound RPC frames here; a request frame's payload is
+    /// <c>{ method, payload }</c>, as <see cref="TunnelConnection.RequestRpcAsync"/> writes it.
+    /// </summary>
+    public void Attach(TunnelConnection connection) =>
+        connection.InboundRpcHandler = async (frame, ct) =>
+            frame.Payload is { ValueKind: JsonValueKind.Object } p
+                ? await HandleAsync(connection.ServerKeyId,
+                    p.TryGetProperty("method", out var m) ? m.GetString() ?? "" : "",
+                    p.TryGetProperty("payload", out var a) ? a : default, ct)
+                : new { error = "Invalid RPC request" };
+
     public async Task<object> HandleAsync(
         string serverKeyId,
         string method,

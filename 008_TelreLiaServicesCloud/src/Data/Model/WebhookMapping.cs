@@ -4,7 +4,7 @@ using MongoDB.Bson.Serialization.Options;
 
 namespace TelreLia.Services.Cloud.Data.Model;
 
-public sealed class WebhookMapping
+public sealed class WebhookMapping : ICloudEntity
 {
     /// <summary>
     /// The public id is the document key, so each public webhook URL maps to at most one mapping.
@@ -12,6 +12,12 @@ public sealed class WebhookMapping
     [BsonId]
     [BsonRepresentation(BsonType.String)]
     public string PublicId { get; set; } = "";
+
+    /// <summary>The public id under the name the data providers key entities by.</summary>
+    public string? Id { get => PublicId; set => PublicId = value ?? ""; }
+
+    /// <summary>Lookups by public id skip a disabled mapping.</summary>
+    public bool Enabled { get; set; } = true;
 
     public string ServerKeyId { get; set; } = "";
 

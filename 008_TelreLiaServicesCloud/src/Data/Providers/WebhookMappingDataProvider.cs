@@ -68,11 +68,11 @@ public class WebhookMappingDataProvider : BaseDataProvider<WebhookMapping>
             // Results are sorted newest first, matching the Mongo sort below.
             return MemoryCollection.Values.Cast<WebhookMapping>()
                 .Where(x => serverKeyIds.Contains(x.ServerKeyId))
-                .OrderByDescending(x => x.CreatedAt)
+                .OrderByDescending(x => x.CreatedAtUtc)
                 .ToList();
         }
         return await MongoCollection!.Find(x => serverKeyIds.Contains(x.ServerKeyId))
-            .SortByDescending(x => x.CreatedAt)
+            .SortByDescending(x => x.CreatedAtUtc)
             .ToListAsync(ct);
     }
 }
