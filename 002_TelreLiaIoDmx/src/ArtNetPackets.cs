@@ -305,7 +305,7 @@ public class ArtPollReplyPacket : ArtNetPacket
         // Total port count
         span[173] = (byte)(NumPortsIn + NumPortsOut);
 
-        span[217] = Style;
+        span[200] = Style;
         MacAddress.CopyTo(span.Slice(201));
         return packet;
     }

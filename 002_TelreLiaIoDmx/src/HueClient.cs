@@ -72,18 +72,18 @@ public sealed class HueClient : IDisposable
             {
                 var username = success.GetProperty("username").GetString();
                 var clientKey = success.TryGetProperty("clientkey", out var key) ? key.GetString() : null;
-                return new HuePairResult(true, Username: username, ClientKey: clientKey);
+                return new HuePairResult(true, AppKey: username, ClientKey: clientKey, Error: null, LinkButtonNotPressed: false);
             }
             else if (item.TryGetProperty("error", out var error))
             {
                 int type = error.TryGetProperty("type", out var t) ? t.GetInt32() : 0;
                 string? desc = error.TryGetProperty("description", out var d) ? d.GetString() : "Unknown error";
                 bool linkButtonNotPressed = type == 101;
-                return new HuePairResult(false, Description: desc,
-                    IsLinkButtonNotPressed: linkButtonNotPressed);
+                return new HuePairResult(false, AppKey: null, ClientKey: null, Error: desc,
+                    LinkButtonNotPressed: linkButtonNotPressed);
             }
         }
-        return new HuePairResult(false, Description: "Unexpected response from bridge");
+        return new HuePairResult(false, AppKey: null, ClientKey: null, Error: "Unexpected response from bridge", LinkButtonNotPressed: false);
     }
 
     /// <summary>

@@ -10,5 +10,6 @@ public enum ClipConnectedState
     Disconnected = 2,
     Previewing = 3,
     Connected = 4,
-    ConnectedAndPreviewing = 5
+    ConnectedAndPreviewing = 5,
+    SomeColumnClipConnector = 6
 }

@@ -12,5 +12,7 @@ public enum ClipSyncState
     BeyondClipLength = 3,
     InSync = 4,
     Correcting = 5,
-    UncertainLatency = 6
+    UncertainLatency = 6,
+    FrozenInDisabledRange = 7,
+    FrozenOutsideMedia = 8
 }
