@@ -47,37 +47,37 @@ public class LtcEncoder
         
         // Frame units (bits 0-3)
         SetBcd(bits, 0, tc.Frames % 10, 4);
-        // Frame tens (bits 4-5)
-        SetBcd(bits, 4, tc.Frames / 10, 2);
-        // Drop frame flag (bit 8)
-        bits[8] = frameRate.IsDropFrame;
-        // Color frame flag (bit 9)
-        bits[9] = false;
+        // Frame tens (bits 8-9)
+        SetBcd(bits, 8, tc.Frames / 10, 2);
+        // Drop frame flag (bit 10)
+        bits[10] = frameRate.IsDropFrame;
+        // Color frame flag (bit 11)
+        bits[11] = false;
         
-        // Seconds units (bits 12-15)
-        SetBcd(bits, 12, tc.Seconds % 10, 4);
-        // Seconds tens (bits 16-18)
-        SetBcd(bits, 16, tc.Seconds / 10, 3);
+        // Seconds units (bits 16-19)
+        SetBcd(bits, 16, tc.Seconds % 10, 4);
+        // Seconds tens (bits 24-26)
+        SetBcd(bits, 24, tc.Seconds / 10, 3);
         
-        // Minutes units (bits 24-27)
-        SetBcd(bits, 24, tc.Minutes % 10, 4);
-        // Minutes tens (bits 28-30)
-        SetBcd(bits, 28, tc.Minutes / 10, 3);
+        // Minutes units (bits 32-35)
+        SetBcd(bits, 32, tc.Minutes % 10, 4);
+        // Minutes tens (bits 40-42)
+        SetBcd(bits, 40, tc.Minutes / 10, 3);
         
-        // Hours units (bits 36-39)
-        SetBcd(bits, 36, tc.Hours % 10, 4);
-        // Hours tens (bits 40-41)
-        SetBcd(bits, 40, tc.Hours / 10, 2);
+        // Hours units (bits 48-51)
+        SetBcd(bits, 48, tc.Hours % 10, 4);
+        // Hours tens (bits 56-57)
+        SetBcd(bits, 56, tc.Hours / 10, 2);
         
         // Sync word (bits 64-79)
         for (int i = 0; i < 16; i++)
         {
-            // The sync word is written LSB first, so bit 64 takes bit 0 of SyncWord.
-            bits[64 + i] = (SyncWord >> i & 1) == 1;
+            // The sync word is written MSB first, so bit 64 takes bit 15 of SyncWord.
+            bits[64 + i] = (SyncWord >> (15 - i) & 1) == 1;
         }
         
-        // Parity bits (19 and 43)
-        CalculateParityBits(bits);
+        // Polarity correction bit (27, or 59 at 25 fps)
+        CalculateParityBits(bits, frameRate.FramesPerSecond == 25 ? 59 : 27);
         
         return bits;
     }
@@ -95,29 +95,26 @@ public class LtcEncoder
     }
 
     /// <summary>
-    /// Must run after every other bit is set, since each parity bit covers the bits below it in its
-    /// range.
+    /// Must run after every other bit is set, since the polarity correction bit covers all 80 bits
+    /// of the frame.
     /// </summary>
-    private static void CalculateParityBits(bool[] bits)
+    private static void CalculateParityBits(bool[] bits, int parityBit)
     {
-        // Bit 19: parity for bits 0-18
-        // Bit 43: parity for bits 20-42
-        foreach (var (start, parityBit) in new[] { (0, 19), (20, 43) })
+        // The polarity correction bit makes the count of ones in the whole frame even, so every
+        // frame starts on the same polarity.
+        int parity = 0;
+        for (int i = 0; i < bits.Length; i++)
         {
-            int parity = 0;
-            for (int i = start; i < parityBit; i++)
-            {
-                if (bits[i]) parity++;
-            }
-            // The parity bit is set when the count of ones is odd, which makes the count including
-            // the parity bit even.
-            bits[parityBit] = parity % 2 == 1;
+            if (i != parityBit && bits[i]) parity++;
         }
+        // The parity bit is set when the count of ones is odd, which makes the count including
+        // the parity bit even.
+        bits[parityBit] = parity % 2 == 1;
     }
 
     /// <summary>
     /// Manchester encode bits (biphase mark code).
-    /// Each bit becomes two half-bits, one of which toggles the level.
+    /// Each bit becomes two half-bits: the first always toggles the level, the second only for a 1.
     /// </summary>
     private static bool[] ManchesterEncode(bool[] bits)
     {
@@ -129,15 +126,15 @@ public class LtcEncoder
         {
             if (bits[i])
             {
-                // '1' = toggle on the first half-bit
+                // '1' = toggle at the start of the bit and again at mid-bit
                 encoded[i * 2] = true;
-                encoded[i * 2 + 1] = false;
+                encoded[i * 2 + 1] = true;
             }
             else
             {
-                // '0' = toggle on the second half-bit
-                encoded[i * 2] = false;
-                encoded[i * 2 + 1] = true;
+                // '0' = toggle at the start of the bit only
+                encoded[i * 2] = true;
+                encoded[i * 2 + 1] = false;
             }
         }
         
