@@ -563,6 +563,8 @@ public class StreamDeckSurfaceEndpoint : EndpointBase, ILockableSurface
         // comparing against the previous snapshot.
         _prevButtons = (bool[])states.Clone();
         TouchInput();
+        // Key input arriving while connecting, before the grid is resolved, cannot be mapped and is dropped.
+        if (_deviceCols == 0) return;
         for (var i = 0; i < states.Length; i++)
         {
             var wasDown = i < prev.Length && prev[i];
