@@ -42,6 +42,9 @@ public class AdHocScriptRunner : IDisposable
     /// </summary>
     public void RegisterGlobal(string name, object value)
     {
+        // A [MoonSharpUserData] object (such as LuaDmxApi) converts only once its type is registered.
+        if (value.GetType().IsDefined(typeof(MoonSharpUserDataAttribute), true))
+            UserData.RegisterType(value.GetType(), InteropAccessMode.Default);
         _globalRegistrations.Add((name, value));
     }
 

@@ -38,7 +38,7 @@ internal sealed class CancellationDebugger : IDebugger
     public void SetByteCode(string[] byteCode) { }
     public bool SignalRuntimeException(ScriptRuntimeException ex) => false;
     public void SignalExecutionEnded() { }
-    public void Update(WatchType watchType, IEnumerable<WatchItem> items) { }
+    public void Update(WatchType watchType, IEnumerable<WatchItem> items, int stackFrameIndex) { }
     public List<DynamicExpression> GetWatchItems() => new();
     public void RefreshBreakpoints(IEnumerable<SourceRef> refs) { }
     public DebuggerCaps GetDebuggerCaps() => DebuggerCaps.CanDebugByteCode;

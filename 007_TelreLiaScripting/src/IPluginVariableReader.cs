@@ -11,12 +11,6 @@ using Microsoft.Extensions.Logging;
 
 namespace TelreLia.Scripting
 {
-    /// <summary>
-    /// States of a one-off script run; Running is the only state before it ends as Completed,
-    /// Stopped or Error.
-    /// </summary>
-    public enum AdHocScriptStatus { Running, Completed, Stopped, Error }
-
     public interface IPluginVariableReader
     {
         bool InstanceExists(string instanceId);

@@ -344,6 +344,12 @@ end
                 {
                     foreach (var (key, value) in globals)
                     {
+                        // A [MoonSharpUserData] object (such as LuaDmxApi) converts only once its
+                        // type is registered.
+                        if (value is not null && value.GetType().IsDefined(typeof(MoonSharpUserDataAttribute), true))
+                        {
+                            UserData.RegisterType(value.GetType(), InteropAccessMode.Default);
+                        }
                         script.Globals[key] = value;
                     }
                 }
@@ -369,13 +375,13 @@ end
                     return ScriptResult.Fail("Script cancelled", logs.ToList());
                 }
 
-                _logger?.LogWarning("Lua runtime error: {Message}", ex.DecoratedMessage);
-                return ScriptResult.Fail(ex.DecoratedMessage, logs.ToList());
+                _logger?.LogWarning("Lua runtime error: {Message}", ex.DecoratedMessage ?? ex.Message);
+                return ScriptResult.Fail(ex.DecoratedMessage ?? ex.Message, logs.ToList());
             }
             catch (SyntaxErrorException ex)
             {
-                _logger?.LogWarning("Lua syntax error: {Message}", ex.DecoratedMessage);
-                return ScriptResult.Fail(ex.DecoratedMessage, logs.ToList());
+                _logger?.LogWarning("Lua syntax error: {Message}", ex.DecoratedMessage ?? ex.Message);
+                return ScriptResult.Fail(ex.DecoratedMessage ?? ex.Message, logs.ToList());
             }
             catch (Exception ex)
             {
@@ -547,7 +553,6 @@ end
                     return ScriptResult.Fail("Script cancelled", logs.ToList());
                 }
 
-                // Unlike RunAsync, this path falls back to Message when DecoratedMessage is null.
                 _logger?.LogWarning("Lua runtime error: {Message}", ex.DecoratedMessage ?? ex.Message);
                 return ScriptResult.Fail(ex.DecoratedMessage ?? ex.Message, logs.ToList());
             }
@@ -1316,7 +1321,7 @@ end
                     // Keys compare case-insensitively, so a bound "Layer" also fills the action
                     // argument "layer".
                     var args = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var (key, value) in member.BoundArgs)
+                    foreach (var (key, value) in member.BoundArgs ?? new Dictionary<string, object?>())
                     {
                         args[key] = value;
                     }
@@ -1367,7 +1372,7 @@ end
             // Any kind other than method or property becomes a nested group table, even an
             // unrecognised one.
             var group = new Table(script);
-            if (member.Children.Count > 0)
+            if (member.Children is { Count: > 0 })
             {
                 BindScriptMembers(script, group, definition, member.Children, logs, ct, runContext);
             }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TelreLia.Core.Endpoints;
-using TelreLia.Core.Ids;
 using TelreLia.Io.Storage;
 using Microsoft.Extensions.Logging;
 

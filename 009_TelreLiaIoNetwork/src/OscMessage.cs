@@ -167,8 +167,8 @@ public class OscMessage
             // Read arguments
             foreach (char typeTag in typeString.Skip(1))
             {
-                // Unknown tags yield null and are dropped without reading any bytes, so any data
-                // that follows is read at the wrong position.
+                // Nil and impulse tags yield null and carry no bytes; an unknown tag throws, so the
+                // message is discarded rather than read at the wrong position.
                 var arg = ReadArgument(ms, typeTag);
                 if (arg != null)
                     arguments.Add(arg);
@@ -286,8 +286,30 @@ public class OscMessage
             's' => ReadString(ms),
             'T' => true,
             'F' => false,
-            _ => null
+            'd' => ReadDouble(ms),
+            'h' => ReadInt64(ms),
+            'b' => ReadBlob(ms),
+            'N' or 'I' => null,
+            _ => throw new FormatException($"Unsupported OSC type tag '{tag}'.")
         };
+    }
+
+    private static double ReadDouble(MemoryStream ms) => BitConverter.Int64BitsToDouble(ReadInt64(ms));
+
+    private static long ReadInt64(MemoryStream ms)
+    {
+        var bytes = new byte[8];
+        ms.ReadExactly(bytes);
+        return System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(bytes);
+    }
+
+    /// <summary>An int32 size, the bytes, then padding to a 4-byte boundary.</summary>
+    private static byte[] ReadBlob(MemoryStream ms)
+    {
+        var data = new byte[ReadInt32(ms)];
+        ms.ReadExactly(data);
+        ms.Position += (4 - data.Length % 4) % 4;
+        return data;
     }
     
     private static int ReadInt32(MemoryStream ms)

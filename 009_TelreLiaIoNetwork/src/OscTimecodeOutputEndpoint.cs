@@ -58,7 +58,7 @@ public class OscTimecodeOutputEndpoint : EndpointBase
         
         // The socket is created before the handler is subscribed, so the first update already has
         // a client to send on.
-        _udp = new UdpClient();
+        _udp = new UdpClient { EnableBroadcast = true };
         
         // Subscribe to timecode updates
         _slotManager.TimecodeUpdated += OnTimecodeUpdated;

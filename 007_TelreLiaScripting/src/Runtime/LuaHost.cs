@@ -26,5 +26,5 @@ namespace TelreLia.Scripting.Runtime
         public const string Http = "http";
     }
 
-    public enum LuaLogLevel { Debug, Info, Warning, Error }
+    public enum LuaLogLevel { Trace, Debug, Info, Warning, Error }
 }

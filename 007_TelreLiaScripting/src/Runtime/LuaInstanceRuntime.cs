@@ -88,15 +88,15 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
             return new RuntimeStats(
                 QueueDepth: _channel.Reader.CanCount ? _channel.Reader.Count : 0,
                 QueueHighWaterMark: Volatile.Read(ref _queueHighWaterMark),
-                TotalItems: items,
+                TotalItemsProcessed: items,
                 QueueOverflows: Interlocked.Read(ref _queueOverflows),
                 WatchdogAborts: Interlocked.Read(ref _watchdogAborts),
                 Faults: Interlocked.Read(ref _faults),
                 MaxItemDuration: TimeSpan.FromTicks(Interlocked.Read(ref _maxItemTicks)),
                 AverageItemDuration: items == 0 ? TimeSpan.Zero : TimeSpan.FromTicks(Interlocked.Read(ref _totalItemTicks) / items),
                 ActiveTimers: _timers?.ActiveCount ?? 0,
-                RegisteredSockets: _sockets?.Count ?? 0,
-                ListenerSockets: _sockets?.ListenerCount ?? 0,
+                OpenSockets: _sockets?.Count ?? 0,
+                OpenListeners: _sockets?.ListenerCount ?? 0,
                 ActiveHttpRequests: Volatile.Read(ref _activeHttpRequests),
                 ReceiveBytesDropped: Interlocked.Read(ref _receiveBytesDropped),
                 EmitsDropped: Interlocked.Read(ref _emitsDropped));

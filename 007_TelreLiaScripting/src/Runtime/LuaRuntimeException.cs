@@ -1,5 +1,3 @@
-using TelreLia.Scripting.Api;
-
 namespace TelreLia.Scripting.Runtime;
 
 /// <summary>

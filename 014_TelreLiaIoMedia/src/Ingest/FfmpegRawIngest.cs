@@ -355,7 +355,7 @@ public sealed class FfmpegRawIngest : IAsyncDisposable
             }
         }
         catch { /* process gone */ }
-        if (_process is not null && process.HasExited && process.ExitCode != 0)
+        if (_process is not null && process.WaitForExit(2000) && process.ExitCode != 0)
             Faulted?.Invoke(LastErrorSummary());
         _exited.TrySetResult();
     }
