@@ -35,8 +35,8 @@ public sealed class EndpointRegistry : IEndpointRegistry
         _endpoints.Values.Where(e => string.Equals(e.ProviderType, providerType, StringComparison.OrdinalIgnoreCase)).ToList();
 
     /// <summary>
-    /// Adds the endpoint under its id. Adding the same instance again does nothing; another instance with
-    /// the same id replaces the one registered.
+    /// Adds the endpoint under its id. Adding the same instance again does nothing, or moves it to its new
+    /// id when it was assigned one since; another instance with the same id replaces the one registered.
     /// </summary>
     public void AddEndpoint(IShowEndpoint endpoint)
     {
@@ -45,7 +45,13 @@ public sealed class EndpointRegistry : IEndpointRegistry
         {
             if (ReferenceEquals(existing, endpoint))
                 return;
-            Unhook(existing);
+            Unhook(endpoint.Id, existing);
+        }
+
+        foreach (var (key, registered) in _endpoints)
+        {
+            if (ReferenceEquals(registered, endpoint) && _endpoints.TryRemove(key, out _))
+                Unhook(key, registered);
         }
 
         _endpoints[endpoint.Id] = endpoint;
@@ -76,7 +82,7 @@ public sealed class EndpointRegistry : IEndpointRegistry
         if (!_endpoints.TryRemove(id, out var endpoint))
             return;
 
-        Unhook(endpoint);
+        Unhook(id, endpoint);
         if (endpoint.IsOpen)
             await endpoint.CloseAsync(ct).ConfigureAwait(false);
         EndpointRemoved?.Invoke(this, new EndpointRegistryEventArgs { Endpoint = endpoint });
@@ -85,9 +91,9 @@ public sealed class EndpointRegistry : IEndpointRegistry
     private IShowEndpoint Require(string id) =>
         GetById(id) ?? throw new KeyNotFoundException($"Endpoint '{id}' is not registered.");
 
-    private void Unhook(IShowEndpoint endpoint)
+    private void Unhook(string id, IShowEndpoint endpoint)
     {
-        if (_healthHandlers.TryRemove(endpoint.Id, out var handler))
+        if (_healthHandlers.TryRemove(id, out var handler))
             endpoint.HealthChanged -= handler;
     }
 }

@@ -180,7 +180,7 @@ public sealed class MdnsService : IMdnsService, IHostedService, IDisposable
     /// </summary>
     internal static string NormalizeServiceType(string serviceType)
     {
-        var t = serviceType.Trim();
+        var t = serviceType.Trim().TrimEnd('.');
         if (t.EndsWith(".local", StringComparison.OrdinalIgnoreCase))
         {
             // "_x._tcp.local" and "_x._tcp.local." both become "_x._tcp"; the input is otherwise
@@ -211,8 +211,9 @@ public sealed class MdnsService : IMdnsService, IHostedService, IDisposable
         var port = srv?.Port ?? 0;
         var host = srv?.Target?.ToString() ?? string.Empty;
 
-        // canonical instance label, without the ".<type>.local" suffix
-        var instanceLabel = instanceName.Split('.')[0];
+        // canonical instance label, without the ".<type>.local" suffix; the name arrives in escaped
+        // text form (a space as \032), so it is parsed back into labels
+        var instanceLabel = new DomainName(instanceName).Labels[0];
 
         var properties = recs.OfType<TXTRecord>()
                              .SelectMany(t =>
