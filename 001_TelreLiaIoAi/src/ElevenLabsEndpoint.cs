@@ -20,7 +20,11 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
     /// <summary>Last time a status probe ran. Gates <see cref="CheckHealthAsync"/> so an open is not one usage read per tick.</summary>
     private DateTime _lastProbeUtc = DateTime.MinValue;
 
-    private const string BaseUrl = "https://api.elevenlabs.io";
+    /// <summary>The service address used when no other is configured.</summary>
+    public const string DefaultBaseUrl = "https://api.elevenlabs.io";
+
+    /// <summary>Service address requests go to; a setting lets it point elsewhere.</summary>
+    private string BaseUrl { get; }
     /// <summary>
     /// The sound-generation prompt limit is checked locally so oversized requests fail before any
     /// network call.
@@ -34,12 +38,13 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
 
     /// <inheritdoc />
     public SfxGenerationCapabilities Capabilities { get; } = new(
-        SupportsLooping: true,
-        SupportsPromptInfluence: true);
+        SoundEffects: true,
+        TextToSpeech: true);
 
-    public ElevenLabsEndpoint(string name, string apiKey, ILogger<ElevenLabsEndpoint> logger)
+    public ElevenLabsEndpoint(string name, string apiKey, ILogger<ElevenLabsEndpoint> logger, string? baseUrl = null)
         : base(name)
     {
+        BaseUrl = (string.IsNullOrWhiteSpace(baseUrl) ? DefaultBaseUrl : baseUrl).TrimEnd('/');
         _logger = logger;
         // Generation can take well beyond the default 100 s, so the client allows two minutes per
         // request.
@@ -114,21 +119,23 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
     private async Task<EndpointHealth> ProbeHealthAsync(CancellationToken ct)
     {
         var sub = await GetSubscriptionAsync(ct);
-        var metrics = new Dictionary<string, object>();
+        var metrics = new Dictionary<string, object?>();
         if (sub is null)
         {
             // A body that deserializes to null still counts as connected, just without usage
             // metrics.
-            return new EndpointHealth(HealthState.Open, "Connected", 0, metrics);
+            return new EndpointHealth { State = EndpointHealthState.Healthy, Message = "Connected", Metrics = metrics };
         }
 
         metrics["tier"] = sub.Tier;
         metrics["charactersUsed"] = sub.CharacterCount;
         metrics["characterLimit"] = sub.CharacterLimit;
-        return new EndpointHealth(
-            HealthState.Open,
-            $"{sub.Tier} — {sub.CharacterCount:N0} / {sub.CharacterLimit:N0} characters",
-            0, metrics);
+        return new EndpointHealth
+        {
+            State = EndpointHealthState.Healthy,
+            Message = $"{sub.Tier} — {sub.CharacterCount:N0} / {sub.CharacterLimit:N0} characters",
+            Metrics = metrics
+        };
     }
 
     public async Task<SfxSubscriptionInfo?> GetSubscriptionAsync(CancellationToken ct = default)

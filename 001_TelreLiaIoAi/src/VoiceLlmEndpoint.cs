@@ -1,6 +1,5 @@
 using System.Text.Json;
 using TelreLia.Core.Ai;
-using TelreLia.Core.Automation;
 using TelreLia.Core.Endpoints;
 using TelreLia.Io.Ai.Voice;
 using TelreLia.Io.Audio;
@@ -273,8 +272,8 @@ public sealed class VoiceLlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemo
 
     private IVoiceUpstreamSession DefaultUpstreamFactory(JsonElement sessionUpdate) =>
         IsOpenAiProvider(_options.Provider)
-            ? new OpenAiRealtimeSession(_options.ApiKey, _options.Model, sessionUpdate)
-            : new GrokRealtimeSession(_options.ApiKey, _options.Model, sessionUpdate);
+            ? new OpenAiRealtimeSession(_options.ApiKey, _options.Model, sessionUpdate, _options.RealtimeUrl)
+            : new GrokRealtimeSession(_options.ApiKey, _options.Model, sessionUpdate, _options.RealtimeUrl);
 
     /// <summary>Releases and disposes a conversation created by <see cref="CreateConversation"/>.</summary>
     public async ValueTask ReleaseConversationAsync(VoiceConversation conversation)
@@ -477,7 +476,10 @@ public sealed class VoiceLlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemo
         var channels = Math.Max(1, capture.Channels);
         // The tap captures this route and the channel count at attach time; a later channel change
         // on the source takes effect only after a detach and reattach.
-        route.Attach(capture.AddTap((samples, count) => OnCapturedSamples(route, samples, count, channels)));
+        // The 3:1 fold below gives 16 kHz only from 48 kHz; a capture at another rate is resampled
+        // from a third of its rate to 16 kHz.
+        var resampler = capture.SampleRate is > 0 and not 48000 ? new PcmResampler(capture.SampleRate / 3, 16000) : null;
+        route.Attach(capture.AddTap((samples, count) => OnCapturedSamples(route, samples, count, channels, resampler)));
         _logger.LogInformation("Voice input route attached: {Source} → {Endpoint}", capture.Name, Name);
     }
 
@@ -495,11 +497,11 @@ public sealed class VoiceLlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemo
     }
 
     /// <summary>
-    /// Captured audio (engine rate) on the capture thread: fold to mono, 3:1 decimate to 24 kHz
-    /// by averaging each 3-sample group (cheap box filter, good enough for speech), encode, and
-    /// hand to the default conversation for routing.
+    /// Captured audio (capture rate) on the capture thread: fold to mono, 3:1 decimate (48 → 16 kHz)
+    /// by averaging each 3-sample group (cheap box filter, good enough for speech), encode, resample
+    /// when the capture is not at 48 kHz, and hand to the default conversation for routing.
     /// </summary>
-    private void OnCapturedSamples(InputRoute route, float[] samples, int count, int channels)
+    private void OnCapturedSamples(InputRoute route, float[] samples, int count, int channels, PcmResampler? resampler)
     {
         // The tap may still fire briefly after a route is disabled, because the flag is set before
         // Detach; this check drops those samples.
@@ -538,7 +540,7 @@ public sealed class VoiceLlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemo
             pcm[o * 2] = (byte)(v & 0xFF);
             pcm[o * 2 + 1] = (byte)((v >> 8) & 0xFF);
         }
-        conversation.IngestPcm(pcm);
+        conversation.IngestPcm(resampler?.Resample(pcm) ?? pcm);
     }
 
     // ---- Disposal ----

@@ -4,6 +4,7 @@ namespace TelreLia.Io.Ai;
 
 /// <summary>
 /// Voice LLM endpoint configuration. The API key is supplied here (per-endpoint).
+/// RealtimeUrl, when set, replaces the provider's realtime socket address.
 /// </summary>
 public sealed record VoiceLlmEndpointOptions(
     string ApiKey,
@@ -23,4 +24,5 @@ public sealed record VoiceLlmEndpointOptions(
     string? MemoryNotes = null,
     double SpeechSpeed = 1.0,
     bool EnableWebSearch = false,
-    string Provider = "grok");
+    string Provider = "grok",
+    string? RealtimeUrl = null);

@@ -10,7 +10,8 @@ namespace TelreLia.Io.Ai.Voice;
 /// </summary>
 public sealed class GrokRealtimeSession : IVoiceUpstreamSession, IAsyncDisposable
 {
-    const string GrokRealtimeUrl = "wss://api.x.ai/v1/realtime";
+    public const string GrokRealtimeUrl = "wss://api.x.ai/v1/realtime";
+    readonly string _url;
     readonly string _apiKey;
     readonly string _model;
     readonly JsonElement _sessionUpdate;
@@ -20,8 +21,10 @@ public sealed class GrokRealtimeSession : IVoiceUpstreamSession, IAsyncDisposabl
     CancellationTokenSource? _readerCts;
     readonly SemaphoreSlim _sendLock = new(1, 1);
 
-    public GrokRealtimeSession(string apiKey, string model, JsonElement sessionUpdate)
+    /// <param name="url">Realtime socket address; null or blank uses <see cref="GrokRealtimeUrl"/>.</param>
+    public GrokRealtimeSession(string apiKey, string model, JsonElement sessionUpdate, string? url = null)
     {
+        _url = string.IsNullOrWhiteSpace(url) ? GrokRealtimeUrl : url;
         _apiKey = apiKey;
         _model = model;
         _sessionUpdate = sessionUpdate;
@@ -35,7 +38,7 @@ public sealed class GrokRealtimeSession : IVoiceUpstreamSession, IAsyncDisposabl
     {
         _ws = new ClientWebSocket();
         _ws.Options.SetRequestHeader("Authorization", $"Bearer {_apiKey}");
-        var url = $"{GrokRealtimeUrl}?model={Uri.EscapeDataString(_model)}";
+        var url = $"{_url}?model={Uri.EscapeDataString(_model)}";
         await _ws.ConnectAsync(new Uri(url), cancellationToken);
 
         // The session setup goes out before the reader starts, so it is the first message on the

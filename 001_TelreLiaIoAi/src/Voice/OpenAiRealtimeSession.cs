@@ -14,7 +14,8 @@ public sealed class OpenAiRealtimeSession : IVoiceUpstreamSession, IAsyncDisposa
 {
     public const int WireSampleRate = 24000;
 
-    const string OpenAiRealtimeUrl = "wss://api.openai.com/v1/realtime";
+    public const string OpenAiRealtimeUrl = "wss://api.openai.com/v1/realtime";
+    readonly string _url;
     readonly string _apiKey;
     readonly string _model;
     readonly JsonElement _sessionUpdate;
@@ -31,8 +32,10 @@ public sealed class OpenAiRealtimeSession : IVoiceUpstreamSession, IAsyncDisposa
     CancellationTokenSource? _readerCts;
     readonly SemaphoreSlim _sendLock = new(1, 1);
 
-    public OpenAiRealtimeSession(string apiKey, string model, JsonElement sessionUpdate)
+    /// <param name="url">Realtime socket address; null or blank uses <see cref="OpenAiRealtimeUrl"/>.</param>
+    public OpenAiRealtimeSession(string apiKey, string model, JsonElement sessionUpdate, string? url = null)
     {
+        _url = string.IsNullOrWhiteSpace(url) ? OpenAiRealtimeUrl : url;
         _apiKey = apiKey;
         _model = model;
         _sessionUpdate = sessionUpdate;
@@ -46,7 +49,7 @@ public sealed class OpenAiRealtimeSession : IVoiceUpstreamSession, IAsyncDisposa
     {
         _ws = new ClientWebSocket();
         _ws.Options.SetRequestHeader("Authorization", $"Bearer {_apiKey}");
-        var url = $"{OpenAiRealtimeUrl}?model={Uri.EscapeDataString(_model)}";
+        var url = $"{_url}?model={Uri.EscapeDataString(_model)}";
         await _ws.ConnectAsync(new Uri(url), cancellationToken);
 
         await SendRawAsync(_sessionUpdate.GetRawText(), cancellationToken);

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 
 using System.Net;
 using System.Net.Sockets;
+using TelreLia.Io.Audio.Smpte2110;
 
 namespace TelreLia.Io.Audio.Aes67;
 
@@ -63,8 +64,9 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
         _udp = new UdpClient(AddressFamily.InterNetwork)
         {
             MulticastLoopback = true,
-            Ttl = 4,  // one router hop past the local segment, with headroom
         };
+        // one router hop past the local segment, with headroom
+        _udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
         _destination = new IPEndPoint(IPAddress.Parse(config.MulticastAddress), config.Port);
         // A wrapped tick count is used; two transmitters created in the same tick would get the
         // same SSRC.
@@ -77,7 +79,7 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
         _mixBuffer = new float[_samplesPerPacket];
         _wireBuffer = new byte[RtpPacket.HeaderSize + _samplesPerPacket * 3];
 
-        var sdp = SdpBuilder.Build(new SdpStreamInfo
+        var sdp = Smpte2110SdpBuilder.Build(new Smpte2110SdpInfo
         {
             SessionName = "DalleNix - " + config.Name,
             OriginatorAddress = localSourceIp.ToString(),

@@ -13,7 +13,8 @@ namespace TelreLia.Io.Audio.CloudSfx;
 /// </summary>
 public sealed class FreesoundEndpoint : EndpointBase, ICloudSfxLibraryProvider
 {
-    private const string ApiUrl = "https://freesound.org/apiv2";
+    /// <summary>Freesound's API root.</summary>
+    public const string DefaultApiUrl = "https://freesound.org/apiv2";
     private const string SearchFields = "id,name,tags,duration,previews,username,license,url";
     private static readonly TimeSpan HealthProbeInterval = TimeSpan.FromMinutes(10);
 
@@ -25,6 +26,9 @@ public sealed class FreesoundEndpoint : EndpointBase, ICloudSfxLibraryProvider
     public override EndpointKind Kind => EndpointKind.CloudSfxLibrary;
     public override EndpointDirection Direction => EndpointDirection.Source;
     public override string ProviderType => "freesound";
+
+    /// <summary>API root the endpoint calls; Freesound's by default, settable to point it at another server.</summary>
+    public string ApiUrl { get; init; } = DefaultApiUrl;
 
     public FreesoundEndpoint(string name, string apiKey, ILogger<FreesoundEndpoint> logger)
         : base(name)

@@ -211,12 +211,12 @@ public class AudioAnalysisService : BackgroundService, IAudioAnalysisService
             var (channels, rms, duration, sr, ch) = ComputePerChannelPeaksAndRms(filePath, buckets);
 
             var data = new WaveformPeaksData(
-                Channels: channels,
+                Peaks: channels,
                 Rms: rms,
                 DurationMs: (long)duration.TotalMilliseconds,
                 SampleRate: sr,
-                ChannelCount: ch,
-                Buckets: buckets
+                Channels: ch,
+                SamplesPerChannel: buckets
             );
 
             var path = Path.Combine(_cachePath, $"{id}.peaks.json");

@@ -273,10 +273,13 @@ public class PlayerService : IPlayerService
                 _spatialRouter?.UnregisterSpatialPlayer(entry.Model.Id);
                 PlayerStopped?.Invoke(this, entry.Model);
                 // Give UI a moment to read inactive state before removing from list or freeing friendly ID.
-                _ = Task.Delay(100).ContinueWith(_ =>
+                _ = Task.Delay(100).ContinueWith(t =>
                 {
                     if (_players.TryRemove(player.Id, out _))
+                    {
+                        _audioEngine.RemovePlayer(audioPlayer.Id);
                         ReleaseFriendlyId(player.FriendlyId);
+                    }
                 });
             }
         };
@@ -334,7 +337,7 @@ public class PlayerService : IPlayerService
             // engine player. The caller gets an Error model with no friendly id.
             _players.TryRemove(player.Id, out _);
             ReleaseFriendlyId(player.FriendlyId);
-            audioPlayer.Dispose();
+            _audioEngine.RemovePlayer(audioPlayer.Id);
             return new Player
             {
                 FileName = fileName,
