@@ -860,6 +860,7 @@ public sealed class PluginEndpoint : EndpointBase, IHostBindings, IParkableEndpo
         {
             LuaLogLevel.Trace => LogLevel.Debug,
             LuaLogLevel.Debug => LogLevel.Debug,
+            LuaLogLevel.Warning => LogLevel.Warning,
             LuaLogLevel.Error => LogLevel.Error,
             _ => LogLevel.Information
         }, "[plugin:{Id}] {Message}", Id, message);
