@@ -1,9 +1,7 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TelreLia.Core.Commands;
 using TelreLia.Core.Endpoints;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace TelreLia.Io.Ai;
@@ -14,19 +12,12 @@ namespace TelreLia.Io.Ai;
 /// The commands follow each endpoint's tool list; <see cref="CommandsChanged"/> carries the id
 /// of the endpoint whose commands changed.
 /// </summary>
-public sealed class McpClientCommandCoordinator : IHostedService
+public sealed class McpClientCommandCoordinator : EndpointCommandCoordinator<McpClientEndpoint>
 {
-    private readonly IEndpointRegistry _endpoints;
-    private readonly ICommandRegistry _commands;
-    private readonly ILogger _logger;
-    private readonly ConcurrentDictionary<string, Attached> _attached = new();
-
     public McpClientCommandCoordinator(IEndpointRegistry endpoints, ICommandRegistry commands,
         ILogger<McpClientCommandCoordinator> logger)
+        : base(endpoints, commands, logger)
     {
-        _endpoints = endpoints;
-        _commands = commands;
-        _logger = logger;
     }
 
     /// <summary>Raised with the provider endpoint's id after its commands were registered or removed.</summary>
@@ -35,86 +26,26 @@ public sealed class McpClientCommandCoordinator : IHostedService
     /// <summary>Command id of one MCP tool on one endpoint.</summary>
     public static string CommandId(string endpointId, string toolName) => $"mcp.{endpointId}.{toolName}";
 
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        _endpoints.EndpointAdded += OnEndpointAdded;
-        _endpoints.EndpointRemoved += OnEndpointRemoved;
-        foreach (var endpoint in _endpoints.GetAll().OfType<McpClientEndpoint>())
-            Attach(endpoint);
-        return Task.CompletedTask;
-    }
+    protected override void Subscribe(McpClientEndpoint endpoint, EventHandler handler) => endpoint.ToolsChanged += handler;
 
-    public Task StopAsync(CancellationToken cancellationToken)
-    {
-        _endpoints.EndpointAdded -= OnEndpointAdded;
-        _endpoints.EndpointRemoved -= OnEndpointRemoved;
-        foreach (var id in _attached.Keys.ToList())
-            Detach(id);
-        return Task.CompletedTask;
-    }
+    protected override void Unsubscribe(McpClientEndpoint endpoint, EventHandler handler) => endpoint.ToolsChanged -= handler;
 
-    private void OnEndpointAdded(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is McpClientEndpoint endpoint) Attach(endpoint);
-    }
+    protected override void OnCommandsChanged(string endpointId) => CommandsChanged?.Invoke(this, endpointId);
 
-    private void OnEndpointRemoved(object? sender, EndpointRegistryEventArgs e)
+    protected override IEnumerable<Command> BuildCommands(McpClientEndpoint endpoint)
     {
-        if (e.Endpoint is McpClientEndpoint) Detach(e.Endpoint.Id);
-    }
-
-    private void Attach(McpClientEndpoint endpoint)
-    {
-        // An endpoint replaced under the same id drops the old one's commands first.
-        Detach(endpoint.Id);
-        var attached = new Attached(endpoint);
-        attached.Handler = (_, _) => Sync(attached);
-        _attached[endpoint.Id] = attached;
-        endpoint.ToolsChanged += attached.Handler;
-        Sync(attached);
-    }
-
-    private void Detach(string endpointId)
-    {
-        if (!_attached.TryRemove(endpointId, out var attached)) return;
-        attached.Endpoint.ToolsChanged -= attached.Handler;
-        bool any;
-        lock (attached)
+        var tools = endpoint.Tools;
+        Logger.LogInformation("MCP endpoint {Name}: {Count} tool command(s) registered", endpoint.Name, tools.Count);
+        return tools.Select(tool => new Command
         {
-            any = attached.CommandIds.Count > 0;
-            foreach (var id in attached.CommandIds) _commands.Unregister(id);
-            attached.CommandIds.Clear();
-        }
-        if (any) RaiseChanged(endpointId);
-    }
-
-    private void Sync(Attached attached)
-    {
-        var endpoint = attached.Endpoint;
-        lock (attached)
-        {
-            var next = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var tool in endpoint.Tools)
-            {
-                var id = CommandId(endpoint.Id, tool.Name);
-                next.Add(id);
-                _commands.Register(new Command
-                {
-                    Id = id,
-                    Summary = string.IsNullOrWhiteSpace(tool.Description)
-                        ? $"{tool.Name} ({endpoint.Name})"
-                        : tool.Description,
-                    Module = "mcp",
-                    Args = [.. tool.Args],
-                    Handler = (_, args, ct) => InvokeAsync(endpoint, tool, args, ct),
-                });
-            }
-            foreach (var stale in attached.CommandIds.Where(id => !next.Contains(id)))
-                _commands.Unregister(stale);
-            attached.CommandIds = next;
-        }
-        _logger.LogInformation("MCP endpoint {Name}: {Count} tool command(s) registered", endpoint.Name, endpoint.Tools.Count);
-        RaiseChanged(endpoint.Id);
+            Id = CommandId(endpoint.Id, tool.Name),
+            Summary = string.IsNullOrWhiteSpace(tool.Description)
+                ? $"{tool.Name} ({endpoint.Name})"
+                : tool.Description,
+            Module = "mcp",
+            Args = [.. tool.Args],
+            Handler = (_, args, ct) => InvokeAsync(endpoint, tool, args, ct),
+        });
     }
 
     private static async Task<CommandResult> InvokeAsync(McpClientEndpoint endpoint, McpDiscoveredTool tool,
@@ -163,18 +94,5 @@ public sealed class McpClientCommandCoordinator : IHostedService
             result[key] = JsonSerializer.SerializeToNode(value);
         }
         return result;
-    }
-
-    private void RaiseChanged(string endpointId)
-    {
-        try { CommandsChanged?.Invoke(this, endpointId); }
-        catch (Exception ex) { _logger.LogWarning(ex, "MCP command change listener failed"); }
-    }
-
-    private sealed class Attached(McpClientEndpoint endpoint)
-    {
-        public McpClientEndpoint Endpoint { get; } = endpoint;
-        public EventHandler Handler { get; set; } = (_, _) => { };
-        public HashSet<string> CommandIds { get; set; } = new(StringComparer.Ordinal);
     }
 }

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TelreLia.Core.Commands;
 using TelreLia.Core.Endpoints;
@@ -12,19 +10,12 @@ namespace TelreLia.Plugins;
 /// whose handler runs the action on the instance. The commands follow the instance's action set;
 /// <see cref="DynamicCommandsChanged"/> carries the id of the instance whose commands changed.
 /// </summary>
-public sealed class PluginCommandCoordinator : IHostedService
+public sealed class PluginCommandCoordinator : EndpointCommandCoordinator<PluginEndpoint>
 {
-    private readonly IEndpointRegistry _endpoints;
-    private readonly ICommandRegistry _commands;
-    private readonly ILogger _logger;
-    private readonly ConcurrentDictionary<string, Attached> _attached = new(StringComparer.Ordinal);
-
     public PluginCommandCoordinator(IEndpointRegistry endpoints, ICommandRegistry commands,
         ILogger<PluginCommandCoordinator> logger)
+        : base(endpoints, commands, logger)
     {
-        _endpoints = endpoints;
-        _commands = commands;
-        _logger = logger;
     }
 
     /// <summary>Raised with the instance id after its commands were registered, changed or removed.</summary>
@@ -33,87 +24,30 @@ public sealed class PluginCommandCoordinator : IHostedService
     /// <summary>Command id of one action of one plugin instance.</summary>
     public static string CommandId(string instanceId, string actionId) => $"plugin.{instanceId}.{actionId}";
 
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        _endpoints.EndpointAdded += OnEndpointAdded;
-        _endpoints.EndpointRemoved += OnEndpointRemoved;
-        foreach (var endpoint in _endpoints.GetAll().OfType<PluginEndpoint>())
-            Attach(endpoint);
-        return Task.CompletedTask;
-    }
+    protected override void Subscribe(PluginEndpoint endpoint, EventHandler handler) => endpoint.DynamicActionsChanged += handler;
 
-    public Task StopAsync(CancellationToken cancellationToken)
-    {
-        _endpoints.EndpointAdded -= OnEndpointAdded;
-        _endpoints.EndpointRemoved -= OnEndpointRemoved;
-        foreach (var id in _attached.Keys.ToList())
-            Detach(id);
-        return Task.CompletedTask;
-    }
+    protected override void Unsubscribe(PluginEndpoint endpoint, EventHandler handler) => endpoint.DynamicActionsChanged -= handler;
 
-    private void OnEndpointAdded(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is PluginEndpoint endpoint) Attach(endpoint);
-    }
+    protected override void OnCommandsChanged(string endpointId) => DynamicCommandsChanged?.Invoke(this, endpointId);
 
-    private void OnEndpointRemoved(object? sender, EndpointRegistryEventArgs e)
+    protected override IEnumerable<Command> BuildCommands(PluginEndpoint endpoint)
     {
-        if (e.Endpoint is PluginEndpoint) Detach(e.Endpoint.Id);
-    }
-
-    private void Attach(PluginEndpoint endpoint)
-    {
-        Detach(endpoint.Id);
-        var attached = new Attached(endpoint);
-        attached.Handler = (_, _) => Sync(attached);
-        _attached[endpoint.Id] = attached;
-        endpoint.DynamicActionsChanged += attached.Handler;
-        Sync(attached);
-    }
-
-    private void Detach(string endpointId)
-    {
-        if (!_attached.TryRemove(endpointId, out var attached)) return;
-        attached.Endpoint.DynamicActionsChanged -= attached.Handler;
-        bool any;
-        lock (attached)
+        var options = endpoint.ActionOptions;
+        // Manifest actions first: a dynamic action never shadows one (the endpoint skips such ids).
+        foreach (var action in endpoint.Manifest.Actions.Concat(endpoint.DynamicActions))
         {
-            any = attached.CommandIds.Count > 0;
-            foreach (var id in attached.CommandIds) _commands.Unregister(id);
-            attached.CommandIds.Clear();
-        }
-        if (any) RaiseChanged(endpointId);
-    }
-
-    private void Sync(Attached attached)
-    {
-        var endpoint = attached.Endpoint;
-        lock (attached)
-        {
-            var options = endpoint.ActionOptions;
-            var next = new HashSet<string>(StringComparer.Ordinal);
-            // Manifest actions first: a dynamic action never shadows one (the endpoint skips such ids).
-            foreach (var action in endpoint.Manifest.Actions.Concat(endpoint.DynamicActions))
+            options.TryGetValue(action.Id, out var argOptions);
+            yield return new Command
             {
-                var id = CommandId(endpoint.Id, action.Id);
-                if (!next.Add(id)) continue;
-                options.TryGetValue(action.Id, out var argOptions);
-                _commands.Register(new Command
-                {
-                    Id = id,
-                    Summary = string.IsNullOrWhiteSpace(action.Description)
-                        ? $"{(string.IsNullOrWhiteSpace(action.Label) ? action.Id : action.Label)} ({endpoint.Name})"
-                        : action.Description,
-                    Module = "plugins",
-                    Args = [.. action.Args.Select(field => ToArgDef(field, argOptions))],
-                    Handler = (_, args, ct) => InvokeAsync(endpoint, action.Id, args, ct),
-                });
-            }
-            foreach (var stale in attached.CommandIds.Where(id => !next.Contains(id)))
-                _commands.Unregister(stale);
-            attached.CommandIds = next;
+                Id = CommandId(endpoint.Id, action.Id),
+                Summary = string.IsNullOrWhiteSpace(action.Description)
+                    ? $"{(string.IsNullOrWhiteSpace(action.Label) ? action.Id : action.Label)} ({endpoint.Name})"
+                    : action.Description,
+                Module = "plugins",
+                Args = [.. action.Args.Select(field => ToArgDef(field, argOptions))],
+                Handler = (_, args, ct) => InvokeAsync(endpoint, action.Id, args, ct),
+            };
         }
-        RaiseChanged(endpoint.Id);
     }
 
     private static CommandArgDef ToArgDef(PluginConfigField field,
@@ -139,17 +73,4 @@ public sealed class PluginCommandCoordinator : IHostedService
     private static Task<CommandResult> InvokeAsync(PluginEndpoint endpoint, string actionId,
         Dictionary<string, object> args, CancellationToken ct) =>
         endpoint.InvokeActionAsync(actionId, args.ToDictionary(kv => kv.Key, kv => (object?)kv.Value), ct);
-
-    private void RaiseChanged(string endpointId)
-    {
-        try { DynamicCommandsChanged?.Invoke(this, endpointId); }
-        catch (Exception ex) { _logger.LogWarning(ex, "Plugin command change listener failed"); }
-    }
-
-    private sealed class Attached(PluginEndpoint endpoint)
-    {
-        public PluginEndpoint Endpoint { get; } = endpoint;
-        public EventHandler Handler { get; set; } = (_, _) => { };
-        public HashSet<string> CommandIds { get; set; } = new(StringComparer.Ordinal);
-    }
 }
