@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TelreLia.Core.Endpoints;
 
@@ -12,15 +11,14 @@ namespace TelreLia.Plugins;
 /// (through a <see cref="PluginEventPump"/>) back into <see cref="EmitAsync"/>; with no relay
 /// attached the bus delivers instance events itself.
 /// </summary>
-public sealed class PluginEventBus : IHostedService
+public sealed class PluginEventBus : EndpointRegistryFollower<PluginEndpoint>
 {
-    private readonly IEndpointRegistry _registry;
     private readonly ILogger? _logger;
     private readonly ConcurrentDictionary<string, PluginEndpoint> _attached = new(StringComparer.Ordinal);
 
     public PluginEventBus(IEndpointRegistry registry, ILogger<PluginEventBus>? logger = null)
+        : base(registry)
     {
-        _registry = registry;
         _logger = logger;
     }
 
@@ -38,46 +36,16 @@ public sealed class PluginEventBus : IHostedService
         return Task.CompletedTask;
     }
 
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        _registry.EndpointAdded += OnEndpointAdded;
-        _registry.EndpointRemoved += OnEndpointRemoved;
-        foreach (var endpoint in _registry.GetAll().OfType<PluginEndpoint>())
-        {
-            Attach(endpoint);
-        }
-        return Task.CompletedTask;
-    }
+    protected override IEnumerable<string> AttachedIds => _attached.Keys;
 
-    public Task StopAsync(CancellationToken cancellationToken)
-    {
-        _registry.EndpointAdded -= OnEndpointAdded;
-        _registry.EndpointRemoved -= OnEndpointRemoved;
-        foreach (var id in _attached.Keys.ToList())
-        {
-            Detach(id);
-        }
-        return Task.CompletedTask;
-    }
-
-    private void OnEndpointAdded(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is PluginEndpoint endpoint) Attach(endpoint);
-    }
-
-    private void OnEndpointRemoved(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is PluginEndpoint) Detach(e.Endpoint.Id);
-    }
-
-    private void Attach(PluginEndpoint endpoint)
+    protected override void Attach(PluginEndpoint endpoint)
     {
         Detach(endpoint.Id);
         _attached[endpoint.Id] = endpoint;
         endpoint.EventEmitted += OnInstanceEvent;
     }
 
-    private void Detach(string endpointId)
+    protected override void Detach(string endpointId)
     {
         if (_attached.TryRemove(endpointId, out var endpoint))
         {

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Hosting;
 using TelreLia.Core.Endpoints;
 
 namespace TelreLia.Plugins;
@@ -8,60 +7,33 @@ namespace TelreLia.Plugins;
 /// Keeps the recent log lines of every registered plugin instance, by instance id, while the
 /// instance is registered — also across a replacement of the instance under the same id.
 /// </summary>
-public sealed class PluginLogBuffer : IHostedService
+public sealed class PluginLogBuffer : EndpointRegistryFollower<PluginEndpoint>
 {
     /// <summary>Lines kept per instance.</summary>
     public const int Capacity = 500;
 
-    private readonly IEndpointRegistry _registry;
     private readonly ConcurrentDictionary<string, ConcurrentQueue<PluginLogEntry>> _logs = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (PluginEndpoint Endpoint, EventHandler<PluginLogEntry> Handler)> _attached =
         new(StringComparer.Ordinal);
 
     public PluginLogBuffer(IEndpointRegistry registry)
+        : base(registry)
     {
-        _registry = registry;
     }
 
     /// <summary>The instance's kept lines, oldest first; empty for an unknown instance.</summary>
     public IReadOnlyList<PluginLogEntry> GetRecent(string instanceId) =>
         _logs.TryGetValue(instanceId, out var queue) ? queue.ToArray() : [];
 
-    public Task StartAsync(CancellationToken cancellationToken)
+    protected override IEnumerable<string> AttachedIds => _attached.Keys;
+
+    protected override void OnRemoved(string endpointId)
     {
-        _registry.EndpointAdded += OnEndpointAdded;
-        _registry.EndpointRemoved += OnEndpointRemoved;
-        foreach (var endpoint in _registry.GetAll().OfType<PluginEndpoint>())
-        {
-            Attach(endpoint);
-        }
-        return Task.CompletedTask;
+        Detach(endpointId);
+        _logs.TryRemove(endpointId, out _);
     }
 
-    public Task StopAsync(CancellationToken cancellationToken)
-    {
-        _registry.EndpointAdded -= OnEndpointAdded;
-        _registry.EndpointRemoved -= OnEndpointRemoved;
-        foreach (var id in _attached.Keys.ToList())
-        {
-            Detach(id);
-        }
-        return Task.CompletedTask;
-    }
-
-    private void OnEndpointAdded(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is PluginEndpoint endpoint) Attach(endpoint);
-    }
-
-    private void OnEndpointRemoved(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is not PluginEndpoint) return;
-        Detach(e.Endpoint.Id);
-        _logs.TryRemove(e.Endpoint.Id, out _);
-    }
-
-    private void Attach(PluginEndpoint endpoint)
+    protected override void Attach(PluginEndpoint endpoint)
     {
         Detach(endpoint.Id);
         var id = endpoint.Id;
@@ -76,7 +48,7 @@ public sealed class PluginLogBuffer : IHostedService
         endpoint.LogEntryAdded += handler;
     }
 
-    private void Detach(string instanceId)
+    protected override void Detach(string instanceId)
     {
         if (_attached.TryRemove(instanceId, out var attached))
         {

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TelreLia.Core.Endpoints;
 
@@ -10,16 +9,15 @@ namespace TelreLia.Core.Commands;
 /// in the registry: built when the endpoint is added, rebuilt when it reports a change, and
 /// unregistered when it is removed or the coordinator stops.
 /// </summary>
-public abstract class EndpointCommandCoordinator<TEndpoint> : IHostedService
+public abstract class EndpointCommandCoordinator<TEndpoint> : EndpointRegistryFollower<TEndpoint>
     where TEndpoint : class, IShowEndpoint
 {
-    private readonly IEndpointRegistry _endpoints;
     private readonly ICommandRegistry _commands;
     private readonly ConcurrentDictionary<string, Attached> _attached = new(StringComparer.Ordinal);
 
     protected EndpointCommandCoordinator(IEndpointRegistry endpoints, ICommandRegistry commands, ILogger logger)
+        : base(endpoints)
     {
-        _endpoints = endpoints;
         _commands = commands;
         Logger = logger;
     }
@@ -38,35 +36,9 @@ public abstract class EndpointCommandCoordinator<TEndpoint> : IHostedService
     /// <summary>Raises the coordinator's own change event for the endpoint.</summary>
     protected abstract void OnCommandsChanged(string endpointId);
 
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        _endpoints.EndpointAdded += OnEndpointAdded;
-        _endpoints.EndpointRemoved += OnEndpointRemoved;
-        foreach (var endpoint in _endpoints.GetAll().OfType<TEndpoint>())
-            Attach(endpoint);
-        return Task.CompletedTask;
-    }
+    protected override IEnumerable<string> AttachedIds => _attached.Keys;
 
-    public Task StopAsync(CancellationToken cancellationToken)
-    {
-        _endpoints.EndpointAdded -= OnEndpointAdded;
-        _endpoints.EndpointRemoved -= OnEndpointRemoved;
-        foreach (var id in _attached.Keys.ToList())
-            Detach(id);
-        return Task.CompletedTask;
-    }
-
-    private void OnEndpointAdded(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is TEndpoint endpoint) Attach(endpoint);
-    }
-
-    private void OnEndpointRemoved(object? sender, EndpointRegistryEventArgs e)
-    {
-        if (e.Endpoint is TEndpoint) Detach(e.Endpoint.Id);
-    }
-
-    private void Attach(TEndpoint endpoint)
+    protected override void Attach(TEndpoint endpoint)
     {
         // An endpoint replaced under the same id drops the old one's commands first.
         Detach(endpoint.Id);
@@ -77,7 +49,7 @@ public abstract class EndpointCommandCoordinator<TEndpoint> : IHostedService
         Sync(attached);
     }
 
-    private void Detach(string endpointId)
+    protected override void Detach(string endpointId)
     {
         if (!_attached.TryRemove(endpointId, out var attached)) return;
         Unsubscribe(attached.Endpoint, attached.Handler);
