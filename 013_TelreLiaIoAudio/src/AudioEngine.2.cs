@@ -14,38 +14,48 @@ namespace TelreLia.Io.Audio;
 /// </summary>
 internal sealed class FanOutSampleCache
 {
-    private readonly long _windowMs;
-    private long _windowId = -1;
-    private float[]? _samples;
+    /// <summary>Batches kept for sinks that lag behind the fastest one.</summary>
+    private const int MaxBatches = 64;
+
+    private readonly List<float[]> _batches = new();
+    private long _firstSeq;
+    private readonly Dictionary<string, long> _nextSeq = new(StringComparer.Ordinal);
     private readonly object _lock = new();
 
-    public FanOutSampleCache(int windowMs = 20)
+    /// <summary>
+    /// Hands <paramref name="sinkId"/> the batch after the one it took last; the first sink to ask
+    /// for a batch pulls it from the player, so every sink gets the same samples in order whatever
+    /// its packet time or timing jitter.
+    /// </summary>
+    public float[] GetOrFill(AudioPlayer player, int count, string sinkId)
     {
-        // A window of at least 1 ms keeps the division in GetOrFill from dividing by zero.
-        _windowMs = Math.Max(1, windowMs);
-    }
-
-    /// <summary>取本窗口样本；首次调用时 <c>FillBuffer</c> 一次并缓存直至窗口轮换。</summary>
-    public float[] GetOrFill(AudioPlayer player, int count)
-    {
-        // Window id is Unix milliseconds divided by the window length; with 20 ms, times 1000 to
-        // 1019 all give id 50.
-        long id = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / _windowMs;
         lock (_lock)
         {
-            // Refill on first use, when the window rolls over, or when the requested count
-            // differs; a different count within one window discards the cached batch and pulls
-            // fresh samples from the player.
-            if (_samples == null || _samples.Length != count || id != _windowId)
+            // A different count discards the kept batches and pulls fresh samples from the player.
+            if (_batches.Count > 0 && _batches[^1].Length != count)
+            {
+                _firstSeq += _batches.Count;
+                _batches.Clear();
+            }
+            // A new sink, or one that fell behind the kept batches, joins at the newest batch.
+            if (!_nextSeq.TryGetValue(sinkId, out var seq) || seq < _firstSeq)
+                seq = Math.Max(_firstSeq, _firstSeq + _batches.Count - 1);
+            if (seq == _firstSeq + _batches.Count)
             {
                 // A fresh array each refill leaves arrays handed out earlier untouched.
-                _samples = new float[count];
+                var samples = new float[count];
                 // 关键：只在此处调用一次 FillBuffer，其余所有出口共享同一批样本
-                player.FillBuffer(_samples!, 0, count);
-                _windowId = id;
+                player.FillBuffer(samples, 0, count);
+                _batches.Add(samples);
+                if (_batches.Count > MaxBatches)
+                {
+                    _batches.RemoveAt(0);
+                    _firstSeq++;
+                }
             }
-            // Every caller in the same window gets this same array, so none may write to it.
-            return _samples!;
+            _nextSeq[sinkId] = seq + 1;
+            // Every sink gets this same array, so none may write to it.
+            return _batches[(int)(seq - _firstSeq)];
         }
     }
 }

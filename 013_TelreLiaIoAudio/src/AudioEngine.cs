@@ -1558,8 +1558,8 @@ public class AudioEngine : BackgroundService
                         // Fan-out players share one cached segment across all their sinks, so the
                         // player is read once per cadence. If FillBuffer were called per sink,
                         // each sink would take a different slice of the audio.
-                        var cache = _fanOutCaches.GetOrAdd(player.Id, _ => new FanOutSampleCache(_options.SonosChunkMs));
-                        var seg = cache.GetOrFill(player, stereoSamples);
+                        var cache = _fanOutCaches.GetOrAdd(player.Id, _ => new FanOutSampleCache());
+                        var seg = cache.GetOrFill(player, stereoSamples, sinkId);
                         // Copies at most stereoSamples. If the segment is shorter, the tail of
                         // stereoTemp stays at the zeros written by the Clear above.
                         Array.Copy(seg, 0, stereoTemp, 0, Math.Min(seg.Length, stereoSamples));
@@ -1719,7 +1719,7 @@ public class AudioEngine : BackgroundService
                         if (!levels.TryGetValue(speakerId, out var level) || level < 0.0001) continue;
 
                         // Downmix the stereo fan-out segment to mono, scaled by this speaker's level.
-                        var seg = _fanOutCaches.GetOrAdd(player.Id, _ => new FanOutSampleCache(_options.SonosChunkMs)).GetOrFill(player, count);
+                        var seg = _fanOutCaches.GetOrAdd(player.Id, _ => new FanOutSampleCache()).GetOrFill(player, count, sinkId);
                         var gain = (float)level;
                         // count is taken as interleaved stereo. If count is odd, the last sample
                         // is left at the zero from the Clear above.
@@ -1756,8 +1756,8 @@ public class AudioEngine : BackgroundService
 
                     // Use cached buffer — only one FillBuffer call per player per output cadence
                     // regardless of how many fan-out sinks the player is listed on.
-                    var cache = _fanOutCaches.GetOrAdd(player.Id, _ => new FanOutSampleCache(_options.SonosChunkMs));
-                    var fanSeg = cache.GetOrFill(player, count);
+                    var cache = _fanOutCaches.GetOrAdd(player.Id, _ => new FanOutSampleCache());
+                    var fanSeg = cache.GetOrFill(player, count, sinkId);
                     for (int i = 0; i < count; i++)
                         output[offset + i] += fanSeg[i];
                     contributors++;

@@ -75,7 +75,7 @@ internal sealed class Smpte2110Sender : IAsyncDisposable
             catch (SocketException) { /* unbound socket then sends via the default route */ }
         }
         Smpte2110Sockets.Apply(_udp, bind, net.Ttl, net.Dscp, net.Loopback);
-        _udp.Ttl = (short)Math.Clamp(net.Ttl, 1, 255);
+        _udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, Math.Clamp(net.Ttl, 1, 255));
         _udp.MulticastLoopback = net.Loopback;
         // Throws if multicast is not an IP address literal.
         var group = IPAddress.Parse(multicast);

@@ -52,7 +52,7 @@ internal static class Smpte2110Sockets
     public static void Apply(UdpClient udp, IPAddress bind, int ttl, int dscp, bool multicastLoopback)
     {
         udp.MulticastLoopback = multicastLoopback;
-        udp.Ttl = (short)Math.Clamp(ttl, 1, 255);
+        udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, Math.Clamp(ttl, 1, 255));
         // Buffer-size failures are ignored, and the OS may clamp the size.
         try { udp.Client.ReceiveBufferSize = DefaultSocketBufferBytes; } catch { /* OS may clamp */ }
         try { udp.Client.SendBufferSize = DefaultSocketBufferBytes; } catch { }
