@@ -40,8 +40,9 @@ public sealed class IoResolumeTests
 
         await endpoint.OpenAsync();
 
-        // 12 s on the slot is 2 s into the window, plus the 0.5 s media offset.
-        await Eventually(() => resolume.Read(r => r[1, 2].Direction == ">" && r[1, 2].PositionMs == 2_500), "resume and seek");
+        // 12 s on the slot is 2 s into the window, plus the 0.5 s media offset; the seek leads by
+        // the measured round trip, so it lands within the endpoint's 100 ms drift tolerance.
+        await Eventually(() => resolume.Read(r => r[1, 2].Direction == ">" && Math.Abs(r[1, 2].PositionMs - 2_500) <= 100), "resume and seek");
         await Eventually(() => endpoint.GetLiveStates().Any(s => s.MappingId == "m1" && s.State == ClipSyncState.InSync), "in sync");
         Assert.Equal(EndpointHealthState.Healthy, endpoint.Health.State);
 
