@@ -138,8 +138,8 @@ public class AssistantRoomService : BackgroundService
         var token = _tokens.GenerateToken(
             identity,
             room,
-            LiveKitGrantOptions.Station(subscribe: true), // + data: the abort path
-            displayName: humanName,
+            LiveKitGrantOptions.Station(allowVideo: true), // + data: the abort path
+            name: humanName,
             ttl: TimeSpan.FromHours(Math.Clamp(_intercom.Settings.TokenTtlHours, 1, 720)));
 
         const string preset = "voice";
@@ -148,16 +148,16 @@ public class AssistantRoomService : BackgroundService
 
         return (new IntercomService.JoinResult(
             RtcUrl: _intercom.BuildRtcUrl(requestHost),
-            Token: token,
-            Room: room,
-            Username: identity,
+            RtcToken: token,
+            RoomName: room,
+            Identity: identity,
             DisplayName: humanName,
-            QualityPreset: preset,
-            Bandwidth: bandwidth,
-            EchoCancellation: echoCancellation,
-            AutoGainControl: autoGainControl,
-            NoiseSuppression: noiseSuppression,
-            HighPassFilter: highPassFilter,
+            Quality: preset,
+            MaxBitrate: bandwidth,
+            Stereo: echoCancellation,
+            Dtx: autoGainControl,
+            Red: noiseSuppression,
+            VoiceProcessing: highPassFilter,
 
             DirectRtcUrls: _intercom.BuildDirectRtcUrls()), null, 200);
     }
@@ -227,8 +227,8 @@ public class AssistantRoomService : BackgroundService
 
                 var llmToken = _tokens.GenerateToken(
                     worker.LlmIdentity, worker.RoomName,
-                    LiveKitGrantOptions.LlmParticipant(),
-                    displayName: voice.Name,
+                    LiveKitGrantOptions.LlmParticipant(hidden: false),
+                    name: voice.Name,
                     ttl: TimeSpan.FromDays(7),
                     attributes: new Dictionary<string, string>
                     {
@@ -275,7 +275,7 @@ public class AssistantRoomService : BackgroundService
                         bridgeCts.Token,
                         conversationLabel: "assistant room: " + requesterName,
                         // Publish the conversation so the abort path can reach it.
-                        onConversationReady: c => worker.Conversation = c);
+                        onConversation: c => worker.Conversation = c);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {

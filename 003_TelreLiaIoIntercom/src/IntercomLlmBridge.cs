@@ -45,7 +45,7 @@ public sealed class IntercomLlmBridge
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         var conversation = voice.CreateConversation(conversationLabel ?? "intercom:" + bindingId,
-            speakResponsesAloud: !outputToChannelOnly, interruption: interruption);
+            localOutput: !outputToChannelOnly, interruption: interruption);
         onConversation?.Invoke(conversation);
 
         room.TrackSubscribed += (_, e) =>

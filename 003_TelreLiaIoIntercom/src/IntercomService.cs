@@ -122,8 +122,8 @@ public class IntercomService
             DefaultWebRtcEndpointId,
             "webrtc-server",
             "WebRTC Server (Intercom default)",
-            Enabled: true,
-            Settings: new Dictionary<string, string>
+            AutoStart: true,
+            Properties: new Dictionary<string, string>
             {
                 ["httpPort"] = _settings.LiveKitPort.ToString(),
                 ["rtcPortStart"] = _settings.RtcPortStart.ToString(),
@@ -249,6 +249,7 @@ public class IntercomService
             _settings.RtcPortStart = rtc;
             _settings.RtcPortEnd = rtc + 19;
         }
+        _roomService.HttpPort = _settings.LiveKitPort;
     }
 
     public async Task ReloadShowDefinitionsAsync(CancellationToken ct = default)

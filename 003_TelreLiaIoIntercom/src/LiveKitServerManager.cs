@@ -65,7 +65,7 @@ public class LiveKitServerManager : IDisposable
         {
             // Repeat calls on a running, healthy or starting server return true without touching
             // the process, even if the settings changed.
-            if (_process is { HasExited: false } && _status is LiveKitStatus.Healthy or LiveKitStatus.Starting)
+            if (_process is { HasExited: false } && _status is LiveKitStatus.Running or LiveKitStatus.Starting)
                 return true;
 
             SetStatus(LiveKitStatus.Starting, "Starting LiveKit server…");
@@ -224,7 +224,7 @@ public class LiveKitServerManager : IDisposable
                 var response = await http.GetAsync(healthUrl, ct);
                 if (response.IsSuccessStatusCode)
                 {
-                    SetStatus(LiveKitStatus.Healthy, null);
+                    SetStatus(LiveKitStatus.Running, null);
                     _logger.LogInformation("LiveKit healthy after {Elapsed:F1}s", sw.Elapsed.TotalSeconds);
                     return true;
                 }
@@ -281,21 +281,21 @@ public class LiveKitServerManager : IDisposable
                 var response = await http.GetAsync(healthUrl, ct);
                 if (response.IsSuccessStatusCode)
                 {
-                    if (_status != LiveKitStatus.Healthy)
-                        SetStatus(LiveKitStatus.Healthy, null);
+                    if (_status != LiveKitStatus.Running)
+                        SetStatus(LiveKitStatus.Running, null);
                     // One successful probe clears the restart budget, so only back-to-back
                     // failures reach the 60s pause.
                     if (_restartCount > 0)
                         Interlocked.Exchange(ref _restartCount, 0);
                 }
-                else if (_status == LiveKitStatus.Healthy)
+                else if (_status == LiveKitStatus.Running)
                 {
                     SetStatus(LiveKitStatus.Degraded, $"Health probe returned {(int)response.StatusCode}");
                 }
             }
             catch (HttpRequestException)
             {
-                if (_status == LiveKitStatus.Healthy)
+                if (_status == LiveKitStatus.Running)
                     SetStatus(LiveKitStatus.Degraded, "Health probe not responding");
             }
             catch (TaskCanceledException) when (ct.IsCancellationRequested)

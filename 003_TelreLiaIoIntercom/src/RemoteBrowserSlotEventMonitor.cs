@@ -96,14 +96,14 @@ public sealed class RemoteBrowserSlotEventMonitor
                 Raise(slotId, _detector.Observe(
                     slotId,
                     occupied: false,
-                    hasMicrophone: false,
-                    hasCamera: false));
+                    audioTrack: false,
+                    videoTrack: false));
                 return;
             }
             // The event gives no slot record, so audio and video are assumed allowed here. The
             // next occupancy sample applies the slot's real AllowAudio and AllowVideo, and any
             // change shows up as a new observation.
-            var (hasMicrophone, hasCamera) =
+            var (hasCamera, hasMicrophone) =
                 RemoteBrowserSlotMediaPresence.FromOccupancy(
                     occupied: true,
                     viewOnly: occupant.ViewOnly,
@@ -114,8 +114,8 @@ public sealed class RemoteBrowserSlotEventMonitor
             Raise(slotId, _detector.Observe(
                 slotId,
                 occupied: true,
-                hasMicrophone: hasMicrophone,
-                hasCamera: hasCamera));
+                audioTrack: hasMicrophone,
+                videoTrack: hasCamera));
         } catch (Exception ex) {
             _logger.LogDebug(
                 ex,
@@ -143,11 +143,11 @@ public sealed class RemoteBrowserSlotEventMonitor
                 Raise(slot.Id, _detector.Observe(
                     slot.Id,
                     occupied: false,
-                    hasMicrophone: false,
-                    hasCamera: false));
+                    audioTrack: false,
+                    videoTrack: false));
                 continue;
             }
-            var (hasMicrophone, hasCamera) =
+            var (hasCamera, hasMicrophone) =
                 RemoteBrowserSlotMediaPresence.FromOccupancy(
                     occupied: true,
                     viewOnly: occupant.ViewOnly,
@@ -158,8 +158,8 @@ public sealed class RemoteBrowserSlotEventMonitor
             Raise(slot.Id, _detector.Observe(
                 slot.Id,
                 occupied: true,
-                hasMicrophone: hasMicrophone,
-                hasCamera: hasCamera));
+                audioTrack: hasMicrophone,
+                videoTrack: hasCamera));
         }
     }
 
@@ -203,8 +203,8 @@ public sealed class RemoteBrowserSlotEventMonitor
             }
             _slots.NoteInbound(
                 slot.Id,
-                microphone,
-                camera);
+                video: camera,
+                audio: microphone);
         }
     }
 
@@ -234,7 +234,7 @@ public sealed class RemoteBrowserSlotEventMonitor
                     p.Identity,
                     identity,
                     StringComparison.Ordinal));
-            var (microphone, camera) =
+            var (camera, microphone) =
                 RemoteBrowserSlotMediaPresence
                     .FromLiveKitTrackTypes(
                         participant?.Tracks?.Select(

@@ -227,10 +227,10 @@ public sealed class RemoteBrowserSlotService
             : req.DisplayName.Trim();
         var startCam = RemoteBrowserSlotStartMedia.CameraDisabled(allowVideo, viewOnly, slot.StartCameraDisabled);
         var startMic = RemoteBrowserSlotStartMedia.MicrophoneMuted(allowAudio, viewOnly, slot.StartMicrophoneMuted);
-        // Occupied and Kicked stop the join here. Every other result, new or reused, goes on to
+        // Busy and Kicked stop the join here. Every other result, new or reused, goes on to
         // set up the session and feeds.
         var occupy = _occupancy.TryOccupy(slotId, occupantId, display, viewOnly, startCam, startMic);
-        if (occupy == RemoteBrowserOccupyResult.Occupied)
+        if (occupy == RemoteBrowserOccupyResult.Busy)
         {
             // The slot may be released between the two calls, so the holder's name can be null.
             _occupancy.TryGet(slotId, out var who);
@@ -239,7 +239,7 @@ public sealed class RemoteBrowserSlotService
         if (occupy == RemoteBrowserOccupyResult.Kicked)
             return RemoteBrowserJoinResult.Kicked();
 
-        var occupancyReused = occupy == RemoteBrowserOccupyResult.Reused;
+        var occupancyReused = occupy == RemoteBrowserOccupyResult.AlreadyYours;
         var identity = ContributeIdentity.ForRemoteBrowserSlot(slot.Id);
         ContributeSessionResult? session = null;
         var sources = await _contributor.ListSourcesAsync(ct);
@@ -263,11 +263,11 @@ public sealed class RemoteBrowserSlotService
                 display,
                 identity,
                 string.IsNullOrWhiteSpace(req.DeviceName) ? "Remote Browser" : req.DeviceName.Trim(),
-                defaultReturn: defaultId,
-                audioReturn: audioId,
-                autoNdi: autoNdi is not null,
-                publishName: autoNdi,
-                egressKey: autoNdi is not null
+                ReturnVideoSourceId: defaultId,
+                ReturnAudioSourceId: audioId,
+                AutoNdi: autoNdi is not null,
+                NdiName: autoNdi,
+                NdiEgressKey: autoNdi is not null
                     ? RemoteBrowserAutoNdi.EgressKey(slot.Id)
                     : null), requestHost, ct);
             // The session id is stored on the occupancy so that leave, kick and delete can stop
@@ -466,8 +466,8 @@ public sealed class RemoteBrowserSlotService
                 visible.Count,
                 visibleMapped,
                 videoVisible.Count,
-                VideoFrameLive: videoVisible.Any(t => !t.Muted && t.Width > 0),
-                VideoMetadataStuck: videoVisible.Any(t => !t.Muted && t.Width == 0),
+                HasLiveVideoFrames: videoVisible.Any(t => !t.Muted && t.Width > 0),
+                HasZeroSizeVideo: videoVisible.Any(t => !t.Muted && t.Width == 0),
                 sourceById.GetValueOrDefault(sourceId)?.CaptureLive ?? sourceById.GetValueOrDefault(sourceId)?.Live,
                 sourceById.GetValueOrDefault(sourceId)?.RtcLive));
         }
@@ -516,9 +516,9 @@ public sealed class RemoteBrowserSlotService
                 medium, feed.Order, true, dto,
                 PtzCapabilityTag.ToFeed(src?.Ptz),
                 RemoteBrowserReturnFeedGain.Clamp(feed.Gain),
-                LabelOverride: RemoteBrowserFeedNamer.CustomLabel(feed.SourceId, feed.Label),
+                Label: RemoteBrowserFeedNamer.CustomLabel(feed.SourceId, feed.Label),
                 AdjustableGain: feed.AdjustableGain,
-                Presence: presenceBySource.GetValueOrDefault(feed.SourceId)));
+                RoomPresence: presenceBySource.GetValueOrDefault(feed.SourceId)));
         }
         // Optional feeds keep their stored order and use a tag based only on the source id, so the
         // tag is the same for every occupant.
@@ -535,9 +535,9 @@ public sealed class RemoteBrowserSlotService
                 medium, feed.Order, false, dto,
                 PtzCapabilityTag.ToFeed(src?.Ptz),
                 RemoteBrowserReturnFeedGain.Clamp(feed.Gain),
-                LabelOverride: RemoteBrowserFeedNamer.CustomLabel(feed.SourceId, feed.Label),
+                Label: RemoteBrowserFeedNamer.CustomLabel(feed.SourceId, feed.Label),
                 AdjustableGain: feed.AdjustableGain,
-                Presence: presenceBySource.GetValueOrDefault(feed.SourceId)));
+                RoomPresence: presenceBySource.GetValueOrDefault(feed.SourceId)));
         }
         return (defaults, optional);
     }

@@ -226,7 +226,7 @@ public sealed class WebRtcAudioEgressEndpoint : EndpointBase
         int mixStart0 = 0, mixWidth = 0;
         var mixBus = StartChannel >= 1
                      && AudioChannelSlice.TryMixBusSlice(StartChannel, ChannelCount, mixer.Format.Channels,
-                         ref mixStart0, ref mixWidth);
+                         out mixStart0, out mixWidth);
         // A mix bus was asked for but does not fit the mixer's channel count. The endpoint reports
         // this and retries, rather than landing the audio on the wrong channels.
         if (StartChannel >= 1 && !mixBus)

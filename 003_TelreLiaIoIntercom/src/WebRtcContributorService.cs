@@ -5,7 +5,6 @@ using TelreLia.Core.Intercom;
 using TelreLia.Core.Media;
 using TelreLia.Core.Storage;
 using TelreLia.Io.Media;
-using TelreLia.Io.Media.WebRtc;
 using Microsoft.Extensions.Logging;
 
 namespace TelreLia.Io.Intercom;
@@ -86,26 +85,26 @@ public sealed class WebRtcContributorService
             var fwd = ing.IngestKind == "audio" ? "audio" : "both";
             list.Add(new WebRtcSourceDto(
                 ing.Id, "ingest", ing.Name, ing.RoomName, ing.WebRtcServerId,
-                IsOnline: ing.IsPublishing || ing.IsOpen,
+                Live: ing.IsPublishing || ing.IsOpen,
                 NdiName: ing.IngestKind == "ndi" ? ing.SourceLabel : null,
-                Forward: fwd,
-                IsConductorSource: ing.Id == recipe.IfbAudioSourceId,
-                Kind: ing.IngestKind,
+                Media: fwd,
+                IsIfb: ing.Id == recipe.IfbAudioSourceId,
+                SubKind: ing.IngestKind,
                 Ptz: ing.Ptz,
-                Signal: ing.IsOpen || ing.HasRecentVideoFrame,
-                Publishing: ing.IsPublishing));
+                CaptureLive: ing.IsOpen || ing.HasRecentVideoFrame,
+                RtcLive: ing.IsPublishing));
         }
 
         foreach (var aing in _registry.GetAll().OfType<WebRtcAudioIngestEndpoint>())
         {
             list.Add(new WebRtcSourceDto(
                 aing.Id, "ingest", aing.Name, aing.RoomName, aing.WebRtcServerId,
-                IsOnline: aing.IsPublishing || aing.IsOpen,
-                NdiName: null, Forward: "audio",
-                IsConductorSource: aing.Id == recipe.IfbAudioSourceId,
-                Kind: "audio", Ptz: null,
-                Signal: aing.IsOpen || aing.IsPublishing,
-                Publishing: aing.IsPublishing));
+                Live: aing.IsPublishing || aing.IsOpen,
+                NdiName: null, Media: "audio",
+                IsIfb: aing.Id == recipe.IfbAudioSourceId,
+                SubKind: "audio", Ptz: null,
+                CaptureLive: aing.IsOpen || aing.IsPublishing,
+                RtcLive: aing.IsPublishing));
         }
 
         // Ingest endpoints may have been hot-added through the Stations admin (stored as
@@ -133,10 +132,10 @@ public sealed class WebRtcContributorService
                 list.Add(new WebRtcSourceDto(
                     config.Id, "ingest", config.Name, room,
                     string.IsNullOrWhiteSpace(cfgServerId) ? serverId : cfgServerId!,
-                    IsOnline: false, NdiName: null,
-                    Forward: wkind == "audio" ? "audio" : "both",
-                    IsConductorSource: config.Id == recipe.IfbAudioSourceId,
-                    Kind: wkind));
+                    Live: false, NdiName: null,
+                    Media: wkind == "audio" ? "audio" : "both",
+                    IsIfb: config.Id == recipe.IfbAudioSourceId,
+                    SubKind: wkind));
             }
         }
 
@@ -144,20 +143,20 @@ public sealed class WebRtcContributorService
         {
             list.Add(new WebRtcSourceDto(
                 session.Id, "contribute", session.DisplayName, session.RoomName,
-                session.WebRtcServerId, IsOnline: true, NdiName: session.NdiName,
-                Forward: "both", IsConductorSource: false, Identity: session.Identity,
-                AutoNdi: session.AutoNdi, Kind: "contribute"));
+                session.WebRtcServerId, Live: true, NdiName: session.NdiName,
+                Media: "both", IsIfb: false, Identity: session.Identity,
+                AutoNdi: session.AutoNdi, SubKind: "contribute"));
         }
 
         foreach (var t in _tests.Values)
         {
             list.Add(new WebRtcSourceDto(
                 t.Id, "generator", t.Name, t.RoomName, serverId,
-                IsOnline: t.Running, NdiName: null,
-                Forward: t.Kind == "audio" ? "audio" : "video",
-                IsConductorSource: t.Id == recipe.IfbAudioSourceId,
+                Live: t.Running, NdiName: null,
+                Media: t.Kind == "audio" ? "audio" : "video",
+                IsIfb: t.Id == recipe.IfbAudioSourceId,
                 Identity: t.Identity,
-                Kind: t.Kind));
+                SubKind: t.Kind));
         }
 
         // Test generator endpoints from the registry.
@@ -170,10 +169,10 @@ public sealed class WebRtcContributorService
                 : ptype.Contains("data", StringComparison.OrdinalIgnoreCase) ? "data" : "video";
             list.Add(new WebRtcSourceDto(
                 ep.Id, "generator", ep.Name, IntercomRoomNames.Source(tenant, SanitizeId(ep.Id)),
-                serverId, IsOnline: ep.IsOpen, NdiName: null,
-                Forward: genKind,
-                IsConductorSource: ep.Id == recipe.IfbAudioSourceId,
-                Kind: ptype));
+                serverId, Live: ep.IsOpen, NdiName: null,
+                Media: genKind,
+                IsIfb: ep.Id == recipe.IfbAudioSourceId,
+                SubKind: ptype));
         }
 
         foreach (var channel in await _intercom.GetChannelsAsync())
@@ -181,9 +180,9 @@ public sealed class WebRtcContributorService
             list.Add(new WebRtcSourceDto(
                 channel.Id, "intercom", channel.Name,
                 IntercomRoomNames.Channel(tenant, channel.Id), serverId,
-                IsOnline: true, NdiName: null, Forward: "audio",
-                IsConductorSource: channel.Id == recipe.IfbAudioSourceId,
-                Kind: "intercom"));
+                Live: true, NdiName: null, Media: "audio",
+                IsIfb: channel.Id == recipe.IfbAudioSourceId,
+                SubKind: "intercom"));
         }
 
         return list;
@@ -246,8 +245,8 @@ public sealed class WebRtcContributorService
         if (req.Alpha == true)
             metadata["bps.alpha"] = "1";
         var publishToken = tokens.GenerateToken(
-            identity, room, LiveKitGrantOptions.Station(publish: true),
-            name: display, ttl: ttl, metadata: metadata);
+            identity, room, LiveKitGrantOptions.Station(allowVideo: true),
+            name: display, ttl: ttl, attributes: metadata);
 
         var sources = await ListSourcesAsync(ct);
         var rtcUrl = _intercom.BuildRtcUrl(requestHost, port);
@@ -305,7 +304,7 @@ public sealed class WebRtcContributorService
         return new ContributeSessionResult(
             sessionId, display, identity, room, rtcUrl, publishToken, direct,
             sidecarReady, autoNdi, session.NdiName, egressEndpointId,
-            returnVideo, returnAudio, "contribute", Alpha: req.Alpha == true, NdiError: egressError);
+            returnVideo, returnAudio, "contribute", Alpha: req.Alpha == true, EgressError: egressError);
     }
 
     /// <summary>Reconnect path: cancel any disconnect tear-down, refresh the publish token and
@@ -354,8 +353,8 @@ public sealed class WebRtcContributorService
         if (req.Alpha == true)
             metadata["bps.alpha"] = "1";
         var publishToken = tokens.GenerateToken(
-            identity, room, LiveKitGrantOptions.Station(publish: true),
-            name: display, ttl: ttl, metadata: metadata);
+            identity, room, LiveKitGrantOptions.Station(allowVideo: true),
+            name: display, ttl: ttl, attributes: metadata);
 
         var sources = await ListSourcesAsync(ct);
         var rtcUrl = _intercom.BuildRtcUrl(requestHost, port);
@@ -425,7 +424,7 @@ public sealed class WebRtcContributorService
         return new ContributeSessionResult(
             session.Id, display, identity, room, rtcUrl, publishToken, direct, sidecarReady,
             session.AutoNdi, session.NdiName, session.EgressEndpointId,
-            returnVideo, returnAudio, "contribute", Alpha: req.Alpha == true, NdiError: session.EgressError);
+            returnVideo, returnAudio, "contribute", Alpha: req.Alpha == true, EgressError: session.EgressError);
     }
 
     /// <summary>The client disconnected: keep the slot + NDI egress through the reconnect grace
@@ -492,7 +491,7 @@ public sealed class WebRtcContributorService
         var tokens = serverNode?.Tokens ?? _tokens;
         var port = serverNode is { IsSharedManager: false } ? serverNode.HttpPort : _intercom.Settings.LiveKitPort;
         var token = tokens.GenerateToken(identity, room, LiveKitGrantOptions.BridgePublisher(),
-            name: display, ttl: TimeSpan.FromHours(6), metadata: new Dictionary<string, string>
+            name: display, ttl: TimeSpan.FromHours(6), attributes: new Dictionary<string, string>
             {
                 ["bps.ingest"] = "1",
                 ["bps.generator"] = "1"
@@ -510,11 +509,11 @@ public sealed class WebRtcContributorService
 
         return new WebRtcSourceDto(
             id, "generator", display, room, serverNode?.Id ?? "webrtc-server-intercom-default",
-            IsOnline: sidecarReady, NdiName: null,
-            Forward: kind == "audio" ? "audio" : "video",
-            IsConductorSource: false,
+            Live: sidecarReady, NdiName: null,
+            Media: kind == "audio" ? "audio" : "video",
+            IsIfb: false,
             Identity: identity,
-            Kind: kind);
+            SubKind: kind);
     }
 
     public async Task StopTestSourceAsync(string id, CancellationToken ct = default)
@@ -750,7 +749,7 @@ public sealed class WebRtcContributorService
             id,
             "webrtc-egress-ndi",
             ndiName,
-            Enabled: true,
+            AutoStart: true,
             Properties: new Dictionary<string, string>
             {
                 ["ndiName"] = ndiName,
@@ -762,7 +761,7 @@ public sealed class WebRtcContributorService
                 ["frameFit"] = fit,
                 ["frameAnchor"] = anchor,
             },
-            OwnerNodeId: nodeId);
+            AssignedNodeId: nodeId);
 
         try
         {

@@ -258,9 +258,9 @@ public sealed class WebRtcIngestEndpoint : EndpointBase
             identity,
             RoomName,
             LiveKitGrantOptions.BridgePublisher(),
-            displayName: Name,
-            timeToLive: TimeSpan.FromHours(12),
-            metadata: metadata);
+            name: Name,
+            ttl: TimeSpan.FromHours(12),
+            attributes: metadata);
         // The publisher always connects over loopback to the server's HTTP port, so the LiveKit
         // server must run on this host.
         var url = $"ws://127.0.0.1:{server.HttpPort}";
@@ -342,7 +342,7 @@ public sealed class WebRtcIngestEndpoint : EndpointBase
         {
             ConnectionStatus = "listening";
             SetHealth(EndpointHealth.Degraded($"Listening for SRT caller on {StreamUrl.Redact(url)}…"));
-            await ingest.StartAsync(ct, startReading: false).ConfigureAwait(false);
+            await ingest.StartAsync(ct, waitForVideo: false).ConfigureAwait(false);
         }
         else
         {
@@ -418,8 +418,8 @@ public sealed class WebRtcIngestEndpoint : EndpointBase
             {
                 // A non-short-circuit OR sends both stop commands even when the first one fails;
                 // the stop counts as successful if either one succeeds.
-                var stopped = recv.TryPtzPanTilt(0, 0, immediate: true)
-                              | recv.TryPtzZoom(0, immediate: true);
+                var stopped = recv.TryPtzPanTilt(0, 0, speed: true)
+                              | recv.TryPtzZoom(0, speed: true);
                 return (stopped, true, stopped ? null : "PTZ stop failed");
             }
 
@@ -430,7 +430,7 @@ public sealed class WebRtcIngestEndpoint : EndpointBase
                 // Axes the camera does not report are sent as speed 0 rather than being skipped,
                 // so pan and tilt still go out as one command.
                 if (caps.Pan || caps.Tilt)
-                    ok &= recv.TryPtzPanTilt(caps.Pan ? pan : 0f, caps.Tilt ? tilt : 0f, immediate: true);
+                    ok &= recv.TryPtzPanTilt(caps.Pan ? pan : 0f, caps.Tilt ? tilt : 0f, speed: true);
             }
 
             // An absolute zoom takes precedence over a relative zoom in the same command, and only
@@ -438,11 +438,11 @@ public sealed class WebRtcIngestEndpoint : EndpointBase
             if (cmd.ZoomTo is { } zt)
             {
                 if (caps.Zoom)
-                    ok &= recv.TryPtzZoom(PtzMotion.ClampZoomAbs(zt), immediate: false);
+                    ok &= recv.TryPtzZoom(PtzMotion.ClampZoomAbs(zt), speed: false);
             }
             else if (cmd.ZoomBy is { } zb && caps.Zoom)
             {
-                ok &= recv.TryPtzZoom(PtzMotion.ClampSpeed(zb), immediate: true);
+                ok &= recv.TryPtzZoom(PtzMotion.ClampSpeed(zb), speed: true);
             }
 
             return (ok, true, ok ? null : "PTZ command failed");

@@ -278,7 +278,7 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
             LiveKitGrantOptions.Listener(),
             NdiName,
             TimeSpan.FromHours(12),
-            metadata: new Dictionary<string, string>
+            attributes: new Dictionary<string, string>
             {
                 ["bps.egress"] = "1",
                 ["bps.egress.kind"] = "ndi"
@@ -300,7 +300,7 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
             // A drop is signalled only when the latch reports one (it needs a prior connected
             // mark) and the room no longer reports itself connected. A disconnect event during the
             // initial connect therefore does not end the session early.
-            if (latch.IsDrop(isTerminal: true) && !room.IsConnected) dropped.TrySetResult();
+            if (latch.IsDrop(disconnected: true) && !room.IsConnected) dropped.TrySetResult();
         }
         room.TrackSubscribed += (_, e) =>
         {
@@ -331,7 +331,7 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
         room.ConnectionStateChanged += (_, state) =>
         {
             if (state is ConnectionState.ConnConnected) latch.MarkConnected();
-            else if (latch.IsDrop(isTerminal: state is ConnectionState.ConnDisconnected)
+            else if (latch.IsDrop(disconnected: state is ConnectionState.ConnDisconnected)
                      && !room.IsConnected)
                 dropped.TrySetResult();
         };

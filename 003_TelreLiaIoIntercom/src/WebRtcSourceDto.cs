@@ -10,5 +10,5 @@ namespace TelreLia.Io.Intercom;
 [PublicAPI]
 public sealed record WebRtcSourceDto(string Id, string Kind, string Name, string RoomName,
     string? WebRtcServerId, bool Live, string? NdiName, string? Media, bool IsIfb,
-    string? Identity, bool? AutoNdi, string? SubKind, PtzCapability? Ptz = null,
+    string? Identity = null, bool? AutoNdi = null, string? SubKind = null, PtzCapability? Ptz = null,
     bool? CaptureLive = null, bool? RtcLive = null);
