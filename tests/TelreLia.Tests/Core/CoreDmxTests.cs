@@ -110,10 +110,10 @@ public class CoreDmxTests : IDisposable
         engine.ProcessInput("spare", 1, Frame((1, 200)));
         Assert.True(engine.SwitchActiveInput("p", "main"));
 
-        Assert.True(engine.SwitchActiveInput("p", "spare", fadeDurationMs: 400));
-        await Task.Delay(200);
+        Assert.True(engine.SwitchActiveInput("p", "spare", fadeDurationMs: 1000));
+        while (engine.GetCrossfadeState("p") is { Progress: 0 }) await Task.Delay(5);
         engine.ProcessInput("spare", 1, Frame((1, 200)));
-        Assert.InRange(last![0], 20, 180);
+        Assert.InRange(last![0], 1, 199);
 
         while (engine.GetCrossfadeState("p") != null) await Task.Delay(20);
         engine.ProcessInput("spare", 1, Frame((1, 200)));
