@@ -31,7 +31,7 @@ internal sealed class ChatCompletionsStandIn : IAsyncDisposable
     public static async Task<ChatCompletionsStandIn> StartAsync(string apiKey)
     {
         ChatCompletionsStandIn? standIn = null;
-        var (app, address) = await AiLoopbackHost.StartAsync(a =>
+        var (app, address) = await LoopbackHost.StartAsync(a =>
         {
             a.MapGet("/v1/models", (HttpContext ctx) => standIn!.Authorized(ctx)
                 ? Results.Json(new { data = standIn.Requests.Select(r => new { id = r["model"]?.GetValue<string>() }).Distinct() })

@@ -37,7 +37,7 @@ internal sealed class ElevenLabsStandIn : IAsyncDisposable
     public static async Task<ElevenLabsStandIn> StartAsync(string apiKey)
     {
         ElevenLabsStandIn? s = null;
-        var (app, address) = await AiLoopbackHost.StartAsync(a =>
+        var (app, address) = await LoopbackHost.StartAsync(a =>
         {
             a.Use(async (ctx, next) =>
             {

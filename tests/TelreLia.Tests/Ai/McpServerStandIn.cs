@@ -32,7 +32,7 @@ internal sealed class McpServerStandIn : IAsyncDisposable
     public static async Task<McpServerStandIn> StartAsync()
     {
         McpServerStandIn? s = null;
-        var (app, address) = await AiLoopbackHost.StartAsync(a =>
+        var (app, address) = await LoopbackHost.StartAsync(a =>
             a.MapPost("/mcp", async (HttpContext ctx) =>
             {
                 lock (s!._headers) s._headers.Add(ctx.Request.Headers["X-Show-Token"].ToString());

@@ -42,7 +42,7 @@ public sealed class RealtimeVoiceStandIn : IAsyncDisposable
     public static async Task<RealtimeVoiceStandIn> StartAsync()
     {
         var standIn = new RealtimeVoiceStandIn();
-        var (app, address) = await AiLoopbackHost.StartAsync(a =>
+        var (app, address) = await LoopbackHost.StartAsync(a =>
         {
             a.UseWebSockets();
             a.Map("/v1/realtime", standIn.AcceptAsync);

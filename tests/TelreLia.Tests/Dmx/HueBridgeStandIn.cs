@@ -7,12 +7,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace TelreLia.Tests.Dmx;
 
@@ -46,16 +42,13 @@ internal sealed class HueBridgeStandIn : IAsyncDisposable
         using var ephemeral = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         var certificate = X509CertificateLoader.LoadPkcs12(ephemeral.Export(X509ContentType.Pfx), null);
 
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, 0, l => l.UseHttps(certificate)));
-        var app = builder.Build();
-        var bridge = new HueBridgeStandIn(app);
-        bridge.Map();
-        await app.StartAsync();
-
-        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        bridge.HostAndPort = $"127.0.0.1:{new Uri(address).Port}";
+        HueBridgeStandIn? bridge = null;
+        var (_, baseAddress) = await LoopbackHost.StartAsync(app =>
+        {
+            bridge = new HueBridgeStandIn(app);
+            bridge.Map();
+        }, certificate);
+        bridge!.HostAndPort = new Uri(baseAddress).Authority;
         return bridge;
     }
 

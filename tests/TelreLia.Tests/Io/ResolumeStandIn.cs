@@ -5,12 +5,8 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace TelreLia.Tests.Io;
 
@@ -65,15 +61,13 @@ internal sealed class ResolumeStandIn : IAsyncDisposable
 
     public static async Task<ResolumeStandIn> StartAsync(int layers = 2, int columns = 3)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, 0));
-        var app = builder.Build();
-        var standIn = new ResolumeStandIn(app, layers, columns);
-        standIn.Map();
-        await app.StartAsync();
-        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        standIn.Port = new Uri(address).Port;
+        ResolumeStandIn? standIn = null;
+        var (_, baseAddress) = await LoopbackHost.StartAsync(app =>
+        {
+            standIn = new ResolumeStandIn(app, layers, columns);
+            standIn.Map();
+        });
+        standIn!.Port = new Uri(baseAddress).Port;
         return standIn;
     }
 
