@@ -651,20 +651,23 @@ public sealed class RemoteBrowserSlotService
         // matches, so a rejoin in between is left in place.
         if (forceDisconnect) _occupancy.ForceRelease(slotId);
         else _occupancy.Release(slotId, occupant.OccupantId);
+        // Only a kick removes the LiveKit participant; a voluntary leave relies on the client
+        // disconnecting itself. The removal goes first: stopping the session can release the last
+        // hold on the media server and stop it before the kick reaches the room.
+        if (forceDisconnect)
+        {
+            try
+            {
+                var identity = ContributeIdentity.ForRemoteBrowserSlot(slotId);
+                await _intercom.RemoveRoomParticipantAsync(
+                    ContributeRoomName(slotId), identity, ct);
+            }
+            catch (Exception ex) { _logger.LogDebug(ex, "LiveKit kick for slot {Id}", slotId); }
+        }
         if (!string.IsNullOrWhiteSpace(session))
         {
             try { await _contributor.StopSessionNowAsync(session, ct); }
             catch (Exception ex) { _logger.LogDebug(ex, "Teardown session for slot {Id}", slotId); }
         }
-        // Only a kick removes the LiveKit participant. A voluntary leave relies on the client
-        // disconnecting itself.
-        if (!forceDisconnect) return;
-        try
-        {
-            var identity = ContributeIdentity.ForRemoteBrowserSlot(slotId);
-            await _intercom.RemoveRoomParticipantAsync(
-                ContributeRoomName(slotId), identity, ct);
-        }
-        catch (Exception ex) { _logger.LogDebug(ex, "LiveKit kick for slot {Id}", slotId); }
     }
 }

@@ -33,8 +33,6 @@ public sealed class RemoteBrowserSlotE2ETests
         monitor.SlotEventRaised += (_, e) => events.Enqueue(e);
         await monitor.StartAsync(cts.Token);
         var slot = await slots.UpsertAsync(new RemoteBrowserSlot { Name = "Guest 1" });
-        // A channel keeps the sidecar in demand; otherwise ending the slot's session stops it before the kick.
-        await rig.Intercom.CreateChannelAsync("Stage", "voice", null, null);
 
         var join = await slots.JoinAsync(slot.Id, new RemoteBrowserJoinRequest("occ-1", "Ana"), "127.0.0.1", cts.Token);
         Assert.True(join.IsOk, join.Error);
