@@ -17,12 +17,12 @@ public sealed class ChromiumBinaryProvider
     }
 
     /// <summary>
-    /// Returns the first existing browser: EVLAVEL_CHROMIUM_PATH, {app}/chromium/,
+    /// Returns the first existing browser: TELRELIA_CHROMIUM_PATH, {app}/chromium/,
     /// {dataDir}/bin/chromium/, then the usual install paths. Null when none is found.
     /// </summary>
     public string? ResolvePath()
     {
-        var @override = Environment.GetEnvironmentVariable("EVLAVEL_CHROMIUM_PATH");
+        var @override = Environment.GetEnvironmentVariable("TELRELIA_CHROMIUM_PATH");
         if (!string.IsNullOrWhiteSpace(@override) && File.Exists(@override))
             return @override;
 
@@ -49,7 +49,7 @@ public sealed class ChromiumBinaryProvider
 
     public static string MissingMessage() =>
         "Chromium not found. Install Chromium (e.g. `apt-get install chromium`) or Google Chrome, "
-        + "place it under {app}/chromium/, or set EVLAVEL_CHROMIUM_PATH.";
+        + "place it under {app}/chromium/, or set TELRELIA_CHROMIUM_PATH.";
 
     private static IEnumerable<string> ExeNames()
     {

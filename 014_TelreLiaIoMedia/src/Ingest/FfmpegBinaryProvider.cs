@@ -18,12 +18,12 @@ public sealed class FfmpegBinaryProvider
     }
 
     /// <summary>
-    /// Returns the first existing ffmpeg: EVLAVEL_FFMPEG_PATH, {app}/ffmpeg/, {dataDir}/bin/ffmpeg/,
+    /// Returns the first existing ffmpeg: TELRELIA_FFMPEG_PATH, {app}/ffmpeg/, {dataDir}/bin/ffmpeg/,
     /// the PATH, then the usual install folders. Null when none is found.
     /// </summary>
     public string? ResolvePath()
     {
-        var @override = Environment.GetEnvironmentVariable("EVLAVEL_FFMPEG_PATH");
+        var @override = Environment.GetEnvironmentVariable("TELRELIA_FFMPEG_PATH");
         if (!string.IsNullOrWhiteSpace(@override) && File.Exists(@override))
             return @override;
 
@@ -43,7 +43,7 @@ public sealed class FfmpegBinaryProvider
 
     public static string MissingMessage() =>
         "ffmpeg not found. Install ffmpeg (e.g. `apt-get install ffmpeg`), place it under {app}/ffmpeg/, "
-        + "or set EVLAVEL_FFMPEG_PATH.";
+        + "or set TELRELIA_FFMPEG_PATH.";
 
     private IEnumerable<string> CandidateDirs()
     {

@@ -43,7 +43,7 @@ public sealed class OmtBinaryProvider
     /// <summary>Returns a concrete library path if found, otherwise null.</summary>
     public string? ResolveLibraryPath()
     {
-        var @override = Environment.GetEnvironmentVariable("EVLAVEL_OMT_PATH");
+        var @override = Environment.GetEnvironmentVariable("TELRELIA_OMT_PATH");
         if (!string.IsNullOrWhiteSpace(@override) && File.Exists(@override))
             return @override;
 
@@ -79,7 +79,7 @@ public sealed class OmtBinaryProvider
     }
 
     public static string MissingMessage() =>
-        "OMT runtime not found. Place libomt under {app}/omt/ or set EVLAVEL_OMT_PATH.";
+        "OMT runtime not found. Place libomt under {app}/omt/ or set TELRELIA_OMT_PATH.";
 
     /// <summary>Loads the native library; the caller binds the exports it needs.</summary>
     public bool TryLoad(out nint library, out string? error)

@@ -99,7 +99,7 @@ public sealed class IntercomTokenTests : IDisposable
     [Fact]
     public void Server_yaml_names_the_ports_and_the_signing_key()
     {
-        var yaml = LiveKitServerYaml.Render(7900, 7901, 50000, 50019, "evlavel_k", "s3cret");
+        var yaml = LiveKitServerYaml.Render(7900, 7901, 50000, 50019, "show_k", "s3cret");
         var lines = yaml.Split("\r\n");
 
         Assert.DoesNotContain('\n', yaml.Replace("\r\n", ""));
@@ -107,7 +107,7 @@ public sealed class IntercomTokenTests : IDisposable
         Assert.Contains("  tcp_port: 7901", lines);
         Assert.Contains("  port_range_start: 50000", lines);
         Assert.Contains("  port_range_end: 50019", lines);
-        Assert.Equal("  evlavel_k: s3cret", lines[Array.IndexOf(lines, "keys:") + 1]);
+        Assert.Equal("  show_k: s3cret", lines[Array.IndexOf(lines, "keys:") + 1]);
     }
 
     /// <summary>Checks the HS256 signature with <paramref name="secret"/> and returns the claims.</summary>
