@@ -65,6 +65,10 @@ public class IntercomService
         _webRtcRtcPortOverride = webRtcRtcPortOverride;
         _sidecarLease = sidecarLease;
         WebRtcSidecarUrl.ClusterAccessor = clusterServiceAccessor;
+        liveKit.StatusChanged += _ =>
+        {
+            if (IsEnabled != _lastEnabled) EnabledChanged?.Invoke(_lastEnabled = IsEnabled);
+        };
         // Let per-node media providers resolve the shared server's
         // config store, token service and logger lazily.
         WebRtcSfuAccess.ConfigStoreAccessor = () => endpointConfigStore;
@@ -75,7 +79,9 @@ public class IntercomService
 
     public IntercomSettings Settings => _settings;
 
-    public bool IsEnabled => true;
+    /// <summary>True while the LiveKit server runs; the enable and disable commands start and stop it.</summary>
+    public bool IsEnabled => LiveKitStatus is LiveKitStatus.Running;
+    private bool _lastEnabled;
     public LiveKitStatus LiveKitStatus => ActiveManager.Status;
     public string TenantId => ActiveCredentials.TenantId;
 

@@ -134,7 +134,7 @@ public static class OscAddressCatalog {
 		["timecode.snap"] = TimecodeSlotAction("snap", messageArgs: new List<string> { "interval", "tolerance" }),
 		["timecode.snapback"] = TimecodeSlotAction("snapback", notes: "Alias: snapprev", messageArgs: new List<string> { "interval", "tolerance" }),
 		["timecode.snapforward"] = TimecodeSlotAction("snapforward", notes: "Alias: snapnext", messageArgs: new List<string> { "interval" }),
-		["timecode.setframerate"] = TimecodeSlotAction("framerate", notes: "Aliases: fps, setframerate"),
+		["timecode.setframerate"] = TimecodeSlotAction("framerate", notes: "Aliases: fps, setframerate", messageArgs: new List<string> { "framerate" }),
 		["timecode.preset"] = TimecodeSlotAction("preset", notes: "Aliases: cue, gotopreset", messageArgs: new List<string> { "preset" }),
 		["timecode.query"] = TimecodeSlotAction("query", notes: "Alias: current", messageArgs: new List<string>())
 	};

@@ -127,6 +127,10 @@ public sealed class TunnelInboundRpcHandler
                 return new { ok = true, revoked };
             }
 
+            case TunnelRpcMethods.StateChanged:
+                // A one-way notification: the server does not await the reply.
+                return new { ok = true };
+
             // Unknown methods get an error reply instead of an exception, so one unsupported call
             // does not break the tunnel.
             default:

@@ -24,9 +24,8 @@ using TelreLia.Io.Media.Capture;
 using TelreLia.Io.Media.Ingest;
 using TelreLia.Io.Media.Senders;
 using TelreLia.Io.Media.Vision;
-using TelreLia.Io.Media.WebOut;
 using TelreLia.Io.Network;
-using TelreLia.Io.Smpte2110;
+using TelreLia.Io.Audio.Smpte2110;
 using TelreLia.Io.Timecode;
 using TelreLia.Core.Modules;
 using TelreLia.Core.Ai;
@@ -38,7 +37,6 @@ using TelreLia.Cluster;
 using TelreLia.Cluster.Transport;
 using TelreLia.Core.Cluster;
 using TelreLia.Core.Decks;
-using TelreLia.Core.Interactives;
 using TelreLia.Core.Scheduling;
 using TelreLia.Core.Settings;
 using TelreLia.Core.Spatial;
@@ -57,7 +55,6 @@ using TelreLia.Core.ScriptData;
 using TelreLia.Api.ScriptData;
 using TelreLia.Scripting;
 using TelreLia.Services.Cloud.Client;
-using TelreLia.Services.Cloud.Model;
 using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -86,10 +83,10 @@ public sealed partial class ShowServer : IAsyncDisposable
     private static WebApplication BuildWebApplication(ShowServerConfiguration config, string[] args)
     {
         dv("ShowServer.BuildWebApplication");
-        // When an environment name is given, content root goes through WebApplicationOptions,
-        // because the builder's environment and content root are fixed at creation; otherwise
-        // content root is set afterwards through the web host.
-        var builder = string.IsNullOrWhiteSpace(config.EnvironmentName)
+        // When an environment name or content root is given, both go through
+        // WebApplicationOptions, because the builder's environment and content root are fixed at
+        // creation.
+        var builder = string.IsNullOrWhiteSpace(config.EnvironmentName) && string.IsNullOrWhiteSpace(config.ContentRoot)
             ? WebApplication.CreateBuilder(args)
             : WebApplication.CreateBuilder(new WebApplicationOptions
             {
@@ -97,12 +94,6 @@ public sealed partial class ShowServer : IAsyncDisposable
                 EnvironmentName = config.EnvironmentName,
                 ContentRootPath = config.ContentRoot,
             });
-        // This branch only runs when the options path above was not taken, so the content root is
-        // never applied twice.
-        if (!string.IsNullOrWhiteSpace(config.ContentRoot) && string.IsNullOrWhiteSpace(config.EnvironmentName))
-        {
-            builder.WebHost.UseContentRoot(config.ContentRoot);
-        }
 
         // Overrides are written after the builder has loaded its default sources, so each key here
         // wins over appsettings, environment variables and command-line values for the same key.
@@ -114,7 +105,7 @@ public sealed partial class ShowServer : IAsyncDisposable
         if (config.DisablePortAudio)
         {
             // The flag is written into configuration rather than passed directly, so
-            // AudioEngineSettingsResolver reads it from the same place as a user-supplied setting.
+            // AudioEngineOptions.FromConfiguration reads it from the same place as a user-supplied setting.
             builder.Configuration["TelreLia:AudioEngine:DisablePortAudio"] = "true";
         }
 
@@ -185,10 +176,10 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<IRepository<TelreLia.Io.Audio.Models.AudioFile>>(
             _ => new LiteDbRepository<TelreLia.Io.Audio.Models.AudioFile>(dataDir));
         builder.Services.AddSingleton<TelreLia.Io.Audio.Services.CategoryStore>(
-            _ => new TelreLia.Io.Audio.Services.CategoryStore(dataDir));
+            _ => new TelreLia.Io.Audio.Services.CategoryStore(dataDir.Directory));
         builder.Services.AddSingleton<TelreLia.Io.Audio.Services.IAudioAnalysisService>(
-            _ => new TelreLia.Io.Audio.Services.AudioAnalysisService(
-                dataDir,
+            sp => new TelreLia.Io.Audio.Services.AudioAnalysisService(
+                sp.GetRequiredService<IRepository<TelreLia.Io.Audio.Models.AudioFile>>(),
                 systemDir.For("audio-analysis")));
         // Reuses the singleton registered above, so the hosted service and IAudioAnalysisService
         // are the same object; registering the type directly would construct a second instance.
@@ -197,16 +188,17 @@ public sealed partial class ShowServer : IAsyncDisposable
                   sp.GetRequiredService<TelreLia.Io.Audio.Services.IAudioAnalysisService>());
         builder.Services.AddSingleton<TelreLia.Io.Audio.Services.ILibraryService>(
             sp => new TelreLia.Io.Audio.Services.LibraryService(
-                dataDir,
+                sp.GetRequiredService<IRepository<TelreLia.Io.Audio.Models.AudioFile>>(),
                 sp.GetRequiredService<TelreLia.Io.Audio.Services.CategoryStore>(),
                 sp.GetRequiredService<TelreLia.Io.Audio.Services.IAudioAnalysisService>(),
-                sp.GetRequiredService<INetworkStorageRegistry>().Audio));
+                dataDir.For("audio")));
         builder.Services.AddSingleton<TelreLia.Io.Audio.Services.BackupService>(
             sp => new TelreLia.Io.Audio.Services.BackupService(
-                dataDir,
-                sp.GetRequiredService<TelreLia.Io.Audio.Services.ILibraryService>()));
-        builder.Services.AddSingleton(sp => new TelreLia.Io.Audio.AudioEngineOptions(
-            AudioEngineSettingsResolver.DisablePortAudio(sp.GetRequiredService<IConfiguration>())));
+                sp.GetRequiredService<IRepository<TelreLia.Io.Audio.Models.AudioFile>>(),
+                sp.GetRequiredService<TelreLia.Io.Audio.Services.CategoryStore>(),
+                dataDir.For("audio")));
+        builder.Services.AddSingleton(sp => TelreLia.Io.Audio.AudioEngineOptions.FromConfiguration(
+            sp.GetRequiredService<IConfiguration>()));
         builder.Services.AddSingleton<TelreLia.Io.Audio.AudioEngine>();
         // Same pattern: resolving the singleton keeps the engine that runs as a hosted service
         // identical to the one injected into PlayerService and bound to the mixer.
@@ -215,24 +207,21 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<TelreLia.Io.Audio.SpatialAudioRouter>();
         builder.Services.AddSingleton<TelreLia.Io.Audio.Services.IPlayerService>(sp =>
             new TelreLia.Io.Audio.Services.PlayerService(
+                sp.GetRequiredService<IServiceScopeFactory>(),
                 sp.GetRequiredService<TelreLia.Io.Audio.AudioEngine>(),
-                sp.GetRequiredService<TelreLia.Io.Audio.Services.ILibraryService>(),
-                sp.GetRequiredService<TelreLia.Plugins.PluginEventBus>()));
+                sp.GetRequiredService<TelreLia.Io.Audio.ISpatialService>(),
+                sp.GetRequiredService<TelreLia.Io.Audio.SpatialAudioRouter>()));
         builder.Services.AddSingleton<TelreLia.Io.Audio.CloudSfx.SfxGenerationCache>(sp =>
             new TelreLia.Io.Audio.CloudSfx.SfxGenerationCache(
                 systemDir.CreateDirectory("cloud-sfx-cache"),
-                sp.GetRequiredService<TelreLia.Io.Audio.Services.ILibraryService>(),
                 sp.GetRequiredService<ILogger<TelreLia.Io.Audio.CloudSfx.SfxGenerationCache>>()));
         builder.Services.AddSingleton<TelreLia.Io.Audio.CloudSfx.SfxPreviewService>(sp =>
             new TelreLia.Io.Audio.CloudSfx.SfxPreviewService(
-                systemDir.CreateDirectory("cloud-sfx-previews"),
-                sp.GetRequiredService<TelreLia.Io.Audio.CloudSfx.SfxGenerationCache>(),
-                sp.GetRequiredService<ILogger<TelreLia.Io.Audio.CloudSfx.SfxPreviewService>>()));
+                sp.GetRequiredService<TelreLia.Io.Audio.Services.IPlayerService>()));
         builder.Services.AddSingleton<TimecodeSlotManager>();
         builder.Services.AddSingleton<IRepository<TimecodeSlot>>(
             _ => new LiteDbRepository<TimecodeSlot>(dataDir));
         builder.Services.AddSingleton<DmxHub>();
-        builder.Services.AddSingleton<PlayerManager>();
         builder.Services.AddSingleton<SequenceRunner>();
         builder.Services.AddSingleton<IRepository<DmxScene>>(
             _ => new LiteDbRepository<DmxScene>(dataDir));
@@ -243,15 +232,14 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<TelreLia.Core.Dmx.Flow.IDmxFlowAudioVolumeController, TelreLia.Api.DmxFlowAudioVolumeController>();
         builder.Services.AddSingleton<TelreLia.Core.Dmx.Flow.IDmxFlowCartwallController, TelreLia.Api.DmxFlowCartwallController>();
         builder.Services.AddSingleton<TelreLia.Core.Dmx.Flow.DmxFlowEngine>(sp => new TelreLia.Core.Dmx.Flow.DmxFlowEngine(
-            sp.GetRequiredService<DmxHub>(),
-            sp.GetRequiredService<IRepository<TelreLia.Core.Dmx.Flow.DmxFlowGraph>>(),
-            sp.GetRequiredService<IRepository<TelreLia.Core.Timecode.TimecodeSlot>>(),
-            sp.GetRequiredService<DmxSceneStore>(),
-            sp.GetRequiredService<TelreLia.Core.Dmx.Flow.IDmxFlowOscSender>(),
-            sp.GetRequiredService<TelreLia.Core.Dmx.Flow.IDmxFlowAudioVolumeController>(),
-            sp.GetRequiredService<TelreLia.Core.Dmx.Flow.IDmxFlowCartwallController>(),
-            timeProvider: TimeProvider.System,
-            controllerLoggerFactory: sp.GetRequiredService<ILoggerFactory>()));
+            sp.GetRequiredService<ILogger<TelreLia.Core.Dmx.Flow.DmxFlowEngine>>())
+        {
+            Repository = sp.GetRequiredService<IRepository<TelreLia.Core.Dmx.Flow.DmxFlowGraph>>(),
+            OscSender = sp.GetRequiredService<TelreLia.Core.Dmx.Flow.IDmxFlowOscSender>(),
+            AudioVolumeController = sp.GetRequiredService<TelreLia.Core.Dmx.Flow.IDmxFlowAudioVolumeController>(),
+            CartwallController = sp.GetRequiredService<TelreLia.Core.Dmx.Flow.IDmxFlowCartwallController>(),
+            BrowserSensors = sp.GetRequiredService<IBrowserSensorReader>(),
+        });
         builder.Services.AddSingleton<IRepository<Sequence>>(
             _ => new LiteDbRepository<Sequence>(dataDir));
         builder.Services.AddSingleton<SequenceStore>();
@@ -290,7 +278,8 @@ public sealed partial class ShowServer : IAsyncDisposable
                 sp.GetRequiredService<TelreLia.Core.Decks.DeckStore>(),
                 sp.GetRequiredService<ILogger<TelreLia.Api.DeckFeedbackService>>(),
                 sp.GetServices<TelreLia.Core.Decks.IDeckPageProvider>(),
-                systemDir.For("media-processors")));
+                systemDir.For("media-processors"),
+                sp.GetRequiredService<IPluginVariableReader>()));
         builder.Services.AddHostedService(sp => sp.GetRequiredService<TelreLia.Api.DeckFeedbackService>());
         builder.Services.AddSingleton<TelreLia.Core.Decks.IDeckSurfaceHost,
             TelreLia.Api.DeckSurfaceHost>();
@@ -299,10 +288,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             _ => new LiteDbRepository<Schedule>(dataDir));
         builder.Services.AddSingleton<ScheduleStore>();
         builder.Services.AddSingleton<IScheduleActionExecutor, ScheduleActionExecutor>();
-        builder.Services.AddSingleton<ScheduleEngine>(sp => new ScheduleEngine(
-            sp.GetRequiredService<ScheduleStore>(),
-            sp.GetRequiredService<IScheduleActionExecutor>(),
-            dataDir.Directory));
+        builder.Services.AddSingleton<ScheduleEngine>();
         builder.Services.AddHostedService<SchedulerHostedService>();
         builder.Services.AddSingleton<EndpointRegistry>();
         builder.Services.AddSingleton<IEndpointRegistry>(sp => sp.GetRequiredService<EndpointRegistry>());
@@ -311,9 +297,7 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddHostedService<TelreLia.Api.DmxFlowNotifier>();
 
         builder.Services.AddSingleton<TelreLia.Core.Secrets.ISecretStore>(sp =>
-            new TelreLia.Core.Secrets.SecretStore(
-                sp.GetRequiredService<IRepository<TelreLia.Core.Secrets.StoredSecret>>(),
-                sp.GetRequiredService<TelreLia.Core.Secrets.ISecureStorage>()));
+            new TelreLia.Io.AesSecretStore(systemDir.For("secrets")));
         builder.Services.AddSingleton<TelreLia.Core.Ai.AiSessionManager>();
         builder.Services.AddSingleton<IAiEventBus, AiEventBus>();
         builder.Services.AddSingleton<TelreLia.Api.Ai.AiToolService>();
@@ -341,7 +325,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             // credential.
             lock (intercomCredentialsLock)
             {
-                return intercomCredentials ??= LiveKitCredentials.GenerateLocal();
+                return intercomCredentials ??= LiveKitCredentials.LoadOrCreate(intercomDataDir);
             }
         };
         // The factory, not the credential, is registered, so nothing is generated until a LiveKit
@@ -349,8 +333,8 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<Func<LiveKitCredentials>>(intercomCredentialsFactory);
         builder.Services.AddSingleton(new WebRtcServerContext(systemDir.For("webrtc")));
         builder.Services.AddSingleton(sp => new LiveKitServerManager(
-            systemDir,
-            sp.GetRequiredService<Func<LiveKitCredentials>>()));
+            intercomDataDir,
+            sp.GetRequiredService<ILogger<LiveKitServerManager>>()));
         builder.Services.AddSingleton(sp => new LiveKitTokenService(sp.GetRequiredService<Func<LiveKitCredentials>>()));
         builder.Services.AddSingleton(sp => new LiveKitRoomServiceClient(sp.GetRequiredService<Func<LiveKitCredentials>>()));
         builder.Services.AddSingleton<WebRtcSidecarLease>();
@@ -364,15 +348,21 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<TelreLia.Core.Media.IMediaProcessorValueSource>(
             sp => sp.GetRequiredService<TelreLia.Api.MediaProcessors.MediaProcessorSnapshotStore>());
         builder.Services.AddSingleton(sp => new IntercomService(
+            sp.GetRequiredService<Func<LiveKitCredentials>>(),
             sp.GetRequiredService<IRepository<IntercomSettings>>(),
             sp.GetRequiredService<IRepository<IntercomChannel>>(),
             sp.GetRequiredService<IRepository<IntercomRoute>>(),
-            sp.GetRequiredService<IRepository<IntercomGuestInvite>>(),
+            sp.GetRequiredService<LiveKitServerManager>(),
             sp.GetRequiredService<LiveKitTokenService>(),
             sp.GetRequiredService<LiveKitRoomServiceClient>(),
-            sp.GetRequiredService<WebRtcSidecarLease>(),
-            showRoot: dataDir.Directory,
-            sp.GetRequiredService<ILogger<IntercomService>>()));
+            sp.GetRequiredService<ILogger<IntercomService>>(),
+            sp.GetRequiredService<IEndpointRegistry>(),
+            sp.GetRequiredService<IEndpointConfigStore>(),
+            () => sp.GetService<IEndpointLifecycleService>(),
+            () => sp.GetService<IClusterService>(),
+            sidecarLease: sp.GetRequiredService<WebRtcSidecarLease>()));
+        builder.Services.AddSingleton<Func<IEndpointLifecycleService?>>(sp => () => sp.GetService<IEndpointLifecycleService>());
+        builder.Services.AddSingleton<Func<IClusterService?>>(sp => () => sp.GetService<IClusterService>());
         builder.Services.AddSingleton<WebRtcContributorService>();
         builder.Services.AddSingleton<IRepository<RemoteBrowserSlot>>(
             _ => new LiteDbRepository<RemoteBrowserSlot>(dataDir));
@@ -394,9 +384,7 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<AssistantRoomService>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<AssistantRoomService>());
         builder.Services.AddSingleton<IntercomModule>();
-        // The store receives a resolver lambda instead of the snapshot store itself; the lambda's
-        // parameter is an IServiceProvider supplied by the store when it needs one.
-        builder.Services.AddSingleton(_ => new JsonEndpointConfigStore(systemDir, sp => sp.GetRequiredService<TelreLia.Api.MediaProcessors.MediaProcessorSnapshotStore>()));
+        builder.Services.AddSingleton(_ => new JsonEndpointConfigStore(systemDir));
         builder.Services.AddSingleton<IEndpointConfigStore>(sp => sp.GetRequiredService<JsonEndpointConfigStore>());
         builder.Services.AddSingleton<IVirtualDmxStateStore>(sp =>
             new VirtualDmxStateStore(sp.GetRequiredService<IConfiguration>(), systemDir));
@@ -406,26 +394,21 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddSingleton<TelreLia.Io.Media.IInteractiveCaptureTargetResolver,
             TelreLia.Api.InteractiveCaptureTargetResolver>();
         builder.Services.AddSingleton(
-            sp => new ChromiumBinaryProvider(sp.GetRequiredService<IRepository<StoredAsset>>(), dataDir));
+            sp => new ChromiumBinaryProvider(dataDir.Directory, sp.GetRequiredService<ILogger<ChromiumBinaryProvider>>()));
         builder.Services.AddHostedService<ChromiumOrphanCleanupHostedService>();
         builder.Services.AddSingleton(
-            sp => new OmtBinaryProvider(sp.GetRequiredService<IRepository<StoredAsset>>(), dataDir));
+            sp => new OmtBinaryProvider(dataDir.Directory, sp.GetRequiredService<ILogger<OmtBinaryProvider>>()));
         builder.Services.AddSingleton(
-            sp => new NdiBinaryProvider(sp.GetRequiredService<IRepository<StoredAsset>>(), dataDir));
+            sp => new NdiBinaryProvider(dataDir.Directory, sp.GetRequiredService<ILogger<NdiBinaryProvider>>()));
         builder.Services.AddSingleton<NdiDiscovery>(sp =>
         {
-            return new NdiDiscovery();
+            return new NdiDiscovery(sp.GetRequiredService<NdiBinaryProvider>(), sp.GetRequiredService<ILogger<NdiDiscovery>>());
         });
         builder.Services.AddSingleton(
-            sp => new FfmpegBinaryProvider(sp.GetRequiredService<IRepository<StoredAsset>>(), dataDir));
+            sp => new FfmpegBinaryProvider(dataDir.Directory, sp.GetRequiredService<ILogger<FfmpegBinaryProvider>>()));
         builder.Services.AddSingleton(
-            sp => new WebOutBinaryProvider(sp.GetRequiredService<IRepository<StoredAsset>>(), dataDir));
-        builder.Services.AddSingleton(sp => new EndpointLifecycleService(
-            sp.GetRequiredService<EndpointRegistry>(),
-            sp.GetRequiredService<IEndpointConfigStore>(),
-            sp.GetRequiredService<ILibraryService>(),
-            sp.GetRequiredService<INetworkStorageRegistry>().Media,
-            showRoot: dataDir.Directory));
+            sp => new WebOutBinaryProvider(dataDir.Directory, sp.GetRequiredService<ILogger<WebOutBinaryProvider>>()));
+        builder.Services.AddSingleton<EndpointLifecycleService>();
         builder.Services.AddSingleton<IEndpointLifecycleService>(sp => sp.GetRequiredService<EndpointLifecycleService>());
         builder.Services.AddHostedService(sp => sp.GetRequiredService<EndpointLifecycleService>());
         builder.Services.AddSingleton<EndpointLogBuffer>();
@@ -458,14 +441,19 @@ public sealed partial class ShowServer : IAsyncDisposable
                 sp.GetRequiredService<IRepository<ServerSettings>>(),
                 sp.GetRequiredService<IConfiguration>(),
                 sp.GetRequiredService<ILogger<TelreLia.Services.Cloud.Client.OnPremCloudOptionsSource>>()));
+        builder.Configuration["Cloud:LoopbackBaseUrl"] ??= $"http://127.0.0.1:{config.WebConsolePort}";
         builder.Services.AddHttpClient("cloud-tunnel-loopback");
         builder.Services.AddSingleton<CloudTunnelSessionTrust>();
         builder.Services.AddSingleton<TelreLia.Services.Cloud.Client.CloudTunnelClient>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<TelreLia.Services.Cloud.Client.CloudTunnelClient>());
+        builder.Services.AddSingleton<ICloudReconnectable>(sp => sp.GetRequiredService<TelreLia.Services.Cloud.Client.CloudTunnelClient>());
         builder.Services.AddSingleton<IRepository<MobileSettings>>(
             _ => new LiteDbRepository<MobileSettings>(dataDir));
         builder.Services.AddSingleton<MobileSettingsService>();
         builder.Services.AddSingleton(new ServerPortInfo(config.WebConsolePort));
+        builder.Services.AddSingleton<TelreLia.Io.Network.Mdns.MdnsService>();
+        builder.Services.AddSingleton<TelreLia.Io.Network.Mdns.IMdnsService>(sp => sp.GetRequiredService<TelreLia.Io.Network.Mdns.MdnsService>());
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<TelreLia.Io.Network.Mdns.MdnsService>());
         builder.Services.AddHostedService<MdnsAdvertiseService>();
         builder.Services.AddSingleton(runtimeHttpsConfig);
         // The configuration root and the runtime HTTPS source are passed together so the service
@@ -490,7 +478,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             sp => sp.GetRequiredService<TelreLia.Core.Commands.CommandBus>());
 
         builder.Services.AddSingleton<DmxModule>();
-        builder.Services.AddSingleton(new AudioModule(systemDir));
+        builder.Services.AddSingleton<AudioModule>();
         builder.Services.AddSingleton<TimecodeModule>();
         builder.Services.AddSingleton<TimecodeOutputDispatcher>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<TimecodeOutputDispatcher>());
@@ -529,11 +517,11 @@ public sealed partial class ShowServer : IAsyncDisposable
 
         // Plugins
         var pluginsRequireSignature = builder.Configuration.GetValue<bool>("Plugins:RequireSignature");
-        builder.Services.AddSingleton<TelreLia.Plugins.PluginTrustStore>(_ =>
+        builder.Services.AddSingleton<TelreLia.Plugins.PluginTrustStore>(sp =>
             new TelreLia.Plugins.PluginTrustStore(
-                systemDir,
-                builtInPublicKeyBase64: pluginsRequireSignature ? TelreLia.Plugins.PluginRuntimeKeys.BuiltInPublicKey : null));
-        builder.Services.AddSingleton<PluginPackageReader>();
+                systemDir.For("plugin-keys.json"),
+                sp.GetRequiredService<ILogger<TelreLia.Plugins.PluginTrustStore>>()));
+        builder.Services.AddSingleton(sp => new PluginPackageReader(new Lazy<LuaScriptHost>(sp.GetRequiredService<LuaScriptHost>)));
         builder.Services.AddSingleton<TelreLia.Plugins.IInteractiveStatePersistence>(sp =>
             new LiteDbInteractiveStatePersistence(dataDir));
         builder.Services.AddSingleton<TelreLia.Plugins.IPluginScriptRunner,
@@ -548,7 +536,10 @@ public sealed partial class ShowServer : IAsyncDisposable
                 dataDir,
                 sp.GetRequiredService<TelreLia.Plugins.IInteractiveStatePersistence>(),
                 sp.GetRequiredService<TelreLia.Core.Cluster.IClusterDesiredStatePublisher>(),
-                sp.GetRequiredService<TelreLia.Plugins.IPluginScriptRunner>()));
+                sp.GetRequiredService<TelreLia.Plugins.IPluginScriptRunner>(),
+                requireSignature: pluginsRequireSignature,
+                loggerFactory: sp.GetRequiredService<ILoggerFactory>(),
+                mediaFolderResolver: sp.GetRequiredService<TelreLia.Plugins.MediaFolderResolver>()));
         builder.Services.AddSingleton<TelreLia.Plugins.PluginCatalogService>(
             sp => new TelreLia.Plugins.PluginCatalogService(
                 sp.GetRequiredService<TelreLia.Plugins.PluginManager>(),
@@ -557,8 +548,8 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddHostedService<TelreLia.Plugins.PluginsHostedService>();
         builder.Services.AddSingleton<PluginWorkspaceService>(
             sp => new PluginWorkspaceService(
-                sp.GetRequiredService<TelreLia.Plugins.PluginManager>(),
-                systemDir.CreateDirectory("plugin-workspaces")));
+                systemDir.CreateDirectory("plugin-workspaces"),
+                sp.GetRequiredService<PluginPackageReader>()));
         builder.Services.AddSingleton<TelreLia.Api.Ai.PluginBuilderTools>();
         builder.Services.AddSingleton<TelreLia.Api.Ai.PluginBuilderChatService>();
         builder.Services.AddSingleton<TelreLia.Plugins.PluginCommandCoordinator>();
@@ -577,9 +568,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             sp => sp.GetRequiredService<TelreLia.Io.Audio.SpatialLayoutService>());
         builder.Services.AddSingleton<AudioMixerRegistry>(sp =>
             new AudioMixerRegistry(
-                systemDir.CreateDirectory("audio-mixes"),
-                sp.GetRequiredService<TelreLia.Io.Audio.AudioSinkRegistry>(),
-                sp.GetRequiredService<TelreLia.Io.Audio.ISpatialService>()));
+                sp.GetRequiredService<TelreLia.Io.Audio.AudioEngineOptions>()));
         builder.Services.AddSingleton<TelreLia.Io.Audio.Abstractions.IAudioMixerRegistry>(sp =>
             sp.GetRequiredService<AudioMixerRegistry>());
 
@@ -592,7 +581,8 @@ public sealed partial class ShowServer : IAsyncDisposable
         // Resolume Arena HTTP REST client + endpoint
         builder.Services.AddSingleton<TelreLia.Io.Resolume.IResolumeRestClient>(
             sp => new TelreLia.Io.Resolume.ResolumeRestClient(
-                sp.GetRequiredService<IHttpClientFactory>().CreateClient()));
+                sp.GetRequiredService<IHttpClientFactory>().CreateClient(),
+                sp.GetRequiredService<ILogger<TelreLia.Io.Resolume.ResolumeRestClient>>()));
 
         // Network speakers — shared HttpClient for Sonos calls + discovery + sink service.
         builder.Services.AddHttpClient();
@@ -601,7 +591,10 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddHttpClient("sonos", c => c.Timeout = TimeSpan.FromSeconds(5));
         builder.Services.AddSingleton<TelreLia.Io.Audio.INetworkSpeakerProvider, TelreLia.Io.Audio.Sonos.SonosProvider>();
         builder.Services.AddSingleton<TelreLia.Io.Audio.NetworkSpeakerService>(
-            _ => new TelreLia.Io.Audio.NetworkSpeakerService(systemDir));
+            sp => new TelreLia.Io.Audio.NetworkSpeakerService(
+                sp.GetServices<TelreLia.Io.Audio.INetworkSpeakerProvider>(),
+                TelreLia.Io.Audio.NetworkSpeakerService.DetectPublicBaseUrl(config.WebConsolePort),
+                sp.GetRequiredService<ILogger<TelreLia.Io.Audio.NetworkSpeakerService>>()));
         builder.Services.AddSingleton<TelreLia.Io.Audio.Sonos.SonosSinkService>();
         builder.Services.AddSingleton<TelreLia.Io.Audio.Sonos.MdnsDiscoveryService>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<TelreLia.Io.Audio.Sonos.MdnsDiscoveryService>());
@@ -614,7 +607,9 @@ public sealed partial class ShowServer : IAsyncDisposable
         builder.Services.AddHostedService(sp => sp.GetRequiredService<TelreLia.Io.Audio.Services.DmxSpatialBridge>());
         // Falls back to 9000 when the variable is unset or not an integer.
         var oscPort = int.TryParse(Environment.GetEnvironmentVariable("EVLAVEL_OSC_PORT"), out var p) ? p : 9000;
-        builder.Services.AddSingleton<OscEndpoint>(_ => new OscEndpoint(systemDir, oscPort));
+        builder.Services.AddSingleton<OscEndpoint>(sp => new OscEndpoint(oscPort,
+            sp.GetRequiredService<ICommandBus>(), sp.GetRequiredService<ILogger<OscEndpoint>>(),
+            messageLog: sp.GetRequiredService<IEndpointMessageLog>()));
         builder.Services.AddHostedService(sp => sp.GetRequiredService<OscEndpoint>());
         builder.Services.AddSingleton<TelreLia.Io.Timecode.InternalTimecodeEndpoint>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<TelreLia.Io.Timecode.InternalTimecodeEndpoint>());
@@ -648,6 +643,8 @@ public sealed partial class ShowServer : IAsyncDisposable
         // precede start, so mixes have an engine before hosted services run.
         app.Services.GetRequiredService<TelreLia.Io.Audio.Mixing.AudioMixerRegistry>()
             .BindAudioEngine(app.Services.GetRequiredService<TelreLia.Io.Audio.AudioEngine>());
+        app.Services.GetRequiredService<TelreLia.Io.Audio.AudioEngine>().SpatialRouter =
+            app.Services.GetRequiredService<TelreLia.Io.Audio.SpatialAudioRouter>();
         dv("after BindAudioEngine");
 
         // Surface hosted-service and thread-pool faults in the launcher log.
@@ -686,7 +683,7 @@ public sealed partial class ShowServer : IAsyncDisposable
                 _ = ReconcileAutostartEndpointsAsync(
                     app.Services,
                     config.ClusterDesiredStateOutPath);
-                _ = intercomService.EnsureSidecarDefaultRoomExistsAsync();
+                _ = intercomService.InitializeAsync();
             }
             catch (Exception ex)
             {
@@ -971,7 +968,7 @@ public sealed partial class ShowServer : IAsyncDisposable
         var runRecordStore = app.Services.GetRequiredService<TelreLia.Scripting.ScriptLastRunStore>();
         runRecordStore.RunRecorded += record =>
         {
-            try { cloudTunnel.BroadcastAsync("scriptRunRecorded", record.scriptId, record); } catch { }
+            try { cloudTunnel.BroadcastAsync("scriptRunRecorded", record.ScriptId, record); } catch { }
         };
 
         // ── Plugin event pump ────────────────────────────────────────────
@@ -989,6 +986,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             RelayPluginEventAsync,
             capacity: 256,
             logger: app.Services.GetRequiredService<ILogger<TelreLia.Plugins.PluginEventPump>>());
+        pluginEventBus.InstanceEventEmitted += (_, e) => pluginEventPump.TryEnqueue(e);
         // On stop, queued events are drained rather than dropped; the drain is not awaited by the
         // stop callback.
         app.Lifetime.ApplicationStopping.Register(() => _ = pluginEventPump.StopAndDrainAsync());
@@ -1013,17 +1011,17 @@ public sealed partial class ShowServer : IAsyncDisposable
         // the web client can show the live machine across page reloads.
         var aiEventBus = app.Services.GetRequiredService<TelreLia.Core.Ai.IAiEventBus>();
         var aiEventPump = new TelreLia.Api.Ai.AiEventPump(
-            evt => cloudTunnel.BroadcastAsync(evt.Kind, evt.SessionId, evt),
+            evt => cloudTunnel.BroadcastAsync(evt.EventId, evt.EndpointId, evt),
             capacity: 256,
             logger: app.Services.GetRequiredService<ILogger<TelreLia.Api.Ai.AiEventPump>>());
         app.Lifetime.ApplicationStopping.Register(() => _ = aiEventPump.StopAndDrainAsync());
         // Enqueue keeps the event bus from blocking on network sends; its result is not checked.
         aiEventBus.EventReceived += (_, evt) => aiEventPump.TryEnqueue(evt);
         var aiSessionManager = app.Services.GetRequiredService<TelreLia.Core.Ai.AiSessionManager>();
-        aiSessionManager.Changed += sessionId =>
+        aiSessionManager.Changed += endpointId =>
         {
-            var state = aiSessionManager.GetState(sessionId);
-            try { cloudTunnel.BroadcastAsync("aiSessionChanged", sessionId, new { session = state }); } catch { }
+            var state = aiSessionManager.GetForEndpoint(endpointId);
+            try { cloudTunnel.BroadcastAsync("aiSessionChanged", endpointId, new { session = state }); } catch { }
         };
 
         // Plugin lifecycle: fan catalog changes out to the cloud tunnel.
@@ -1055,9 +1053,9 @@ public sealed partial class ShowServer : IAsyncDisposable
 
         // Plugin author tooling: fan workspace saves out so open editors pick up edits.
         var pluginWorkspaceSvc = app.Services.GetRequiredService<TelreLia.Plugins.PluginWorkspaceService>();
-        pluginWorkspaceSvc.WorkspaceChanged += (pluginId, _) =>
+        pluginWorkspaceSvc.WorkspaceChanged += (workspaceId, _) =>
         {
-            try { cloudTunnel.BroadcastAsync("pluginWorkspaceChanged", pluginId, new { pluginId }); } catch { }
+            try { cloudTunnel.BroadcastAsync("pluginWorkspaceChanged", workspaceId, new { workspaceId }); } catch { }
         };
 
         var remoteBrowserSlots = app.Services.GetRequiredService<TelreLia.Io.Intercom.RemoteBrowserSlotService>();

@@ -6,9 +6,6 @@ using Microsoft.Extensions.FileProviders;
 using TelreLia.Api;
 using TelreLia.Core;
 using TelreLia.Core.Cluster;
-using TelreLia.Core.Data;
-using TelreLia.Core.Desktop;
-using TelreLia.Core.Envy;
 using TelreLia.Io;
 using TelreLia.Io.Timecode;
 using TelreLia.Scripting;
@@ -21,7 +18,6 @@ using TelreLia.Io.Audio;
 using TelreLia.Io.Intercom;
 using TelreLia.Io.Media;
 using TelreLia.Io.Network;
-using quarotia;
 
 
 namespace TelreLia;

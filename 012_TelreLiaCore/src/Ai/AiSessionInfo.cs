@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Text.Json.Serialization;
 
 namespace TelreLia.Core.Ai;
 
@@ -27,5 +28,6 @@ public sealed class AiSessionInfo
     /// <summary>
     /// Each session has its own source, so cancelling one run leaves the other runs going.
     /// </summary>
+    [JsonIgnore]
     public CancellationTokenSource Cts { get; } = new();
 }

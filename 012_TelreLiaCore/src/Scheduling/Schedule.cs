@@ -53,6 +53,12 @@ public class Schedule : IHasId
     public string? LastRunStatus { get; set; }
     public string? LastRunError { get; set; }
     public DateTimeOffset? ExpiredAt { get; set; }
+    /// <summary>How many times the schedule has run, on time or by run-now.</summary>
+    public long RunCount { get; set; }
+    /// <summary>Id of the item the last run picked from a pool; null when the run picked nothing.</summary>
+    public string? LastPickedId { get; set; }
+    /// <summary>Name of the item the last run picked from a pool; null when the run picked nothing.</summary>
+    public string? LastPickedName { get; set; }
 }
 
 public class ScheduleMisfire

@@ -25,7 +25,7 @@ public class ServerSettings : IHasId
     public string HttpsCertKeyPath { get; set; } = "";
     public string HttpsCertPassword { get; set; } = "";
     public bool CloudEnabled { get; set; }
-    public string CloudUrl { get; set; } = "https://cloud.example";
+    public string CloudUrl { get; set; } = "";
     public string CloudServerKey { get; set; } = "";
 
     /// <summary>

@@ -21,6 +21,7 @@ public class DmxSpatialBridge : IHostedService, IDisposable
     private readonly IEndpointRegistry _registry;
     private readonly ISpatialPositionNotifier _notifier;
     private readonly ILogger<DmxSpatialBridge> _logger;
+    private readonly SpatialAudioRouter? _router;
     private readonly HashSet<string> _subscribedIds = new();
     private readonly object _lock = new();
     private readonly Dictionary<string, DateTime> _dirtyZones = new();
@@ -30,12 +31,14 @@ public class DmxSpatialBridge : IHostedService, IDisposable
         ISpatialService spatial,
         IEndpointRegistry registry,
         ISpatialPositionNotifier notifier,
-        ILogger<DmxSpatialBridge>? logger = null)
+        ILogger<DmxSpatialBridge>? logger = null,
+        SpatialAudioRouter? router = null)
     {
         _spatial = spatial;
         _registry = registry;
         _notifier = notifier;
         _logger = logger;
+        _router = router;
     }
 
     /// <summary>
@@ -165,6 +168,8 @@ public class DmxSpatialBridge : IHostedService, IDisposable
                     o.X = x;
                     o.Y = y;
                 });
+                // Playing spatial players re-pan to the moved output.
+                if (_router is not null) await _router.OnSpatialOutputMovedAsync(output.Id);
 
                 // Track dirty zone
                 lock (_lock) { _dirtyZones[output.Id.ToString()] = DateTime.UtcNow; }

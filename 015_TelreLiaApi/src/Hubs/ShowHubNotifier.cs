@@ -63,6 +63,9 @@ public sealed class ShowHubNotifier : ISpatialPositionNotifier
     /// <summary>A player stopped or changed state.</summary>
     public void NotifyPlayerStopped(Player player) => _ = NotifyAsync("playerStopped", player.Id.ToString(), player);
 
+    /// <summary>Input peaks and player levels of the latest meter period.</summary>
+    public Task NotifyMetersAsync(object meters) => NotifyAsync("audioMeters", "audio", meters);
+
     /// <summary>The master volume changed.</summary>
     public Task NotifyMasterChangedAsync()
         => NotifyAsync("masterChanged", "master", new { volume = _players.MasterVolume });

@@ -35,7 +35,8 @@ public class CoreAiTests
         AiEvent? received = null;
         bus.EventReceived += (_, e) => received = e;
         bus.Publish("llm-1", "answer", new Dictionary<string, object?> { ["text"] = "ok" });
-        Assert.NotNull(received);
+        Assert.Equal(("llm-1", "answer"), (received!.EndpointId, received.EventId));
+        Assert.Equal("ok", Assert.Single(received.Payload, kv => kv.Key == "text").Value);
     }
 
     [Fact]

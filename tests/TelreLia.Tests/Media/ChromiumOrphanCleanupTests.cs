@@ -6,10 +6,18 @@ namespace TelreLia.Tests.Media;
 
 public sealed class ChromiumOrphanCleanupTests
 {
-    [Fact]
+    /// <summary>A fact that runs on Linux only, where the cleanup reads processes from /proc; skipped with the reason elsewhere.</summary>
+    private sealed class LinuxFactAttribute : FactAttribute
+    {
+        public LinuxFactAttribute()
+        {
+            if (!OperatingSystem.IsLinux()) Skip = "The orphan cleanup finds browser processes through /proc, which only Linux has";
+        }
+    }
+
+    [LinuxFact]
     public async Task Cleanup_EndsProcessesAndProfilesOfADeadOwnerOnly()
     {
-        if (!OperatingSystem.IsLinux()) return;
         var root = Path.Combine(Path.GetTempPath(), "telrelia-chromium");
         var deadOwner = DeadPid();
         var orphanProfile = Path.Combine(root, $"{deadOwner}-{Guid.NewGuid():N}");
