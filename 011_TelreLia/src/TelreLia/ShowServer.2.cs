@@ -1100,7 +1100,8 @@ public sealed partial class ShowServer : IAsyncDisposable
             "TelreLia v1.0 starting on port {Port}", config.WebConsolePort);
         dv("after LogInformation call");
         var activityLog = app.Services.GetRequiredService<TelreLia.Api.ActivityLogService>();
-        activityLog.WriteSystem("Info", $"TelreLia v1.0 started on port {config.WebConsolePort}");
+        app.Lifetime.ApplicationStarted.Register(
+            () => activityLog.WriteSystem("Info", $"TelreLia v1.0 started on port {config.WebConsolePort}"));
         dv("before app.Run()");
         dv("ShowServer built");
         // The host is returned unstarted; the caller runs it.
