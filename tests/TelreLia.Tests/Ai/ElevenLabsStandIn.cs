@@ -27,6 +27,9 @@ internal sealed class ElevenLabsStandIn : IAsyncDisposable
     /// <summary>Gets or sets whether the voices list is refused (a key without the voices permission).</summary>
     public bool RefuseVoices { get; set; }
 
+    /// <summary>Gets or sets real audio that every render returns instead of the description of the request.</summary>
+    public byte[]? Audio { get; set; }
+
     private ElevenLabsStandIn(WebApplication app, string baseUrl, string apiKey)
     {
         _app = app;
@@ -89,7 +92,7 @@ internal sealed class ElevenLabsStandIn : IAsyncDisposable
     private IResult Render(string description, string text)
     {
         Interlocked.Add(ref _characters, text.Length);
-        return Results.Bytes(Encoding.UTF8.GetBytes(description), "audio/mpeg");
+        return Results.Bytes(Audio ?? Encoding.UTF8.GetBytes(description), "audio/mpeg");
     }
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();

@@ -91,6 +91,9 @@ internal sealed class AudioNetToneProbe(int channels)
         for (var i = 0; i < count; i += channels) _samples.Enqueue(block[i]);
     }
 
+    /// <summary>Forgets what was heard so far.</summary>
+    public void Clear() => _samples.Clear();
+
     /// <summary>Waits for <paramref name="frames"/> frames after the first non-silent one and returns the tone's amplitude in them.</summary>
     public async Task<double> MeasureAsync(double hz, int frames = 9600)
     {

@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using TelreLia.Tests.Start;
+
+namespace TelreLia.Tests.AudioNetwork;
+
+/// <summary>
+/// Network speakers through the started program. The speaker stand-in answers SSDP on a multicast
+/// group and pulls the program's streams, so the program runs as its own process inside the test's
+/// network namespace (a process started from the namespace's thread lives in it).
+/// </summary>
+public sealed class AudioNetProgramTests
+{
+    private const string SpeakerId = "sonos:RINCON_5CAAFD0A1B2C01400";
+
+    [AudioNetnsFact]
+    public async Task The_program_discovers_the_speaker_plays_a_library_file_on_it_and_streams_its_mix_to_it()
+    {
+        using var ns = AudioNetNamespace.Create();
+        await using var speaker = AudioNetSonosStandIn.Start(ns, "Foyer");
+        var dir = AudioNetSupport.NewTempDir();
+        var (port, grpc, osc) = (ns.FreeTcpPort(), ns.FreeTcpPort(), ns.FreeTcpPort());
+        using var program = ns.Invoke(() => StartProgram(dir, port, grpc, osc));
+        using var http = new HttpClient(ns.CreateHttpHandler()) { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(30) };
+        try
+        {
+            Assert.True(await TestServer.WaitUntilAsync(async () =>
+            {
+                try { return (await http.GetAsync("/api/v1/health")).IsSuccessStatusCode; }
+                catch (HttpRequestException) { return false; }
+            }, 90), "the program did not start");
+
+            using var scan = await http.PostAsync("/api/network-speakers/scan", null);
+            var found = Assert.Single((await scan.Content.ReadFromJsonAsync<List<JsonElement>>())!);
+            Assert.Equal((SpeakerId, "Foyer"), (found.GetProperty("id").GetString(), found.GetProperty("name").GetString()));
+
+            var fileId = await UploadAsync(http, AudioNetSupport.WriteTone(Path.Combine(dir, "tone.wav"), 750, 4));
+            using var play = await http.PostAsJsonAsync($"/api/network-speakers/{SpeakerId}/play", new { audioFileId = fileId, volume = 0.3, title = "Tone" });
+            Assert.True(play.IsSuccessStatusCode, await play.Content.ReadAsStringAsync());
+            Assert.Equal($"http://127.0.0.1:{port}/api/v1/audio/library/{fileId}/stream", speaker.CurrentUri);
+            Assert.InRange(await speaker.Heard.MeasureAsync(750), 0.4, 0.6);
+            var state = await http.GetFromJsonAsync<JsonElement>($"/api/network-speakers/{SpeakerId}/state");
+            Assert.Equal((2, 0.3), (state.GetProperty("transport").GetInt32(), state.GetProperty("volume").GetDouble()));
+
+            using var sinkOn = await http.PostAsync($"/api/network-speakers/{SpeakerId}/sink", null);
+            var sink = await sinkOn.Content.ReadFromJsonAsync<JsonElement>();
+            Assert.Equal($"http://127.0.0.1:{port}/api/network-speakers/{Uri.EscapeDataString(SpeakerId)}/stream.wav", sink.GetProperty("streamUrl").GetString());
+            Assert.Equal(sink.GetProperty("streamUrl").GetString(), speaker.CurrentUri);
+            speaker.Heard.Clear();
+            var toneId = await UploadAsync(http, AudioNetSupport.WriteTone(Path.Combine(dir, "cue.wav"), 1000, 4));
+            using var cue = await http.PostAsJsonAsync("/api/v1/audio/players", new { audioFileId = toneId, outputSinkId = SpeakerId });
+            Assert.True(cue.IsSuccessStatusCode, await cue.Content.ReadAsStringAsync());
+            Assert.InRange(await speaker.Heard.MeasureAsync(1000), 0.4, 0.6);
+            Assert.Equal("RIFF"u8.ToArray(), speaker.StreamHeader![..4]);
+
+            using var sinkOff = await http.DeleteAsync($"/api/network-speakers/{SpeakerId}/sink");
+            Assert.Equal(System.Net.HttpStatusCode.NoContent, sinkOff.StatusCode);
+            Assert.Equal("STOPPED", speaker.TransportState);
+        }
+        finally
+        {
+            program.Kill();
+            await program.WaitForExitAsync();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>Starts the built program (beside the tests) on <paramref name="dir"/> and the given ports.</summary>
+    private static Process StartProgram(string dir, int port, int grpc, int osc)
+    {
+        var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "TelreLia.dll"), "--port", port.ToString(), "--grpc-host", "127.0.0.1",
+                     "--grpc-port", grpc.ToString(), "--osc-port", osc.ToString(), "--data-dir", Path.Combine(dir, "data") })
+            psi.ArgumentList.Add(a);
+        // A service-host variable would keep the engine off the sound device.
+        psi.Environment.Remove("INVOCATION_ID");
+        var process = Process.Start(psi)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    private static async Task<string> UploadAsync(HttpClient http, string path)
+    {
+        using var form = new MultipartFormDataContent();
+        var content = new ByteArrayContent(await File.ReadAllBytesAsync(path));
+        content.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
+        form.Add(content, "file", Path.GetFileName(path));
+        using var response = await http.PostAsync("/api/v1/audio/library", form);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonElement>())[0].GetProperty("id").GetString()!;
+    }
+}
