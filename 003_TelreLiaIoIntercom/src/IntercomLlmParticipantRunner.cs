@@ -1,10 +1,10 @@
 using System.Collections.Concurrent;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TelreLia.Core.Endpoints;
 using TelreLia.Core.Intercom;
 using TelreLia.Io.Ai;
 using TelreLia.Io.Ai.Voice;
+using LlmBindingEntry = (string ChannelId, string ChannelName, TelreLia.Core.Intercom.VoiceLlmBinding Binding);
 
 namespace TelreLia.Io.Intercom;
 
@@ -14,40 +14,19 @@ namespace TelreLia.Io.Intercom;
 /// <see cref="IntercomLlmBridge"/>, hearing the room through the binding's
 /// <see cref="LlmListenGate"/>. Rebuilt when the bindings or channels change.
 /// </summary>
-public sealed class IntercomLlmParticipantRunner : BackgroundService
+public sealed class IntercomLlmParticipantRunner : IntercomRunnerBase<LlmBindingEntry>
 {
-    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(5);
-
-    private readonly IntercomService _intercom;
-    private readonly LiveKitTokenService _tokens;
     private readonly IEndpointRegistry _registry;
-    private readonly ILoggerFactory _loggerFactory;
-    private readonly ILogger<IntercomLlmParticipantRunner> _logger;
-    private readonly ConcurrentDictionary<string, Worker> _workers = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, LlmListenGate> _gates = new(StringComparer.Ordinal);
-    private readonly SemaphoreSlim _wake = new(0, 1);
-
-    private sealed class Worker(string channelId, string channelName, VoiceLlmBinding binding, string signature)
-    {
-        public string ChannelId { get; } = channelId;
-        public string ChannelName { get; } = channelName;
-        public VoiceLlmBinding Binding { get; } = binding;
-        public string Signature { get; } = signature;
-        public CancellationTokenSource Cts { get; } = new();
-        public Task? Task { get; set; }
-    }
 
     public IntercomLlmParticipantRunner(
         IntercomService intercom,
         LiveKitTokenService tokens,
         IEndpointRegistry registry,
         ILoggerFactory loggerFactory)
+        : base(intercom, tokens, loggerFactory, "Intercom LLM binding reconcile failed")
     {
-        _intercom = intercom;
-        _tokens = tokens;
         _registry = registry;
-        _loggerFactory = loggerFactory;
-        _logger = loggerFactory.CreateLogger<IntercomLlmParticipantRunner>();
     }
 
     /// <summary>
@@ -63,44 +42,14 @@ public sealed class IntercomLlmParticipantRunner : BackgroundService
     public bool ApplyListen(string bindingId, string action)
         => _gates.TryGetValue(bindingId, out var gate) && gate.Apply(action);
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        _intercom.LlmBindingsChanged += Wake;
-        _intercom.ChannelsChanged += Wake;
-        try
-        {
-            while (!stoppingToken.IsCancellationRequested)
-            {
-                try
-                {
-                    await ReconcileAsync();
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogWarning(ex, "Intercom LLM binding reconcile failed");
-                }
-                try { await _wake.WaitAsync(PollInterval, stoppingToken); }
-                catch (OperationCanceledException) { break; }
-            }
-        }
-        finally
-        {
-            _intercom.LlmBindingsChanged -= Wake;
-            _intercom.ChannelsChanged -= Wake;
-            foreach (var id in _workers.Keys.ToList())
-                await StopWorkerAsync(id);
-        }
-    }
+    protected override void SubscribeChanges(Action wake) => Intercom.LlmBindingsChanged += wake;
 
-    private void Wake()
-    {
-        try { _wake.Release(); } catch (SemaphoreFullException) { }
-    }
+    protected override void UnsubscribeChanges(Action wake) => Intercom.LlmBindingsChanged -= wake;
 
-    private async Task ReconcileAsync()
+    protected override async Task<Dictionary<string, LlmBindingEntry>> GetWantedAsync()
     {
-        var bindings = new Dictionary<string, (string ChannelId, string ChannelName, VoiceLlmBinding Binding)>(StringComparer.Ordinal);
-        foreach (var channel in await _intercom.GetChannelsAsync())
+        var bindings = new Dictionary<string, LlmBindingEntry>(StringComparer.Ordinal);
+        foreach (var channel in await Intercom.GetChannelsAsync())
         {
             foreach (var binding in channel.VoiceLlmBindings)
                 bindings[binding.Id] = (channel.Id, channel.Name, binding);
@@ -112,61 +61,41 @@ public sealed class IntercomLlmParticipantRunner : BackgroundService
             _gates.GetOrAdd(id, _ => new LlmListenGate(entry.Binding.ListenMode)).SetMode(entry.Binding.ListenMode);
 
         // A hidden binding keeps its bridge down.
-        var wanted = bindings.Where(b => b.Value.Binding.Enabled && !b.Value.Binding.Hidden)
+        return bindings.Where(b => b.Value.Binding.Enabled && !b.Value.Binding.Hidden)
             .ToDictionary(b => b.Key, b => b.Value, StringComparer.Ordinal);
-        foreach (var (id, worker) in _workers.ToList())
-        {
-            if (!wanted.TryGetValue(id, out var entry) || Signature(entry.ChannelId, entry.Binding) != worker.Signature)
-                await StopWorkerAsync(id);
-        }
-        foreach (var (id, entry) in wanted.Where(w => !_workers.ContainsKey(w.Key)))
-        {
-            var worker = new Worker(entry.ChannelId, entry.ChannelName, entry.Binding, Signature(entry.ChannelId, entry.Binding));
-            _workers[id] = worker;
-            worker.Task = Task.Run(() => RunAsync(worker, worker.Cts.Token));
-        }
     }
 
-    private static string Signature(string channelId, VoiceLlmBinding b)
-        => $"{channelId}|{b.EndpointId}|{b.ParticipantName}|{b.OutputToChannelOnly}|{b.Interruptible}|" +
-           $"{b.InterruptionMinSpeechMs}|{b.InterruptionSensitivity}|{b.ResponseGain}";
-
-    private async Task StopWorkerAsync(string id)
+    protected override string Signature(LlmBindingEntry entry)
     {
-        if (!_workers.TryRemove(id, out var worker)) return;
-        worker.Cts.Cancel();
-        if (worker.Task is { } task)
-        {
-            try { await task.WaitAsync(TimeSpan.FromSeconds(5)); } catch { }
-        }
-        worker.Cts.Dispose();
+        var b = entry.Binding;
+        return $"{entry.ChannelId}|{b.EndpointId}|{b.ParticipantName}|{b.OutputToChannelOnly}|{b.Interruptible}|" +
+               $"{b.InterruptionMinSpeechMs}|{b.InterruptionSensitivity}|{b.ResponseGain}";
     }
 
     private void Raise(string room, string identity, string state)
     {
         try { StateChanged?.Invoke(room, identity, state); }
-        catch (Exception ex) { _logger.LogWarning(ex, "LLM participant state listener failed"); }
+        catch (Exception ex) { Logger.LogWarning(ex, "LLM participant state listener failed"); }
     }
 
-    private async Task RunAsync(Worker worker, CancellationToken ct)
+    protected override async Task RunAsync(LlmBindingEntry entry, CancellationToken ct)
     {
-        var binding = worker.Binding;
+        var (channelId, channelName, binding) = entry;
         var identity = "llm:" + binding.Id;
-        var bridge = new IntercomLlmBridge(_loggerFactory.CreateLogger<IntercomLlmBridge>());
+        var bridge = new IntercomLlmBridge(LoggerFactory.CreateLogger<IntercomLlmBridge>());
         string? room = null;
         while (!ct.IsCancellationRequested)
         {
             try
             {
-                if (_intercom.LiveKitStatus is not LiveKitStatus.Running
+                if (Intercom.LiveKitStatus is not LiveKitStatus.Running
                     || _registry.GetById(binding.EndpointId) is not VoiceLlmEndpoint voice || !voice.IsOpen)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(3), ct);
                     continue;
                 }
-                room = IntercomRoomNames.Channel(_intercom.TenantId, worker.ChannelId);
-                var tokens = _intercom.ResolveActiveWebRtcServer()?.Tokens ?? _tokens;
-                var token = tokens.GenerateToken(identity, room, LiveKitGrantOptions.LlmParticipant(hidden: false),
+                room = IntercomRoomNames.Channel(Intercom.TenantId, channelId);
+                var token = ActiveTokens.GenerateToken(identity, room, LiveKitGrantOptions.LlmParticipant(hidden: false),
                     name: binding.ParticipantName, ttl: TimeSpan.FromDays(7),
                     attributes: new Dictionary<string, string>
                     {
@@ -176,11 +105,11 @@ public sealed class IntercomLlmParticipantRunner : BackgroundService
                 var gate = _gates.GetOrAdd(binding.Id, _ => new LlmListenGate(binding.ListenMode));
                 var stateRoom = room;
                 Raise(stateRoom, identity, "connecting");
-                await bridge.RunAsync(_intercom.BuildLoopbackRtcUrl(), token, binding.Id, voice, binding.OutputToChannelOnly,
+                await bridge.RunAsync(Intercom.BuildLoopbackRtcUrl(), token, binding.Id, voice, binding.OutputToChannelOnly,
                     () => gate.IsOpen,
                     () => Raise(stateRoom, identity, "connected"),
                     ct,
-                    conversationLabel: "intercom: " + worker.ChannelName,
+                    conversationLabel: "intercom: " + channelName,
                     onConversation: c => c.ActivityChanged += a => Raise(stateRoom, identity, a.ToString().ToLowerInvariant()),
                     interruption: new InterruptionConfig(binding.Interruptible, binding.InterruptionMinSpeechMs,
                         binding.InterruptionSensitivity),
@@ -192,8 +121,8 @@ public sealed class IntercomLlmParticipantRunner : BackgroundService
             }
             catch (Exception ex)
             {
-                _logger.LogWarning(ex, "LLM participant {Identity} in channel {Channel} failed; retrying",
-                    identity, worker.ChannelId);
+                Logger.LogWarning(ex, "LLM participant {Identity} in channel {Channel} failed; retrying",
+                    identity, channelId);
                 if (room is not null) Raise(room, identity, "error");
                 try { await Task.Delay(TimeSpan.FromSeconds(5), ct); } catch (OperationCanceledException) { break; }
             }

@@ -291,7 +291,8 @@ public static class AudioEndpoints
         audio.MapPost("/devices/test-tone", async (TestToneRequest? body, AudioEngine engine, CancellationToken ct) =>
             await engine.PlayTestToneAsync(body?.DeviceIndex, body?.Channel, ct)
                 ? Results.Ok()
-                : Results.BadRequest(new { error = "The test tone could not be played" }));
+                : Results.BadRequest(new { error = "The test tone could not be played" }))
+            .Accepts<TestToneRequest>(true, "application/json", SfxEndpoints.AnyContentType);
 
         audio.MapGet("/mixers", (IAudioMixerRegistry mixers) => Results.Ok(mixers.All.Select(Describe).ToList()));
 

@@ -22,6 +22,13 @@ public static class SfxEndpoints
     /// <summary>The library file name for saved audio; null keeps the provider's suggestion.</summary>
     public sealed record SaveRequest(string? FileName);
 
+    /// <summary>
+    /// Also accepted by the routes whose body is optional: a POST without a body has no
+    /// Content-Type, and only routes that accept any type match it ahead of the web console
+    /// fallback.
+    /// </summary>
+    internal const string AnyContentType = "*/*";
+
     public static void Map(WebApplication app)
     {
         var sfx = app.MapGroup("/api/v1/sfx");
@@ -39,7 +46,7 @@ public static class SfxEndpoints
                 var download = await library.DownloadAsync(itemId, ct);
                 var path = await cache.WriteTransientAsync(download.Data, download.ContentType, ct);
                 return Played(await preview.PlayFileAsync(path, SinkOf(body?.OutputSinkId)));
-            }));
+            })).Accepts<PreviewRequest>(true, "application/json", AnyContentType);
 
         // Downloads the item and imports it into the audio library with the provider's tags.
         sfx.MapPost("/{ep}/items/{itemId}/import", (string ep, string itemId, IEndpointRegistry registry,
@@ -99,7 +106,7 @@ public static class SfxEndpoints
         sfx.MapPost("/cache/{id}/preview", async (string id, PreviewRequest? body, SfxGenerationCache cache, SfxPreviewService preview) =>
             cache.Get(id) is { } entry
                 ? Played(await preview.PlayFileAsync(entry.FilePath, SinkOf(body?.OutputSinkId)))
-                : Results.NotFound());
+                : Results.NotFound()).Accepts<PreviewRequest>(true, "application/json", AnyContentType);
 
         // Imports the cached audio into the library; the cache entry stays until deleted.
         sfx.MapPost("/cache/{id}/save", async (string id, SaveRequest? body, SfxGenerationCache cache, ILibraryService library) =>
@@ -115,7 +122,7 @@ public static class SfxEndpoints
             {
                 return Results.BadRequest(new { error = ex.Message });
             }
-        });
+        }).Accepts<SaveRequest>(true, "application/json", AnyContentType);
 
         sfx.MapPost("/preview/stop", async (SfxPreviewService preview) =>
         {

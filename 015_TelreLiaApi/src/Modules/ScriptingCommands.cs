@@ -22,12 +22,6 @@ public static class ScriptingCommands
         ScriptVersionStore versions,
         IScriptObjectCatalog objects)
     {
-        List<CommandArgDef> ScriptArg() =>
-        [
-            new CommandArgDef { Key = "scriptId", Label = "Script", OptionsSource = "scripts" },
-            new CommandArgDef { Key = "slug", Label = "Script slug" },
-        ];
-
         async Task<ScriptDefinition?> FindAsync(ShowContext ctx, Dictionary<string, object> args)
         {
             var id = args.GetString("scriptId");
@@ -37,6 +31,25 @@ public static class ScriptingCommands
                 : null;
             return script is not null && AiVisibility.IsAgent(ctx) && !AiVisibility.ScriptListedForAgent(script) ? null : script;
         }
+
+        // A command on one script named by scriptId or slug; fails when the caller cannot find it.
+        void RegisterOnScript(string id, string summary, Func<ScriptDefinition, Task<CommandResult>> run)
+            => registry.Register(new Command
+            {
+                Id = id,
+                Summary = summary,
+                Module = "scripts",
+                Args =
+                [
+                    new CommandArgDef { Key = "scriptId", Label = "Script", OptionsSource = "scripts" },
+                    new CommandArgDef { Key = "slug", Label = "Script slug" },
+                ],
+                Handler = async (ctx, args, _) =>
+                {
+                    var script = await FindAsync(ctx, args);
+                    return script is null ? CommandResult.Fail("Script not found") : await run(script);
+                },
+            });
 
         object Summary(ScriptDefinition s) => new
         {
@@ -61,30 +74,18 @@ public static class ScriptingCommands
             },
         });
 
-        registry.Register(new Command
-        {
-            Id = "script.get",
-            Summary = "Get a stored script with its code (by scriptId or slug)",
-            Module = "scripts",
-            Args = ScriptArg(),
-            Handler = async (ctx, args, _) =>
+        RegisterOnScript("script.get", "Get a stored script with its code (by scriptId or slug)",
+            script => Task.FromResult(CommandResult.Ok(new
             {
-                var script = await FindAsync(ctx, args);
-                return script is null
-                    ? CommandResult.Fail("Script not found")
-                    : CommandResult.Ok(new
-                    {
-                        id = script.Id,
-                        name = script.Name,
-                        slug = ScriptStore.SlugOf(script),
-                        code = script.Code,
-                        enabled = script.Enabled,
-                        aiEnabled = script.AiEnabled,
-                        folderId = folders.GetFolderOf(script.Id),
-                        functions = LuaScriptHost.GetPublicFunctionDeclarations(script.Code),
-                    });
-            },
-        });
+                id = script.Id,
+                name = script.Name,
+                slug = ScriptStore.SlugOf(script),
+                code = script.Code,
+                enabled = script.Enabled,
+                aiEnabled = script.AiEnabled,
+                folderId = folders.GetFolderOf(script.Id),
+                functions = LuaScriptHost.GetPublicFunctionDeclarations(script.Code),
+            })));
 
         registry.Register(new Command
         {
@@ -124,19 +125,10 @@ public static class ScriptingCommands
             },
         });
 
-        registry.Register(new Command
+        RegisterOnScript("script.delete", "Delete a stored script", async script =>
         {
-            Id = "script.delete",
-            Summary = "Delete a stored script",
-            Module = "scripts",
-            Args = ScriptArg(),
-            Handler = async (ctx, args, _) =>
-            {
-                var script = await FindAsync(ctx, args);
-                if (script is null) return CommandResult.Fail("Script not found");
-                await scripts.DeleteAsync(script.Id);
-                return CommandResult.Ok(new { id = script.Id });
-            },
+            await scripts.DeleteAsync(script.Id);
+            return CommandResult.Ok(new { id = script.Id });
         });
 
         registry.Register(new Command
@@ -164,20 +156,8 @@ public static class ScriptingCommands
             })),
         });
 
-        registry.Register(new Command
-        {
-            Id = "script.versions",
-            Summary = "List the saved versions of a script",
-            Module = "scripts",
-            Args = ScriptArg(),
-            Handler = async (ctx, args, _) =>
-            {
-                var script = await FindAsync(ctx, args);
-                return script is null
-                    ? CommandResult.Fail("Script not found")
-                    : CommandResult.Ok(await versions.ListAsync(script.Id));
-            },
-        });
+        RegisterOnScript("script.versions", "List the saved versions of a script",
+            async script => CommandResult.Ok(await versions.ListAsync(script.Id)));
 
         registry.Register(new Command
         {

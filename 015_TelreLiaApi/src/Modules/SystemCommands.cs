@@ -129,10 +129,7 @@ public static class SystemCommands
                 }
                 if (!script.Enabled) return CommandResult.Fail($"Script '{script.Name}' is disabled");
                 args.TryGetValue("args", out var scriptArgs);
-                var result = await scriptTriggers.RunStoredAsync(script, "command", scriptArgs, ctx, ct);
-                return result.Success
-                    ? CommandResult.Ok(new { result.Value, result.Logs })
-                    : CommandResult.Fail(result.Error ?? "Script failed");
+                return ScriptOutcome(await scriptTriggers.RunStoredAsync(script, "command", scriptArgs, ctx, ct));
             },
         });
 
@@ -152,10 +149,7 @@ public static class SystemCommands
                 var oscArgs = new List<object?>();
                 for (int i = 0; args.TryGetValue($"arg{i}", out var value); i++) oscArgs.Add(value);
                 var result = await scriptTriggers.DispatchOscAsync(path, oscArgs, ct);
-                if (result is null) return CommandResult.Fail($"No script for {path}");
-                return result.Success
-                    ? CommandResult.Ok(new { result.Value, result.Logs })
-                    : CommandResult.Fail(result.Error ?? "Script failed");
+                return result is null ? CommandResult.Fail($"No script for {path}") : ScriptOutcome(result);
             },
         });
 
@@ -189,6 +183,12 @@ public static class SystemCommands
             },
         });
     }
+
+    /// <summary>A script run's value and logs, or its error when it failed.</summary>
+    private static CommandResult ScriptOutcome(ScriptResult result)
+        => result.Success
+            ? CommandResult.Ok(new { result.Value, result.Logs })
+            : CommandResult.Fail(result.Error ?? "Script failed");
 
     private static async Task<EndpointConfig?> FindConfigAsync(IEndpointConfigStore store, string id)
     {

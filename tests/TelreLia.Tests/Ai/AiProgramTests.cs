@@ -45,9 +45,9 @@ public sealed class AiProgramTests(AiProgramFixture fixture) : IClassFixture<AiP
         ["baseUrl"] = fixture.Chat.BaseUrl, ["apiKey"] = AiProgramFixture.ApiKey, ["model"] = "show-model", ["toolPolicy"] = toolPolicy,
     });
 
-    private async Task<JsonElement> PromptAsync(string endpoint, string message, string? conversation = null)
+    private async Task<JsonElement> PromptAsync(string endpoint, string message)
     {
-        using var response = await Server.Http.PostAsJsonAsync($"/api/v1/ai/{endpoint}/prompt", new { message, conversation });
+        using var response = await Server.Http.PostAsJsonAsync($"/api/v1/ai/{endpoint}/prompt", new { message });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
@@ -119,6 +119,11 @@ public sealed class AiProgramTests(AiProgramFixture fixture) : IClassFixture<AiP
         Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
         Assert.Equal("You said 'again'; 2 user message(s) so far.", result.GetProperty("value").GetString());
 
+        var reset = await Server.CommandAsync("llm.reset", new { endpoint = "chat-send", conversation = "desk" });
+        Assert.True(reset.GetProperty("success").GetBoolean());
+        using var cleared = await Server.Http.GetAsync("/api/v1/ai/chat-send/conversations/desk");
+        Assert.Equal(HttpStatusCode.NotFound, cleared.StatusCode);
+
         var unknown = await Server.CommandAsync("llm.send", new { endpoint = "no-such-llm", message = "hello" });
         Assert.Equal("LLM endpoint 'no-such-llm' not found", unknown.GetProperty("error").GetString());
     }
@@ -164,6 +169,7 @@ public sealed class AiProgramTests(AiProgramFixture fixture) : IClassFixture<AiP
         var gated = await PromptAsync("gated", "call script_asker {}");
         Assert.True(gated.GetProperty("ok").GetBoolean());
         Assert.StartsWith("Tool script_asker returned {\"error\":", gated.GetProperty("text").GetString());
+        Assert.Contains("llm.send", gated.GetProperty("text").GetString());
         Assert.Contains("is not allowed by this assistant", gated.GetProperty("text").GetString());
     }
 

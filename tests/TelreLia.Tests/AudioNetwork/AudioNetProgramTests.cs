@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TelreLia.Tests.Audio;
 using TelreLia.Tests.Start;
 
 namespace TelreLia.Tests.AudioNetwork;
@@ -11,6 +11,7 @@ namespace TelreLia.Tests.AudioNetwork;
 /// group and pulls the program's streams, so the program runs as its own process inside the test's
 /// network namespace (a process started from the namespace's thread lives in it).
 /// </summary>
+[Collection(nameof(AudioNetSonosPortCollection))]
 public sealed class AudioNetProgramTests
 {
     private const string SpeakerId = "sonos:RINCON_5CAAFD0A1B2C01400";
@@ -88,14 +89,12 @@ public sealed class AudioNetProgramTests
         return process;
     }
 
-    private static async Task<string> UploadAsync(HttpClient http, string path)
-    {
-        using var form = new MultipartFormDataContent();
-        var content = new ByteArrayContent(await File.ReadAllBytesAsync(path));
-        content.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
-        form.Add(content, "file", Path.GetFileName(path));
-        using var response = await http.PostAsync("/api/v1/audio/library", form);
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return (await response.Content.ReadFromJsonAsync<JsonElement>())[0].GetProperty("id").GetString()!;
-    }
+    private static async Task<string?> UploadAsync(HttpClient http, string path) => (await AudioHttp.UploadAsync(http, path)).File.Str("id");
 }
+
+/// <summary>
+/// Runs alone: the speaker stand-in's listener prefix (127.0.0.1:1400) is registered for the whole
+/// test process, whatever network namespace it listens in, so two stand-ins cannot overlap.
+/// </summary>
+[CollectionDefinition(nameof(AudioNetSonosPortCollection), DisableParallelization = true)]
+public sealed class AudioNetSonosPortCollection;

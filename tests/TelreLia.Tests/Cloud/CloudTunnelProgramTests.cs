@@ -123,6 +123,22 @@ public sealed class CloudTunnelProgramTests(CloudTunnelProgramFixture fixture) :
     }
 
     [Fact]
+    public async Task A_dropped_tunnel_is_connected_again()
+    {
+        Assert.True(await TestServer.WaitUntilAsync(() => OnlineAsync(fixture.Hub, fixture.Key.Id)));
+        var registry = fixture.Hub.Get<ITunnelConnectionRegistry>();
+        Assert.True(registry.TryGetLocal(fixture.Key.Id, out var dropped));
+
+        await dropped!.DisposeAsync();
+
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            registry.TryGetLocal(fixture.Key.Id, out var live) && !ReferenceEquals(live, dropped) && live.Hello is not null
+            && await OnlineAsync(fixture.Hub, fixture.Key.Id), 15));
+        var relayed = await fixture.Hub.Get<ITunnelRouter>().HttpProxyAsync(fixture.Key.Id, new HttpProxyRequest { Path = "/api/v1/health" });
+        Assert.Equal("ok", Body(relayed).GetProperty("status").GetString());
+    }
+
+    [Fact]
     public async Task A_wrong_server_key_is_refused_and_the_program_keeps_running()
     {
         await using var hub = await CloudTunnelHub.StartAsync();
@@ -143,5 +159,26 @@ public sealed class CloudTunnelProgramTests(CloudTunnelProgramFixture fixture) :
         saved.EnsureSuccessStatusCode();
         Assert.True(await TestServer.WaitUntilAsync(async () =>
             await hub.Get<ITunnelRouter>().IsOnlineAsync(key.Id) && server.Get<CloudTunnelSessionTrust>().HasSession, 15));
+    }
+
+    [Fact]
+    public async Task Only_development_and_testing_honour_the_cloud_url_override()
+    {
+        var honoured = await Server.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings/cloud");
+        Assert.Equal($"http://{fixture.Hub.TunnelUri.Authority}", honoured.GetProperty("url").GetString());
+
+        await using var production = await TestServer.StartAsync(
+            overrides: new Dictionary<string, string?> { ["Cloud:Url"] = "http://127.0.0.1:1" }, environment: "Production");
+        var ignored = await production.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings/cloud");
+        Assert.Equal(CloudDefaults.Url, ignored.GetProperty("url").GetString());
+        Assert.False(ignored.GetProperty("enabled").GetBoolean());
+
+        // Without Cloud:Url an untouched settings row leaves the build default; a saved CloudUrl is honoured.
+        await using var development = await TestServer.StartAsync(environment: "Development");
+        Assert.Equal(CloudDefaults.Url, (await development.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings/cloud")).GetProperty("url").GetString());
+        var settings = (await development.Http.GetFromJsonAsync<JsonObject>("/api/v1/settings"))!;
+        settings["cloudUrl"] = "http://127.0.0.1:2";
+        (await development.Http.PutAsJsonAsync("/api/v1/settings", settings)).EnsureSuccessStatusCode();
+        Assert.Equal("http://127.0.0.1:2", (await development.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings/cloud")).GetProperty("url").GetString());
     }
 }

@@ -45,9 +45,14 @@ public sealed class ClusterProgramTests
         var id = posted.Body.GetProperty("id").GetString()!;
 
         Assert.True(await TestServer.WaitUntilAsync(() => IsOpenAsync(b, id)));
-        Assert.Equal(HttpStatusCode.OK, (await a.Http.GetAsync($"/api/v1/cluster/desired-state/{bNode}")).StatusCode);
+        DesiredStateSlice? applied = null;
         Assert.True(await TestServer.WaitUntilAsync(async () =>
-            (await StatusAsync(b)).GetProperty("desiredStateHash").GetString() is { Length: 64 }));
+        {
+            var published = await a.Http.GetFromJsonAsync<DesiredStateSlice>($"/api/v1/cluster/desired-state/{bNode}");
+            applied = await b.Http.GetFromJsonAsync<DesiredStateSlice>($"/api/v1/cluster/desired-state/{bNode}");
+            return published!.Version == applied!.Version;
+        }));
+        Assert.Equal("4", Assert.Single(applied!.Endpoints, e => e.Id == id).Properties["universe"]);
     }
 
     [Fact]

@@ -265,20 +265,7 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
     [Fact]
     public async Task A_broadcast_for_one_role_reaches_only_that_role_and_the_plugin_sees_its_clients()
     {
-        var files = PluginWorkspaceTemplates.GetFiles(PluginWorkspaceTemplates.Interactive, "com.test.stage", "Stage")
-            .ToDictionary();
-        files["main.lua"] = """
-            local M = {}
-            function M.init(cfg) end
-            function M.connect() end
-            function M.client_event(role, event, payload, client)
-              interactive.broadcast("admins", { from = role, event = event }, "admin")
-              interactive.broadcast("everyone", { n = #interactive.clients() })
-            end
-            function M.action(id, args) return #interactive.clients() end
-            return M
-            """;
-        await InstallSignedAsync(PluginTestPackages.Zip(files));
+        await InstallSignedAsync(StagePackage());
         await CreateInstanceAsync("stage1", "plugin:com.test.stage");
 
         await using var display = await JoinedHubAsync("stage1");
@@ -300,6 +287,28 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
         Assert.DoesNotContain(seenByDisplay, m => m.StartsWith("admins"));
     }
 
+    [Fact]
+    public async Task A_plugin_runs_a_stored_script_with_its_data_and_logs_a_missing_one()
+    {
+        using var created = await Http.PostAsJsonAsync("/api/v1/scripts", new { id = "stage-greeter", name = "Greeter", code = "return 'hello ' .. args.from" });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        await InstallSignedAsync(StagePackage());
+        await CreateInstanceAsync("stage2", "plugin:com.test.stage");
+
+        Assert.True((await Server.CommandAsync("plugin.stage2.reset")).GetProperty("success").GetBoolean());
+
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+        {
+            using var lastRun = await Http.GetAsync("/api/v1/scripts/stage-greeter/last-run");
+            return lastRun.StatusCode == HttpStatusCode.OK
+                   && (await lastRun.Content.ReadFromJsonAsync<JsonElement>()) is var run
+                   && run.GetProperty("value").GetString() == "hello stage" && run.GetProperty("source").GetString() == "plugin";
+        }));
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            (await Http.GetStringAsync("/api/v1/plugins/instances/stage2/logs")).Contains("Script 'stage-missing' not found")));
+        await Http.DeleteAsync("/api/v1/scripts/stage-greeter");
+    }
+
     private static bool Has(List<string> seen, string item)
     {
         lock (seen) return seen.Contains(item);
@@ -307,6 +316,30 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
 
     private static byte[] CounterPackage() => PluginTestPackages.Zip(
         PluginWorkspaceTemplates.GetFiles(PluginWorkspaceTemplates.Interactive, CounterId, "Counter"));
+
+    /// <summary>An interactive whose client events broadcast to admins and to all, and whose reset runs scripts.</summary>
+    private static byte[] StagePackage()
+    {
+        var files = PluginWorkspaceTemplates.GetFiles(PluginWorkspaceTemplates.Interactive, "com.test.stage", "Stage").ToDictionary();
+        files["main.lua"] = """
+            local M = {}
+            function M.init(cfg) end
+            function M.connect() end
+            function M.client_event(role, event, payload, client)
+              interactive.broadcast("admins", { from = role, event = event }, "admin")
+              interactive.broadcast("everyone", { n = #interactive.clients() })
+            end
+            function M.action(id, args)
+              if id == "reset" then
+                plugin.run_script("stage-greeter", { from = "stage" })
+                plugin.run_script("stage-missing")
+              end
+              return #interactive.clients()
+            end
+            return M
+            """;
+        return PluginTestPackages.Zip(files);
+    }
 
     private static byte[] Sign(byte[] package, string privatePem)
     {

@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using TelreLia.Tests.Start;
+using static System.Net.HttpStatusCode;
 
 namespace TelreLia.Tests.Program;
 
@@ -19,19 +20,19 @@ public sealed class ProgramStateTests
         await using var server = await TestServer.StartAsync();
         var http = server.Http;
         using (var admin = await http.PostAsJsonAsync("/api/v1/auth/users", new { username = "Stage-Manager", password = "s3cret", role = "super-admin" }))
-            Assert.Equal(HttpStatusCode.OK, admin.StatusCode);
+            Assert.Equal(OK, admin.StatusCode);
         using (var put = await http.PutAsJsonAsync("/api/v1/settings", new { apiRequireAuth = true }))
-            Assert.Equal(HttpStatusCode.OK, put.StatusCode);
+            Assert.Equal(OK, put.StatusCode);
 
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/v1/commands")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/v1/health")).StatusCode);
+        Assert.Equal(Unauthorized, await Code(http, "/api/v1/commands"));
+        Assert.Equal(OK, await Code(http, "/api/v1/health"));
         using (var wrong = await http.PostAsJsonAsync("/api/v1/auth/login", new { username = "stage-manager", password = "nope" }))
-            Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+            Assert.Equal(Unauthorized, wrong.StatusCode);
 
         var token = await LoginAsync(http, "stage-manager", "s3cret");
         var me = await SendAsync<JsonElement>(http, HttpMethod.Get, "/api/v1/auth/me", token);
         Assert.Equal(("Stage-Manager", "super-admin"), (me.GetProperty("username").GetString(), me.GetProperty("role").GetString()));
-        Assert.Equal(HttpStatusCode.OK, (await SendAsync(http, HttpMethod.Get, "/api/v1/commands", token)).StatusCode);
+        Assert.Equal(OK, await Code(http, "/api/v1/commands", token));
 
         await using (var anonymousHub = new HubConnectionBuilder().WithUrl($"{server.BaseUrl}/hubs/show").Build())
             await Assert.ThrowsAsync<HttpRequestException>(() => anonymousHub.StartAsync());
@@ -47,13 +48,13 @@ public sealed class ProgramStateTests
         {
             var crewId = (await crew.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
             var crewToken = await LoginAsync(http, "crew", "pw");
-            Assert.Equal(HttpStatusCode.OK, (await SendAsync(http, HttpMethod.Get, "/api/v1/commands", crewToken)).StatusCode);
-            Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(http, HttpMethod.Delete, $"/api/v1/auth/users/{crewId}", token)).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/commands", crewToken)).StatusCode);
+            Assert.Equal(OK, await Code(http, "/api/v1/commands", crewToken));
+            Assert.Equal(NoContent, await Code(http, $"/api/v1/auth/users/{crewId}", token, HttpMethod.Delete));
+            Assert.Equal(Unauthorized, await Code(http, "/api/v1/commands", crewToken));
         }
 
-        Assert.Equal(HttpStatusCode.OK, (await SendAsync(http, HttpMethod.Post, "/api/v1/auth/logout", token)).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/commands", token)).StatusCode);
+        Assert.Equal(OK, await Code(http, "/api/v1/auth/logout", token, HttpMethod.Post));
+        Assert.Equal(Unauthorized, await Code(http, "/api/v1/commands", token));
     }
 
     [Fact]
@@ -63,35 +64,36 @@ public sealed class ProgramStateTests
         var http = server.Http;
         (await http.PostAsJsonAsync("/api/v1/auth/users", new { username = "op", password = "pw" })).EnsureSuccessStatusCode();
         using (var taken = await http.PostAsJsonAsync("/api/v1/auth/users", new { username = "OP", password = "x" }))
-            Assert.Equal(HttpStatusCode.BadRequest, taken.StatusCode);
+            Assert.Equal(BadRequest, taken.StatusCode);
         using (var unknown = await http.PutAsJsonAsync("/api/v1/auth/users/no-such-user", new { role = "viewer" }))
-            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+            Assert.Equal(NotFound, unknown.StatusCode);
 
         var token = await LoginAsync(http, "op", "pw");
         var me = await SendAsync<JsonElement>(http, HttpMethod.Get, "/api/v1/auth/me", token);
         Assert.Equal("operator", me.GetProperty("role").GetString());
         foreach (var path in new[] { "/api/v1/auth/users", "/api/v1/settings", "/api/v1/shows" })
-            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(http, HttpMethod.Get, path, token)).StatusCode);
+            Assert.Equal(Forbidden, await Code(http, path, token));
 
-        (await http.PutAsJsonAsync("/api/v1/mobile/settings", new { requireAuth = true, mdnsEnabled = false })).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/v1/mobile/settings")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/v1/commands")).StatusCode);
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync("/console/page")).StatusCode);
+        await PutAsync(http, "/api/v1/mobile/settings", new { requireAuth = true, mdnsEnabled = false });
+        Assert.Equal(Unauthorized, await Code(http, "/api/v1/mobile/settings"));
+        Assert.Equal(OK, await Code(http, "/api/v1/commands"));
+        Assert.Equal(ServiceUnavailable, await Code(http, "/console/page"));
 
-        (await http.PutAsJsonAsync("/api/v1/settings", new { webConsoleRequireAuth = true })).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/console/page")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/api/v1/commands")).StatusCode);
-        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await SendAsync(http, HttpMethod.Get, "/console/page", token)).StatusCode);
+        await PutAsync(http, "/api/v1/settings", new { webConsoleRequireAuth = true });
+        Assert.Equal(Unauthorized, await Code(http, "/console/page"));
+        Assert.Equal(OK, await Code(http, "/api/v1/commands"));
+        Assert.Equal(ServiceUnavailable, await Code(http, "/console/page", token));
     }
 
     [Fact]
     public async Task Settings_mobile_settings_and_an_https_binding_from_a_pem_pair_survive_a_restart()
     {
         await using var server = await TestServer.StartAsync();
+        var http = server.Http;
         var thumbprint = WritePemPair(Path.Combine(server.DataDir, "tls"));
         var httpsPort = TestServer.FreeTcpPort();
 
-        var put = await (await server.Http.PutAsJsonAsync("/api/v1/settings", new
+        var put = await (await http.PutAsJsonAsync("/api/v1/settings", new
         {
             webConsoleTitle = "Main stage",
             httpsEnabled = true,
@@ -100,17 +102,17 @@ public sealed class ProgramStateTests
             httpsCertKeyPath = "tls/key.pem",
         })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(JsonValueKind.Null, put.GetProperty("httpsError").ValueKind);
-        (await server.Http.PutAsJsonAsync("/api/v1/mobile/settings", new { mdnsEnabled = false, deckRenderIntervalMs = 400 })).EnsureSuccessStatusCode();
+        await PutAsync(http, "/api/v1/mobile/settings", new { mdnsEnabled = false, deckRenderIntervalMs = 400 });
         Assert.True(await TestServer.WaitUntilAsync(() => AnswersAsync(httpsPort, thumbprint)), "HTTPS health did not answer");
 
         await server.RestartAsync();
 
-        var settings = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings");
+        var settings = await http.GetFromJsonAsync<JsonElement>("/api/v1/settings");
         Assert.Equal(("Main stage", true), (settings.GetProperty("webConsoleTitle").GetString(), settings.GetProperty("httpsEnabled").GetBoolean()));
-        var mobile = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/mobile/settings");
+        var mobile = await http.GetFromJsonAsync<JsonElement>("/api/v1/mobile/settings");
         Assert.Equal((400, false), (mobile.GetProperty("deckRenderIntervalMs").GetInt32(), mobile.GetProperty("mdnsEnabled").GetBoolean()));
         Assert.True(await TestServer.WaitUntilAsync(() => AnswersAsync(httpsPort, thumbprint)), "HTTPS health did not answer after the restart");
-        var status = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings/https");
+        var status = await http.GetFromJsonAsync<JsonElement>("/api/v1/settings/https");
         Assert.Equal((true, httpsPort), (status.GetProperty("active").GetBoolean(), status.GetProperty("port").GetInt32()));
     }
 
@@ -118,15 +120,16 @@ public sealed class ProgramStateTests
     public async Task A_bad_certificate_is_reported_and_removes_the_listener_and_a_pfx_binds_with_its_password()
     {
         await using var server = await TestServer.StartAsync();
+        var http = server.Http;
         var dir = Path.Combine(server.DataDir, "tls");
         var thumbprint = WritePemPair(dir);
         File.WriteAllText(Path.Combine(dir, "garbage.pem"), "-----BEGIN CERTIFICATE-----\nnot a certificate\n-----END CERTIFICATE-----\n");
         using (var pem = X509Certificate2.CreateFromPemFile(Path.Combine(dir, "cert.pem"), Path.Combine(dir, "key.pem")))
             File.WriteAllBytes(Path.Combine(dir, "cert.pfx"), pem.Export(X509ContentType.Pfx, "pfx-pw"));
         var port = TestServer.FreeTcpPort();
-        async Task<string?> PutAsync(bool enabled, string cert, string key, string password = "")
+        async Task<string?> ApplyAsync(bool enabled, string cert, string key, string password = "")
         {
-            using var put = await server.Http.PutAsJsonAsync("/api/v1/settings", new
+            using var put = await http.PutAsJsonAsync("/api/v1/settings", new
             {
                 httpsEnabled = enabled, httpsPort = port, httpsCertPath = cert, httpsCertKeyPath = key, httpsCertPassword = password,
             });
@@ -136,17 +139,17 @@ public sealed class ProgramStateTests
         foreach (var (cert, key, password) in new[]
                  { ("tls/missing.pem", "tls/key.pem", ""), ("tls/garbage.pem", "tls/key.pem", ""), ("tls/cert.pem", "", ""), ("tls/cert.pfx", "", "wrong") })
         {
-            Assert.Null(await PutAsync(true, "tls/cert.pem", "tls/key.pem"));
+            Assert.Null(await ApplyAsync(true, "tls/cert.pem", "tls/key.pem"));
             Assert.True(await TestServer.WaitUntilAsync(() => AnswersAsync(port, thumbprint)), "the good pair did not bind");
-            Assert.False(string.IsNullOrEmpty(await PutAsync(true, cert, key, password)), cert + " gave no httpsError");
-            var status = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings/https");
+            Assert.False(string.IsNullOrEmpty(await ApplyAsync(true, cert, key, password)), cert + " gave no httpsError");
+            var status = await http.GetFromJsonAsync<JsonElement>("/api/v1/settings/https");
             Assert.False(status.GetProperty("active").GetBoolean());
             Assert.True(await TestServer.WaitUntilAsync(async () => !await AnswersAsync(port, thumbprint)), cert + " left the listener");
         }
 
-        Assert.Null(await PutAsync(true, "tls/cert.pfx", "", "pfx-pw"));
+        Assert.Null(await ApplyAsync(true, "tls/cert.pfx", "", "pfx-pw"));
         Assert.True(await TestServer.WaitUntilAsync(() => AnswersAsync(port, thumbprint)), "the PFX did not bind");
-        Assert.Null(await PutAsync(false, "tls/cert.pfx", "", "pfx-pw"));
+        Assert.Null(await ApplyAsync(false, "tls/cert.pfx", "", "pfx-pw"));
         Assert.True(await TestServer.WaitUntilAsync(async () => !await AnswersAsync(port, thumbprint)), "HTTPS off left the listener");
     }
 
@@ -155,51 +158,53 @@ public sealed class ProgramStateTests
     {
         await using var server = await TestServer.StartAsync(
             prepare: dir => File.Delete(Path.Combine(dir, "shows", "shows.json")));
+        var http = server.Http;
         var manifestPath = Path.Combine(server.DataDir, "shows", "shows.json");
         Assert.True(File.Exists(manifestPath));
-        var shows = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/shows");
+        var shows = await http.GetFromJsonAsync<JsonElement>("/api/v1/shows");
         Assert.Equal("default", shows.GetProperty("activeShowId").GetString());
-        (await server.Http.PutAsJsonAsync("/api/v1/settings", new { webConsoleTitle = "Exported show" })).EnsureSuccessStatusCode();
+        await PutAsync(http, "/api/v1/settings", new { webConsoleTitle = "Exported show" });
 
-        using var export = await server.Http.GetAsync("/api/v1/shows/default/package");
+        using var export = await http.GetAsync("/api/v1/shows/default/package");
         Assert.Equal("application/zip", export.Content.Headers.ContentType?.MediaType);
         var zip = await export.Content.ReadAsByteArrayAsync();
-        using var import = await server.Http.PostAsync("/api/v1/shows/package?name=Tour%20copy", new ByteArrayContent(zip));
+        using var import = await http.PostAsync("/api/v1/shows/package?name=Tour%20copy", new ByteArrayContent(zip));
         var entry = await import.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("Tour copy", entry.GetProperty("name").GetString());
         var copyId = entry.GetProperty("id").GetString()!;
 
-        shows = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/shows");
+        shows = await http.GetFromJsonAsync<JsonElement>("/api/v1/shows");
         Assert.Equal(2, shows.GetProperty("shows").GetArrayLength());
         Assert.Equal("default", shows.GetProperty("activeShowId").GetString());
-        (await server.Http.PutAsJsonAsync("/api/v1/settings", new { webConsoleTitle = "Changed after export" })).EnsureSuccessStatusCode();
-        (await server.Http.PutAsJsonAsync("/api/v1/shows/active", new { id = copyId })).EnsureSuccessStatusCode();
+        await PutAsync(http, "/api/v1/settings", new { webConsoleTitle = "Changed after export" });
+        await PutAsync(http, "/api/v1/shows/active", new { id = copyId });
 
         await server.RestartAsync();
 
-        var settings = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/settings");
+        var settings = await http.GetFromJsonAsync<JsonElement>("/api/v1/settings");
         Assert.Equal("Exported show", settings.GetProperty("webConsoleTitle").GetString());
-        Assert.Equal(copyId, (await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/shows")).GetProperty("activeShowId").GetString());
+        Assert.Equal(copyId, (await http.GetFromJsonAsync<JsonElement>("/api/v1/shows")).GetProperty("activeShowId").GetString());
     }
 
     [Fact]
     public async Task Show_routes_answer_404_for_an_unknown_show_and_400_for_a_package_that_is_no_zip_or_escapes_its_folder()
     {
         await using var server = await TestServer.StartAsync();
-        Assert.Equal(HttpStatusCode.NotFound, (await server.Http.GetAsync("/api/v1/shows/nope/package")).StatusCode);
-        using (var active = await server.Http.PutAsJsonAsync("/api/v1/shows/active", new { id = "nope" }))
-            Assert.Equal(HttpStatusCode.NotFound, active.StatusCode);
-        using (var import = await server.Http.PostAsync("/api/v1/shows/package", new StringContent("not a zip")))
-            Assert.Equal(HttpStatusCode.BadRequest, import.StatusCode);
+        var http = server.Http;
+        Assert.Equal(NotFound, await Code(http, "/api/v1/shows/nope/package"));
+        using (var active = await http.PutAsJsonAsync("/api/v1/shows/active", new { id = "nope" }))
+            Assert.Equal(NotFound, active.StatusCode);
+        using (var import = await http.PostAsync("/api/v1/shows/package", new StringContent("not a zip")))
+            Assert.Equal(BadRequest, import.StatusCode);
         var escaping = new MemoryStream();
         using (var zip = new ZipArchive(escaping, ZipArchiveMode.Create, leaveOpen: true))
         using (var writer = new StreamWriter(zip.CreateEntry("../escaped.txt").Open()))
             writer.Write("outside");
-        using (var import = await server.Http.PostAsync("/api/v1/shows/package", new ByteArrayContent(escaping.ToArray())))
-            Assert.Equal(HttpStatusCode.BadRequest, import.StatusCode);
+        using (var import = await http.PostAsync("/api/v1/shows/package", new ByteArrayContent(escaping.ToArray())))
+            Assert.Equal(BadRequest, import.StatusCode);
         Assert.False(File.Exists(Path.Combine(server.DataDir, "shows", "escaped.txt")));
 
-        var shows = await server.Http.GetFromJsonAsync<JsonElement>("/api/v1/shows");
+        var shows = await http.GetFromJsonAsync<JsonElement>("/api/v1/shows");
         Assert.Equal(1, shows.GetProperty("shows").GetArrayLength());
         Assert.Single(Directory.GetDirectories(Path.Combine(server.DataDir, "shows")));
     }
@@ -211,11 +216,23 @@ public sealed class ProgramStateTests
         return (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
     }
 
-    private static async Task<HttpResponseMessage> SendAsync(HttpClient http, HttpMethod method, string path, string token,
+    private static async Task PutAsync(HttpClient http, string path, object body)
+    {
+        using var response = await http.PutAsJsonAsync(path, body);
+        response.EnsureSuccessStatusCode();
+    }
+
+    private static async Task<HttpStatusCode> Code(HttpClient http, string path, string? token = null, HttpMethod? method = null)
+    {
+        using var response = await SendAsync(http, method ?? HttpMethod.Get, path, token);
+        return response.StatusCode;
+    }
+
+    private static async Task<HttpResponseMessage> SendAsync(HttpClient http, HttpMethod method, string path, string? token,
         HttpContent? content = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = content };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return await http.SendAsync(request);
     }
 
@@ -241,10 +258,7 @@ public sealed class ProgramStateTests
         return cert.Thumbprint;
     }
 
-    /// <summary>
-    /// Whether the HTTPS port answers health with the certificate of <paramref name="thumbprint"/>
-    /// (a new connection each time).
-    /// </summary>
+    /// <summary>Whether the HTTPS port answers health with the certificate of <paramref name="thumbprint"/> (a new connection each time).</summary>
     private static async Task<bool> AnswersAsync(int port, string thumbprint)
     {
         using var https = new HttpClient(new HttpClientHandler
@@ -254,13 +268,9 @@ public sealed class ProgramStateTests
         try
         {
             using var health = await https.GetAsync($"https://127.0.0.1:{port}/api/v1/health");
-            return health.StatusCode == HttpStatusCode.OK;
+            return health.StatusCode == OK;
         }
-        catch (HttpRequestException)
-        {
-            return false;
-        }
-        catch (TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return false;
         }

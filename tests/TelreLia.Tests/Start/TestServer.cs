@@ -134,17 +134,33 @@ public sealed class TestServer : IAsyncDisposable
         await new MobileSettingsService(mobile).SaveAsync(new MobileSettings { MdnsEnabled = false });
     }
 
-    public static int FreeTcpPort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    // The programs' ports come from below the kernel's ephemeral range (32768 and up), so a port
+    // picked here is not handed out again to a test that asks the kernel for any free port.
+    private static int _nextPort = 20000 + Random.Shared.Next(0, 8000);
 
-    public static int FreeUdpPort()
+    public static int FreeTcpPort() => NextFreePort(port =>
     {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+        var listener = new TcpListener(IPAddress.Any, port);
+        listener.Start();
+        listener.Stop();
+    });
+
+    public static int FreeUdpPort() => NextFreePort(port => new UdpClient(new IPEndPoint(IPAddress.Loopback, port)).Dispose());
+
+    private static int NextFreePort(Action<int> probe)
+    {
+        while (true)
+        {
+            var port = Interlocked.Increment(ref _nextPort);
+            try
+            {
+                probe(port);
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 }
 

@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Haukcode.StreamDeck;
 using Haukcode.StreamDeck.Models;
+using Microsoft.AspNetCore.SignalR.Client;
 using SixLabors.ImageSharp.PixelFormats;
+using TelreLia.Core.Timecode;
 using TelreLia.Tests.Start;
 
 namespace TelreLia.Tests.Surfaces;
@@ -65,7 +68,7 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
         deck.PressKey(1);
         deck.ReleaseKey(1);
         Assert.True(await TestServer.WaitUntilAsync(async () =>
-            (await Http.GetFromJsonAsync<JsonElement>($"/api/v1/timecode/slots/{slotId}")).GetProperty("state").ToString() is "Playing" or "1"),
+            (await Http.GetFromJsonAsync<JsonElement>($"/api/v1/timecode/slots/{slotId}")).GetProperty("state").GetInt32() == (int)SlotState.Playing),
             "slot playing");
         await Http.PostAsync($"/api/v1/timecode/slots/{slotId}/stop", null);
     }
@@ -79,6 +82,7 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
             ["pinLockEnabled"] = "true", ["pinCode"] = Pin, ["lockTimeoutMinutes"] = "10",
         });
         using var _ = deck;
+        await using var hub = await HubAsync("surfaceLockChanged");
         var stored = await Http.GetFromJsonAsync<JsonElement>($"/api/v1/endpoints/{surfaceId}");
         var props = stored.GetProperty("properties");
         Assert.False(props.TryGetProperty("pinCode", out var __));
@@ -89,12 +93,15 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
         deck.PressKey(0);
         deck.ReleaseKey(0);
         TypePin(deck, "1357");
-        await Task.Delay(300);
+        await Task.Delay(300); // nothing to wait on: a refused entry and an ignored key change no state
+
         Assert.Equal(0, await ChannelAsync(8, 1));
         Assert.True(await SurfaceLockedAsync(surfaceId));
 
         TypePin(deck, Pin);
         Assert.True(await TestServer.WaitUntilAsync(async () => !await SurfaceLockedAsync(surfaceId)), "PIN unlocked");
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(hub.Seen("surfaceLockChanged", surfaceId)
+            .Select(d => d.GetProperty("locked").GetBoolean()).SequenceEqual([true, false]))), "hub saw lock then unlock");
         await PressWhenDrawnAsync(deck, 0);
         Assert.True(await TestServer.WaitUntilAsync(async () => await ChannelAsync(8, 1) == 99), "key acts after unlock");
     }
@@ -109,10 +116,13 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
         }));
         var frameId = frame.GetProperty("id").GetString()!;
         var deckId = await CreateDeckAsync("Desk 4", Page("Main", Key(0, 0, "Frame", "#27303d", Drill("switchable-frames", frameId))));
-        var (deck, _) = await PlugSurfaceAsync(deckId);
-        using var __ = deck;
+        var (deck, surfaceId) = await PlugSurfaceAsync(deckId);
+        using var _ = deck;
         await PressWhenDrawnAsync(deck, 0);
-        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(deck.GetKeyImage(2) is not null && !Green(deck.GetKeyImage(2)))));
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            (await Http.GetFromJsonAsync<JsonElement>($"/api/v1/decks/{deckId}/surfaces/{surfaceId}/view")).GetProperty("title").GetString() == "Stage"),
+            "surface shows the frame's page");
+        Assert.False(Green(deck.GetKeyImage(2)));
 
         // The command is registered for the frame once the store reports it.
         Assert.True(await TestServer.WaitUntilAsync(async () =>
@@ -133,7 +143,7 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
     [Fact]
     public async Task A_provider_page_that_overflows_the_grid_pages_on_to_next_and_back_returns()
     {
-        var sources = Enumerable.Range(1, 31).Select(i => new { id = $"s{i}", name = $"S{i}" }).ToArray();
+        var sources = Enumerable.Range(1, 32).Select(i => new { id = $"s{i}", name = $"S{i}" }).ToArray();
         var frameId = (await ReadAsync(await Http.PostAsJsonAsync("/api/v1/switchable-frames", new { name = "Wall", sources })))
             .GetProperty("id").GetString()!;
         var deckId = await CreateDeckAsync("Desk 6", Page("Main", Key(0, 0, "Wall", "#27303d", Drill("switchable-frames", frameId))));
@@ -152,8 +162,11 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
         Assert.Equal(("S1", "S29", "Next >"), (LabelAt(first, 0, 1), LabelAt(first, 3, 7), LabelAt(first, 0, 7)));
         var second = await Press(0, 7);
         Assert.Equal($"{frameId}/2", second.GetProperty("ref").GetProperty("pluginPageId").GetString());
-        Assert.Equal(("S30", "S31", "< Prev"), (LabelAt(second, 0, 1), LabelAt(second, 0, 2), LabelAt(second, 0, 6)));
+        Assert.Equal(("S30", "S32", "< Prev"), (LabelAt(second, 0, 1), LabelAt(second, 0, 3), LabelAt(second, 0, 6)));
+        await using var hub = await HubAsync("deckSurfaceViewChanged");
         await Press(0, 2);
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(hub.Seen("deckSurfaceViewChanged", deckId)
+            .Any(d => d.GetProperty("surfaceId").GetString() == "web-6"))), "the surface viewing the frame's page 2 is told to redraw");
         Assert.Equal("s31", (await Http.GetFromJsonAsync<JsonElement>($"/api/v1/switchable-frames/{frameId}")).GetProperty("activeSourceId").GetString());
         Assert.Equal(frameId, (await Press(0, 0)).GetProperty("ref").GetProperty("pluginPageId").GetString());
     }
@@ -280,6 +293,26 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
     }
 
     // ---- helpers ----
+
+    /// <summary>A /hubs/show client recording the pushes of the given types.</summary>
+    private async Task<HubEvents> HubAsync(params string[] types)
+    {
+        var connection = new HubConnectionBuilder().WithUrl(Server.BaseUrl + "/hubs/show").Build();
+        var events = new HubEvents(connection);
+        foreach (var type in types)
+            connection.On<string, JsonElement>(type, (id, data) => events.Log.Enqueue((type, id, data)));
+        await connection.StartAsync();
+        return events;
+    }
+
+    private sealed record HubEvents(HubConnection Connection) : IAsyncDisposable
+    {
+        public ConcurrentQueue<(string Type, string Id, JsonElement Data)> Log { get; } = new();
+
+        public IEnumerable<JsonElement> Seen(string type, string id) => Log.Where(e => e.Type == type && e.Id == id).Select(e => e.Data);
+
+        public ValueTask DisposeAsync() => Connection.DisposeAsync();
+    }
 
     private static object DmxSet(int universe, int channel, int value) =>
         new { kind = "command", commandId = "dmx.set", args = new { universe, channel, value } };

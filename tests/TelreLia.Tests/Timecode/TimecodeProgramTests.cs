@@ -158,13 +158,19 @@ public sealed class TimecodeLtcProgramTests
         await server.Http.PostAsJsonAsync($"/api/v1/timecode/slots/{slot}/goto", new { tc = "09:20:30:00" });
         await server.Http.PostAsJsonAsync($"/api/v1/timecode/slots/{muted}/goto", new { tc = "05:00:00:00" });
         await server.Http.PostAsync($"/api/v1/timecode/slots/{muted}/start", null);
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            (await TimecodeProgramTests.GetSlotAsync(server, muted)).GetProperty("currentTimecode").GetProperty("frames").GetInt32() >= 12));
+        // A third slot takes its input from the LTC input and follows what it reads.
+        var follower = await TimecodeProgramTests.CreateSlotAsync(server, "From LTC", new { name = "From LTC", inputEndpointId = input });
         await server.Http.PostAsync($"/api/v1/timecode/slots/{slot}/start", null);
 
         Assert.True(await TestServer.WaitUntilAsync(() =>
         {
             lock (heard) return Task.FromResult(heard.Count(tc => tc.Hours == 10 && tc.Minutes == 20) >= 5);
         }, 15));
-        lock (heard) Assert.DoesNotContain(heard, tc => tc.Hours == 5);
+        lock (heard) Assert.DoesNotContain(heard, tc => tc.Hours is 5 or 6);
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            (await TimecodeProgramTests.GetSlotAsync(server, follower)).GetProperty("currentTimecode").GetProperty("hours").GetInt32() == 10));
     }
 
     private static Task<string> BoundSlotAsync(TestServer server, string name, string output, bool enabled)
