@@ -27,7 +27,8 @@ public static class ClusterEndpoints
         admin.MapGet("", (IClusterService cluster) => Results.Ok(Status(cluster)));
 
         admin.MapPost("/invites", async (ClusterInviteRequest? body, IClusterService cluster, CancellationToken ct) =>
-            Results.Ok(await cluster.CreateInviteAsync(body?.ExpiresIn, body?.Note, ct)));
+            Results.Ok(await cluster.CreateInviteAsync(body?.ExpiresIn, body?.Note, ct)))
+            .Accepts<ClusterInviteRequest>(true, "application/json", SfxEndpoints.AnyContentType);
 
         admin.MapGet("/invites", async (IClusterService cluster, CancellationToken ct) =>
             Results.Ok(await cluster.ListInvitesAsync(ct)));

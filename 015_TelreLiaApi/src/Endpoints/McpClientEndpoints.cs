@@ -29,6 +29,6 @@ public static class McpClientEndpoints
             if (client.Tools.All(t => t.Name != name)) return Results.NotFound();
             var result = await client.CallToolAsync(name, arguments?.ToJsonString() ?? "{}", ct);
             return Results.Ok(new { isError = result.IsError, text = result.Text });
-        });
+        }).Accepts<JsonObject>(true, "application/json", SfxEndpoints.AnyContentType);
     }
 }

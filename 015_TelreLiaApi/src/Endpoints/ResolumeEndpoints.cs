@@ -66,7 +66,8 @@ public static class ResolumeEndpoints
             Send(registry, endpointId, endpoint => endpoint.ClearClipAsync(layer, clip, ct)));
 
         resolume.MapPost("/clips/{layer:int}/{clip:int}/connect", (string endpointId, int layer, int clip, ConnectRequest? body, IEndpointRegistry registry, CancellationToken ct) =>
-            Send(registry, endpointId, endpoint => endpoint.ConnectClipAsync(layer, clip, body?.Connect ?? true, ct)));
+            Send(registry, endpointId, endpoint => endpoint.ConnectClipAsync(layer, clip, body?.Connect ?? true, ct)))
+            .Accepts<ConnectRequest>(true, "application/json", SfxEndpoints.AnyContentType);
 
         resolume.MapPost("/columns/{column:int}/trigger", (string endpointId, int column, IEndpointRegistry registry, CancellationToken ct) =>
             Send(registry, endpointId, endpoint => endpoint.TriggerColumnAsync(column, ct)));

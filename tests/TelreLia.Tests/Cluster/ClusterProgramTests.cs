@@ -200,7 +200,7 @@ public sealed class ClusterProgramTests
 
     private static async Task<string> InviteTokenAsync(TestServer leader)
     {
-        using var response = await leader.Http.PostAsJsonAsync("/api/v1/cluster/invites", new { });
+        using var response = await leader.Http.PostAsync("/api/v1/cluster/invites", null);
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString()!;
     }
 
