@@ -358,8 +358,8 @@ public sealed partial class ShowServer : IAsyncDisposable
             sp.GetRequiredService<ILogger<IntercomService>>(),
             sp.GetRequiredService<IEndpointRegistry>(),
             sp.GetRequiredService<IEndpointConfigStore>(),
-            () => sp.GetService<IEndpointLifecycleService>(),
-            () => sp.GetService<IClusterService>(),
+            sp.GetRequiredService<Func<IEndpointLifecycleService?>>(),
+            sp.GetRequiredService<Func<IClusterService?>>(),
             sidecarLease: sp.GetRequiredService<WebRtcSidecarLease>()));
         builder.Services.AddSingleton<Func<IEndpointLifecycleService?>>(sp => () => sp.GetService<IEndpointLifecycleService>());
         builder.Services.AddSingleton<Func<IClusterService?>>(sp => () => sp.GetService<IClusterService>());
