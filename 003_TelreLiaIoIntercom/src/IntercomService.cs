@@ -857,7 +857,7 @@ public class IntercomService
         var manager = activeRtc?.Manager ?? _liveKit;
         return new
         {
-            enabled = true,
+            enabled = IsEnabled,
             status = manager.Status.ToString(),
             message = manager.StatusMessage,
             pid = manager.ProcessId,

@@ -287,6 +287,9 @@ public sealed class CloudTunnelClient : BackgroundService, ICloudReconnectable
     }
 
     /// <summary>Sends the proxied request to LoopbackBaseUrl + path and returns the response whole.</summary>
+    private static readonly HashSet<string> HopByHopHeaders =
+        new(["Transfer-Encoding", "Connection", "Keep-Alive"], StringComparer.OrdinalIgnoreCase);
+
     private async Task<HttpProxyResponse> RelayHttpAsync(OnPremCloudOptions options, HttpProxyRequest request, CancellationToken ct)
     {
         var uri = new Uri(options.LoopbackBaseUrl.TrimEnd('/') + "/" + request.Path.TrimStart('/'));
@@ -309,6 +312,8 @@ public sealed class CloudTunnelClient : BackgroundService, ICloudReconnectable
         var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var header in response.Headers.Concat(response.Content.Headers))
         {
+            // The body goes back whole, so the loopback connection's own framing headers don't apply to it.
+            if (HopByHopHeaders.Contains(header.Key)) continue;
             headers[header.Key] = string.Join(", ", header.Value);
         }
 

@@ -62,6 +62,7 @@ public sealed class CloudTunnelProgramTests(CloudTunnelProgramFixture fixture) :
 
         Assert.Equal(200, response.StatusCode);
         Assert.StartsWith("application/json", response.Headers!["Content-Type"]);
+        Assert.False(response.Headers.ContainsKey("Transfer-Encoding"));
         var probe = Assert.Single(Body(response).EnumerateArray(), e => e.GetProperty("id").GetString() == "tunnel-probe");
         Assert.Equal("Tunnel probe", probe.GetProperty("name").GetString());
     }
