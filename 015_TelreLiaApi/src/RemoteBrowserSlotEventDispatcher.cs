@@ -122,7 +122,8 @@ public sealed class RemoteBrowserSlotEventDispatcher : BackgroundService
         var script = await _scripts.GetAsync(binding.TargetId) ?? await _scripts.GetBySlugAsync(binding.TargetId);
         if (script is null) return $"Script '{binding.TargetId}' not found";
         var result = await _scriptTriggers.RunStoredAsync(script, "remote-browser-slot",
-            new { slotId = slot.Id, slotName = slot.Name, @event = eventName }, ShowContext.System, _stopping);
+            new Dictionary<string, object?> { ["slotId"] = slot.Id, ["slotName"] = slot.Name, ["event"] = eventName },
+            ShowContext.System, _stopping);
         return result.Success ? null : result.Error ?? "Script failed";
     }
 }

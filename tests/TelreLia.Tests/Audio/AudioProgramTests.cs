@@ -1,7 +1,9 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using TelreLia.Tests.Ai;
 using TelreLia.Tests.AudioNetwork;
 using TelreLia.Tests.Start;
@@ -112,6 +114,50 @@ public sealed class AudioProgramTests(AudioServerFixture fixture) : IClassFixtur
         Assert.Equal(0.9, (await moved.Content.ReadFromJsonAsync<JsonElement>()).Num("x"));
         Assert.True(before[left.ToString()] > 5 * before[right.ToString()]);
         Assert.True(after[right.ToString()] > 5 * after[left.ToString()]);
+    }
+
+    [Fact]
+    public async Task A_spatial_players_levels_follow_an_output_that_dmx_moves()
+    {
+        var ep = await EndpointAsync("local-audio", new { });
+        var desk = await EndpointAsync("virtual-dmx", new { });
+        Guid layout = Guid.NewGuid(), left = Guid.NewGuid(), right = Guid.NewGuid(), output = Guid.NewGuid();
+        using var saved = await Http.PutAsJsonAsync($"{Api}/spatial/layouts/{layout}", new
+        {
+            name = "Desk",
+            speakers = new[] { new { id = left, name = "L", deviceId = ep, x = -1.0, y = -1.0, channels = new[] { 0 } }, new { id = right, name = "R", deviceId = ep, x = 1.0, y = -1.0, channels = new[] { 1 } } },
+            outputs = new[] { new { id = output, name = "Voice", x = -0.8, y = -1.0, dmxControlEnabled = true, dmxSourceEndpointId = desk, dmxChannelX = 1, dmxChannelY = 2 } },
+        });
+        saved.EnsureSuccessStatusCode();
+        var file = await UploadAsync(Wav("dmx-voice.wav", 1));
+        var player = (await PostAsync($"{Api}/players", new { audioFileId = file.Str("id"), loop = true, outputSinkId = $"spatial:{output}" })).Str("id")!;
+        var before = await LevelsAsync(player);
+
+        // Channel 1 at 250 puts the output at x = 0.96; channel 2 at 0 keeps it on the speakers' row.
+        var set = await Server.CommandAsync("dmx.virtual.set", new { endpointId = desk, channel = 1, value = 250 });
+        var followed = await TestServer.WaitUntilAsync(async () => await LevelsAsync(player) is var l && l[right.ToString()] > 5 * l[left.ToString()]);
+        await Server.CommandAsync("audio.stop_all");
+
+        Assert.True(set.Bool("success"));
+        Assert.True(before[left.ToString()] > 5 * before[right.ToString()]);
+        Assert.True(followed, "the player's levels did not follow the output DMX moved");
+    }
+
+    [Fact]
+    public async Task The_show_hub_sends_audio_meters_with_a_playing_players_levels()
+    {
+        var id = (await UploadAsync(Wav("meter.wav", 1))).Str("id");
+        var meters = new ConcurrentQueue<JsonElement>();
+        await using var hub = new HubConnectionBuilder().WithUrl(Server.BaseUrl + "/hubs/show").Build();
+        hub.On<string, JsonElement>("audioMeters", (_, data) => meters.Enqueue(data));
+        await hub.StartAsync();
+
+        var player = (await PostAsync($"{Api}/players", new { audioFileId = id, loop = true })).Str("id");
+        var heard = await TestServer.WaitUntilAsync(() => Task.FromResult(meters.Any(m =>
+            m.GetProperty("players").EnumerateArray().Any(p => p.Str("id") == player && p.Num("peak") is > 0.3 and < 0.7))));
+        await Server.CommandAsync("audio.stop_all");
+
+        Assert.True(heard, "no audioMeters push carried the player's level");
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TelreLia.Io.Audio.Smpte2110;
 using TelreLia.Tests.Audio;
 using TelreLia.Tests.Start;
 
@@ -27,11 +29,7 @@ public sealed class AudioNetProgramTests
         using var http = new HttpClient(ns.CreateHttpHandler()) { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(30) };
         try
         {
-            Assert.True(await TestServer.WaitUntilAsync(async () =>
-            {
-                try { return (await http.GetAsync("/api/v1/health")).IsSuccessStatusCode; }
-                catch (HttpRequestException) { return false; }
-            }, 90), "the program did not start");
+            await WaitStartedAsync(http);
 
             using var scan = await http.PostAsync("/api/network-speakers/scan", null);
             var found = Assert.Single((await scan.Content.ReadFromJsonAsync<List<JsonElement>>())!);
@@ -57,7 +55,7 @@ public sealed class AudioNetProgramTests
             Assert.Equal("RIFF"u8.ToArray(), speaker.StreamHeader![..4]);
 
             using var sinkOff = await http.DeleteAsync($"/api/network-speakers/{SpeakerId}/sink");
-            Assert.Equal(System.Net.HttpStatusCode.NoContent, sinkOff.StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, sinkOff.StatusCode);
             Assert.Equal("STOPPED", speaker.TransportState);
         }
         finally
@@ -67,6 +65,50 @@ public sealed class AudioNetProgramTests
             Directory.Delete(dir, true);
         }
     }
+
+    [AudioNetnsFact]
+    public async Task An_open_st2110_endpoint_serves_the_sdp_of_each_tx_stream()
+    {
+        using var ns = AudioNetNamespace.Create();
+        var dir = AudioNetSupport.NewTempDir();
+        var (port, grpc, osc) = (ns.FreeTcpPort(), ns.FreeTcpPort(), ns.FreeTcpPort());
+        using var program = ns.Invoke(() => StartProgram(dir, port, grpc, osc));
+        using var http = new HttpClient(ns.CreateHttpHandler()) { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(30) };
+        try
+        {
+            await WaitStartedAsync(http);
+            using var add = await http.PostAsJsonAsync("/api/v1/endpoints", new
+            {
+                id = "desk-tx", providerType = "smpte2110", name = "Desk", autoStart = true,
+                properties = new { channels = "16", rxEnabled = "false", txMulticastBase = "239.30.2.1", port = "5004", sapEnabled = "false" },
+            });
+            Assert.True(add.IsSuccessStatusCode, await add.Content.ReadAsStringAsync());
+
+            using var all = await http.GetAsync("/api/v1/smpte2110/desk-tx/sdp");
+            var second = await http.GetStringAsync("/api/v1/smpte2110/desk-tx/sdp?stream=1");
+            using var beyond = await http.GetAsync("/api/v1/smpte2110/desk-tx/sdp?stream=2");
+            using var unknown = await http.GetAsync("/api/v1/smpte2110/no-such-endpoint/sdp");
+
+            Assert.Equal("application/sdp", all.Content.Headers.ContentType!.MediaType);
+            Assert.Equal(2, (await all.Content.ReadAsStringAsync()).Split("v=0").Length - 1);
+            Assert.True(Smpte2110SdpBuilder.TryParse(second, out var sdp), second);
+            Assert.Equal(("239.30.2.2", 5006, 8), (sdp.MulticastAddress, sdp.Port, sdp.Channels));
+            Assert.Equal((HttpStatusCode.NotFound, HttpStatusCode.NotFound), (beyond.StatusCode, unknown.StatusCode));
+        }
+        finally
+        {
+            program.Kill();
+            await program.WaitForExitAsync();
+            Directory.Delete(dir, true);
+        }
+    }
+
+    private static async Task WaitStartedAsync(HttpClient http) =>
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+        {
+            try { return (await http.GetAsync("/api/v1/health")).IsSuccessStatusCode; }
+            catch (HttpRequestException) { return false; }
+        }, 90), "the program did not start");
 
     /// <summary>Starts the built program (beside the tests) on <paramref name="dir"/> and the given ports.</summary>
     private static Process StartProgram(string dir, int port, int grpc, int osc)

@@ -275,6 +275,123 @@ public sealed class IntercomProgramTests(IntercomServerFixture fixture) : IClass
         await SendAsync(Server, HttpMethod.Delete, $"/api/v1/intercom/channels/{channelId}", null, HttpStatusCode.NoContent);
         await SendAsync(Server, HttpMethod.Get, $"/api/v1/intercom/channels/{channelId}", null, HttpStatusCode.NotFound);
     }
+
+    [Fact]
+    public async Task A_contribute_session_added_as_a_source_member_is_heard_in_the_channel_until_it_is_removed()
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
+        var session = await PostAsync("/api/v1/webrtc/contribute/sessions", new { displayName = "Cam 3", autoNdi = false });
+        var phone = new Room();
+        await phone.ConnectAsync(session.GetProperty("rtcUrl").GetString()!, session.GetProperty("rtcToken").GetString()!);
+        await RoomAudio.PublishToneAsync(phone, "mic", 660, cts.Token);
+        var channelId = await CreateChannelAsync(Server, "Cams");
+        var member = await PostAsync($"/api/v1/intercom/channels/{channelId}/source-members",
+            new { sourceId = session.GetProperty("sessionId").GetString() });
+        var (desk, deskHears, _) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Desk" });
+        var bridge = "bridge-src-" + member.GetProperty("id").GetString();
+
+        Assert.True(await deskHears.HearsAsync(bridge, 660, TimeSpan.FromSeconds(20)));
+        await SendAsync(Server, HttpMethod.Delete, $"/api/v1/intercom/channels/{channelId}/source-members/{member.GetProperty("id").GetString()}",
+            null, HttpStatusCode.NoContent);
+        Assert.True(await TestServer.WaitUntilAsync(async () => !(await ParticipantsAsync(channelId)).Contains(bridge)));
+        Assert.False(await deskHears.HeardDuringAsync(bridge, 660, TimeSpan.FromMilliseconds(500)));
+
+        cts.Cancel();
+        await SendAsync(Server, HttpMethod.Delete, $"/api/v1/webrtc/contribute/sessions/{session.GetProperty("sessionId").GetString()}?now=true",
+            null, HttpStatusCode.NoContent);
+        await phone.DisconnectAsync();
+        await desk.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task A_dtmf_test_source_started_over_http_is_listed_live_and_heard_as_return_audio_until_stopped()
+    {
+        var source = await PostAsync("/api/v1/webrtc/test-sources", new { kind = "audio", name = "5" });
+        var sourceId = source.GetProperty("id").GetString()!;
+        var identity = source.GetProperty("identity").GetString()!;
+        Assert.True(source.GetProperty("live").GetBoolean());
+        Assert.Contains((await Server.Http.GetFromJsonAsync<JsonElement>("/api/v1/webrtc/sources")).EnumerateArray(), s =>
+            s.GetProperty("id").GetString() == sourceId && s.GetProperty("kind").GetString() == "generator"
+            && s.GetProperty("live").GetBoolean());
+        var session = await PostAsync("/api/v1/webrtc/contribute/sessions",
+            new { displayName = "Cam 4", autoNdi = false, returnAudioSourceId = sourceId });
+        var returnAudio = session.GetProperty("returnAudio");
+        Assert.Equal(source.GetProperty("roomName").GetString(), returnAudio.GetProperty("roomName").GetString());
+        var listener = new Room();
+        var hears = new RoomAudio(listener);
+        await listener.ConnectAsync(returnAudio.GetProperty("rtcUrl").GetString()!, returnAudio.GetProperty("rtcToken").GetString()!,
+            new RoomOptions { AutoSubscribe = true });
+
+        // DTMF "5" is 770 Hz with 1336 Hz.
+        Assert.True(await hears.HearsAsync(identity, 770, Within));
+        Assert.True(await hears.HearsAsync(identity, 1336, Within));
+        await SendAsync(Server, HttpMethod.Delete, $"/api/v1/webrtc/test-sources/{sourceId}", null, HttpStatusCode.NoContent);
+        Assert.DoesNotContain((await Server.Http.GetFromJsonAsync<JsonElement>("/api/v1/webrtc/sources")).EnumerateArray(),
+            s => s.GetProperty("id").GetString() == sourceId);
+        Assert.False(await hears.HeardDuringAsync(identity, 770, TimeSpan.FromMilliseconds(500)));
+
+        await SendAsync(Server, HttpMethod.Delete, $"/api/v1/webrtc/contribute/sessions/{session.GetProperty("sessionId").GetString()}?now=true",
+            null, HttpStatusCode.NoContent);
+        await listener.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task A_slot_event_binding_presses_its_deck_button_and_runs_its_script_when_a_browser_occupies_the_slot()
+    {
+        var script = await PostAsync("/api/v1/scripts", new { name = "Slot watcher", code = "return args.slotName .. ':' .. args.event" },
+            HttpStatusCode.Created);
+        var scriptId = script.GetProperty("id").GetString()!;
+        var deck = await PostAsync("/api/v1/decks", new
+        {
+            name = "Slot deck",
+            pages = new object[]
+            {
+                new
+                {
+                    id = "main", order = 0, controls = new[]
+                    {
+                        new
+                        {
+                            id = "go", row = 0, col = 0,
+                            events = new Dictionary<string, object[]>
+                            {
+                                ["down"] = [new { kind = "navigate", navigateKind = "page", targetPageId = "live" }],
+                            },
+                        },
+                    },
+                },
+                new { id = "live", order = 1 },
+            },
+        }, HttpStatusCode.Created);
+        var deckId = deck.GetProperty("id").GetString()!;
+        var slot = await PostAsync("/api/v1/remote-browser-slots", new
+        {
+            name = "Guest 2",
+            eventBindings = new object[]
+            {
+                new { @event = "clientConnected", targetKind = "actionButton", targetId = "go", deckId },
+                new { @event = "clientConnected", targetKind = "script", targetId = scriptId },
+            },
+        }, HttpStatusCode.Created);
+        var slotId = slot.GetProperty("id").GetString()!;
+        Assert.Equal(2, slot.GetProperty("eventBindings").GetArrayLength());
+
+        await PostAsync($"/remote/{slotId}/occupy", new { occupantId = "occ-2", displayName = "Ben" });
+        var lastRun = default(JsonElement);
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+        {
+            using var response = await Server.Http.GetAsync($"/api/v1/scripts/{scriptId}/last-run");
+            if (response.StatusCode != HttpStatusCode.OK) return false;
+            lastRun = await response.Content.ReadFromJsonAsync<JsonElement>();
+            return true;
+        }));
+        Assert.Equal("Guest 2:clientConnected", lastRun.GetProperty("value").GetString());
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            (await Server.Http.GetFromJsonAsync<JsonElement>($"/api/v1/decks/{deckId}/surfaces")).EnumerateArray().Any(s =>
+                s.GetProperty("surfaceId").GetString() == "remote-browser:" + slotId
+                && s.GetProperty("current").GetProperty("pageId").GetString() == "live")));
+        await PostAsync($"/api/v1/remote-browser-slots/{slotId}/kick", null);
+    }
 }
 
 /// <summary>Plays through the stand-in sound device, so it runs with the other device users, one at a time.</summary>

@@ -7,7 +7,10 @@ using Haukcode.StreamDeck.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using SixLabors.ImageSharp.PixelFormats;
 using TelreLia.Core.Timecode;
+using TelreLia.Tests.Audio;
+using TelreLia.Tests.Plugins;
 using TelreLia.Tests.Start;
+using static TelreLia.Tests.Surfaces.SurfacesProgramTests;
 
 namespace TelreLia.Tests.Surfaces;
 
@@ -71,6 +74,31 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
             (await Http.GetFromJsonAsync<JsonElement>($"/api/v1/timecode/slots/{slotId}")).GetProperty("state").GetInt32() == (int)SlotState.Playing),
             "slot playing");
         await Http.PostAsync($"/api/v1/timecode/slots/{slotId}/stop", null);
+    }
+
+    [Fact]
+    public async Task A_plugin_variable_feedback_rule_restyles_its_key_while_the_variable_matches()
+    {
+        using (var install = await Http.PostAsync("/api/v1/plugins", new ByteArrayContent(PluginTestPackages.Zip(PluginTestPackages.DimmerFiles()))))
+            Assert.Equal(HttpStatusCode.OK, install.StatusCode);
+        var instance = "deckdim-" + Guid.NewGuid().ToString("N")[..6];
+        await ReadAsync(await Http.PostAsJsonAsync("/api/v1/endpoints", new
+        {
+            id = instance, providerType = "plugin:" + PluginTestPackages.DimmerId, name = instance, autoStart = true, properties = new { },
+        }));
+        var key = new
+        {
+            row = 0, col = 0, style = new { label = "LVL", bgColor = "#b01010" },
+            feedbacks = new[] { new { sourceKind = "pluginVariable", instanceId = instance, variable = "level", @operator = "equals", value = "5", style = new { bgColor = "#10a010" } } },
+        };
+        var (deck, _) = await PlugSurfaceAsync(await CreateDeckAsync("Desk 7", Page("Main", key)));
+        using var __ = deck;
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(Red(deck.GetKeyImage(0)))), "key drawn in its own style");
+
+        Assert.True((await Server.CommandAsync($"plugin.{instance}.set_level", new { value = 5 })).GetProperty("success").GetBoolean());
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(Green(deck.GetKeyImage(0)))), "level 5 restyles the key");
+        await Server.CommandAsync($"plugin.{instance}.set_level", new { value = 3 });
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(Red(deck.GetKeyImage(0)))), "level 3 drops the rule's style");
     }
 
     [Fact]
@@ -317,30 +345,35 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
     private static object DmxSet(int universe, int channel, int value) =>
         new { kind = "command", commandId = "dmx.set", args = new { universe, channel, value } };
 
-    private static object Drill(string provider, string page) =>
+    internal static object Drill(string provider, string page) =>
         new { kind = "navigate", navigateKind = "pluginPage", instanceId = provider, pluginPageId = page };
 
-    private static object Key(int row, int col, string label, string bg, object onDown) =>
+    internal static object Key(int row, int col, string label, string bg, object onDown) =>
         new { row, col, style = new { label, bgColor = bg }, events = new Dictionary<string, object[]> { ["down"] = [onDown] } };
 
-    private static object Page(string name, params object[] controls) => Page(name, 0, controls);
+    internal static object Page(string name, params object[] controls) => Page(name, 0, controls);
 
     private static object Page(string name, int order, params object[] controls) => new { name, order, controls };
 
-    private async Task<string> CreateDeckAsync(string name, params object[] pages)
+    private Task<string> CreateDeckAsync(string name, params object[] pages) => CreateDeckAsync(Http, name, pages);
+
+    internal static async Task<string> CreateDeckAsync(HttpClient http, string name, params object[] pages)
     {
-        using var response = await Http.PostAsJsonAsync("/api/v1/decks", new { name, pages });
+        using var response = await http.PostAsJsonAsync("/api/v1/decks", new { name, pages });
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
         return (await ReadAsync(response)).GetProperty("id").GetString()!;
     }
 
     /// <summary>Plugs a virtual XL and binds it to the deck through a streamdeck-usb endpoint.</summary>
-    private async Task<(VirtualStreamDeck Deck, string SurfaceId)> PlugSurfaceAsync(string deckId, Dictionary<string, string>? extra = null)
+    private Task<(VirtualStreamDeck Deck, string SurfaceId)> PlugSurfaceAsync(string deckId, Dictionary<string, string>? extra = null) =>
+        PlugSurfaceAsync(Http, deckId, extra);
+
+    internal static async Task<(VirtualStreamDeck Deck, string SurfaceId)> PlugSurfaceAsync(HttpClient http, string deckId, Dictionary<string, string>? extra = null)
     {
         var serial = "PROG-" + Guid.NewGuid().ToString("N");
         var deck = VirtualStreamDeck.PlugUsb(DeviceModel.StreamDeckXL, serial);
         var properties = new Dictionary<string, string>(extra ?? []) { ["serial"] = serial, ["deckId"] = deckId };
-        using var response = await Http.PostAsJsonAsync("/api/v1/endpoints",
+        using var response = await http.PostAsJsonAsync("/api/v1/endpoints",
             new { providerType = "streamdeck-usb", name = "Desk " + serial[^4..], autoStart = true, properties });
         var body = await ReadAsync(response);
         Assert.True(body.GetProperty("isOpen").GetBoolean(), body.ToString());
@@ -348,7 +381,7 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
     }
 
     /// <summary>Presses a key once the surface has drawn it, so the press meets a loaded page.</summary>
-    private static async Task PressWhenDrawnAsync(VirtualStreamDeck deck, int key)
+    internal static async Task PressWhenDrawnAsync(VirtualStreamDeck deck, int key)
     {
         Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(deck.GetKeyImage(key) is not null)), $"key {key} drawn");
         deck.PressKey(key);
@@ -392,7 +425,7 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
         return buffers!.TryGetValue("pad:out", out var output) ? output : [];
     }
 
-    private static async Task<JsonElement> ReadAsync(HttpResponseMessage response)
+    internal static async Task<JsonElement> ReadAsync(HttpResponseMessage response)
     {
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
@@ -415,7 +448,47 @@ public sealed class SurfacesProgramTests(ShowServerFixture fixture) : IClassFixt
         }
     }
 
-    private static bool Red(SixLabors.ImageSharp.Image<Rgba32>? image) => Mean(image) is var m && m.R > m.G + 40 && m.R > m.B + 40;
+    internal static bool Red(SixLabors.ImageSharp.Image<Rgba32>? image) => Mean(image) is var m && m.R > m.G + 40 && m.R > m.B + 40;
 
     private static bool Green(SixLabors.ImageSharp.Image<Rgba32>? image) => Mean(image) is var m && m.G > m.R + 25 && m.G > m.B + 20;
+}
+
+/// <summary>Runs with the other users of the stand-in sound device: a deck key plays a cartwall tile on it.</summary>
+[Collection(nameof(AudioSoundDeviceCollection))]
+public sealed class SurfacesCartwallProgramTests(AudioServerFixture fixture) : IClassFixture<AudioServerFixture>, IDisposable
+{
+    private readonly string _dir = AudioTestSupport.NewTempDir();
+    private HttpClient Http => fixture.Server.Http;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public async Task A_cartwall_page_shows_as_a_provider_page_and_its_key_plays_a_momentary_tile_while_held()
+    {
+        var (status, file) = await AudioHttp.UploadAsync(Http, AudioTestSupport.WriteWav(Path.Combine(_dir, "horn.wav"), 48000, 2, 0.5f, (440, 5)));
+        Assert.Equal(HttpStatusCode.OK, status);
+        var fileId = file.Str("id");
+        var page = await ReadAsync(await Http.PostAsJsonAsync("/api/v1/audio/cartwall/pages", new
+        {
+            name = "Stings",
+            buttons = new[] { new { row = 0, column = 0, audioFileId = fileId, config = new { label = "Horn", color = "#b01010", triggerMode = "Momentary" } } },
+        }));
+        var pageId = Guid.Parse(page.Str("id")!).ToString("N");
+        var deckId = await CreateDeckAsync(Http, "Carts", Page("Main", Key(0, 0, "Carts", "#27303d", Drill("cartwall", pageId))));
+        var (deck, surfaceId) = await PlugSurfaceAsync(Http, deckId);
+        using var _ = deck;
+        await PressWhenDrawnAsync(deck, 0);
+
+        // Back at (0,0), the tile at (0,1) in its colour.
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(Red(deck.GetKeyImage(1)))), "tile drawn");
+        var view = await Http.GetFromJsonAsync<JsonElement>($"/api/v1/decks/{deckId}/surfaces/{surfaceId}/view");
+        Assert.Equal("Stings", view.GetProperty("title").GetString());
+        deck.PressKey(1);
+        Assert.True(await TestServer.WaitUntilAsync(async () => await PlayingAsync(fileId)), "held key plays the tile");
+        deck.ReleaseKey(1);
+        Assert.True(await TestServer.WaitUntilAsync(async () => !await PlayingAsync(fileId)), "release stops a momentary tile");
+    }
+
+    private async Task<bool> PlayingAsync(string? fileId) =>
+        (await Http.GetFromJsonAsync<List<JsonElement>>("/api/v1/audio/players"))!.Any(p => p.Str("audioFileId") == fileId);
 }

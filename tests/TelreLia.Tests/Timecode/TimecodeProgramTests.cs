@@ -83,6 +83,36 @@ public sealed class TimecodeProgramTests(ShowServerFixture fixture) : IClassFixt
     }
 
     [Fact]
+    public async Task A_slot_bound_to_a_resolume_endpoint_drives_its_clip_position()
+    {
+        await using var resolume = await ResolumeStandIn.StartAsync();
+        var endpoint = "resolume-" + Guid.NewGuid().ToString("N")[..8];
+        // The watched slot number names no slot: only the slot's output binding can pick the slot.
+        var added = await Server.Http.PostAsJsonAsync("/api/v1/endpoints", new
+        {
+            id = endpoint, providerType = "resolume-rest", name = "Arena", autoStart = true,
+            properties = new { host = "127.0.0.1", restPort = resolume.Port.ToString(), watchSlotNumber = "9999" },
+        });
+        Assert.Equal(HttpStatusCode.OK, added.StatusCode);
+        var slot = await CreateSlotAsync(Server, "To Arena", new
+        {
+            name = "To Arena",
+            frameRate = new { framesPerSecond = 25, isDropFrame = false, fps = 25.0 },
+            outputEndpointIds = new[] { endpoint },
+            enabledOutputs = new[] { endpoint },
+            resolumeOutputConfig = new { endpointId = endpoint, ranges = new[] { new { row = 1, col = 2, startTime = 10.0, endTime = 40.0 } } },
+        });
+
+        // Paused 15 s into the range: the clip is connected and parked 15 s in; a goto moves it on.
+        await Server.Http.PostAsync($"/api/v1/timecode/slots/{slot}/pause", null);
+        await Server.Http.PostAsJsonAsync($"/api/v1/timecode/slots/{slot}/goto", new { tc = "00:00:25:00" });
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(resolume.Read(r => r[1, 2] is { Connected: "Connected", Direction: "||", PositionMs: 15_000 }))),
+            "clip parked at 15 s");
+        await Server.Http.PostAsJsonAsync($"/api/v1/timecode/slots/{slot}/goto", new { tc = "00:00:30:00" });
+        Assert.True(await TestServer.WaitUntilAsync(() => Task.FromResult(resolume.Read(r => r[1, 2].PositionMs == 20_000))), "clip moved to 20 s");
+    }
+
+    [Fact]
     public async Task Unknown_slots_and_rejected_input_are_refused()
     {
         foreach (var path in new[] { "start", "stop", "pause", "duplicate" })
