@@ -1,9 +1,11 @@
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using TelreLia.Core.Cluster;
 using TelreLia.Core.Endpoints;
 using TelreLia.Io;
 using TelreLia.Io.Surfaces;
+using TelreLia.Plugins;
 
 namespace TelreLia.Api.Endpoints;
 
@@ -36,7 +38,8 @@ public static class EndpointEndpoints
         });
 
         endpoints.MapPost("", async (EndpointConfig body, IEndpointConfigStore store, IEndpointRegistry registry,
-            IEndpointLifecycleService lifecycle, IEndpointFactory factory, IClusterDesiredStatePublisher publisher, CancellationToken ct) =>
+            IEndpointLifecycleService lifecycle, IEndpointFactory factory, IClusterDesiredStatePublisher publisher,
+            PluginManager plugins, CancellationToken ct) =>
         {
             if (string.IsNullOrWhiteSpace(body.ProviderType) || !factory.SupportedProviderTypes.Contains(body.ProviderType))
                 return Results.BadRequest(new { error = $"Unsupported endpoint provider type '{body.ProviderType}'." });
@@ -54,9 +57,20 @@ public static class EndpointEndpoints
                     .ToDictionary(kv => kv.Key, kv => kv.Value!, StringComparer.OrdinalIgnoreCase);
             }
 
+            var id = string.IsNullOrWhiteSpace(body.Id) ? Guid.NewGuid().ToString("N") : body.Id;
+            if (body.ProviderType.StartsWith("plugin:", StringComparison.Ordinal)
+                && plugins.FindVersion(body.ProviderType.Split(':')[1])?.Manifest.Interactive is not null
+                && !properties.ContainsKey(InteractiveConfig.KeyProperty))
+            {
+                // An interactive instance's projector key is made on create and kept on every later save.
+                properties[InteractiveConfig.KeyProperty] = (await store.LoadAllAsync()).FirstOrDefault(c => c.Id == id)?
+                    .Properties?.GetValueOrDefault(InteractiveConfig.KeyProperty)
+                    ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+            }
+
             var config = body with
             {
-                Id = string.IsNullOrWhiteSpace(body.Id) ? Guid.NewGuid().ToString("N") : body.Id,
+                Id = id,
                 Name = string.IsNullOrWhiteSpace(body.Name) ? body.ProviderType : body.Name,
                 Properties = properties,
             };

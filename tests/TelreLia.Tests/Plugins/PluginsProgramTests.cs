@@ -142,6 +142,11 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
     {
         await InstallSignedAsync(CounterPackage());
         await CreateInstanceAsync("quiz4", "plugin:" + CounterId);
+        // The projector key is made on create and kept when the instance is saved again.
+        var key = await IaKeyAsync("quiz4");
+        Assert.Matches("^[0-9a-f]{8}$", key);
+        await CreateInstanceAsync("quiz4", "plugin:" + CounterId);
+        Assert.Equal(key, await IaKeyAsync("quiz4"));
 
         await using var hub = await JoinedHubAsync("quiz4");
         Assert.Equal(0, hub.Joined.GetProperty("state").GetProperty("counter").GetDouble());
@@ -371,6 +376,9 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
             new { id, providerType, name = id, autoStart = true, properties = properties ?? [] });
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
     }
+
+    private async Task<string?> IaKeyAsync(string id) =>
+        (await Http.GetFromJsonAsync<JsonElement>($"/api/v1/endpoints/{id}")).GetProperty("properties").GetProperty("iaKey").GetString();
 
     private HubConnection Connect() =>
         new HubConnectionBuilder().WithUrl(Server.BaseUrl + "/hubs/interactive").Build();
