@@ -60,7 +60,7 @@ public sealed class AudioNetProgramTests
         }
         finally
         {
-            program.Kill();
+            program.Kill(entireProcessTree: true);
             await program.WaitForExitAsync();
             Directory.Delete(dir, true);
         }
@@ -97,7 +97,7 @@ public sealed class AudioNetProgramTests
         }
         finally
         {
-            program.Kill();
+            program.Kill(entireProcessTree: true);
             await program.WaitForExitAsync();
             Directory.Delete(dir, true);
         }
