@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using TelreLia.Core.Cluster;
 using TelreLia.Core.Endpoints;
+using TelreLia.Core.Secrets;
 using TelreLia.Io;
 using TelreLia.Io.Surfaces;
 using TelreLia.Plugins;
@@ -59,10 +60,10 @@ public static class EndpointEndpoints
 
             var id = string.IsNullOrWhiteSpace(body.Id) ? Guid.NewGuid().ToString("N") : body.Id;
             if (body.ProviderType.StartsWith("plugin:", StringComparison.Ordinal)
-                && plugins.FindVersion(body.ProviderType.Split(':')[1])?.Manifest.Interactive is not null
-                && !properties.ContainsKey(InteractiveConfig.KeyProperty))
+                && plugins.FindVersion(body.ProviderType.Split(':')[1])?.Manifest.Interactive is not null)
             {
-                // An interactive instance's projector key is made on create and kept on every later save.
+                // An interactive instance's projector key is made on create and kept on every later save;
+                // a posted key is not taken.
                 properties[InteractiveConfig.KeyProperty] = (await store.LoadAllAsync()).FirstOrDefault(c => c.Id == id)?
                     .Properties?.GetValueOrDefault(InteractiveConfig.KeyProperty)
                     ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
@@ -98,11 +99,14 @@ public static class EndpointEndpoints
         });
 
         endpoints.MapDelete("/{id}", async (string id, IEndpointConfigStore store, IEndpointRegistry registry,
-            IEndpointLifecycleService lifecycle, IClusterDesiredStatePublisher publisher, CancellationToken ct) =>
+            IEndpointLifecycleService lifecycle, IClusterDesiredStatePublisher publisher, ISecretStore secrets,
+            CancellationToken ct) =>
         {
-            if (await FindAsync(store, id) is null && registry.GetById(id) is null)
+            var config = await FindAsync(store, id);
+            if (config is null && registry.GetById(id) is null)
                 return Results.NotFound();
             await lifecycle.RemoveEndpointAsync(id, ct);
+            if (config is not null) InteractiveFolderSecrets.Delete(config, secrets);
             await publisher.PublishEndpointConfigsAsync(ct);
             return Results.NoContent();
         });

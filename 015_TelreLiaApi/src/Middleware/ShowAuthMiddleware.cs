@@ -25,6 +25,10 @@ public sealed class ShowAuthMiddleware
         "/api/v1/cluster/join-attempts",
     };
 
+    private static readonly System.Text.RegularExpressions.Regex SpeakerStream = new(
+        "^/api/(v1/audio/library/[^/]+/stream|network-speakers/[^/]+/stream\\.wav)$",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
     private readonly RequestDelegate _next;
     private readonly SettingsService _settings;
     private readonly MobileSettingsService _mobileSettings;
@@ -94,13 +98,21 @@ public sealed class ShowAuthMiddleware
         await _next(context).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// The program's own clients that carry no login token: the cluster's gRPC service, the stream
+    /// URLs handed to network speakers, and the interactive pages and hub (which check their own
+    /// projector key).
+    /// </summary>
     private static bool IsExempt(HttpContext context)
     {
-        if (context.Request.ContentType?.StartsWith("application/grpc", StringComparison.OrdinalIgnoreCase) == true)
-            return true;
         var path = context.Request.Path;
-        return ExemptPaths.Any(p => path.Equals(p, StringComparison.OrdinalIgnoreCase));
+        return ExemptPaths.Any(p => path.Equals(p, StringComparison.OrdinalIgnoreCase))
+            || path.StartsWithSegments("/telrelia.cluster.ClusterComm")
+            || path.StartsWithSegments("/ia", StringComparison.OrdinalIgnoreCase)
+            || path.StartsWithSegments("/hubs/interactive", StringComparison.OrdinalIgnoreCase)
+            || SpeakerStream.IsMatch(path.Value ?? "");
     }
+
 
     private bool RequiresAuth(PathString path)
     {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using TelreLia.Io.Audio;
 using TelreLia.Io.Audio.Smpte2110;
 using TelreLia.Tests.Audio;
 using TelreLia.Tests.Start;
@@ -33,7 +34,8 @@ public sealed class AudioNetProgramTests
 
             using var scan = await http.PostAsync("/api/network-speakers/scan", null);
             var found = Assert.Single((await scan.Content.ReadFromJsonAsync<List<JsonElement>>())!);
-            Assert.Equal((SpeakerId, "Foyer"), (found.GetProperty("id").GetString(), found.GetProperty("name").GetString()));
+            Assert.Equal((SpeakerId, "Foyer", "127.0.0.1", (int)DiscoveryMethod.Ssdp), (found.GetProperty("id").GetString(),
+                found.GetProperty("name").GetString(), found.GetProperty("ipAddress").GetString(), found.GetProperty("discoveredVia").GetInt32()));
 
             var fileId = await UploadAsync(http, AudioNetSupport.WriteTone(Path.Combine(dir, "tone.wav"), 750, 4));
             using var play = await http.PostAsJsonAsync($"/api/network-speakers/{SpeakerId}/play", new { audioFileId = fileId, volume = 0.3, title = "Tone" });

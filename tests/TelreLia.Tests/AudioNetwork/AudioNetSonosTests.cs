@@ -74,21 +74,6 @@ public sealed class AudioNetSonosTests
     }
 
     [AudioNetnsFact]
-    public async Task A_speaker_answering_an_ssdp_search_is_discovered()
-    {
-        using var ns = AudioNetNamespace.Create();
-        await using var speaker = AudioNetSonosStandIn.Start(ns, "Bar");
-        await using var services = new ServiceCollection()
-            .AddHttpClient("sonos").ConfigurePrimaryHttpMessageHandler(ns.CreateHttpHandler).Services.BuildServiceProvider();
-        var provider = new SonosProvider(services.GetRequiredService<IHttpClientFactory>(), NullLogger<SonosProvider>.Instance);
-
-        var found = await ns.Invoke(() => provider.DiscoverAsync(CancellationToken.None)).WaitAsync(TimeSpan.FromSeconds(10));
-
-        var bar = Assert.Single(found);
-        Assert.Equal((SpeakerId, "Bar", "127.0.0.1", DiscoveryMethod.Ssdp), (bar.Id, bar.Name, bar.IpAddress, bar.DiscoveredVia));
-    }
-
-    [AudioNetnsFact]
     public async Task A_refused_action_surfaces_its_upnp_error_and_an_unknown_speaker_is_refused()
     {
         using var ns = AudioNetNamespace.Create();

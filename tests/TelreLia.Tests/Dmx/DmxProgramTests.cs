@@ -173,15 +173,18 @@ public sealed class DmxProgramTests(ShowServerFixture fixture) : IClassFixture<S
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(early.GetProperty("success").GetBoolean());
         Assert.True(early.GetProperty("linkButtonNotPressed").GetBoolean());
+        Assert.Equal("link button not pressed", early.GetProperty("error").GetString());
         bridge.LinkButtonPressed = true;
         var paired = await (await Server.Http.PostAsJsonAsync("/api/v1/hue/pair", new { bridge = bridge.HostAndPort }))
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(paired.GetProperty("success").GetBoolean());
         var appKey = paired.GetProperty("appKey").GetString()!;
+        Assert.False(string.IsNullOrEmpty(paired.GetProperty("clientKey").GetString()));
 
         var areasUrl = $"/api/v1/hue/areas?bridge={bridge.HostAndPort}&appKey={appKey}";
         var area = Assert.Single((await Server.Http.GetFromJsonAsync<JsonElement>(areasUrl)).EnumerateArray());
         Assert.Equal("Stage wash", area.GetProperty("name").GetString());
+        Assert.Equal([0, 1], area.GetProperty("channelIds").EnumerateArray().Select(c => c.GetInt32()));
 
         var body = new { bridge = bridge.HostAndPort, appKey };
         Assert.Equal(HttpStatusCode.OK, (await Server.Http.PostAsJsonAsync("/api/v1/hue/areas/area-1/start", body)).StatusCode);

@@ -19,64 +19,6 @@ public sealed class IntercomChannelE2ETests
     }
 
     [Fact]
-    public async Task Two_stations_joined_to_a_channel_hear_each_other()
-    {
-        await using var rig = await IntercomE2ERig.StartAsync();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var channel = await rig.Intercom.CreateChannelAsync("Stage", "voice", null, null);
-        var (ana, anaHears, anaId) = await JoinAsync(rig, channel.Id, "ana");
-        var (ben, benHears, benId) = await JoinAsync(rig, channel.Id, "ben");
-
-        await RoomAudio.PublishToneAsync(ana, "mic", 440, cts.Token);
-        await RoomAudio.PublishToneAsync(ben, "mic", 660, cts.Token);
-
-        Assert.Equal("user:ana", anaId);
-        Assert.True(await benHears.HearsAsync(anaId, 440, Within));
-        Assert.True(await anaHears.HearsAsync(benId, 660, Within));
-        var participants = await rig.Intercom.GetParticipantsAsync(channel.Id);
-        Assert.Equal(new[] { "user:ana", "user:ben" }, participants.Select(p => p.Identity).Order());
-        Assert.All(participants, p => Assert.Equal(0, Assert.Single(p.Tracks!).Type));
-        Assert.Equal(2, (await rig.Intercom.GetActiveChannelCountsAsync())[channel.Id]);
-
-        cts.Cancel();
-        await ana.DisconnectAsync();
-        await ben.DisconnectAsync();
-    }
-
-    [Fact]
-    public async Task A_muted_station_is_no_longer_heard_until_unmuted_and_a_kicked_one_is_disconnected()
-    {
-        await using var rig = await IntercomE2ERig.StartAsync();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var channel = await rig.Intercom.CreateChannelAsync("Stage", "voice", null, null);
-        var (ana, _, anaId) = await JoinAsync(rig, channel.Id, "ana");
-        var (ben, benHears, _) = await JoinAsync(rig, channel.Id, "ben");
-        await RoomAudio.PublishToneAsync(ana, "mic", 440, cts.Token);
-        Assert.True(await benHears.HearsAsync(anaId, 440, Within));
-
-        Assert.True(await rig.Intercom.MuteParticipantAsync(channel.Id, anaId, muted: true));
-        Assert.False(await benHears.HeardDuringAsync(anaId, 440, TimeSpan.FromMilliseconds(500)));
-        var muted = (await rig.Intercom.GetParticipantsAsync(channel.Id)).Single(p => p.Identity == anaId);
-        Assert.False(muted.Permission!.CanPublish);
-        Assert.True(muted.Permission.CanSubscribe);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => RoomAudio.PublishToneAsync(ana, "mic-2", 440, cts.Token));
-
-        Assert.True(await rig.Intercom.MuteParticipantAsync(channel.Id, anaId, muted: false));
-        await RoomAudio.PublishToneAsync(ana, "mic-3", 550, cts.Token);
-        Assert.True(await benHears.HearsAsync(anaId, 550, Within));
-
-        var dropped = new TaskCompletionSource<DisconnectReason>(TaskCreationOptions.RunContinuationsAsynchronously);
-        ana.Disconnected += (_, reason) => dropped.TrySetResult(reason);
-        Assert.True(await rig.Intercom.KickParticipantAsync(channel.Id, anaId));
-        Assert.Equal(DisconnectReason.ParticipantRemoved, await dropped.Task.WaitAsync(Within));
-        Assert.Equal("user:ben", Assert.Single(await rig.Intercom.GetParticipantsAsync(channel.Id)).Identity);
-        Assert.False(await rig.Intercom.KickParticipantAsync(channel.Id, anaId));
-
-        cts.Cancel();
-        await ben.DisconnectAsync();
-    }
-
-    [Fact]
     public async Task Joins_get_the_grants_of_the_channel_listen_only_cannot_talk_and_an_audio_only_channel_refuses_a_camera()
     {
         await using var rig = await IntercomE2ERig.StartAsync();

@@ -98,18 +98,26 @@ public sealed class IntercomProgramTests(IntercomServerFixture fixture) : IClass
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
         Assert.True((await Server.Http.GetFromJsonAsync<JsonElement>("/api/v1/intercom/status")).GetProperty("enabled").GetBoolean());
         var channelId = await CreateChannelAsync(Server, "Stage");
-        var (ana, _, anaJoin) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Ana" });
-        var (ben, benHears, _) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Ben" });
+        var (ana, anaHears, anaJoin) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Ana" });
+        var (ben, benHears, benJoin) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Ben" });
         var anaId = anaJoin.GetProperty("identity").GetString()!;
+        var benId = benJoin.GetProperty("identity").GetString()!;
         Assert.StartsWith("guest:", anaId);
         Assert.Equal("Ana", anaJoin.GetProperty("displayName").GetString());
         await RoomAudio.PublishToneAsync(ana, "mic", 440, cts.Token);
+        await RoomAudio.PublishToneAsync(ben, "mic", 660, cts.Token);
         Assert.True(await benHears.HearsAsync(anaId, 440, Within));
-        Assert.Contains(anaId, await ParticipantsAsync(channelId));
+        Assert.True(await anaHears.HearsAsync(benId, 660, Within));
+        Assert.Equal(new[] { anaId, benId }.Order(), await ParticipantsAsync(channelId));
+        Assert.All(await Server.Get<IntercomService>().GetParticipantsAsync(channelId), p => Assert.Equal(0, Assert.Single(p.Tracks!).Type));
+        Assert.Equal(2, (await Server.Get<IntercomService>().GetActiveChannelCountsAsync())[channelId]);
 
         var muted = await PostAsync($"/api/v1/intercom/channels/{channelId}/participants/{anaId}/mute", new { muted = true });
         Assert.True(muted.GetProperty("muted").GetBoolean());
         Assert.False(await benHears.HeardDuringAsync(anaId, 440, TimeSpan.FromMilliseconds(500)));
+        var permission = (await Server.Get<IntercomService>().GetParticipantsAsync(channelId)).Single(p => p.Identity == anaId).Permission!;
+        Assert.Equal((false, true), (permission.CanPublish, permission.CanSubscribe));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => RoomAudio.PublishToneAsync(ana, "mic-muted", 440, cts.Token));
         var unmuted = await Server.CommandAsync("intercom.mute", new { channelId, identity = anaId, muted = false });
         Assert.True(unmuted.GetProperty("success").GetBoolean(), unmuted.ToString());
         await RoomAudio.PublishToneAsync(ana, "mic-2", 550, cts.Token);
@@ -119,7 +127,8 @@ public sealed class IntercomProgramTests(IntercomServerFixture fixture) : IClass
         ana.Disconnected += (_, reason) => dropped.TrySetResult(reason);
         await PostAsync($"/api/v1/intercom/channels/{channelId}/participants/{anaId}/kick", null, HttpStatusCode.NoContent);
         Assert.Equal(DisconnectReason.ParticipantRemoved, await dropped.Task.WaitAsync(Within));
-        Assert.DoesNotContain(anaId, await ParticipantsAsync(channelId));
+        Assert.Equal([benId], await ParticipantsAsync(channelId));
+        await PostAsync($"/api/v1/intercom/channels/{channelId}/participants/{anaId}/kick", null, HttpStatusCode.NotFound);
 
         cts.Cancel();
         await ben.DisconnectAsync();

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using TelreLia.Core.Secrets;
 using TelreLia.Plugins;
 using TelreLia.Tests.Ai;
 using TelreLia.Tests.Start;
@@ -243,13 +244,16 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
     public async Task Interactives_keep_their_key_rule_and_refuse_unknown_ids_surfaces_and_unjoined_clients()
     {
         await InstallSignedAsync(CounterPackage());
+        // A posted projector key is not taken: the server makes its own.
         await CreateInstanceAsync("quiz-key", "plugin:" + CounterId, new() { ["iaKey"] = "s3cret", ["iaKeyRequired"] = "1" });
+        var key = (await IaKeyAsync("quiz-key"))!;
+        Assert.NotEqual("s3cret", key);
 
         Assert.Equal(HttpStatusCode.Forbidden, (await Http.GetAsync("/ia/quiz-key/display/main")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Http.GetAsync("/ia/quiz-key/display/main?k=wrong")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Http.GetAsync("/ia/quiz-key/display/main?k=s3cret")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Http.GetAsync("/ia/quiz-key/admin/host?k=s3cret")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/ia/quiz-key/display/side?k=s3cret")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Http.GetAsync($"/ia/quiz-key/display/main?k={key}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Http.GetAsync($"/ia/quiz-key/admin/host?k={key}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/ia/quiz-key/display/side?k={key}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/ia/quiz-key/files/../../plugin-keys.json")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/ia/nobody/display/main")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("/api/v1/interactives/nobody")).StatusCode);
@@ -260,11 +264,32 @@ public sealed class PluginsProgramTests(SignedPluginsServerFixture fixture) : IC
         await Assert.ThrowsAsync<HubException>(() => connection.InvokeAsync<JsonElement>("Join", "quiz-key", "display", "main", null));
         await Assert.ThrowsAsync<HubException>(() => connection.InvokeAsync<JsonElement>("Join", "nobody", "display", "main", null));
         await Assert.ThrowsAsync<HubException>(() => connection.InvokeAsync("SetState", "quiz-key", "counter", 3));
-        var joined = await connection.InvokeAsync<JsonElement>("Join", "quiz-key", "admin", "host", "s3cret");
+        var joined = await connection.InvokeAsync<JsonElement>("Join", "quiz-key", "admin", "host", key);
         Assert.Equal("admin", joined.GetProperty("role").GetString());
         await connection.InvokeAsync("SetState", "quiz-key", "counter", 3);
         var detail = await Http.GetFromJsonAsync<JsonElement>("/api/v1/interactives/quiz-key");
         Assert.Equal(3, detail.GetProperty("state").GetProperty("counter").GetDouble());
+    }
+
+    [Fact]
+    public async Task An_interactives_folder_password_is_kept_as_a_secret_and_deleted_with_its_endpoint()
+    {
+        var files = PluginWorkspaceTemplates.GetFiles(PluginWorkspaceTemplates.Interactive, "com.test.slides", "Slides").ToDictionary();
+        files["plugin.json"] = files["plugin.json"].Replace("\"setupSchema\": [",
+            "\"setupSchema\": [ { \"key\": \"folderPath\", \"label\": \"Folder\", \"type\": \"text\" },");
+        await InstallSignedAsync(PluginTestPackages.Zip(files));
+        await CreateInstanceAsync("slides1", "plugin:com.test.slides");
+
+        using var put = await Http.PutAsJsonAsync("/api/v1/interactives/slides1/config",
+            new { folderPath = "smb://stage:p%40ss@nas.local/media" });
+        Assert.Equal("smb://nas.local/media", (await put.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("folderPath").GetString());
+        var reference = (await Http.GetFromJsonAsync<JsonElement>("/api/v1/endpoints/slides1"))
+            .GetProperty("properties").GetProperty(InteractiveConfig.FolderPasswordProperty).GetString();
+        var secrets = Server.Get<ISecretStore>();
+        Assert.Equal("p@ss", secrets.Resolve(reference));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await Http.DeleteAsync("/api/v1/endpoints/slides1")).StatusCode);
+        Assert.Null(secrets.Resolve(reference));
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using TelreLia.Tests.Audio;
 using TelreLia.Tests.Start;
 using static System.Net.HttpStatusCode;
 
@@ -21,11 +22,18 @@ public sealed class ProgramStateTests
         var http = server.Http;
         using (var admin = await http.PostAsJsonAsync("/api/v1/auth/users", new { username = "Stage-Manager", password = "s3cret", role = "super-admin" }))
             Assert.Equal(OK, admin.StatusCode);
+        var wav = AudioTestSupport.WriteWav(Path.Combine(server.DataDir, "cue.wav"), 48000, 1, 0.2f, (440, 1));
+        var (_, file) = await AudioHttp.UploadAsync(http, wav);
         using (var put = await http.PutAsJsonAsync("/api/v1/settings", new { apiRequireAuth = true }))
             Assert.Equal(OK, put.StatusCode);
 
         Assert.Equal(Unauthorized, await Code(http, "/api/v1/commands"));
         Assert.Equal(OK, await Code(http, "/api/v1/health"));
+        // A gRPC content type is no pass; the stream URL a network speaker pulls needs no token.
+        using (var forged = await SendAsync(http, HttpMethod.Get, "/api/v1/settings", null,
+                   new ByteArrayContent([]) { Headers = { ContentType = new MediaTypeHeaderValue("application/grpc") } }))
+            Assert.Equal(Unauthorized, forged.StatusCode);
+        Assert.Equal(OK, await Code(http, $"/api/v1/audio/library/{file.Str("id")}/stream"));
         using (var wrong = await http.PostAsJsonAsync("/api/v1/auth/login", new { username = "stage-manager", password = "nope" }))
             Assert.Equal(Unauthorized, wrong.StatusCode);
 
@@ -77,7 +85,11 @@ public sealed class ProgramStateTests
         await PutAsync(http, "/api/v1/mobile/settings", new { requireAuth = true, mdnsEnabled = false });
         Assert.Equal(Unauthorized, await Code(http, "/api/v1/mobile/settings"));
         Assert.Equal(OK, await Code(http, "/api/v1/commands"));
-        Assert.Equal(ServiceUnavailable, await Code(http, "/console/page"));
+        using (var page = await http.GetAsync("/console/page"))
+        {
+            Assert.Equal(ServiceUnavailable, page.StatusCode);
+            Assert.Contains("./build.sh", await page.Content.ReadAsStringAsync());
+        }
 
         await PutAsync(http, "/api/v1/settings", new { webConsoleRequireAuth = true });
         Assert.Equal(Unauthorized, await Code(http, "/console/page"));

@@ -178,8 +178,11 @@ public sealed class TimecodeLtcProgramTests
         var output = await AddEndpointAsync(server, "ltc-output");
         var input = await AddEndpointAsync(server, "ltc-input");
         var ltcIn = (LtcInputEndpoint)server.Get<IEndpointRegistry>().GetById(input)!;
-        var heard = new List<(int Hours, int Minutes)>();
-        ltcIn.TimecodeReceived += (_, e) => { lock (heard) heard.Add((e.Timecode.Hours, e.Timecode.Minutes)); };
+        var heard = new List<(int Hours, int Minutes, long Frame, FrameRate Rate)>();
+        ltcIn.TimecodeReceived += (_, e) =>
+        {
+            lock (heard) heard.Add((e.Timecode.Hours, e.Timecode.Minutes, e.Timecode.ToFrameNumber(FrameRate.Fps25), e.FrameRate));
+        };
 
         // The bound slot runs an hour behind what its output is to play; a second slot names the
         // same output without enabling it and must not be heard.
@@ -198,7 +201,14 @@ public sealed class TimecodeLtcProgramTests
         {
             lock (heard) return Task.FromResult(heard.Count(tc => tc.Hours == 10 && tc.Minutes == 20) >= 5);
         }, 15));
-        lock (heard) Assert.DoesNotContain(heard, tc => tc.Hours is 5 or 6);
+        lock (heard)
+        {
+            Assert.DoesNotContain(heard, tc => tc.Hours is 5 or 6);
+            // Each frame is read once, in order, at the slot's rate.
+            var frames = heard.Where(tc => tc.Hours == 10).Select(tc => tc.Frame).ToList();
+            Assert.Equal(frames.Order().Distinct(), frames);
+            Assert.All(heard, tc => Assert.Equal(FrameRate.Fps25, tc.Rate));
+        }
         Assert.True(await TestServer.WaitUntilAsync(async () =>
             (await TimecodeProgramTests.GetSlotAsync(server, follower)).GetProperty("currentTimecode").GetProperty("hours").GetInt32() == 10));
     }
