@@ -23,8 +23,9 @@ public sealed class IntercomServerFixture : IAsyncLifetime
 {
     public TestServer Server { get; private set; } = null!;
 
-    public static Task<TestServer> StartIntercomAsync() => TestServer.StartAsync(prepare: dataDir =>
+    public static Task<TestServer> StartIntercomAsync(Action<string>? prepare = null) => TestServer.StartAsync(prepare: dataDir =>
     {
+        prepare?.Invoke(dataDir);
         var standIn = Path.Combine(AppContext.BaseDirectory, "livekit-server");
         Assert.True(File.Exists(standIn), standIn + " is missing");
         File.CreateSymbolicLink(Path.Combine(Directory.CreateDirectory(Path.Combine(dataDir, "intercom")).FullName,
