@@ -113,7 +113,6 @@ public sealed class ShowAuthMiddleware
             || SpeakerStream.IsMatch(path.Value ?? "");
     }
 
-
     private bool RequiresAuth(PathString path)
     {
         if (path.StartsWithSegments("/api/v1/mobile", StringComparison.OrdinalIgnoreCase)
