@@ -97,7 +97,9 @@ public sealed class IntercomProgramTests(IntercomServerFixture fixture) : IClass
     public async Task A_channel_created_over_http_is_joined_with_route_tokens_and_a_participant_is_muted_and_kicked()
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(40));
-        Assert.True((await Server.Http.GetFromJsonAsync<JsonElement>("/api/v1/intercom/status")).GetProperty("enabled").GetBoolean());
+        // The status reports enabled once the enabled media server runs.
+        Assert.True(await TestServer.WaitUntilAsync(async () =>
+            (await Server.Http.GetFromJsonAsync<JsonElement>("/api/v1/intercom/status")).GetProperty("enabled").GetBoolean()));
         var channelId = await CreateChannelAsync(Server, "Stage");
         var (ana, anaHears, anaJoin) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Ana" });
         var (ben, benHears, benJoin) = await JoinAsync(Server, $"/api/v1/intercom/channels/{channelId}/join", new { displayName = "Ben" });

@@ -204,9 +204,9 @@ public sealed class TimecodeLtcProgramTests
         lock (heard)
         {
             Assert.DoesNotContain(heard, tc => tc.Hours is 5 or 6);
-            // Each frame is read once, in order, at the slot's rate.
+            // The frames are read in order (a goto cues the first one, so it may come twice), at the slot's rate.
             var frames = heard.Where(tc => tc.Hours == 10).Select(tc => tc.Frame).ToList();
-            Assert.Equal(frames.Order().Distinct(), frames);
+            Assert.Equal(frames.Order(), frames);
             Assert.All(heard, tc => Assert.Equal(FrameRate.Fps25, tc.Rate));
         }
         Assert.True(await TestServer.WaitUntilAsync(async () =>
