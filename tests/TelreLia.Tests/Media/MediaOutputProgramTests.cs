@@ -106,15 +106,10 @@ public sealed class MediaOutputProgramTests(MediaOutputServerFixture fixture) : 
         Assert.Equal("Display surface 'side' not declared on interactive 'board'", side.GetProperty("error").GetString());
     }
 
-    private async Task<JsonElement> PostAsync(string id, string providerType, Dictionary<string, string> properties,
-        HttpStatusCode expected = HttpStatusCode.OK)
-    {
-        using var response = await Server.Http.PostAsJsonAsync("/api/v1/endpoints",
-            new { id, providerType, name = id, autoStart = true, properties });
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == expected, $"{providerType}: {(int)response.StatusCode} {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
+    private Task<JsonElement> PostAsync(string id, string providerType, Dictionary<string, string> properties,
+        HttpStatusCode expected = HttpStatusCode.OK) =>
+        IntercomProgramTests.SendAsync(Server, HttpMethod.Post, "/api/v1/endpoints",
+            new { id, providerType, name = id, autoStart = true, properties }, expected);
 
     private Task<bool> HealthIsAsync(string id, Func<(EndpointHealthState State, string Message), bool> wanted) =>
         TestServer.WaitUntilAsync(async () =>
