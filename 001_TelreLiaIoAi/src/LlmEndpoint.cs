@@ -292,6 +292,13 @@ public sealed class LlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemoryHos
             LogMessage("Warning", "Response failed: aborted");
             return new LlmResponse(false, "", "Aborted", session.Id);
         }
+        catch (OperationCanceledException)
+        {
+            _sessions.Fail(session, "Cancelled");
+            _events.Publish(Id, "response_failed", new() { ["sessionId"] = session.Id, ["error"] = "cancelled" });
+            LogMessage("Warning", "Response failed: cancelled");
+            throw;
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "LLM prompt failed on endpoint {Name}", Name);
@@ -399,6 +406,12 @@ public sealed class LlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemoryHos
             _sessions.Fail(session, "Aborted by operator");
             _events.Publish(Id, "response_failed", new() { ["sessionId"] = session.Id, ["error"] = "aborted" });
             return new LlmScopedResult(false, "", "Aborted", session.Id, newMessages);
+        }
+        catch (OperationCanceledException)
+        {
+            _sessions.Fail(session, "Cancelled");
+            _events.Publish(Id, "response_failed", new() { ["sessionId"] = session.Id, ["error"] = "cancelled" });
+            throw;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
