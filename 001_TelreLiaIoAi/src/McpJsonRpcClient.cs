@@ -31,6 +31,7 @@ public sealed class McpJsonRpcClient
     private readonly string _serverUrl;
     private readonly IReadOnlyDictionary<string, string> _headers;
     private int _nextId;
+    private string? _sessionId;
 
     public McpJsonRpcClient(string serverUrl, IReadOnlyDictionary<string, string> headers, TimeSpan timeout)
     {
@@ -42,7 +43,9 @@ public sealed class McpJsonRpcClient
     public async Task<InitializeResult> InitializeAsync(CancellationToken ct)
     {
         // The initialized notification must follow a completed initialize request; sending it
-        // first or skipping it leaves the session unopened.
+        // first or skipping it leaves the session unopened. A new session starts without the
+        // old session's id.
+        _sessionId = null;
         var result = await SendRequestAsync("initialize", new JsonObject
         {
             ["protocolVersion"] = ProtocolVersion,
@@ -174,6 +177,8 @@ public sealed class McpJsonRpcClient
         };
         // Only JSON is accepted, so SSE streamed replies are not negotiated.
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        if (_sessionId is not null)
+            req.Headers.TryAddWithoutValidation("Mcp-Session-Id", _sessionId);
         foreach (var (k, v) in _headers)
         {
             // Entries with a blank header name are skipped; values are added unvalidated so
@@ -183,7 +188,11 @@ public sealed class McpJsonRpcClient
         }
         // ResponseHeadersRead returns before the body arrives; callers read the content
         // themselves.
-        return await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+        var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+        if (res.Headers.TryGetValues("Mcp-Session-Id", out var sessionIds)
+            && sessionIds.FirstOrDefault() is { } sessionId)
+            _sessionId = sessionId;
+        return res;
     }
 
     private static string Truncate(string s, int max)

@@ -1,7 +1,8 @@
 // Stands in for an external MCP server (Streamable HTTP, JSON replies) on 127.0.0.1 and a free
 // port: initialize / notifications/initialized / tools/list / tools/call / ping. Tools are added
 // by the test with a handler that computes the result from the call's arguments; tools/list is
-// refused until the client has sent notifications/initialized.
+// refused until the client has sent notifications/initialized. Each initialize opens a session whose
+// Mcp-Session-Id every later request must carry (400 without it).
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -15,6 +16,7 @@ internal sealed class McpServerStandIn : IAsyncDisposable
     private readonly WebApplication _app;
     private readonly Dictionary<string, Tool> _tools = new();
     private readonly List<string> _headers = new();
+    private readonly HashSet<string> _sessions = new();
     private bool _initialized;
 
     /// <summary>Gets the MCP endpoint URL McpClientEndpointOptions.ServerUrl takes.</summary>
@@ -37,6 +39,17 @@ internal sealed class McpServerStandIn : IAsyncDisposable
             {
                 lock (s!._headers) s._headers.Add(ctx.Request.Headers["X-Show-Token"].ToString());
                 var request = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
+                lock (s._sessions)
+                {
+                    if (request["method"]?.GetValue<string>() == "initialize")
+                    {
+                        var session = Guid.NewGuid().ToString("N");
+                        s._sessions.Add(session);
+                        ctx.Response.Headers["Mcp-Session-Id"] = session;
+                    }
+                    else if (!s._sessions.Contains(ctx.Request.Headers["Mcp-Session-Id"].ToString()))
+                        return Results.BadRequest();
+                }
                 var reply = s.Handle(request);
                 return reply is null ? Results.StatusCode(202) : Results.Content(reply.ToJsonString(), "application/json");
             }));
