@@ -44,7 +44,8 @@ public static class McpToolSchema
     private static CommandArgDef ToArgDef(string key, JsonObject prop, bool required)
     {
         // A property with only an "enum" and no "type" is treated as a string.
-        var jsonType = prop["type"]?.GetValue<string>() ?? (prop["enum"] is not null ? "string" : null);
+        var jsonType = (prop["type"] is JsonValue tv && tv.TryGetValue<string>(out var t) ? t : null)
+            ?? (prop["enum"] is not null ? "string" : null);
         var description = prop["description"]?.GetValue<string>();
         var (uiType, tooltip) = MapType(jsonType, description);
 
