@@ -11,6 +11,8 @@ internal sealed class PcmResampler
     readonly int _fromRate;
     readonly int _toRate;
     readonly List<short> _pending = new();
+    // Position of the next output sample past _pending[0], in units of 1/_toRate source samples.
+    long _phase;
 
     public PcmResampler(int fromRate, int toRate)
     {
@@ -49,14 +51,15 @@ internal sealed class PcmResampler
 
         // Output covers only the span between the first and last pending sample. Example, 16→24
         // kHz with 321 pending samples: 320 × 24000 / 16000 = 480 outputs.
-        var outCount = (int)((long)(_pending.Count - 1) * _toRate / _fromRate);
+        var span = (long)(_pending.Count - 1) * _toRate - _phase;
+        var outCount = span <= 0 ? 0 : (int)((span + _fromRate - 1) / _fromRate);
         if (outCount <= 0)
             return Array.Empty<byte>();
 
         var output = new short[outCount];
         for (var j = 0; j < outCount; j++)
         {
-            var srcPos = (double)j * _fromRate / _toRate;
+            var srcPos = (double)(_phase + (long)j * _fromRate) / _toRate;
             var i0 = (int)srcPos;
             var frac = srcPos - i0;
             var s0 = _pending[i0];
@@ -65,17 +68,23 @@ internal sealed class PcmResampler
             output[j] = (short)Math.Clamp(s0 + (s1 - s0) * frac, short.MinValue, short.MaxValue);
         }
 
-        // Consumed is one past the last source index used, capped so at least one sample stays as
-        // the left edge for the next chunk. In the example, 479 × 16000 / 24000 + 1 = 320 are
-        // removed and 1 is kept.
-        var consumed = (int)((long)(outCount - 1) * _fromRate / _toRate) + 1;
+        // Consumed is the whole part of the next output position, capped so at least one sample
+        // stays as the left edge for the next chunk; the remainder is kept in _phase. In the
+        // example, 480 × 16000 / 24000 = 320 are removed and 1 is kept.
+        var next = _phase + (long)outCount * _fromRate;
+        var consumed = (int)(next / _toRate);
         consumed = Math.Clamp(consumed, 0, _pending.Count - 1);
         _pending.RemoveRange(0, consumed);
+        _phase = next - (long)consumed * _toRate;
 
         return SamplesToBytes(output);
     }
 
-    public void Reset() => _pending.Clear();
+    public void Reset()
+    {
+        _pending.Clear();
+        _phase = 0;
+    }
 
     static byte[] SamplesToBytes(IReadOnlyList<short> samples)
     {
