@@ -168,7 +168,8 @@ public sealed class VoiceConversation : IAsyncDisposable
                     MaybeBargeIn(active, frameRms);
                     foreach (var cmd in _supervisor.ProcessFrame(frame, active, now))
                     {
-                        await ActuateAsync(cmd, ct);
+                        try { await ActuateAsync(cmd, ct); }
+                        catch (Exception ex) when (!ct.IsCancellationRequested) { _logger.LogWarning(ex, "Voice actuate failed"); }
                     }
                     // The check stops for good after the first session opens or the first 150
                     // frames have been judged, so it warns at most once per conversation.
@@ -334,8 +335,8 @@ public sealed class VoiceConversation : IAsyncDisposable
                 break;
 
             case VoiceCommandKind.Append:
-                if (_upstream is not null && cmd.Payload is byte[] frame)
-                    await _upstream.AppendPcmAsync(_gain.Apply(frame), ct);
+                if (_upstream is { } appendUpstream && cmd.Payload is byte[] frame)
+                    await appendUpstream.AppendPcmAsync(_gain.Apply(frame), ct);
                 break;
 
             case VoiceCommandKind.CloseSession:
@@ -496,6 +497,7 @@ public sealed class VoiceConversation : IAsyncDisposable
                 case "response.created":
                     // created only marks Thinking; Speaking begins with the first audio delta, so
                     // a response that never produces audio never shows as Speaking.
+                    _bargeCancelSent = false;
                     if (!_responseActive) { _responsePending = true; UpdateActivity(); }
                     break;
                 case "response.output_audio.done":
@@ -561,6 +563,9 @@ public sealed class VoiceConversation : IAsyncDisposable
         string? b64 = root.TryGetProperty("delta", out var d) ? d.GetString()
             : root.TryGetProperty("audio", out var a) ? a.GetString() : null;
         if (string.IsNullOrEmpty(b64)) return;
+        // Audio arriving after a cancel belongs to the cancelled response and is dropped until
+        // the next response is created.
+        if (_bargeCancelSent) return;
         // The first audio chunk is what starts a response here; it also clears barge state left
         // from the previous response.
         if (!_responseActive)
