@@ -179,10 +179,17 @@ public class DmxHealthMonitor : IDisposable
                 inputState.LastStateChange = now;
 
                 var args = new InputHealthEventArgs(inputState.InputName, false, inputState);
-                // A handler that throws here escapes the timer callback, and the remaining inputs
-                // on that tick are not checked.
-                SignalLost?.Invoke(this, args);
-                HealthChanged?.Invoke(this, args);
+                // A handler that throws here is caught and logged inside the timer callback, and
+                // the remaining inputs on that tick are still checked.
+                try
+                {
+                    SignalLost?.Invoke(this, args);
+                    HealthChanged?.Invoke(this, args);
+                }
+                catch (Exception ex)
+                {
+                    _logger?.LogError(ex, "Health event handler failed for input: {Input}", inputState.InputName);
+                }
 
                 _logger?.LogWarning("Input signal lost: {Input} (no data for {Ms:F0}ms)",
                     inputState.InputName, elapsed);
