@@ -96,6 +96,11 @@ public sealed class DmxIoRouter : IHostedService, IDisposable
             // fixture path must NOT also render over it (it would stomp
             // the scattered play with the raw full-board).
             if (_flowEngine.ControlsOutputEndpoint(ep.Id, ep.Name)) continue;
+            // An output that an enabled patch targets gets its merged view from
+            // OnPatchOutputReady; raw hub bytes here would overwrite it.
+            if (_hub.PatchEngine.GetPatches().Any(p => p.Enabled && p.OutputUniverse == e.Universe
+                    && (p.OutputId == ep.Id || p.OutputId.Equals(ep.Name, StringComparison.OrdinalIgnoreCase))))
+                continue;
             // Fire-and-forget: the task is not awaited so a slow device cannot stall the hub's
             // event. Failures are logged inside SendSafeAsync, and sends to one endpoint can
             // overlap.
