@@ -35,7 +35,7 @@ public sealed class IntercomLlmBridge
         InterruptionConfig? interruption = null, double responseGain = 1.0)
     {
         var room = new Room();
-        var source = new AudioSource(PublishSampleRate, 1, queueSizeMs: 1000);
+        using var source = new AudioSource(PublishSampleRate, 1, queueSizeMs: 1000);
         var track = LocalAudioTrack.Create("llm-" + bindingId, source);
 
         // Response audio flows through a queue so a slow capture can't stall the LLM.
