@@ -267,6 +267,7 @@ public class IntercomService
             await _settingsRepo.SaveAsync(loaded);
         }
         _settings = loaded;
+        ApplyWebRtcPortOverrides();
         ChannelsChanged?.Invoke();
         RoutesChanged?.Invoke();
         await Task.CompletedTask;
