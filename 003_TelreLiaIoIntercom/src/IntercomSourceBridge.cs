@@ -51,6 +51,7 @@ public sealed class IntercomSourceBridge
         // WebSocket hiccups, and dropping the bridge on that rebuilds the SFU forward each time.
         bool destReady = false, sourceReady = false;
         var videoPump = new int[1];
+        var audioPump = new int[1];
         bool videoForwarded = false;
 
         void ReportDrop(string side, string detail)
@@ -100,13 +101,24 @@ public sealed class IntercomSourceBridge
             {
                 LiveKitHeadlessSubscribe.Demand(e.Publication, video: false, audio: true);
                 counters?.NoteSubscribe();
-                pumps.Add(Task.Run(
-                    () => PumpAudioAsync(audio, destRoom, () => audioSource, src =>
+                // Pump only one track: two pumps would each create a source and interleave frames.
+                if (Interlocked.CompareExchange(ref audioPump[0], 1, 0) != 0) return;
+                pumps.Add(Task.Run(async () =>
+                {
+                    try
                     {
-                        audioSource = src;
-                        audioTrack = LocalAudioTrack.Create(destName + "-audio", src);
-                        return audioTrack;
-                    }, gain, ct), ct));
+                        await PumpAudioAsync(audio, destRoom, () => audioSource, src =>
+                        {
+                            audioSource = src;
+                            audioTrack = LocalAudioTrack.Create(destName + "-audio", src);
+                            return audioTrack;
+                        }, gain, ct);
+                    }
+                    finally
+                    {
+                        Interlocked.Exchange(ref audioPump[0], 0);
+                    }
+                }, ct));
                 return;
             }
             if (includeVideo && !videoForwarded && e.Track is RemoteVideoTrack video)
@@ -160,38 +172,45 @@ public sealed class IntercomSourceBridge
                 while (!ct.IsCancellationRequested && !dropped.Task.IsCompleted)
                 {
                     await Task.Delay(TimeSpan.FromSeconds(15), ct);
-                    // Retry the forward on every tick until it succeeds. Once it does, stop
-                    // subscribing to source video.
-                    if (includeVideo && !videoForwarded)
+                    try
                     {
-                        videoForwarded = await TryForwardVideoAsync(rooms, sourceRoomName, destRoomName, destName, counters, ct);
-                        if (videoForwarded)
+                        // Retry the forward on every tick until it succeeds. Once it does, stop
+                        // subscribing to source video.
+                        if (includeVideo && !videoForwarded)
                         {
-                            // Done only on the transition to forwarded, so the source leg stops
-                            // pulling video that the SFU now delivers.
-                            UnsubscribeSourceVideo(sourceRoom);
-                            var ok = IntercomSourceShare.SharedSfuLog(
-                                destName,
-                                await FindPublisherIdentityAsync(rooms, sourceRoomName, sourceRoom, ct) ?? "—",
-                                destRoomName,
-                                true);
-                            _logger.LogInformation("{Message}", ok);
+                            videoForwarded = await TryForwardVideoAsync(rooms, sourceRoomName, destRoomName, destName, counters, ct);
+                            if (videoForwarded)
+                            {
+                                // Done only on the transition to forwarded, so the source leg stops
+                                // pulling video that the SFU now delivers.
+                                UnsubscribeSourceVideo(sourceRoom);
+                                var ok = IntercomSourceShare.SharedSfuLog(
+                                    destName,
+                                    await FindPublisherIdentityAsync(rooms, sourceRoomName, sourceRoom, ct) ?? "—",
+                                    destRoomName,
+                                    true);
+                                _logger.LogInformation("{Message}", ok);
+                            }
                         }
+                        else if (includeVideo && videoForwarded)
+                        {
+                            // After the SFU TrackSubscribed forward, CaptureFrame may not flow until
+                            // the destination observes participant + track publish. Re-forward in place
+                            // (no reconnect).
+                            await TryForwardVideoAsync(rooms, sourceRoomName, destRoomName, destName, counters, ct);
+                        }
+                        // Resubscribe on every tick to pick up tracks published late. Video is
+                        // excluded once it is forwarded.
+                        SubscribeExisting(sourceRoom, includeAudio, includeVideo && !videoForwarded);
+                        _logger.LogInformation(
+                            "Source bridge '{Name}' still up dest={Dest} src={Src} srcParts={SrcParts} videoPublished={Video} videoForward={Forward}",
+                            destName, destRoom.IsConnected, sourceRoom.IsConnected,
+                            sourceRoom.RemoteParticipants.Count, videoTrack != null, videoForwarded);
                     }
-                    else if (includeVideo && videoForwarded)
+                    catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        // After the SFU TrackSubscribed forward, CaptureFrame may not flow until
-                        // the destination observes participant + track publish. Re-forward in place
-                        // (no reconnect).
-                        await TryForwardVideoAsync(rooms, sourceRoomName, destRoomName, destName, counters, ct);
+                        _logger.LogWarning(ex, "Source bridge '{Name}' watchdog tick failed", destName);
                     }
-                    // Resubscribe on every tick to pick up tracks published late. Video is
-                    // excluded once it is forwarded.
-                    SubscribeExisting(sourceRoom, includeAudio, includeVideo && !videoForwarded);
-                    _logger.LogInformation(
-                        "Source bridge '{Name}' still up dest={Dest} src={Src} srcParts={SrcParts} videoPublished={Video} videoForward={Forward}",
-                        destName, destRoom.IsConnected, sourceRoom.IsConnected,
-                        sourceRoom.RemoteParticipants.Count, videoTrack != null, videoForwarded);
                 }
             }
             catch (OperationCanceledException)
