@@ -68,6 +68,10 @@ public class LiveKitServerManager : IDisposable
             if (_process is { HasExited: false } && _status is LiveKitStatus.Running or LiveKitStatus.Starting)
                 return true;
 
+            // A monitor left from an earlier start is cancelled and awaited so it cannot restart
+            // the process alongside the new one.
+            await StopMonitorAsync();
+
             SetStatus(LiveKitStatus.Starting, "Starting LiveKit server…");
 
             Port = settings.LiveKitPort;
@@ -120,14 +124,7 @@ public class LiveKitServerManager : IDisposable
         {
             // The monitor is cancelled and awaited before the process is killed; otherwise it
             // would see the exit and start a restart.
-            _monitorCts?.Cancel();
-            if (_monitorTask != null)
-            {
-                try { await _monitorTask; }
-                catch (OperationCanceledException) { }
-            }
-            _monitorCts = null;
-            _monitorTask = null;
+            await StopMonitorAsync();
 
             await StopProcessAsync();
             SetStatus(LiveKitStatus.Disabled, null);
@@ -136,6 +133,18 @@ public class LiveKitServerManager : IDisposable
         {
             _gate.Release();
         }
+    }
+
+    private async Task StopMonitorAsync()
+    {
+        _monitorCts?.Cancel();
+        if (_monitorTask != null)
+        {
+            try { await _monitorTask; }
+            catch (OperationCanceledException) { }
+        }
+        _monitorCts = null;
+        _monitorTask = null;
     }
 
     /// <summary>Renders livekit.yaml into the intercom data directory and returns its path.</summary>
