@@ -128,7 +128,7 @@ public sealed class WebRtcAudioEgressEndpoint : EndpointBase
 
     public override async Task CloseAsync(CancellationToken ct = default)
     {
-        // Cancelling ends RunOnceAsync's infinite wait, whose finally block disconnects the room.
+        // Cancelling ends RunOnceAsync's wait, whose finally block disconnects the room.
         // The wait below is capped at 4 s, so closing cannot hang on a stuck disconnect.
         try { _runCts?.Cancel(); } catch { }
         if (_runTask is not null)
@@ -251,6 +251,8 @@ public sealed class WebRtcAudioEgressEndpoint : EndpointBase
         var url = session.WebsocketUrl;
 
         var room = new Room();
+        var dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        room.Disconnected += delegate { dropped.TrySetResult(); };
         var skipped = 0;
         var landed = 0;
         // Tracks naming a destination slot must actually land inside the mixer's output span —
@@ -317,7 +319,8 @@ public sealed class WebRtcAudioEgressEndpoint : EndpointBase
 
         try
         {
-            await Task.Delay(Timeout.InfiniteTimeSpan, ct);
+            await dropped.Task.WaitAsync(ct);
+            throw new InvalidOperationException($"Disconnected from {RoomName}");
         }
         finally
         {
