@@ -442,7 +442,10 @@ public sealed class WebRtcContributorService
         }
         catch (OperationCanceledException)
         {
-            // Reclaimed within the window — the session was re-added under the same identity.
+            // Reclaimed within the window — the session was re-added under the same identity. A
+            // slot identity comes back under the same session id and keeps its egress and lease;
+            // any other comes back as a new session, so this one's are torn down.
+            if (session.Id == ContributeIdentity.SessionKey(session.Identity)) return;
             await TearDownSessionAsync(session, CancellationToken.None);
             return;
         }
