@@ -205,9 +205,9 @@ internal sealed class WebRtcIngestPublisher : IAsyncDisposable
             {
                 if (_audioSource is null)
                 {
-                    // The source is created with at most two channels. The frame below still
-                    // passes frame.Channels as it arrived.
-                    var channels = Math.Clamp(frame.Channels, 1, 2);
+                    // The source is created with the channel count the frames carry, so the
+                    // frame below passing frame.Channels matches it.
+                    var channels = Math.Max(frame.Channels, 1);
                     // The audio source is fixed at the first frame's sample rate and channel
                     // count; later frames are not checked against them.
                     _audioSource = new AudioSource(frame.SampleRate, channels, 1000);
