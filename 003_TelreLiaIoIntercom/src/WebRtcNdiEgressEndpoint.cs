@@ -36,6 +36,8 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
     private NdiVideoSender? _sender;
     private int _senderWidth;
     private int _senderHeight;
+    private readonly SemaphoreSlim _senderGate = new(1, 1);
+    private long _lastAudioUtcTicks;
     /// <summary>Combines the fill and mask video tracks into BGRA frames.</summary>
     private readonly WebRtcAlphaCompositor _alpha = new();
     private int _mediaFrames;
@@ -336,18 +338,27 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
                 dropped.TrySetResult();
         };
 
-        await room.ConnectAsync(url, token, new RoomOptions
+        try
         {
-            AutoSubscribe = true,
-            AdaptiveStream = false,
-            Dynacast = false
-        });
+            await room.ConnectAsync(url, token, new RoomOptions
+            {
+                AutoSubscribe = true,
+                AdaptiveStream = false,
+                Dynacast = false
+            });
 
-        // ConnectAsync can return without the room being connected. Marking the latch here covers
-        // the case where no ConnConnected state event arrived. Throwing hands control back to
-        // RunLoopAsync, which retries with backoff.
-        if (room.IsConnected) latch.MarkConnected();
-        else throw new InvalidOperationException($"NDI egress '{NdiName}' did not connect to {RoomName}");
+            // ConnectAsync can return without the room being connected. Marking the latch here covers
+            // the case where no ConnConnected state event arrived. Throwing hands control back to
+            // RunLoopAsync, which retries with backoff.
+            if (room.IsConnected) latch.MarkConnected();
+            else throw new InvalidOperationException($"NDI egress '{NdiName}' did not connect to {RoomName}");
+        }
+        catch
+        {
+            try { pumpCts.Cancel(); } catch { }
+            try { await room.DisconnectAsync(); } catch { }
+            throw;
+        }
 
         LiveKitHeadlessSubscribe.DemandAll(room, true, true);
         IsPublishing = true;
@@ -508,12 +519,15 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
                 }
 
                 var frame = NdiFrameCompositor.LostFrame(LostSource, last, w, h, atten);
-                // A null frame means the "stop" mode. The sender is disposed, so the source
-                // disappears from the network until EnsureSenderAsync runs again.
+                // A null frame means the "stop" mode. The sender is disposed unless audio is still
+                // arriving, so the source disappears from the network until EnsureSenderAsync runs
+                // again.
                 if (frame is null)
                 {
                     // "stop" — remove the sender; a later frame brings it back.
-                    if (_sender is not null) await DisposeSenderAsync().ConfigureAwait(false);
+                    if (_sender is not null
+                        && DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastAudioUtcTicks) >= TimeSpan.FromMilliseconds(400).Ticks)
+                        await DisposeSenderAsync().ConfigureAwait(false);
                     if (string.IsNullOrWhiteSpace(NdiRuntimeFault))
                         SetHealth(EndpointHealth.Degraded($"NDI '{NdiName}' stopped — WebRTC source vacant"));
                 }
@@ -578,6 +592,7 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
                 var data = e.Frame.DataBytes;
                 if (data.Length >= 4)
                 {
+                    Interlocked.Exchange(ref _lastAudioUtcTicks, DateTime.UtcNow.Ticks);
                     // Audio alone can bring up the sender at the current or default size, so sound
                     // is published even before any video arrives.
                     await EnsureSenderAsync(
@@ -605,35 +620,43 @@ public sealed class WebRtcNdiEgressEndpoint : EndpointBase
         // geometry.
         if (width <= 0 || height <= 0) { width = 1280; height = 720; }
 
-        // With replaceIfDifferent false, which is every call in this class, the first successful
-        // size stays fixed for the sender's lifetime. Only a dispose (close or "stop") allows a
-        // new size.
-        if (_sender is not null && _senderWidth == width && _senderHeight == height) return;
-        if (_sender is not null && !replaceIfDifferent) return;
-        if (_sender is not null)
-        {
-            await DisposeSenderAsync();
-        }
-
+        await _senderGate.WaitAsync(ct);
         try
         {
-            // The sender is opened at a fixed 30 frames per second, whatever rate the source
-            // delivers.
-            var sender = new NdiVideoSender(_ndi, NdiName, width, height, 30,
-                _loggerFactory.CreateLogger<NdiVideoSender>());
-            await sender.OpenAsync(ct);
-            // The fields are assigned only after OpenAsync succeeds. A failed open leaves _sender
-            // null and the sizes at 0, so later calls try again.
-            _sender = sender;
-            _senderWidth = width;
-            _senderHeight = height;
-            _logger.LogInformation("NDI egress '{Name}' sender open {W}x{H}", NdiName, width, height);
+            // With replaceIfDifferent false, which is every call in this class, the first successful
+            // size stays fixed for the sender's lifetime. Only a dispose (close or "stop") allows a
+            // new size.
+            if (_sender is not null && _senderWidth == width && _senderHeight == height) return;
+            if (_sender is not null && !replaceIfDifferent) return;
+            if (_sender is not null)
+            {
+                await DisposeSenderAsync();
+            }
+
+            try
+            {
+                // The sender is opened at a fixed 30 frames per second, whatever rate the source
+                // delivers.
+                var sender = new NdiVideoSender(_ndi, NdiName, width, height, 30,
+                    _loggerFactory.CreateLogger<NdiVideoSender>());
+                await sender.OpenAsync(ct);
+                // The fields are assigned only after OpenAsync succeeds. A failed open leaves _sender
+                // null and the sizes at 0, so later calls try again.
+                _sender = sender;
+                _senderWidth = width;
+                _senderHeight = height;
+                _logger.LogInformation("NDI egress '{Name}' sender open {W}x{H}", NdiName, width, height);
+            }
+            catch (Exception ex)
+            {
+                NdiRuntimeFault = $"NDI sender failed on ShowServer: {ex.Message}";
+                SetHealth(EndpointHealth.Degraded(NdiRuntimeFault));
+                _logger.LogWarning(ex, "NDI sender '{Name}' could not open", NdiName);
+            }
         }
-        catch (Exception ex)
+        finally
         {
-            NdiRuntimeFault = $"NDI sender failed on ShowServer: {ex.Message}";
-            SetHealth(EndpointHealth.Degraded(NdiRuntimeFault));
-            _logger.LogWarning(ex, "NDI sender '{Name}' could not open", NdiName);
+            _senderGate.Release();
         }
     }
 
