@@ -335,6 +335,7 @@ public class StreamDeckSurfaceEndpoint : EndpointBase, ILockableSurface
         if (state == ConnectionState.Connected)
         {
             ResolveDeviceGrid();   // grid dims + encoder/LCD capability probe (model can change on reconnect)
+            Array.Clear(_keySignatures);
             SetHealth(EndpointHealth.Healthy($"{_device?.Model} reconnected"));
             RequestRender();
         }
