@@ -58,14 +58,16 @@ public class LtcReader
         int bytesPerSample = header.BitsPerSample / 8;
         byte[] buffer = new byte[bytesPerSample];
 
-        // Samples are decoded one at a time from the first channel only; every sample is treated
-        // as signed PCM, and AudioFormat is not checked.
+        // Samples are decoded one at a time from the first channel only; 32-bit IEEE float
+        // (AudioFormat 3) is read as float, every other sample is treated as PCM.
         while (fileStream.Position < fileStream.Length)
         {
             if (reader.Read(buffer, 0, bytesPerSample) < bytesPerSample)
                 break;
 
-            float sample = ConvertToFloat(buffer, header.BitsPerSample);
+            float sample = header.AudioFormat == 3 && header.BitsPerSample == 32
+                ? BitConverter.ToSingle(buffer, 0)
+                : ConvertToFloat(buffer, header.BitsPerSample);
             decoder.ProcessSamples(new float[] { sample });
             samplesProcessed++;
 
