@@ -45,13 +45,17 @@ public static class InteractiveMediaFolder {
         // A zero or negative request still returns one file, and very large requests are held to
         // 10000.
         maxFiles = Math.Clamp(maxFiles, 1, 10000);
-        var search = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
         // Preallocation is bounded at 256 so a large cap does not reserve memory for rows that may
         // never come.
         var list = new List<MediaItem>(Math.Min(256, maxFiles));
         IEnumerable<string> files;
         try {
-            files = Directory.EnumerateFiles(root, "*", search);
+            files = Directory.EnumerateFiles(root, "*", new EnumerationOptions {
+                RecurseSubdirectories = recursive,
+                IgnoreInaccessible = true,
+                AttributesToSkip = 0,
+                MatchType = MatchType.Win32,
+            });
         } catch {
             return Array.Empty<MediaItem>();
         }
