@@ -24,14 +24,20 @@ public sealed class PluginPackageReader
     {
         // Vollständig lesen: Die Rohbytes werden für den Hash, den Digest und das Archiv gebraucht.
         using var buffer = new MemoryStream();
-        await package.CopyToAsync(buffer, ct);
+        var chunk = new byte[81920];
+        int read;
+        while (buffer.Length <= MaxPackageBytes && (read = await package.ReadAsync(chunk, ct)) > 0)
+        {
+            buffer.Write(chunk, 0, read);
+        }
 
         if (buffer.Length == 0)
         {
             throw new PluginValidationException(new[] { "package is empty" });
         }
 
-        // The limit is checked only after the whole stream has been copied into memory.
+        // Copying stops once the limit is passed, so an oversized stream is refused without being
+        // read whole.
         if (buffer.Length > MaxPackageBytes)
         {
             throw new PluginValidationException(new[] { $"package exceeds the {MaxPackageBytes / 1024 / 1024} MB size limit" });
@@ -183,7 +189,20 @@ public sealed class PluginPackageReader
     private static string ReadEntryText(ZipArchiveEntry entry)
     {
         using var stream = entry.Open();
-        using var reader = new StreamReader(stream);
+        using var limited = new MemoryStream();
+        var chunk = new byte[81920];
+        int read;
+        while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
+        {
+            limited.Write(chunk, 0, read);
+            if (limited.Length > MaxPackageBytes)
+            {
+                throw new PluginValidationException(new[] { $"package entry '{entry.FullName}' exceeds the {MaxPackageBytes / 1024 / 1024} MB size limit" });
+            }
+        }
+
+        limited.Position = 0;
+        using var reader = new StreamReader(limited);
         return reader.ReadToEnd();
     }
 }
