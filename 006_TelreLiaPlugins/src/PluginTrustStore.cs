@@ -42,6 +42,10 @@ public sealed class PluginTrustStore(string filePath, ILogger? logger = null)
         lock(_sync)
         {
             var keys = EnsureLoaded();
+            if(_keys is null)
+            {
+                throw new InvalidOperationException($"trust store at {filePath} could not be read");
+            }
             // Ids compare case-insensitively, so re-adding a key replaces its entry instead of
             // duplicating it; the new entry goes last.
             keys.RemoveAll(k => string.Equals(k.KeyId, keyId, StringComparison.OrdinalIgnoreCase));
@@ -142,10 +146,10 @@ public sealed class PluginTrustStore(string filePath, ILogger? logger = null)
         }
         catch(Exception ex)
         {
-            // An unreadable file loads as empty, and the next Add overwrites it with only the keys
-            // added since.
+            // An unreadable file loads as empty without being cached, so the next call reads it
+            // again, and Add refuses to write over it.
             logger?.LogWarning("Unreadable trust store at {Path}: {Error}", filePath, ex.Message);
-            _keys = [];
+            return [];
         }
         return _keys;
     }
