@@ -91,18 +91,43 @@ internal static class JailedScriptResolver
   private static string RejectSymlinkEscape(string packageRoot, string file, string display)
   {
     var info = new FileInfo(file);
+    var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(packageRoot));
+    RejectDirectoryLinkEscape(root, file, display, new HashSet<string>());
     // Plain files return here; only links get resolved and rechecked.
     if (info.LinkTarget == null) return file;
     // Following the chain to its final target stops a link that points to another in-package link
     // which then points outside.
     var resolved = info.ResolveLinkTarget(returnFinalTarget: true)?.FullName;
-    var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(packageRoot));
     var containerRoot = root + Path.DirectorySeparatorChar;
     // A link that cannot be resolved to a final target counts as escaping. On success the resolved
     // target path is returned, not the link path.
     if (resolved != null && resolved.StartsWith(containerRoot, StringComparison.OrdinalIgnoreCase))
+    {
+      RejectDirectoryLinkEscape(root, resolved, display, new HashSet<string>());
       return resolved;
+    }
     throw new MoonSharp.Interpreter.ScriptRuntimeException(
       display + " is a symlink escaping the package root");
+  }
+
+  /// <summary>
+  /// Checks every directory between the package root and the path: a directory link must
+  /// resolve inside the root, and its target's own directories are checked the same way.
+  /// </summary>
+  private static void RejectDirectoryLinkEscape(string root, string path, string display, HashSet<string> active)
+  {
+    for (var dir = Path.GetDirectoryName(path); dir != null && dir.Length > root.Length; dir = Path.GetDirectoryName(dir))
+    {
+      var dirInfo = new DirectoryInfo(dir);
+      if (dirInfo.LinkTarget == null) continue;
+      var target = dirInfo.ResolveLinkTarget(returnFinalTarget: true)?.FullName;
+      if (target == null || !active.Add(dir) ||
+          !(Path.TrimEndingDirectorySeparator(target) + Path.DirectorySeparatorChar).StartsWith(
+            root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        throw new MoonSharp.Interpreter.ScriptRuntimeException(
+          display + " is a symlink escaping the package root");
+      RejectDirectoryLinkEscape(root, Path.Combine(target, "."), display, active);
+      active.Remove(dir);
+    }
   }
 }
