@@ -287,7 +287,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
             Execute = _ => { onLoop(); return DynValue.Nil; },
         };
         // Fire-and-forget. Only the stopping case is absorbed here. Droppable items never raise
-        // the saturation error, because they evict older work instead.
+        // the saturation error; they evict older droppable work or are dropped instead.
         try { EnqueueAsync(item); }
         catch (LuaRuntimeException) { /* runtime is stopping */ }
     }
@@ -364,13 +364,22 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
                 throw new LuaQueueSaturatedException(message);
             }
 
-            // Drop the oldest queued item and try again. A dropped item frees
-            // a slot, so this cannot loop forever.
+            // Drop the oldest queued item if it is droppable and try again. A
+            // dropped item frees a slot, so this cannot loop forever.
             var dropped = 0;
             // Drop-oldest admission. Each successful TryRead frees a slot. If the read finds
             // nothing, the loop spins until a slot opens or the runtime is seen as stopped.
             while (!_channel.Writer.TryWrite(item))
             {
+                // Control and lifecycle items are never evicted; the incoming droppable item is
+                // dropped instead.
+                if (_channel.Reader.TryPeek(out var head) && !head.Droppable)
+                {
+                    var message = $"work queue saturated ({_options.QueueCapacity} items); '{item.Name}' dropped";
+                    WarnSaturation(message);
+                    item.Completion?.TrySetException(new LuaQueueSaturatedException(message));
+                    return item.Completion?.Task ?? Task.FromResult(DynValue.Nil);
+                }
                 if (_channel.Reader.TryRead(out var victim))
                 {
                     dropped++;
