@@ -46,9 +46,9 @@ public class LocalOAuthAuthorizationCodeDataProvider : BaseDataProvider<LocalOAu
                 .FirstOrDefault(x => x.CodeHash == codeHash);
             // An unknown or already consumed hash yields null.
             if (item is null) return null;
-            // Two callers can both find the same item before either removes it; the memory path
-            // does not give the atomic single use that FindOneAndDeleteAsync gives on MongoDB.
-            MemoryCollection.TryRemove(item.Id, out _);
+            // Two callers can both find the same item before either removes it; only the caller
+            // whose removal succeeds gets it, matching the single use of FindOneAndDeleteAsync.
+            if (!MemoryCollection.TryRemove(item.Id, out _)) return null;
             return item;
         }
         // Expiry is not checked here; an expired code not yet swept by the TTL index is still
