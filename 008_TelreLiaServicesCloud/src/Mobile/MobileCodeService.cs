@@ -24,6 +24,7 @@ public sealed class MobileCodeService
     private readonly CloudNodeOptions _node;
     private readonly ConcurrentDictionary<string, int> _failuresByPrefix = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, int> _failuresByIp = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, DateTimeOffset> _failureWindowStart = new(StringComparer.Ordinal);
 
     public MobileCodeService(
         MobileConnectionCodeDataProvider codes,
@@ -138,6 +139,8 @@ public sealed class MobileCodeService
 
     private bool IsRateLimited(string prefix, string? ip)
     {
+        ResetIfExpired(_failuresByPrefix, prefix, "p:");
+        if (ip is not null) ResetIfExpired(_failuresByIp, ip, "i:");
         if (_failuresByPrefix.TryGetValue(prefix, out var n) && n >= MaxRedeemFailuresPerPrefix)
             return true;
         return ip is not null && _failuresByIp.TryGetValue(ip, out var m) && m >= MaxRedeemFailuresPerIp;
@@ -145,14 +148,27 @@ public sealed class MobileCodeService
 
     private void RecordFailure(string prefix, string? ip)
     {
+        _failureWindowStart.TryAdd("p:" + prefix, DateTimeOffset.UtcNow);
         _failuresByPrefix.AddOrUpdate(prefix, 1, (_, n) => n + 1);
+        if (ip is not null) _failureWindowStart.TryAdd("i:" + ip, DateTimeOffset.UtcNow);
         if (ip is not null) _failuresByIp.AddOrUpdate(ip, 1, (_, n) => n + 1);
     }
 
     private void ClearFailures(string prefix, string? ip)
     {
         _failuresByPrefix.TryRemove(prefix, out _);
+        _failureWindowStart.TryRemove("p:" + prefix, out _);
         if (ip is not null) _failuresByIp.TryRemove(ip, out _);
+        if (ip is not null) _failureWindowStart.TryRemove("i:" + ip, out _);
+    }
+
+    private void ResetIfExpired(ConcurrentDictionary<string, int> counts, string key, string tag)
+    {
+        if (_failureWindowStart.TryGetValue(tag + key, out var start) && DateTimeOffset.UtcNow - start > CodeTtl)
+        {
+            counts.TryRemove(key, out _);
+            _failureWindowStart.TryRemove(tag + key, out _);
+        }
     }
 }
 
