@@ -97,13 +97,15 @@ public sealed class TunnelRouter : ITunnelRouter
             })
         }, ct).ConfigureAwait(false);
 
+        using var pumpCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var pumpToken = pumpCts.Token;
         try
         {
             // Pumps client frames concurrently while this method yields server frames; it ends
             // when the client sequence ends or the token is cancelled.
             var pump = Task.Run(async () =>
             {
-                await foreach (var clientFrame in clientFrames.WithCancellation(ct).ConfigureAwait(false))
+                await foreach (var clientFrame in clientFrames.WithCancellation(pumpToken).ConfigureAwait(false))
                 {
                     // v1: single outbound stream pipe per WebSocket client.
                     await connection.SendAsync(new TunnelFrame
@@ -116,9 +118,9 @@ public sealed class TunnelRouter : ITunnelRouter
                             DataBase64 = Convert.ToBase64String(
                                 JsonSerializer.SerializeToUtf8Bytes(clientFrame, TunnelJson.Options))
                         })
-                    }, ct).ConfigureAwait(false);
+                    }, pumpToken).ConfigureAwait(false);
                 }
-            }, ct);
+            }, pumpToken);
 
             await foreach (var data in pipe.ReadAllAsync(ct).ConfigureAwait(false))
             {
@@ -130,12 +132,20 @@ public sealed class TunnelRouter : ITunnelRouter
 
             // Reached only after the server closes the stream, so exceptions from the pump surface
             // here.
-            await pump.ConfigureAwait(false);
+            pumpCts.Cancel();
+            try
+            {
+                await pump.ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+            }
         }
         finally
         {
             // Always unregisters the stream, including when the consumer stops early or the
             // enumeration throws.
+            pumpCts.Cancel();
             connection.CloseStream(streamId);
         }
     }
