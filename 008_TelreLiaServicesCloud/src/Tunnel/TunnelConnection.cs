@@ -271,12 +271,19 @@ public sealed class TunnelConnection : IAsyncDisposable
             case TunnelMessageKind.StreamData:
                 if (frame.StreamId != null && _streams.TryGetValue(frame.StreamId, out var pipe))
                 {
-                    var payload = frame.Payload is { } p
-                        ? TunnelJson.DeserializePayload<StreamDataPayload>(p)
-                        : null;
-                    if (payload?.DataBase64 != null)
-                        await pipe.WriteFromRemoteAsync(Convert.FromBase64String(payload.DataBase64), ct)
-                            .ConfigureAwait(false);
+                    try
+                    {
+                        var payload = frame.Payload is { } p
+                            ? TunnelJson.DeserializePayload<StreamDataPayload>(p)
+                            : null;
+                        if (payload?.DataBase64 != null)
+                            await pipe.WriteFromRemoteAsync(Convert.FromBase64String(payload.DataBase64), ct)
+                                .ConfigureAwait(false);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _logger.LogWarning(ex, "Stream data dropped for {ServerKeyId}", ServerKeyId);
+                    }
                 }
 
                 break;
