@@ -130,6 +130,11 @@ public sealed class WebhookDeliveryService
             responseBody = "{\"error\":\"Target server offline\"}";
             throw;
         }
+        catch (Exception)
+        {
+            isError = true;
+            throw;
+        }
         finally
         {
             sw.Stop();
