@@ -94,11 +94,11 @@ public sealed class NetworkOscTests
     }
 
     [Fact]
-    public void Messages_with_double_long_blob_and_nil_arguments_parse_in_step()
+    public void Messages_with_standard_argument_types_parse_in_step()
     {
         var data = new List<byte>();
         data.AddRange("/cue\0\0\0\0"u8.ToArray());
-        data.AddRange(",dhbNi\0\0"u8.ToArray());
+        data.AddRange(",dhbNitS\0\0\0\0"u8.ToArray());
         var buffer = new byte[8];
         BinaryPrimitives.WriteDoubleBigEndian(buffer, 1.5);
         data.AddRange(buffer);
@@ -106,6 +106,9 @@ public sealed class NetworkOscTests
         data.AddRange(buffer);
         data.AddRange(new byte[] { 0, 0, 0, 3, 7, 8, 9, 0 }); // blob of 3 bytes, padded to 4
         data.AddRange(new byte[] { 0, 0, 0, 5 });
+        BinaryPrimitives.WriteInt64BigEndian(buffer, 1L << 32); // time tag: one second past the epoch
+        data.AddRange(buffer);
+        data.AddRange("go\0\0"u8.ToArray());
 
         var message = OscMessage.Parse(data.ToArray());
 
@@ -114,7 +117,9 @@ public sealed class NetworkOscTests
         Assert.Equal(42L, message.Arguments[1]);
         Assert.Equal(new byte[] { 7, 8, 9 }, message.Arguments[2]);
         Assert.Equal(5, message.GetInt(3));
-        Assert.Equal(4, message.Arguments.Count);
+        Assert.Equal(1L << 32, message.Arguments[4]);
+        Assert.Equal("go", message.GetString(5));
+        Assert.Equal(6, message.Arguments.Count);
     }
 
     [Fact]
