@@ -28,12 +28,24 @@ public sealed class ClusterDesiredStatePublisher : IClusterDesiredStatePublisher
         _cluster.RoleChanged += (_, role) =>
         {
             if (role == ClusterRole.Master)
-                _ = Task.Run(() => PublishEndpointConfigsAsync());
+                _ = Task.Run(() => PublishInBackgroundAsync());
         };
         // Covers a node that is already Master when constructed, since RoleChanged would not fire
         // for that state.
         if (_cluster.Role == ClusterRole.Master)
-            _ = Task.Run(() => PublishEndpointConfigsAsync());
+            _ = Task.Run(() => PublishInBackgroundAsync());
+    }
+
+    private async Task PublishInBackgroundAsync()
+    {
+        try
+        {
+            await PublishEndpointConfigsAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to publish desired-state endpoint slices");
+        }
     }
 
     public async Task PublishEndpointConfigsAsync(CancellationToken ct = default)
