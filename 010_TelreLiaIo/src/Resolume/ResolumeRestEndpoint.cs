@@ -229,8 +229,9 @@ public class ResolumeRestEndpoint : EndpointBase, IControlEndpoint, ITimecodeSlo
     {
         Settings.Host = host;
         Settings.RestPort = restPort;
-        // Direction history is kept here, unlike in ClearCompositionAsync.
+        // Direction history belongs to the old instance and is cleared too.
         _clipCache.Clear();
+        _lastDirectionByClip.Clear();
         _clipTransportInfo.Clear();
         RefreshConfigSnapshot();
         _logger?.LogInformation("Resolume REST target updated → {Host}:{Port}", host, restPort);
