@@ -73,7 +73,9 @@ public static class SmbUserspaceMirror
                     // Mirroring must finish before pruning, because keep is filled during the
                     // walk. If the walk throws, pruning never runs and no local file is removed.
                     MirrorDirectory(client, treeConn, remotePrefix, localRoot, localRoot, ref copied, ref remoteFiles, keep, logger, ct);
-                    var pruned = PruneLocal(localRoot, keep, logger);
+                    // A walk that reached MaxFiles may have left files unvisited; they are
+                    // unknown, so nothing is pruned.
+                    var pruned = remoteFiles >= MaxFiles ? 0 : PruneLocal(localRoot, keep, logger);
 
                     if (logger is not null)
                         logger.LogInformation(
