@@ -5,9 +5,10 @@ using TelreLia.Core.Dmx.Flow;
 namespace TelreLia.Api.Endpoints;
 
 /// <summary>
-/// Routes under <c>/api/v1/dmx/flows</c>: DMX flow graphs (CRUD), activating one graph (400 with
-/// the validation when it is not valid) and deactivating it, and the running graph's port
-/// buffers and data-loss failover states.
+/// Routes under <c>/api/v1/dmx/flows</c>: DMX flow graphs (CRUD; an update of the active graph
+/// that is not valid gets 400 with the validation), activating one graph (400 with the validation
+/// when it is not valid) and deactivating it, and the running graph's port buffers and data-loss
+/// failover states.
 /// </summary>
 public static class DmxFlowEndpoints
 {
@@ -33,7 +34,9 @@ public static class DmxFlowEndpoints
             var current = engine.GetGraph(id);
             if (current is null) return Results.NotFound();
             graph.IsActive = current.IsActive;
-            return engine.UpdateGraph(id, Plain(graph)) is { } updated ? Results.Ok(updated) : Results.NotFound();
+            return engine.UpdateGraph(id, Plain(graph)) is { } updated
+                ? Results.Ok(updated)
+                : Results.BadRequest(DmxFlowValidator.Validate(graph));
         });
 
         flows.MapDelete("/{id}", (string id, DmxFlowEngine engine) =>

@@ -117,7 +117,7 @@ public sealed class DmxProgramTests(ShowServerFixture fixture) : IClassFixture<S
             connections = new[] { Link("a", "out", "b", "in") },
         });
         Assert.Equal(HttpStatusCode.OK, (await Server.Http.PostAsync($"/api/v1/dmx/flows/{valid}/activate", null)).StatusCode);
-        var loop = await AddFlowAsync(new
+        var loopGraph = new
         {
             name = "Loop",
             nodes = new[]
@@ -126,15 +126,18 @@ public sealed class DmxProgramTests(ShowServerFixture fixture) : IClassFixture<S
                 new { id = "y", label = "Y", type = "Script" },
             },
             connections = new[] { Link("x", "out", "y", "in"), Link("y", "out", "x", "in") },
-        });
+        };
+        var loop = await AddFlowAsync(loopGraph);
         var refused = await Server.Http.PostAsync($"/api/v1/dmx/flows/{loop}/activate", null);
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         var validation = await refused.Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(validation.GetProperty("isValid").GetBoolean());
         Assert.Contains(validation.GetProperty("errors").EnumerateArray(), e => e.GetString()!.StartsWith("Cycle detected"));
-        // The running graph stays active.
+        // Nor can the running graph be updated into it; the running graph stays active as it was.
+        Assert.Equal(HttpStatusCode.BadRequest, (await Server.Http.PutAsJsonAsync($"/api/v1/dmx/flows/{valid}", loopGraph)).StatusCode);
         var running = await Server.Http.GetFromJsonAsync<JsonElement>($"/api/v1/dmx/flows/{valid}");
         Assert.True(running.GetProperty("isActive").GetBoolean());
+        Assert.Equal("Through", running.GetProperty("name").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await Server.Http.PostAsync("/api/v1/dmx/flows/none/activate", null)).StatusCode);
 
         Assert.Equal(HttpStatusCode.BadRequest,

@@ -41,6 +41,7 @@ public class DmxFlowEngine : IDisposable
     private readonly ConcurrentDictionary<string, MapToAudioVolumeState> _mapToAudioVolumeStates = new();
     private readonly ConcurrentDictionary<string, CartwallTileTriggerState> _cartwallTileTriggerStates = new();
     private readonly object _graphLock = new();
+    private readonly object _executeLock = new();
     private readonly ConcurrentDictionary<string, DmxFlowGraph> _graphs = new();
     private DmxFlowGraph? _activeGraph;
     private List<DmxFlowNode>? _executionOrder;
@@ -182,13 +183,15 @@ public class DmxFlowEngine : IDisposable
             var buffer = GetOrCreateBuffer(node.Id + ":out");
             // Input longer than 512 bytes is truncated. Shorter input overwrites only its own
             // length, so the bytes after it keep their values from earlier frames.
-            data.Slice(0, Math.Min(data.Length, 512)).CopyTo(buffer);
+            lock (_executeLock)
+                data.Slice(0, Math.Min(data.Length, 512)).CopyTo(buffer);
             hasInput = true;
         }
 
         if (!hasInput) return;
 
-        ExecuteGraph(order, incoming);
+        lock (_executeLock)
+            ExecuteGraph(order, incoming);
     }
 
     /// <summary>
@@ -210,8 +213,11 @@ public class DmxFlowEngine : IDisposable
         if (order is null || incoming is null)
             return;
 
-        ExecuteGraph(order, incoming);
-        ApplyMapToAudioVolumeFailsafes(order);
+        lock (_executeLock)
+        {
+            ExecuteGraph(order, incoming);
+            ApplyMapToAudioVolumeFailsafes(order);
+        }
     }
 
     public Dictionary<string, byte[]> GetPortBufferSnapshot()
@@ -1206,6 +1212,8 @@ public class DmxFlowEngine : IDisposable
         // different key.
         updated.Id = id;
         updated.ModifiedAt = DateTime.UtcNow;
+        if (_activeGraph?.Id == id && !DmxFlowValidator.Validate(updated).IsValid)
+            return null;
         _graphs[id] = updated;
 
         // If the updated graph is active, re-activate to rebuild caches
