@@ -238,7 +238,7 @@ public sealed class RemoteBrowserOccupancyTracker
         {
             // The vacancy notification fires only if this call removed the entry, so a concurrent
             // pruner does not double-notify.
-            if (_occupants.TryRemove(slotId, out _)) Notify(slotId, null);
+            if (_occupants.TryRemove(new KeyValuePair<string, RemoteBrowserOccupant>(slotId, occupant!))) Notify(slotId, null);
             occupant = null;
             return false;
         }
@@ -361,7 +361,7 @@ public sealed class RemoteBrowserOccupancyTracker
         {
             // Only the caller whose TryRemove wins raises the vacancy event. This keeps concurrent
             // pruning from TryGet or Snapshot from notifying twice for the same lease.
-            if (IsStale(kv.Value) && _occupants.TryRemove(kv.Key, out _)) Notify(kv.Key, null);
+            if (IsStale(kv.Value) && _occupants.TryRemove(kv)) Notify(kv.Key, null);
         }
         // The dictionary is a new copy, but its values are the live occupant objects, so later
         // heartbeats still change what a caller holds.
