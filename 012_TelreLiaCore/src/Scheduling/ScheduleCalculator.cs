@@ -278,7 +278,7 @@ public static class ScheduleCalculator
         // date of the match, and the candidate check below drops anything not strictly after
         // afterUtc.
         var date = afterLocal.Date.AddDays(-1); // a wall date earlier today can still be ahead of `after`
-        for (int i = 0; i < MaxScanDays; i++)
+        for (int i = 0; i <= MaxScanDays; i++)
         {
             if (DateMatches(rule, date))
             {

@@ -25,7 +25,8 @@ public class CoreScheduleTests
         Assert.Equal(new[] { 31, 28, 31 }, Next(lastDay, "UTC", Jan1).Select(d => d.Day));
 
         var yearly = new ScheduleRule { Kind = "yearly", Time = "00:00", Month = 2, Day = 29 };
-        Assert.All(Next(yearly, "UTC", Jan1, 2), d => Assert.Equal((2, 29), (d.Month, d.Day)));
+        Assert.Equal(new[] { new DateTimeOffset(2028, 2, 29, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2032, 2, 29, 0, 0, 0, TimeSpan.Zero) },
+            Next(yearly, "UTC", Jan1, 2));
         Assert.Null(ScheduleCalculator.Validate(weekly));
         Assert.NotNull(ScheduleCalculator.Validate(new ScheduleRule { Kind = "interval", Every = 0 }));
     }
