@@ -163,9 +163,10 @@ public class TimecodeSlotManager
     public void AdvanceSlotFrames(TimecodeSlot slot, int frames)
     {
         var previous = slot.CurrentTimecode;
-        // Stepping back past 00:00:00:00 makes FromFrameNumber throw. NudgeSlotTimecode clamps at
-        // zero instead.
-        slot.CurrentTimecode = slot.CurrentTimecode.AddFrames(frames, slot.FrameRate);
+        // Stepping back clamps at 00:00:00:00, as NudgeSlotTimecode does.
+        slot.CurrentTimecode = frames < 0
+            ? slot.CurrentTimecode.SubtractFrames(-frames, slot.FrameRate)
+            : slot.CurrentTimecode.AddFrames(frames, slot.FrameRate);
         slot.UpdatedAt = DateTime.UtcNow;
         // Only forward steps on a playing internal slot can fire auto points.
         if (frames > 0 && slot.State == SlotState.Playing && slot.IsInternalSource)
