@@ -72,8 +72,8 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
         // same SSRC.
         _ssrc = unchecked((uint)DateTime.UtcNow.Ticks);
 
-        // Rounding means odd rates drift: 0.333 ms at 48 kHz gives 15.98, which rounds to 16
-        // frames, while the pacing still uses 0.333 ms.
+        // Rounding adjusts odd packet times: 0.333 ms at 48 kHz gives 15.98, which rounds to 16
+        // frames, and the pacing follows the rounded frame count.
         int framesPerPacket = (int)Math.Round(config.PacketTimeMs * config.SampleRate / 1000.0);
         _samplesPerPacket = framesPerPacket * config.Channels;
         _mixBuffer = new float[_samplesPerPacket];
@@ -116,11 +116,14 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
     /// </summary>
     private async Task RunAsync(CancellationToken ct)
     {
-        // This simplifies to packetTime × 10,000 ticks, so 1 ms gives 10,000 ticks. Truncation
-        // drops fractional ticks.
-        var packetIntervalTicks = (long)(_config.PacketTimeMs * 1_000.0 * 10_000.0 / 1000.0);  // = packetTime ms * 10^7 / 1000 in ticks
-        long nextTickTicks = DateTime.UtcNow.Ticks;
+        // The interval is derived from the frames actually sent per packet, so 48 frames at 48 kHz
+        // gives 10,000 ticks. Fractional ticks are carried in a remainder so the rate does not
+        // drift.
         int framesPerPacket = _samplesPerPacket / _config.Channels;
+        long packetIntervalTicks = framesPerPacket * TimeSpan.TicksPerSecond / _config.SampleRate;
+        long intervalRemainder = framesPerPacket * TimeSpan.TicksPerSecond % _config.SampleRate;
+        long remainderAcc = 0;
+        long nextTickTicks = DateTime.UtcNow.Ticks;
 
         while (!ct.IsCancellationRequested)
         {
@@ -143,9 +146,15 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
                 _sequenceNumber++;
                 _rtpTimestamp += (uint)framesPerPacket;  // RTP clock advances one tick per frame
 
-                // pacing: advance the target by the configured packet time and sleep
+                // pacing: advance the target by the packet's frame time and sleep
                 // for the remainder.
                 nextTickTicks += packetIntervalTicks;
+                remainderAcc += intervalRemainder;
+                if (remainderAcc >= _config.SampleRate)
+                {
+                    nextTickTicks++;
+                    remainderAcc -= _config.SampleRate;
+                }
                 // Division truncates to whole milliseconds, so sub-millisecond packet times rely
                 // on the sleep and catch-up to hold their average rate.
                 long delayMs = (nextTickTicks - DateTime.UtcNow.Ticks) / TimeSpan.TicksPerMillisecond;
@@ -153,7 +162,7 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
                 {
                     await Task.Delay((int)delayMs, ct);
                 }
-                else if (delayMs < -packetIntervalTicks / TimeSpan.TicksPerMillisecond * 10L)
+                else if (delayMs < -packetIntervalTicks * 10L / TimeSpan.TicksPerMillisecond)
                 {
                     // overrun by >10 packets: snap forward instead of burst-sending stale frames
                     nextTickTicks = DateTime.UtcNow.Ticks;
