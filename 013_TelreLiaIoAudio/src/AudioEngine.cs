@@ -1506,7 +1506,7 @@ public class AudioEngine : BackgroundService
         // 8-channel output need 512 temp floats.
         int frames = count / outputChannels;
         int stereoSamples = frames * 2;
-        if (_localSinkStereoTemp.Length < stereoSamples)
+        if (_localSinkStereoTemp == null || _localSinkStereoTemp.Length < stereoSamples)
         {
             _localSinkStereoTemp = new float[stereoSamples];
         }
@@ -1542,7 +1542,7 @@ public class AudioEngine : BackgroundService
                 }
                 if (!matched) continue;
 
-                var stereoTemp = _localSinkStereoTemp;
+                var stereoTemp = _localSinkStereoTemp!;
                 Array.Clear(stereoTemp, 0, stereoSamples);
                 var routing = player.ChannelRouting;
                 // ChannelRouting is for the network-AoIP path (which works in 64-ch space and is
@@ -1675,7 +1675,9 @@ public class AudioEngine : BackgroundService
         }
     }
 
-    private float[] _localSinkStereoTemp = Array.Empty<float>();
+    // One scratch buffer per audio thread, so concurrent sink callbacks never share it.
+    [ThreadStatic]
+    private static float[]? _localSinkStereoTemp;
     private DateTime _lastLocalSinkLog = DateTime.MinValue;
 
     /// <summary>
