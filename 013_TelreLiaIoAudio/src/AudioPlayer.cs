@@ -336,7 +336,7 @@ public class AudioPlayer : IDisposable
                 requested = Math.Min(requested, toSeam);
             }
             int read;
-            try { read = _decoder.Read(buffer, 0, requested); }
+            try { lock (_processorLock) read = _decoder.Read(buffer, 0, requested); }
             catch { break; }
             if (read <= 0) return;                // EOF before OutPoint
             var chunk = new float[read];
@@ -382,7 +382,11 @@ public class AudioPlayer : IDisposable
         {
             // Queued chunks hold audio from the old position and are discarded so the jump is
             // heard at once.
-            _decoder?.Seek(position); _position = position; _samplesPlayed = (long)(position.TotalSeconds * SampleRate * Channels);
+            lock (_processorLock)
+            {
+                CancelLoopCrossfade();
+                _decoder?.Seek(position); _position = position; _samplesPlayed = (long)(position.TotalSeconds * SampleRate * Channels);
+            }
             ClearBuffers();
         }
     }
@@ -556,22 +560,26 @@ public class AudioPlayer : IDisposable
             }
         }
 
+        var token = _cts.Token;
         try
         {
-            while (!_cts.Token.IsCancellationRequested && State != AudioPlayerState.Stopped)
+            while (!token.IsCancellationRequested && State != AudioPlayerState.Stopped)
             {
                 // Backpressure: wait until the mix engine has consumed some queued chunks.
-                while (_bufferQueue.Count >= _maxBufferedChunks && !_cts.Token.IsCancellationRequested)
-                    await Task.Delay(5, _cts.Token);
-                if (_cts.Token.IsCancellationRequested) break;
+                while (_bufferQueue.Count >= _maxBufferedChunks && !token.IsCancellationRequested)
+                    await Task.Delay(5, token);
+                if (token.IsCancellationRequested) break;
 
                 if (_inLoopCrossfade)
                 {
                     // A failed or exhausted crossfade falls back to a plain jump to the loop
                     // start.
-                    if (!EnqueueLoopCrossfadeChunk(buffer, overlapBuffer))
+                    lock (_processorLock)
                     {
-                        SeekInternal(InPoint ?? TimeSpan.Zero);
+                        if (_inLoopCrossfade && !EnqueueLoopCrossfadeChunk(buffer, overlapBuffer))
+                        {
+                            SeekInternal(InPoint ?? TimeSpan.Zero);
+                        }
                     }
                     continue;
                 }
@@ -581,18 +589,21 @@ public class AudioPlayer : IDisposable
                 // Starts only while the decoder is inside the window from OutPoint minus the
                 // overlap up to OutPoint. Excluded with tempo/pitch because the overlap decoder is
                 // mixed raw, bypassing the processor.
-                if (IsLooping && seamOverlapMs > 0 &&
-                    !IsTempoPitchActive &&
-                    _decoder != null &&
-                    _decoder.Position >= outPoint - TimeSpan.FromMilliseconds(seamOverlapMs) &&
-                    _decoder.Position < outPoint &&
-                    BeginLoopCrossfade(seamOverlapMs))
+                lock (_processorLock)
                 {
-                    if (!EnqueueLoopCrossfadeChunk(buffer, overlapBuffer))
+                    if (IsLooping && seamOverlapMs > 0 &&
+                        !IsTempoPitchActive &&
+                        _decoder != null &&
+                        _decoder.Position >= outPoint - TimeSpan.FromMilliseconds(seamOverlapMs) &&
+                        _decoder.Position < outPoint &&
+                        BeginLoopCrossfade(seamOverlapMs))
                     {
-                        SeekInternal(InPoint ?? TimeSpan.Zero);
+                        if (!EnqueueLoopCrossfadeChunk(buffer, overlapBuffer))
+                        {
+                            SeekInternal(InPoint ?? TimeSpan.Zero);
+                        }
+                        continue;
                     }
-                    continue;
                 }
 
                 if (_decoder != null && _decoder.Position >= outPoint)
@@ -607,7 +618,7 @@ public class AudioPlayer : IDisposable
                     {
                         // Wait for the queued PCM to drain through the mix engine before flipping
                         // HasCompletedPlayback.
-                        await DrainAndStopAsync();
+                        await DrainAndStopAsync(token);
                         return;
                     }
                 }
@@ -617,7 +628,7 @@ public class AudioPlayer : IDisposable
                 {
                     if (IsLooping)
                         SeekInternal(InPoint ?? TimeSpan.Zero);
-                    else { await DrainAndStopAsync(); return; }
+                    else { await DrainAndStopAsync(token); return; }
                     continue;
                 }
 
@@ -654,7 +665,7 @@ public class AudioPlayer : IDisposable
                     // Zero means the source ended before OutPoint; treated the same as reaching
                     // it.
                     if (IsLooping) SeekInternal(InPoint ?? TimeSpan.Zero);
-                    else { await DrainAndStopAsync(); return; }
+                    else { await DrainAndStopAsync(token); return; }
                 }
             }
         }
@@ -857,25 +868,31 @@ public class AudioPlayer : IDisposable
     }
 
     /// <summary>
-    /// Waits (up to 3 s) for the queued audio to be consumed, then a further 200 ms of
-    /// safety margin, before marking playback complete and stopping.
+    /// Waits (up to 3 s, not counting time paused) for the queued audio to be consumed, then a
+    /// further 200 ms of safety margin, before marking playback complete and stopping.
     /// </summary>
-    private async Task DrainAndStopAsync()
+    private async Task DrainAndStopAsync(CancellationToken token)
     {
         // The deadline bounds the wait if the mix engine stops pulling, so completion still fires.
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(3);
-        while (_bufferQueue.Count > 0 && !_cts.Token.IsCancellationRequested && DateTime.UtcNow < deadline)
-            await Task.Delay(5, _cts.Token);
-        while (_currentBuffer != null && _currentBufferPosition < _currentBuffer.Length && !_cts.Token.IsCancellationRequested && DateTime.UtcNow < deadline)
-            await Task.Delay(5, _cts.Token);
+        while (_bufferQueue.Count > 0 && !token.IsCancellationRequested && DateTime.UtcNow < deadline)
+        {
+            if (State == AudioPlayerState.Paused) deadline = DateTime.UtcNow + TimeSpan.FromSeconds(3);
+            await Task.Delay(5, token);
+        }
+        while (_currentBuffer != null && _currentBufferPosition < _currentBuffer.Length && !token.IsCancellationRequested && DateTime.UtcNow < deadline)
+        {
+            if (State == AudioPlayerState.Paused) deadline = DateTime.UtcNow + TimeSpan.FromSeconds(3);
+            await Task.Delay(5, token);
+        }
         // Final 200 ms safety margin: the mix engine and the output stream still hold
         // samples after pulling them from the player.
-        try { await Task.Delay(200, _cts.Token); }
+        try { await Task.Delay(200, token); }
         catch (OperationCanceledException) { return; }
 
         // Stop or Dispose during the drain suppresses completion; it is reported only for natural
         // ends.
-        if (_cts.Token.IsCancellationRequested) return;
+        if (token.IsCancellationRequested) return;
         HasCompletedPlayback = true;
         // Raised on the decode thread before Stop, so handlers see the state from before the stop.
         PlaybackEnded?.Invoke(this, EventArgs.Empty);

@@ -95,4 +95,33 @@ public sealed class AudioPlayerTests
             Directory.Delete(dir, true);
         }
     }
+
+    [Fact]
+    public async Task A_pause_in_the_last_buffered_stretch_holds_until_resumed()
+    {
+        var dir = AudioTestSupport.NewTempDir();
+        try
+        {
+            // Short enough that the whole file is decoded and queued at once.
+            var wav = AudioTestSupport.WriteWav(Path.Combine(dir, "short.wav"), 48000, 2, 0.5f, (440, 0.25));
+            using var player = new AudioPlayer(wav);
+            player.Play();
+            var played = player.FillBuffer(new float[1024], 0, 1024);
+            player.Pause();
+
+            // Longer than the drain's three seconds.
+            await Task.Delay(TimeSpan.FromSeconds(3.5));
+            Assert.Equal(AudioPlayerState.Paused, player.State);
+            Assert.False(player.HasCompletedPlayback);
+
+            player.Resume();
+            var rest = await DrainAsync(player, TimeSpan.FromSeconds(10));
+            Assert.InRange((played + rest.Count) / 2 / 48000.0, 0.24, 0.26);
+            Assert.True(player.HasCompletedPlayback);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }
