@@ -17,7 +17,8 @@ public sealed class ChannelMappedPcmSource : IAudioSource
     private readonly object _gate = new();
     private readonly float[][] _rings; // [channel] circular
     /// <summary>
-    /// Indices only grow; w - r never exceeds RingCap and the slot is index % RingCap.
+    /// Indices only grow and may wrap; w - r never exceeds RingCap and the slot is the
+    /// unsigned index % RingCap.
     /// </summary>
     private readonly int[] _write;     // monotonic write index
     private readonly int[] _read;      // monotonic read index
@@ -56,7 +57,7 @@ public sealed class ChannelMappedPcmSource : IAudioSource
             var r = _read[destChannel0];
             for (var i = 0; i < samples.Length; i++)
             {
-                ring[w % RingCap] = samples[i];
+                ring[(int)((uint)w % RingCap)] = samples[i];
                 w++;
                 // When the writer laps the reader the read index moves up, so only the newest
                 // RingCap samples remain.
@@ -91,9 +92,9 @@ public sealed class ChannelMappedPcmSource : IAudioSource
                     var w = _write[c];
                     // Each channel underruns on its own and is padded with silence; the return
                     // value counts padding as samples.
-                    if (r < w)
+                    if (w - r > 0)
                     {
-                        buffer[o++] = _rings[c][r % RingCap];
+                        buffer[o++] = _rings[c][(int)((uint)r % RingCap)];
                         _read[c] = r + 1;
                     }
                     else
