@@ -20,6 +20,7 @@ public sealed class LocalAudioEndpoint : EndpointBase, IAudioPlaybackEndpoint
     private readonly ILogger<LocalAudioEndpoint>? _logger;
     private readonly IConfiguration? _configuration;
     private IAudioMixer? _mixer;
+    private bool _localPlaybackSkipped;
 
     public override EndpointKind Kind => EndpointKind.Audio;
     public override EndpointDirection Direction => EndpointDirection.Playback;
@@ -63,6 +64,7 @@ public sealed class LocalAudioEndpoint : EndpointBase, IAudioPlaybackEndpoint
         // The mixer is fetched or created before any service-mode check, so the mixer stays
         // registered even when local playback is skipped.
         _mixer = _mixerRegistry.GetOrCreate(Id, format, DeviceName, DeviceId);
+        _localPlaybackSkipped = false;
 
         // Only a concrete AudioMixer gets the start, retry and degrade handling; any other mixer
         // goes straight to the base open.
@@ -80,6 +82,7 @@ public sealed class LocalAudioEndpoint : EndpointBase, IAudioPlaybackEndpoint
                     // IsOpen is set to true on purpose, so the endpoint counts as present but
                     // Degraded and a disabled local host never fails the show.
                     IsOpen = true;
+                    _localPlaybackSkipped = true;
                     SetHealth(EndpointHealth.Degraded(
                         "Local audio disabled in service mode. Set TelreLia:AudioEngine:EnableLocalAudioInServiceMode=true in appsettings.json to enable. " +
                         LocalAudioHealthMessages.NetworkAudioDevicesStillWork));
@@ -94,6 +97,7 @@ public sealed class LocalAudioEndpoint : EndpointBase, IAudioPlaybackEndpoint
                         "LocalAudioEndpoint '{Name}': audio pre-flight failed; skipping to keep service alive.",
                         Name);
                     IsOpen = true;
+                    _localPlaybackSkipped = true;
                     SetHealth(EndpointHealth.Degraded(
                         "Local audio unavailable (audio pre-flight failed — check audio drivers)."));
                     return;
@@ -150,7 +154,7 @@ public sealed class LocalAudioEndpoint : EndpointBase, IAudioPlaybackEndpoint
     {
         // Recovery is tried only from Degraded, so a Failed or Offline endpoint is never restarted
         // here.
-        if (Health.State == EndpointHealthState.Degraded && _mixer is AudioMixer concreteMixer)
+        if (Health.State == EndpointHealthState.Degraded && !_localPlaybackSkipped && _mixer is AudioMixer concreteMixer)
         {
             // A mixer that is already running is left alone, so a Degraded health set for another
             // reason stays as it is.
