@@ -71,10 +71,10 @@ public sealed class DelayLine : ISampleProvider
     }
 
     /// <summary>
-    /// Truncates toward zero; 48 kHz stereo at 10.4 µs gives 0.998, so 0 samples.
+    /// Truncates toward zero to whole frames; 48 kHz at 10.4 µs gives 0.499 frames, so 0 samples.
     /// </summary>
     private int ToSamples(TimeSpan delay)
-        => (int)(delay.TotalSeconds * WaveFormat.SampleRate * WaveFormat.Channels);
+        => (int)(delay.TotalSeconds * WaveFormat.SampleRate) * WaveFormat.Channels;
 
     private void SetDelaySamples(int newDelaySamples)
     {

@@ -1,6 +1,9 @@
+using System.Runtime.InteropServices;
+using NAudio.Wave;
 using TelreLia.Io.Audio;
 using TelreLia.Io.Audio.Abstractions;
 using TelreLia.Io.Audio.Mixing;
+using TelreLia.Io.Audio.Processing;
 
 namespace TelreLia.Tests.Audio;
 
@@ -44,5 +47,21 @@ public sealed class AudioMixerTests
             await mic.DisposeAsync();
             await speakers.DisposeAsync();
         }
+    }
+
+    [Fact]
+    public void An_output_delay_keeps_stereo_channels_in_place()
+    {
+        // Left is 1 and right is -1 throughout.
+        var frames = Enumerable.Repeat(new[] { 1f, -1f }, 4800).SelectMany(f => f).ToArray();
+        var bytes = MemoryMarshal.AsBytes(frames.AsSpan()).ToArray();
+        var source = new RawSourceWaveStream(bytes, 0, bytes.Length, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2));
+        // 10.41 ms is 499.68 frames, so a delay counted in samples would be odd.
+        var delayed = new DelayLine(source.ToSampleProvider(), TimeSpan.FromMilliseconds(10.41));
+
+        var output = new float[frames.Length];
+        delayed.Read(output, 0, output.Length);
+
+        Assert.Equal(new[] { 1f, -1f }, output[2000..2002]);
     }
 }
