@@ -52,11 +52,21 @@ public sealed class CategoryStore
     }
 
     /// <summary>
-    /// Returns the live set rather than a copy, so callers see later changes.
+    /// Returns a snapshot copy of the set taken under the lock.
     /// </summary>
-    public IReadOnlyCollection<string> GetAll() => _names;
+    public IReadOnlyCollection<string> GetAll()
+    {
+        _lock.Wait();
+        try { return _names.ToList(); }
+        finally { _lock.Release(); }
+    }
 
-    public bool Contains(string name) => _names.Contains(name);
+    public bool Contains(string name)
+    {
+        _lock.Wait();
+        try { return _names.Contains(name); }
+        finally { _lock.Release(); }
+    }
 
     public async Task<bool> AddAsync(string name)
     {
