@@ -25,6 +25,7 @@ public class DmxSpatialBridge : IHostedService, IDisposable
     private readonly HashSet<string> _subscribedIds = new();
     private readonly object _lock = new();
     private readonly Dictionary<string, DateTime> _dirtyZones = new();
+    private readonly Dictionary<string, Task> _endpointTails = new();
     private Timer? _persistTimer;
 
     public DmxSpatialBridge(
@@ -109,19 +110,23 @@ public class DmxSpatialBridge : IHostedService, IDisposable
         var endpointId = ep.Id;
 
         // Handle DMX data on a background thread to avoid blocking the UDP receive loop
-        _ = Task.Run(async () =>
+        lock (_lock)
         {
-            // The task is discarded, so any exception must be caught here. Frames run concurrently
-            // and may finish out of order.
-            try
+            var previous = _endpointTails.TryGetValue(endpointId, out var tail) ? tail : Task.CompletedTask;
+            _endpointTails[endpointId] = previous.ContinueWith(async _ =>
             {
-                await ProcessDmxDataAsync(endpointId, e.Data);
-            }
-            catch (Exception ex)
-            {
-                _logger?.LogWarning(ex, "[DmxSpatialBridge] Error processing DMX data for endpoint {Id}", endpointId);
-            }
-        });
+                // The task is not awaited, so any exception must be caught here. Frames for one
+                // endpoint run one after another in arrival order.
+                try
+                {
+                    await ProcessDmxDataAsync(endpointId, e.Data);
+                }
+                catch (Exception ex)
+                {
+                    _logger?.LogWarning(ex, "[DmxSpatialBridge] Error processing DMX data for endpoint {Id}", endpointId);
+                }
+            }, TaskScheduler.Default).Unwrap();
+        }
     }
 
     /// <summary>
