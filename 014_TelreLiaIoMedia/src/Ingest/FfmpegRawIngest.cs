@@ -278,7 +278,7 @@ public sealed class FfmpegRawIngest : IAsyncDisposable
                 var copy = new byte[frameSize];
                 Buffer.BlockCopy(buffer, 0, copy, 0, frameSize);
 
-                long ts = sw.ElapsedTicks * 1_000_000L / System.Diagnostics.Stopwatch.Frequency;
+                long ts = sw.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond;
                 VideoReceived?.Invoke(new IngestVideoFrame(copy, _width, _height, ts));
             }
         }
