@@ -575,6 +575,7 @@ public sealed partial class NdiFrameReceiver : IAsyncDisposable
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiInitialize();
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -593,18 +594,23 @@ public sealed partial class NdiFrameReceiver : IAsyncDisposable
     private delegate void NdiRecvFreeAudio(IntPtr recv, ref NdiAudioFrameV2 audio);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiRecvPtzSupported(IntPtr recv);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiRecvPtzPanTilt(IntPtr recv, float pan, float tilt);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiRecvPtzPanTiltSpeed(IntPtr recv, float panSpeed, float tiltSpeed);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiRecvPtzZoom(IntPtr recv, float zoom);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiRecvPtzZoomSpeed(IntPtr recv, float zoomSpeed);
 
     /// <summary>
