@@ -275,10 +275,10 @@ public sealed class WebOutBinaryProvider
     }
 
     /// <summary>
-    /// Directories count as found, so .app bundles match.
+    /// Files count as found; of directories, only .app bundles do.
     /// </summary>
     private static bool Exists(string path)
-        => File.Exists(path) || Directory.Exists(path);
+        => File.Exists(path) || (Directory.Exists(path) && path.EndsWith(".app", StringComparison.OrdinalIgnoreCase));
 
     private static IEnumerable<string> ExeNames()
     {
