@@ -261,6 +261,7 @@ internal sealed class WebRtcIngestPublisher : IAsyncDisposable
         {
         }
         try { _videoSource?.Dispose(); } catch { }
+        try { _audioSource?.Dispose(); } catch { }
         try
         {
             if (_room is not null)
