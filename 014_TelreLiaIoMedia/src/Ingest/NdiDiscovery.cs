@@ -230,6 +230,7 @@ public sealed class NdiDiscovery : IDisposable
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiInitialize();
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -239,6 +240,7 @@ public sealed class NdiDiscovery : IDisposable
     private delegate void NdiFindDestroy(IntPtr finder);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiFindWait(IntPtr finder, uint timeoutMs);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

@@ -162,6 +162,7 @@ public sealed class NdiVideoSender : IVideoFrameSender
             : null;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private delegate bool NdiInitialize();
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
