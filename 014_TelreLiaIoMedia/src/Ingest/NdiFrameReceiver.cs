@@ -493,9 +493,8 @@ public sealed partial class NdiFrameReceiver : IAsyncDisposable
         // but no event is raised.
         if (!alive) return VideoEmit.Emitted;
 
-        // Converts stopwatch ticks to microseconds. At 10 MHz, 25,000,000 ticks gives 2,500,000
-        // µs. The time is measured from loop start, not taken from the source.
-        var ts = sw.ElapsedTicks * 1_000_000L / System.Diagnostics.Stopwatch.Frequency;
+        // Microseconds since loop start, not taken from the source.
+        var ts = sw.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond;
         VideoReceived?.Invoke(new IngestVideoFrame(bgra, w, h, ts));
         return VideoEmit.Emitted;
     }
