@@ -82,7 +82,7 @@ public sealed partial class ShowServer : IAsyncDisposable
     /// </summary>
     private static WebApplication BuildWebApplication(ShowServerConfiguration config, string[] args)
     {
-        dv("ShowServer.BuildWebApplication");
+        TraceStartup("ShowServer.BuildWebApplication");
         // When an environment name or content root is given, both go through
         // WebApplicationOptions, because the builder's environment and content root are fixed at
         // creation.
@@ -117,7 +117,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             Environment.SetEnvironmentVariable("EVLAVEL_OSC_PORT", configuredOscPort.ToString());
         }
 
-        dv("after CreateBuilder");
+        TraceStartup("after CreateBuilder");
 
         if (!config.DisableWindowsServiceIntegration)
         {
@@ -144,22 +144,22 @@ public sealed partial class ShowServer : IAsyncDisposable
             options.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore;
         });
 
-        dv("before SystemDataDirectory");
+        TraceStartup("before SystemDataDirectory");
         // Resolve the system root once and share it via DI.
         var systemRoot = config.BaseStorageDirectory ?? SystemDataDirectory.ResolveRoot();
         // Every system-wide service below receives this same instance, either from DI or captured
         // by the registration lambdas.
         var systemDir = new SystemDataDirectory(systemRoot);
         builder.Services.AddSingleton(systemDir);
-        dv($"after SystemDataDirectory (root={systemDir.Root})");
+        TraceStartup($"after SystemDataDirectory (root={systemDir.Root})");
 
         // Migration, validation and path lookup all run before any data-directory service is constructed.
         var showManifests = new ShowManifestStore(systemDir);
-        dv("before EnsureMigratedAndReady");
+        TraceStartup("before EnsureMigratedAndReady");
         // This runs synchronously during host build, so a migration failure surfaces before any
         // service is registered against the show root.
         var activeShowId = showManifests.EnsureMigratedAndReady();
-        dv("after EnsureMigratedAndReady");
+        TraceStartup("after EnsureMigratedAndReady");
         // The active show is fixed here for the life of the host; every LiteDbRepository and
         // show-scoped service below captures this dataDir instance.
         var dataDir = new ShowDataDirectory(showManifests.GetShowRoot(activeShowId));
@@ -635,9 +635,9 @@ public sealed partial class ShowServer : IAsyncDisposable
                     .SetPreflightMaxAge(TimeSpan.FromMinutes(10))
                     .WithExposedHeaders("x-evlavel-truncated-bytes", "x-evlavel-next-offset"));
         });
-        dv("before builder.Build()");
+        TraceStartup("before builder.Build()");
         var app = builder.Build();
-        dv("after builder.Build()");
+        TraceStartup("after builder.Build()");
 
         // Binding happens after Build because both objects come from the built container; it must
         // precede start, so mixes have an engine before hosted services run.
@@ -645,7 +645,7 @@ public sealed partial class ShowServer : IAsyncDisposable
             .BindAudioEngine(app.Services.GetRequiredService<TelreLia.Io.Audio.AudioEngine>());
         app.Services.GetRequiredService<TelreLia.Io.Audio.AudioEngine>().SpatialRouter =
             app.Services.GetRequiredService<TelreLia.Io.Audio.SpatialAudioRouter>();
-        dv("after BindAudioEngine");
+        TraceStartup("after BindAudioEngine");
 
         // Surface hosted-service and thread-pool faults in the launcher log.
         TaskScheduler.UnobservedTaskException += (_, e) =>
@@ -660,13 +660,13 @@ public sealed partial class ShowServer : IAsyncDisposable
             Console.Error.WriteLine($"[unhandled] {e.ExceptionObject}");
         };
 
-        dv("before resolving SettingsService");
+        TraceStartup("before resolving SettingsService");
         // Resolving here forces construction during build, so a failing constructor stops startup
         // instead of failing on first request.
         var settingsService = app.Services.GetRequiredService<SettingsService>();
-        dv("before resolving IntercomService");
+        TraceStartup("before resolving IntercomService");
         var intercomService = app.Services.GetRequiredService<IntercomService>();
-        dv("after resolving IntercomService");
+        TraceStartup("after resolving IntercomService");
 
         // ApplicationStarted fires once the server is listening, so reconciliation does not delay
         // startup.
@@ -693,36 +693,36 @@ public sealed partial class ShowServer : IAsyncDisposable
             }
         });
 
-        dv("before wire-up block");
+        TraceStartup("before wire-up block");
         // ── Wire-up ──────────────────────────────────────────
         var registry = app.Services.GetRequiredService<TelreLia.Core.Commands.ICommandRegistry>();
-        dv("got ICommandRegistry");
+        TraceStartup("got ICommandRegistry");
         var endpointRegistry = app.Services.GetRequiredService<EndpointRegistry>();
-        dv("got EndpointRegistry");
+        TraceStartup("got EndpointRegistry");
         var clusterTransport = app.Services.GetRequiredService<TelreLia.Core.Cluster.IClusterTransport>();
-        dv("got IClusterTransport");
+        TraceStartup("got IClusterTransport");
         var timecodeSlotManager = app.Services.GetRequiredService<TimecodeSlotManager>();
-        dv("got TimecodeSlotManager");
+        TraceStartup("got TimecodeSlotManager");
 
         // Add built-in internal timecode endpoint
         var internalTcEndpoint = app.Services.GetRequiredService<TelreLia.Io.Timecode.InternalTimecodeEndpoint>();
-        dv("got InternalTimecodeEndpoint");
+        TraceStartup("got InternalTimecodeEndpoint");
         // Must be added before endpoint-dependent commands or autostart reconciliation can look it
         // up.
         endpointRegistry.AddEndpoint(internalTcEndpoint);
-        dv("added InternalTimecodeEndpoint");
+        TraceStartup("added InternalTimecodeEndpoint");
 
         // Register modules
         var dmxModule = app.Services.GetRequiredService<DmxModule>();
-        dv("got DmxModule");
+        TraceStartup("got DmxModule");
         var audioModule = app.Services.GetRequiredService<AudioModule>();
-        dv("got AudioModule");
+        TraceStartup("got AudioModule");
         var timecodeModule = app.Services.GetRequiredService<TimecodeModule>();
-        dv("got TimecodeModule");
+        TraceStartup("got TimecodeModule");
         var resolumeModule = app.Services.GetRequiredService<ResolumeModule>();
-        dv("got ResolumeModule");
+        TraceStartup("got ResolumeModule");
         var intercomModule = app.Services.GetRequiredService<IntercomModule>();
-        dv("got IntercomModule");
+        TraceStartup("got IntercomModule");
         // All command registrations happen before the pipeline is mapped, so CommandEndpoints sees
         // the full registry on the first request.
         dmxModule.RegisterCommands(registry);
@@ -730,25 +730,25 @@ public sealed partial class ShowServer : IAsyncDisposable
         timecodeModule.RegisterCommands(registry);
         resolumeModule.RegisterCommands(registry);
         intercomModule.RegisterCommands(registry);
-        dv("registered module commands");
+        TraceStartup("registered module commands");
 
         var endpointConfigStore = app.Services.GetRequiredService<IEndpointConfigStore>();
-        dv("got IEndpointConfigStore");
+        TraceStartup("got IEndpointConfigStore");
         // Resolved only to force construction now; the instance is not otherwise used here.
         app.Services.GetRequiredService<TelreLia.Core.Cluster.IClusterDesiredStatePublisher>();
-        dv("got IClusterDesiredStatePublisher");
+        TraceStartup("got IClusterDesiredStatePublisher");
         var endpointLifecycle = app.Services.GetRequiredService<IEndpointLifecycleService>();
-        dv("got IEndpointLifecycleService");
+        TraceStartup("got IEndpointLifecycleService");
         var scriptStore = app.Services.GetRequiredService<TelreLia.Api.Endpoints.ScriptStore>();
-        dv("got ScriptStore");
+        TraceStartup("got ScriptStore");
         var luaScriptHost = app.Services.GetRequiredService<TelreLia.Scripting.LuaScriptHost>();
-        dv("got LuaScriptHost");
+        TraceStartup("got LuaScriptHost");
         var scriptLastRunStore = app.Services.GetRequiredService<TelreLia.Scripting.ScriptLastRunStore>();
-        dv("got ScriptLastRunStore");
+        TraceStartup("got ScriptLastRunStore");
         var scriptTriggerService = app.Services.GetRequiredService<TelreLia.Api.Endpoints.ScriptTriggerService>();
-        dv("got ScriptTriggerService");
+        TraceStartup("got ScriptTriggerService");
         var activityLogService = app.Services.GetRequiredService<TelreLia.Api.ActivityLogService>();
-        dv("got ActivityLogService");
+        TraceStartup("got ActivityLogService");
         TelreLia.Api.Modules.SystemCommands.Register(
             registry,
             clusterTransport,
@@ -760,27 +760,27 @@ public sealed partial class ShowServer : IAsyncDisposable
             scriptLastRunStore,
             scriptTriggerService,
             activityLogService);
-        dv("SystemCommands.Register done");
+        TraceStartup("SystemCommands.Register done");
         TelreLia.Api.Modules.AiCommands.Register(
             registry,
             app.Services.GetRequiredService<TelreLia.Core.Ai.IAiPromptGateway>(),
             app.Services.GetRequiredService<TelreLia.Core.Ai.IVoiceRouteControl>());
-        dv("AiCommands.Register done");
+        TraceStartup("AiCommands.Register done");
         // Lua scripts get AI prompt access only through this attachment, after AiCommands are
         // registered.
         app.Services.GetRequiredService<TelreLia.Scripting.LuaScriptHost>().AttachAiGateway(
             app.Services.GetRequiredService<TelreLia.Core.Ai.IAiPromptGateway>());
-        dv("AttachAiGateway done");
+        TraceStartup("AttachAiGateway done");
         TelreLia.Api.Modules.DeckCommands.Register(
             registry,
             app.Services.GetRequiredService<TelreLia.Core.Decks.DeckStore>(),
             app.Services.GetRequiredService<TelreLia.Api.DeckTriggerService>());
-        dv("DeckCommands.Register done");
+        TraceStartup("DeckCommands.Register done");
         TelreLia.Api.Modules.ScheduleCommands.Register(
             registry,
             app.Services.GetRequiredService<TelreLia.Core.Scheduling.ScheduleStore>(),
             app.Services.GetRequiredService<TelreLia.Core.Scheduling.ScheduleEngine>());
-        dv("ScheduleCommands.Register done");
+        TraceStartup("ScheduleCommands.Register done");
         TelreLia.Api.Modules.ScriptingCommands.Register(
             registry,
             scriptStore,
@@ -788,10 +788,10 @@ public sealed partial class ShowServer : IAsyncDisposable
             luaScriptHost,
             app.Services.GetRequiredService<TelreLia.Api.Endpoints.ScriptVersionStore>(),
             app.Services.GetRequiredService<TelreLia.Scripting.IScriptObjectCatalog>());
-        dv("ScriptingCommands.Register done");
-        dv("before resolving OscEndpoint");
+        TraceStartup("ScriptingCommands.Register done");
+        TraceStartup("before resolving OscEndpoint");
         endpointRegistry.AddEndpoint(app.Services.GetRequiredService<OscEndpoint>());
-        dv("after resolving+adding OscEndpoint");
+        TraceStartup("after resolving+adding OscEndpoint");
         // Order matters: CORS and WebSockets run before the no-cache headers and
         // ShowAuthMiddleware, so preflight requests are answered before authentication.
         app.UseCors();
@@ -1094,16 +1094,16 @@ public sealed partial class ShowServer : IAsyncDisposable
         // list refresh.
         playerSvc.PlayerStateChanged += (_, p) => hubNotifier.NotifyPlayerStopped(p);  // reuse stop to trigger list refresh
         playerSvc.MasterChanged += (_, _) => _ = hubNotifier.NotifyMasterChangedAsync();
-        dv("after wire-up block, before final logger resolve");
+        TraceStartup("after wire-up block, before final logger resolve");
         var logger = app.Services.GetRequiredService<ILogger<ShowServer>>();
         logger.LogInformation(
             "TelreLia v1.0 starting on port {Port}", config.WebConsolePort);
-        dv("after LogInformation call");
+        TraceStartup("after LogInformation call");
         var activityLog = app.Services.GetRequiredService<TelreLia.Api.ActivityLogService>();
         app.Lifetime.ApplicationStarted.Register(
             () => activityLog.WriteSystem("Info", $"TelreLia v1.0 started on port {config.WebConsolePort}"));
-        dv("before app.Run()");
-        dv("ShowServer built");
+        TraceStartup("before app.Run()");
+        TraceStartup("ShowServer built");
         // The host is returned unstarted; the caller runs it.
         return app;
     }

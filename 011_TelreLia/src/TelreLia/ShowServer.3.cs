@@ -17,7 +17,7 @@ namespace TelreLia;
 public sealed partial class ShowServer
 {
     /// <summary>Start-up trace line, written to the debug output only.</summary>
-    private static void dv(string message) => Debug.WriteLine(message);
+    private static void TraceStartup(string message) => Debug.WriteLine(message);
 
     /// <summary>
     /// Kestrel's listeners from code: HTTP on the web console port on every address, and the
