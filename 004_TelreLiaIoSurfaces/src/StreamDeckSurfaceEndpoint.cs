@@ -991,12 +991,12 @@ public class StreamDeckSurfaceEndpoint : EndpointBase, ILockableSurface
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         // This reaches a non-public field by reflection; if the library has no such field or
         // method, it throws and the caller logs the LCD failure.
-        var model = clientField?.GetValue(device)
+        var client = clientField?.GetValue(device)
             ?? throw new InvalidOperationException("Stream Deck network client unavailable for LCD");
-        var mi = model.GetType().GetMethod("SetLcdImageAsync",
+        var mi = client.GetType().GetMethod("SetLcdImageAsync",
             [typeof(int), typeof(int), typeof(byte[]), typeof(CancellationToken)])
-            ?? throw new MissingMethodException(model.GetType().FullName, "SetLcdImageAsync");
-        var task = (Task?)mi.Invoke(model, [lcdW, lcdH, jpeg, CancellationToken.None]);
+            ?? throw new MissingMethodException(client.GetType().FullName, "SetLcdImageAsync");
+        var task = (Task?)mi.Invoke(client, [lcdW, lcdH, jpeg, CancellationToken.None]);
         if (task is not null) await task;
         _logger?.LogDebug(
             "Surface {Name}: LCD JPEG {JpegW}x{JpegH} ({Bytes} bytes) → header {HdrW}x{HdrH}",

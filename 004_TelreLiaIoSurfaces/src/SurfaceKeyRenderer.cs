@@ -134,9 +134,9 @@ public static class SurfaceKeyRenderer
         {
             // Glow strength is clamped to 1 before scaling, so the border alpha tops out at 230
             // and never reaches fully opaque; a glow of 0.5 gives alpha 115.
-            var inner = (byte)Math.Clamp((int)(Math.Min(1f, releaseGlow) * 230f), 0, 255);
+            var glowAlpha = (byte)Math.Clamp((int)(Math.Min(1f, releaseGlow) * 230f), 0, 255);
             image.Mutate(ctx => ctx.Draw(
-                Color.FromRgba(255, 255, 255, inner),
+                Color.FromRgba(255, 255, 255, glowAlpha),
                 Math.Max(2f, width / 22f),
                 new RectangleF(1, 1, width - 2, height - 2)));
         }

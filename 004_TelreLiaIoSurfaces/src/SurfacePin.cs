@@ -149,8 +149,8 @@ public sealed class SurfacePinPad
 
         // The last key of the grid is always the page toggle, even when it falls inside the first
         // five keys.
-        int lastRow = _cols * _rows - 1;
-        if (keyIndex == lastRow)
+        int lastKey = _cols * _rows - 1;
+        if (keyIndex == lastKey)
             return new(PadKeyKind.PageToggle);
 
         if (keyIndex < 5)
@@ -168,24 +168,24 @@ public sealed class SurfacePinPad
     public SixLabors.ImageSharp.Image<Rgba32> RenderKey(int keyIndex, int width, int height)
     {
         // A Flash of "ok" or "fail" recolours the background of every key, including empty ones.
-        var label = Flash switch
+        var background = Flash switch
         {
             "ok" => new Rgba32(22, 101, 52),
             "fail" => new Rgba32(127, 29, 29),
             _ => new Rgba32(17, 21, 28),
         };
-        var text = new Rgba32(234, 241, 244);
+        var foreground = new Rgba32(234, 241, 244);
         var key = KeyAt(keyIndex);
         return key.Kind switch
         {
-            PadKeyKind.Digit => SurfaceKeyRenderer.Render(label, text, key.Digit.ToString(), width, height),
+            PadKeyKind.Digit => SurfaceKeyRenderer.Render(background, foreground, key.Digit.ToString(), width, height),
             PadKeyKind.Clear => SurfaceKeyRenderer.Render(
-                label, new Rgba32(248, 113, 113), "C", width, height),
+                background, new Rgba32(248, 113, 113), "C", width, height),
             PadKeyKind.Status => SurfaceKeyRenderer.Render(
-                label, new Rgba32(147, 166, 184), StatusText(), width, height),
+                background, new Rgba32(147, 166, 184), StatusText(), width, height),
             PadKeyKind.PageToggle => SurfaceKeyRenderer.Render(
-                label, new Rgba32(147, 166, 184), $"{StatusText()}\n{(_page == 0 ? "6-0" : "1-5")}", width, height),
-            _ => new SixLabors.ImageSharp.Image<Rgba32>(width, height, label),
+                background, new Rgba32(147, 166, 184), $"{StatusText()}\n{(_page == 0 ? "6-0" : "1-5")}", width, height),
+            _ => new SixLabors.ImageSharp.Image<Rgba32>(width, height, background),
         };
     }
 
