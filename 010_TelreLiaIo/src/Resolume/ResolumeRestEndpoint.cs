@@ -170,9 +170,9 @@ public class ResolumeRestEndpoint : EndpointBase, IControlEndpoint, ITimecodeSlo
     {
         if (!IsOpen) return Health;
 
-        var version = await _client.TestConnectionAsync(Settings.Host, Settings.RestPort, ct);
-        var health = version != null
-            ? EndpointHealth.Healthy($"Connected to {version} at {Settings.Host}:{Settings.RestPort}")
+        var productName = await _client.TestConnectionAsync(Settings.Host, Settings.RestPort, ct);
+        var health = productName != null
+            ? EndpointHealth.Healthy($"Connected to {productName} at {Settings.Host}:{Settings.RestPort}")
             : EndpointHealth.Degraded($"Resolume unreachable at {Settings.Host}:{Settings.RestPort}");
 
         SetHealth(health);
@@ -624,7 +624,7 @@ public class ResolumeRestEndpoint : EndpointBase, IControlEndpoint, ITimecodeSlo
                 state.PlayDirectionParameterId, state.PositionParameterId,
                 state.IsActiveOnScreen);
 
-        // 1c. Clip auto-connect (disconnect override). Clip mode connects the clip,
+        // Clip auto-connect (disconnect override). Clip mode connects the clip,
         // column mode connects the whole column. Armed per window; never re-armed
         // while the mapping stays active, so a manual disconnect isn't undone.
         var autoConnects = active.AutoConnectColumn || active.AutoConnectClip;
