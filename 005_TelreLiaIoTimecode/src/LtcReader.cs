@@ -186,7 +186,7 @@ public class LtcReader
         {
             8 => (bytes[0] - 128) / 128f,
             16 => (BitConverter.ToInt16(bytes, 0)) / 32768f,
-            24 => ((int)(bytes[0] | (bytes[1] << 8) | ((sbyte)bytes[2] << 16))) / 8388608f,
+            24 => (bytes[0] | (bytes[1] << 8) | ((sbyte)bytes[2] << 16)) / 8388608f,
             32 => BitConverter.ToInt32(bytes, 0) / 2147483648f,
             _ => 0f
         };

@@ -27,8 +27,7 @@ public class Program
         if (mode == "cli")
         {
             // Drops every `--mode` and `cli` token, wherever it appears.
-            int cliExit = await TelreLia.Cli.EvlaVelCli.RunAsync(args.Where(a => a != "--mode" && a != "cli").ToArray());
-            return cliExit;
+            return await TelreLia.Cli.EvlaVelCli.RunAsync(args.Where(a => a != "--mode" && a != "cli").ToArray());
         }
         if (mode == "maintain-deps")
         {
