@@ -14,7 +14,6 @@ public class ArtNetEndpoint : EndpointBase, IDmxOutputEndpoint
     private readonly string _targetIp;
     private readonly ILogger<ArtNetEndpoint>? _logger;
     private UdpClient? _udp;
-    private const int ArtNetPort = 6454;
     
     // Sequence counter (0–255)
     private static byte _sequence = 0;
@@ -79,7 +78,7 @@ public class ArtNetEndpoint : EndpointBase, IDmxOutputEndpoint
             var artPacket = BuildArtDmxPacket(data);
             // The target is parsed again on every send, so a bad address fails each send rather
             // than failing at construction.
-            var endpoint = new IPEndPoint(IPAddress.Parse(_targetIp), ArtNetPort);
+            var endpoint = new IPEndPoint(IPAddress.Parse(_targetIp), ArtNetConstants.Port);
             await _udp.SendAsync(artPacket, artPacket.Length, endpoint);
         }
         catch (Exception ex)

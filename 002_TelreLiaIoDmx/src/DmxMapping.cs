@@ -35,7 +35,7 @@ public class DmxMapping
     /// <summary>
     /// Number of LEDs to map from this segment
     /// </summary>
-    public int LedCount { get; set; } = 170;
+    public int LedCount { get; set; } = MaxLedsPerUniverse;
 
     /// <summary>
     /// Starting LED position on the strip (1-indexed)

@@ -136,7 +136,7 @@ public class LtcGenerator
         switch (_bitDepth)
         {
             case 16:
-                writer.Write((short)(sample * 32767));
+                writer.Write((short)(sample * short.MaxValue));
                 break;
             case 24:
                 // 24-bit is stored as 3 bytes
@@ -146,7 +146,7 @@ public class LtcGenerator
                 writer.Write((byte)((intSample >> 16) & 0xFF));
                 break;
             case 32:
-                writer.Write((int)(sample * 2147483647));
+                writer.Write((int)(sample * int.MaxValue));
                 break;
         }
     }
