@@ -143,7 +143,7 @@ public class AssistantRoomService : BackgroundService
             ttl: TimeSpan.FromHours(Math.Clamp(_intercom.Settings.TokenTtlHours, 1, 720)));
 
         const string preset = "voice";
-        var (bandwidth, echoCancellation, autoGainControl, noiseSuppression, highPassFilter)
+        var (maxBitrate, stereo, dtx, red, voiceProcessing)
             = IntercomQuality.Map(preset);
 
         return (new IntercomService.JoinResult(
@@ -153,11 +153,11 @@ public class AssistantRoomService : BackgroundService
             Identity: identity,
             DisplayName: humanName,
             Quality: preset,
-            MaxBitrate: bandwidth,
-            Stereo: echoCancellation,
-            Dtx: autoGainControl,
-            Red: noiseSuppression,
-            VoiceProcessing: highPassFilter,
+            MaxBitrate: maxBitrate,
+            Stereo: stereo,
+            Dtx: dtx,
+            Red: red,
+            VoiceProcessing: voiceProcessing,
 
             DirectRtcUrls: _intercom.BuildDirectRtcUrls()), null, 200);
     }
@@ -268,10 +268,9 @@ public class AssistantRoomService : BackgroundService
                     // Assistant rooms talk back into the server's own
                     // loopback port.
                     var rtcUrl = _intercom.BuildLoopbackRtcUrl();
-                    var (id, name) = (llmToken, voice);
-                    await bridge.RunAsync(rtcUrl, id, $"asst-{worker.EndpointId}", name, true,
+                    await bridge.RunAsync(rtcUrl, llmToken, $"asst-{worker.EndpointId}", voice, true,
                         () => true, // never aborts on room health
-                        () => _logger.LogInformation("Assistant room {Room} live: endpoint '{Endpoint}'", worker.RoomName, name.Name),
+                        () => _logger.LogInformation("Assistant room {Room} live: endpoint '{Endpoint}'", worker.RoomName, voice.Name),
                         bridgeCts.Token,
                         conversationLabel: "assistant room: " + requesterName,
                         // Publish the conversation so the abort path can reach it.

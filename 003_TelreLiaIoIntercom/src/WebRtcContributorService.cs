@@ -82,12 +82,12 @@ public sealed class WebRtcContributorService
         var serverId = _intercom.ResolveActiveWebRtcServer()?.Id ?? "webrtc-server-intercom-default";
         foreach (var ing in _registry.GetAll().OfType<WebRtcIngestEndpoint>())
         {
-            var fwd = ing.IngestKind == "audio" ? "audio" : "both";
+            var media = ing.IngestKind == "audio" ? "audio" : "both";
             list.Add(new WebRtcSourceDto(
                 ing.Id, "ingest", ing.Name, ing.RoomName, ing.WebRtcServerId,
                 Live: ing.IsPublishing || ing.IsOpen,
                 NdiName: ing.IngestKind == "ndi" ? ing.SourceLabel : null,
-                Media: fwd,
+                Media: media,
                 IsIfb: ing.Id == recipe.IfbAudioSourceId,
                 SubKind: ing.IngestKind,
                 Ptz: ing.Ptz,

@@ -157,12 +157,12 @@ internal sealed class WebRtcIngestPublisher : IAsyncDisposable
                     // recreate the source and track at the larger size.
                     var oldW = _videoWidth;
                     var oldH = _videoHeight;
-                    var oldMid = _videoTrack?.Sid;
+                    var oldSid = _videoTrack?.Sid;
                     // A track with no Sid was never published, so there is nothing to unpublish;
                     // unpublish failures are ignored so the upgrade still proceeds.
-                    if (!string.IsNullOrEmpty(oldMid) && _room?.LocalParticipant is not null)
+                    if (!string.IsNullOrEmpty(oldSid) && _room?.LocalParticipant is not null)
                     {
-                        try { await _room.LocalParticipant.UnpublishTrackAsync(oldMid!); } catch { }
+                        try { await _room.LocalParticipant.UnpublishTrackAsync(oldSid!); } catch { }
                     }
                     // The old source is disposed before the new one is created, so frames captured
                     // between here and the republish are dropped.
