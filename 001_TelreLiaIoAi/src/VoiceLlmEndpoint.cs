@@ -478,7 +478,7 @@ public sealed class VoiceLlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemo
         // on the source takes effect only after a detach and reattach.
         // The 3:1 fold below gives 16 kHz only from 48 kHz; a capture at another rate is resampled
         // from a third of its rate to 16 kHz.
-        var resampler = capture.SampleRate is > 0 and not 48000 ? new PcmResampler(capture.SampleRate / 3, 16000) : null;
+        var resampler = capture.SampleRate is > 0 and not 48000 ? new PcmResampler(capture.SampleRate / 3, VoiceAgentConstants.SampleRate) : null;
         route.Attach(capture.AddTap((samples, count) => OnCapturedSamples(route, samples, count, channels, resampler)));
         _logger.LogInformation("Voice input route attached: {Source} → {Endpoint}", capture.Name, Name);
     }

@@ -17,7 +17,7 @@ namespace TelreLia.Io.Intercom;
 public sealed class IntercomLlmBridge
 {
     private const int PublishSampleRate = 48000;
-    private const int IngestSampleRate = 16000;   // matches VoiceConversation.IngestPcm
+    private const int IngestSampleRate = VoiceAgentConstants.SampleRate;
     private const int FrameMs = 10;
     private const int FrameSamples = PublishSampleRate / 1000 * FrameMs;
 

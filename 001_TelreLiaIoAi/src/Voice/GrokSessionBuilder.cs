@@ -44,10 +44,10 @@ public static class GrokSessionBuilder
                 turn_detection = new { type = "server_vad", silence_duration_ms = 800 },
                 audio = new
                 {
-                    input = new { format = new { type = "audio/pcm", rate = 16000 } },
+                    input = new { format = new { type = "audio/pcm", rate = VoiceAgentConstants.SampleRate } },
                     output = new
                     {
-                        format = new { type = "audio/pcm", rate = 16000 },
+                        format = new { type = "audio/pcm", rate = VoiceAgentConstants.SampleRate },
                         speed = Math.Clamp(audioOutputSpeed, 0.7, 1.5)
                     }
                 },

@@ -24,8 +24,8 @@ public sealed class OpenAiRealtimeSession : IVoiceUpstreamSession, IAsyncDisposa
     /// downsampled coming in. Each resampler keeps leftover samples between calls, so each one may
     /// be used by only one stream.
     /// </summary>
-    readonly PcmResampler _upsampler = new(16000, WireSampleRate);
-    readonly PcmResampler _downsampler = new(WireSampleRate, 16000);
+    readonly PcmResampler _upsampler = new(VoiceAgentConstants.SampleRate, WireSampleRate);
+    readonly PcmResampler _downsampler = new(WireSampleRate, VoiceAgentConstants.SampleRate);
 
     ClientWebSocket? _ws;
     Task? _readerTask;

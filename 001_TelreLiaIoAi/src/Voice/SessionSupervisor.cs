@@ -27,7 +27,7 @@ public sealed class PreRollBuffer
 
     public int CapacityFrames { get; }
 
-    public PreRollBuffer(double seconds = 1.5, int frameBytes = 640, int frameMs = 20)
+    public PreRollBuffer(double seconds = 1.5, int frameBytes = VoiceAgentConstants.FrameBytes, int frameMs = VoiceAgentConstants.FrameMs)
     {
         _frameBytes = frameBytes;
         // Frame count is seconds divided by frame length, at least one. With the defaults, 1.5 s

@@ -154,10 +154,10 @@ public sealed class VoiceConversation : IAsyncDisposable
                 // Incoming chunks have arbitrary sizes; they are cut into fixed 640-byte frames
                 // and any remainder is kept for the next chunk, so every frame the VAD and
                 // supervisor see has the same length.
-                while (leftover.Count >= 640)
+                while (leftover.Count >= VoiceAgentConstants.FrameBytes)
                 {
-                    var frame = leftover.Take(640).ToArray();
-                    leftover.RemoveRange(0, 640);
+                    var frame = leftover.Take(VoiceAgentConstants.FrameBytes).ToArray();
+                    leftover.RemoveRange(0, VoiceAgentConstants.FrameBytes);
                     // The VAD is told whether the agent is responding, so its decision can differ
                     // while the agent's audio is playing.
                     var active = _vad.Feed(frame, now * 1000, _responseActive);
@@ -188,7 +188,7 @@ public sealed class VoiceConversation : IAsyncDisposable
                             {
                                 _logger.LogWarning(
                                     "Voice input on {Endpoint}/{Conversation}: received {Frames} frames over ~{Seconds:F0}s but peak RMS was only {Rms:F0} (speech needs > {Threshold:F0}) — no session has opened. The client is connected and sending audio, but it looks like silence: check its mic capture / audio session configuration.",
-                                    _ctx.EndpointName, Label, silenceCheckFrames, silenceCheckFrames * 20 / 1000.0, silencePeakRms, _vad.CurrentThreshold);
+                                    _ctx.EndpointName, Label, silenceCheckFrames, silenceCheckFrames * VoiceAgentConstants.FrameMs / 1000.0, silencePeakRms, _vad.CurrentThreshold);
                                 PublishEvent("input_silent", new Dictionary<string, object?> { ["frames"] = silenceCheckFrames, ["peakRms"] = Math.Round(silencePeakRms, 1) });
                             }
                         }
@@ -267,7 +267,7 @@ public sealed class VoiceConversation : IAsyncDisposable
         {
             // Each frame is 640 bytes of 16-bit samples, which the pump treats as 20 ms, so this
             // adds 20 ms per qualifying frame.
-            _bargeSpeechMs += 20;
+            _bargeSpeechMs += VoiceAgentConstants.FrameMs;
             // At least two consecutive frames (40 ms) are required even when MinSpeechMs is lower
             // or zero, so a single loud frame never cancels a response.
             if (_bargeSpeechMs >= Math.Max(40, _interruption.MinSpeechMs))
