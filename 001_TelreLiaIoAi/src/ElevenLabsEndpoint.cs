@@ -68,7 +68,7 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
         _lastProbeUtc = DateTime.UtcNow;
         // A failing probe throws here, before IsOpen is set, so the endpoint stays closed.
         var health = await ProbeHealthAsync(ct);
-        ((Dictionary<string, object>)health.Metrics)["totalGenerations"] = _totalGenerations;
+        health.Metrics["totalGenerations"] = _totalGenerations;
         IsOpen = true;
         SetHealth(health);
     }
@@ -87,7 +87,7 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
         // Inside the interval only the local counter is refreshed; no network request is made.
         if (DateTime.UtcNow - _lastProbeUtc < HealthProbeInterval)
         {
-            ((Dictionary<string, object>)Health.Metrics)["totalGenerations"] = _totalGenerations;
+            Health.Metrics["totalGenerations"] = _totalGenerations;
             return Health;
         }
 
@@ -106,7 +106,7 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
             return Health;
         }
 
-        ((Dictionary<string, object>)fresh.Metrics)["totalGenerations"] = _totalGenerations;
+        fresh.Metrics["totalGenerations"] = _totalGenerations;
         SetHealth(fresh);
         return fresh;
     }
@@ -334,7 +334,7 @@ public sealed class ElevenLabsEndpoint : EndpointBase, ISfxGenerationProvider
         // 401 is thrown without reading or logging the body.
         if (response.StatusCode == HttpStatusCode.Unauthorized)
         {
-            throw new CloudSfxProviderException("ElevenLabs rejected the request (401) — check the API key", 401);
+            throw new CloudSfxProviderException("ElevenLabs rejected the request (401) — check the API key", (int)HttpStatusCode.Unauthorized);
         }
 
         // Other error bodies are logged and included in the exception message so the service's

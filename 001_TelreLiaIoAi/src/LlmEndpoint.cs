@@ -26,9 +26,9 @@ public sealed class LlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemoryHos
     private readonly IEndpointMessageLog? _messageLog;
     private readonly ILogger _logger;
     /// <summary>
-    /// History store built with 24 as its only argument; its meaning lives in LlmConversationStore.
+    /// Per-conversation history store.
     /// </summary>
-    private readonly LlmConversationStore _conversations = new(24);
+    private readonly LlmConversationStore _conversations = new(LlmConversationStore.DefaultMaxMessages);
     private long _totalPromptTokens;
     private long _totalCompletionTokens;
     private int _totalRequests;

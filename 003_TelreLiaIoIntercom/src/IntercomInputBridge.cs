@@ -132,7 +132,7 @@ public sealed class IntercomInputBridge
                             // Clamping before the cast to short keeps loud input from wrapping.
                             // For example, 0.8 at gain 1.5 gives 39320, which is held at 32767.
                             var sample = (short)Math.Clamp(
-                                (int)(chunk[frame + startIndex + i] * gain * 32767f), -32768, 32767);
+                                (int)(chunk[frame + startIndex + i] * gain * 32767f), short.MinValue, short.MaxValue);
                             // Here filled counts samples per channel. Each mono frame is 480
                             // samples, or 960 bytes.
                             var o = filled * 2;
@@ -241,7 +241,7 @@ public sealed class IntercomInputBridge
                         for (var c = 0; c < sourceChannels; c++)
                         {
                             var sample = (short)Math.Clamp(
-                                (int)(chunk[frame + c] * gain * 32767f), -32768, 32767);
+                                (int)(chunk[frame + c] * gain * 32767f), short.MinValue, short.MaxValue);
                             frameBytes[filled] = (byte)(sample & 0xFF);
                             frameBytes[filled + 1] = (byte)((sample >> 8) & 0xFF);
                             filled += 2;
