@@ -468,7 +468,7 @@ public sealed class IntercomSourceBridge
             await foreach (var ev in stream.WithCancellation(ct))
             {
                 var frame = ev.Frame;
-                // >> 110 crash signature: buffers that cannot be made sense of — a stride
+                // Buffers that cannot be made sense of — a stride
                 // negotiation mid-stream (producer switching between streams), the very first
                 // negotiated frame which can be zeroed, or genuinely corrupt data. Drop them,
                 // and never size a VideoSource off one.

@@ -1,7 +1,7 @@
 namespace TelreLia.Io.Intercom;
 
 /// <summary>
-/// S-031 per-identity grant builder. Each role picks the grant shape that
+/// Per-identity grant builder. Each role picks the grant shape that
 /// matches its server-side job; new roles get added here rather than ad-hoc
 /// at call-sites so the architecture's role table stays the source of truth.
 /// </summary>
@@ -27,7 +27,7 @@ public sealed record LiveKitGrantOptions
 
     /// <summary>
     /// Allow publishing arbitrary data packets (LiveKit "data channel"). Required for the
-    /// ducking-control packet from the server ducking service to station bridges (S-036).
+    /// ducking-control packet from the server ducking service to station bridges.
     /// </summary>
     public bool CanPublishData { get; init; }
 
@@ -50,7 +50,7 @@ public sealed record LiveKitGrantOptions
         CanPublish = true,
         CanSubscribe = true,
         CanUpdateOwnMetadata = true,
-        CanPublishData = true, // S-036: ducking control packets arrive as data
+        CanPublishData = true, // ducking control packets arrive as data
         CanPublishSources = allowVideo ? null : new[] { "microphone" },
     };
 
@@ -93,7 +93,7 @@ public sealed record LiveKitGrantOptions
     };
 
     /// <summary>
-    /// Read-only operator/monitor identity (guide §3.2/§8). Subscribe only,
+    /// Read-only operator/monitor identity. Subscribe only,
     /// never publish; hidden from the participant list so a monitoring
     /// seat doesn’t ghost actual listeners.
     /// </summary>
