@@ -13,8 +13,8 @@ public static class IntercomQuality
     public const string Music = "music";
     public const string Broadcast = "broadcast";
 
-    /// <returns>Opus bitrate (bps), loudness enable, forced 48 k Opus, 5.1 upmix, 7.1 upmix.</returns>
-    public static (int Bitrate, bool Loudness, bool Opus48, bool Upmix51, bool Upmix71) Map(string quality) =>
+    /// <returns>Opus max bitrate (bps), stereo, DTX, RED, voice processing.</returns>
+    public static (int MaxBitrate, bool Stereo, bool Dtx, bool Red, bool VoiceProcessing) Map(string quality) =>
         quality switch
         {
             Music => (96000, true, false, false, false),

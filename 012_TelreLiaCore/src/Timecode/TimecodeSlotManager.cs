@@ -45,13 +45,13 @@ public class TimecodeSlotManager
         slot ??= new TimecodeSlot();
         lock (_numberLock)
         {
-            var maxNumber = _slots.Values.Select(s => s.SlotNumber).ToHashSet();
+            var usedNumbers = _slots.Values.Select(s => s.SlotNumber).ToHashSet();
             // A caller's positive number is kept if unused. Otherwise the lowest free number from
             // 1 is taken, so gaps are filled; with 1, 2 and 4 in use the slot gets 3.
-            if (slot.SlotNumber <= 0 || maxNumber.Contains(slot.SlotNumber))
+            if (slot.SlotNumber <= 0 || usedNumbers.Contains(slot.SlotNumber))
             {
                 int next = 1;
-                while (maxNumber.Contains(next)) next++;
+                while (usedNumbers.Contains(next)) next++;
                 slot.SlotNumber = next;
             }
             // A slot with the same Id is replaced.

@@ -106,14 +106,14 @@ public sealed class VideoTestPatternGenerator
     {
         // The low 24 bits go to B, G and R. Frame 258 gives B=2, G=1, R=0, and colors repeat every
         // 16777216 frames.
-        byte v = (byte)(frame & 0xFF);
-        byte u = (byte)((frame >> 8) & 0xFF);
-        byte w = (byte)((frame >> 16) & 0xFF);
+        byte b = (byte)(frame & 0xFF);
+        byte g = (byte)((frame >> 8) & 0xFF);
+        byte r = (byte)((frame >> 16) & 0xFF);
         for (int i = 0; i < bgra.Length; i += 4)
         {
-            bgra[i + 0] = v;
-            bgra[i + 1] = u;
-            bgra[i + 2] = w;
+            bgra[i + 0] = b;
+            bgra[i + 1] = g;
+            bgra[i + 2] = r;
             bgra[i + 3] = 255;
         }
     }
