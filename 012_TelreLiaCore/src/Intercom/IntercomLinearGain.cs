@@ -9,7 +9,7 @@ public static class IntercomLinearGain
     public const float Max = 4.0f;
     public static float Clamp(float gain) => Math.Clamp(gain, Min, Max);
     /// <summary>
-    /// Same 0 to 4 bounds as the float overload, written as literals.
+    /// Same bounds as the float overload.
     /// </summary>
-    public static double Clamp(double gain) => Math.Clamp(gain, 0.0, 4.0);
+    public static double Clamp(double gain) => Math.Clamp(gain, Min, Max);
 }

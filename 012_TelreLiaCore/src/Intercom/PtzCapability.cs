@@ -115,8 +115,8 @@ public static class PtzMotion
     {
         // The speed is clamped first and then negated. A PanBy of 1.5 clamps to 1 and ships as -1,
         // and -0.3 ships as 0.3. A missing axis ships as 0, which stops that axis.
-        var pan = PanSign * ClampSpeed((float)(cmd.PanBy ?? 0f));
-        var tilt = ClampSpeed((float)(cmd.TiltBy ?? 0f));
+        var pan = PanSign * ClampSpeed(cmd.PanBy ?? 0f);
+        var tilt = ClampSpeed(cmd.TiltBy ?? 0f);
         return (pan, tilt);
     }
 }

@@ -572,7 +572,7 @@ public static class RemoteBrowserReturnFeedGain
         // The last quarter of travel spans 0 to +12.04 dB (20·log10(4)). For example, p = 0.875
         // gives f = 0.5, about +6.02 dB and a gain of 2.0; p = 1 gives exactly 4.0.
         double f = (p - FaderUnityPosition) / (1.0 - FaderUnityPosition);
-        double dbRange = 20.0 * Math.Log10(4.0);
+        double dbRange = 20.0 * Math.Log10(Maximum);
         return Math.Pow(10, f * dbRange / 20.0);
     }
 

@@ -86,7 +86,7 @@ public sealed class DtmfEncoder
         for (var i = 0; i < samples.Length; i++)
         {
             // Clamping keeps samples beyond ±1.0 from wrapping around when cast to short.
-            pcm[i] = (short)Math.Clamp((int)(samples[i] * 32767f), -32768, 32767);
+            pcm[i] = (short)Math.Clamp((int)(samples[i] * 32767f), short.MinValue, short.MaxValue);
         }
         return pcm;
     }

@@ -834,7 +834,7 @@ public class DmxFlowEngine : IDisposable
         state.LastInputWasInRange = true;
         // Changes under 0.001 are not sent, which keeps the controller from being called every
         // frame.
-        if (state.LastAppliedVolume.HasValue && Math.Abs(state.LastAppliedVolume.Value - volume) < 0.001f)
+        if (state.LastAppliedVolume.HasValue && Math.Abs(state.LastAppliedVolume.Value - volume) < MapToAudioVolumeState.ChangeEpsilon)
             return;
 
         ApplyMapToAudioVolume(node, volume);
@@ -901,7 +901,7 @@ public class DmxFlowEngine : IDisposable
         var mode = (GetConfigString(node, "processMode") ?? "onChange").Trim().ToLowerInvariant();
         if (mode == "desiredstate")
         {
-            var intervalMs = Math.Max(50, GetConfigInt(node, "applyIntervalMs", 500));
+            var intervalMs = Math.Max(CartwallTileTriggerState.MinApplyIntervalMs, GetConfigInt(node, "applyIntervalMs", 500));
             var now = DateTime.UtcNow;
             // The first apply happens right away because LastApplyTime is still default. An
             // interval under 50 ms is raised to 50.
