@@ -1,7 +1,7 @@
 namespace TelreLia.Core.Ai;
 
 /// <summary>
-/// Endpoint-to-AI event channel (design plan section 22.3.3). An AI endpoint publishes
+/// Endpoint-to-AI event channel. An AI endpoint publishes
 /// events here; the ModuleContext.Ai.SubscribeEvents host surface routes matching,
 /// AI-mode/enabled/trust/policy-filtered, rate-limited events to script subscribers.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace TelreLia.Core.Ai;
 
 /// <summary>
-/// AI Tool Catalog contract (design plan sections 22.2.1, 22.3.2): the model-visible tool
+/// AI Tool Catalog contract: the model-visible tool
 /// set for a ToolPolicy, rebuilt from the live command catalog (scripting API methods
 /// (with an AI MCP tag), commands, presets) on every request and filtered through the
 /// ShowAgent policy. Implemented in Web (ModuleRegistry); resolved by the AI

@@ -3,10 +3,10 @@ using System.Text.Json.Serialization;
 namespace TelreLia.Core.Audio;
 
 /// <summary>
-/// Provider-neutral text-to-audio generation (design plan section 3.6 / AI-SFX plan).
+/// Provider-neutral text-to-audio generation.
 /// Implemented by AI Sound Effects Service's ElevenLabs member; the shape is identical
-/// for cloud, BYOK, or local Web TTS Extension (section 7.8) members, so faders, cues,
-/// and the generation UI never branch on the provider itself (section 17.4).
+/// for cloud, BYOK, or local Web TTS Extension members, so faders, cues,
+/// and the generation UI never branch on the provider itself.
 /// </summary>
 public interface ISfxGenerationProvider
 {

@@ -2,8 +2,8 @@ namespace TelreLia.Core.BrowserSensors;
 
 /// <summary>
 /// Read-only view onto the per-endpoint browser sensor state the /intercom page's
-/// DeviceMotion report drives (design plan section 2.8.10: "EvlaVelTouch browser accel
-/// state + browser.accelerometer.read"). Core declares the contract so the scripting
+/// DeviceMotion report drives.
+/// Core declares the contract so the scripting
 /// layer can expose a browser.accelerometer.read method without a hard reference to the
 /// Web module that owns the state and the SignalR hub updating it; the Web module
 /// registers the concrete singleton.
@@ -12,6 +12,6 @@ public interface IBrowserSensorReader
 {
     /// <summary>The current snapshot for a EvlaVelTouch endpoint, or null when
     /// <paramref name="endpointId"/> isn't EvlaVelTouch or has never reported (degrades
-    /// to "inactive" per the plan).</summary>
+    /// to "inactive").</summary>
     BrowserSensorSnapshot? GetSnapshot(string endpointId);
 }

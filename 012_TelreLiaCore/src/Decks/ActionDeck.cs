@@ -3,13 +3,13 @@ using TelreLia.Core.Storage;
 namespace TelreLia.Core.Decks;
 
 /// <summary>
-/// Companion-style run-a-remote action deck (WebGUI D2). A deck is a pageable grid owned by the server; each
+/// Companion-style run-a-remote action deck. A deck is a pageable grid owned by the server; each
 /// control binds press/release (BUTTON_DOWN/UP semantics) to a [TriggerDispatcher] command line plus optional
 /// feedbacks describing how the control renders from observed state. [DeckRenderer] expands any [DeckPage] into
 /// a flat list of rendered cells + change events; [DeckService] keeps per-surface renders, applies pushes and
 /// executes presses.
 ///
-/// Boundary (same as WEBGUI_REMOTE_CONTROL.md / PLUGIN_SDK_CATALOG.md §3 "page renderers"): the deck carries NO
+/// Boundary: the deck carries NO
 /// vendor or NDI semantics. Everything vendor-specific lives in a plugin's *page renderer* — a derived page with
 /// <c>kind = "plugin"</c> that the DECK asks for by provider id (never hardcoded here), receives the deck context,
 /// and emits its own generic <c>deck.render</c>/<c>deck.event</c> grids.
@@ -33,7 +33,7 @@ public class ActionDeck : IHasId
     public int Order { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 
-    // -- AI-builder hints (feature 9). Pure data — do NOT drive rendering, navigation, or actions. -----------
+    // -- AI-builder hints. Pure data — do NOT drive rendering, navigation, or actions. -----------
     /// <summary>Whether an AI design pass may touch this whole deck (it may still create/edit OTHER decks).
     /// Boundary: è solo un contratto dati; il server non applica nessun comportamento su questo flag oltre a
     /// esporlo all'agente via MCP.</summary>
@@ -106,7 +106,7 @@ public class DeckStyle
 }
 
 /// <summary>One step of a control event. Execution in [DeckService]: "command" = dispatch a [TriggerDispatcher] command line
-/// (CommandId + Args), "navigate" = a D2.5 surface-navigation action (NavigateKind back/drill/pluginPage/forward/home/pageUp/pageDown, TargetPageId when the target is a deck page).</summary>
+/// (CommandId + Args), "navigate" = a surface-navigation action (NavigateKind back/drill/pluginPage/forward/home/pageUp/pageDown, TargetPageId when the target is a deck page).</summary>
 public class DeckAction
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
@@ -117,7 +117,7 @@ public class DeckAction
     /// </summary>
     public bool Enabled { get; set; } = true;
     /// <summary>"command" (dispatch <see cref="CommandId"/>/<see cref="Args"/> through ICommandDispatcher) or
-    /// "navigate" (D2.5: mutate the caller's surface state instead of dispatching a command — same engine the buttons
+    /// "navigate" (mutate the caller's surface state instead of dispatching a command — same engine the buttons
     /// use, so deck code drives navigation too; keeps using CommandAction for everything else).</summary>
     public string Kind { get; set; } = "command";
     /// <summary>Full ICommandDispatcher line in the hardware-bridge vocabulary, e.g.
@@ -128,20 +128,20 @@ public class DeckAction
     /// Null is allowed; CommandAction passes null when no args are given.
     /// </summary>
     public Dictionary<string, object?>? Args { get; set; }
-    /// <summary>D2.5: default runtime source-picker target ("Current Preview"/"Current Program"/"Aux Input…"/
+    /// <summary>Default runtime source-picker target ("Current Preview"/"Current Program"/"Aux Input…"/
     /// "Video Clip Bus"), tagged on button actions whose command carries an input variable that must follow the
     /// active stage at call time. The button display's stage mode overrides it (explicit wins); absent → Preview.</summary>
     public string? Source { get; set; }
-    /// <summary>D2.5 navigate kind: "back" | "drill" | "pluginPage" | "forward" (deck-page only) | "home" |
+    /// <summary>Navigate kind: "back" | "drill" | "pluginPage" | "forward" (deck-page only) | "home" |
     /// "pageUp" | "pageDown". Back/Forward are per-surface recordings; drill/home use the existing DECK-level
     /// root (nav.drill / nav.set-root commands); pluginPage drills into a plugin page's local stack.</summary>
     public string? NavigateKind { get; set; }
     /// <summary>Target deck page id (back always targets the recorded history entry, but pageUp/pageDown/forward
     /// are relative-to-source steps, not recorded).</summary>
     public string? TargetPageId { get; set; }
-    /// <summary>D2.5 pluginPage kind: the provider instance id of the target plugin's page tree ([DeckPagePath]).</summary>
+    /// <summary>pluginPage kind: the provider instance id of the target plugin's page tree ([DeckPagePath]).</summary>
     public string? InstanceId { get; set; }
-    /// <summary>D2.5 pluginPage kind: the target provider-declared page id, e.g. "page/submenus/opacity".</summary>
+    /// <summary>pluginPage kind: the target provider-declared page id, e.g. "page/submenus/opacity".</summary>
     public string? PluginPageId { get; set; }
 }
 
@@ -150,7 +150,7 @@ public class FeedbackRule
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public bool Enabled { get; set; } = true;
-    /// <summary>D2.6 generic source selector: "resourceState" (the legacy
+    /// <summary>Generic source selector: "resourceState" (the legacy
     /// <c>ResourceState:TYPE:ID:Path[:InstanceId]:Variable</c> Runtime Expression form, now only of MCP-added
     /// feedbacks) or "value" (EXACTLY <c>Value == Value</c>, evaluated server-side on the caller's surface).
     /// The Studio field-bound kinds (mixeffect/ftbsupersource/... field state rules) keep driver semantics and

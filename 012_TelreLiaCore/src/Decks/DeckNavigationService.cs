@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace TelreLia.Core.Decks;
 
 /// <summary>
-/// D2.5: minimal per-surface deck navigation. A DECK SURFACE is whatever caller renders/navigates a deck — the
+/// Minimal per-surface deck navigation. A DECK SURFACE is whatever caller renders/navigates a deck — the
 /// web deck tab ("web"), a hardware/focused deck, an MCP caller's viewport — external identity the core does not
 /// interpret. Each (deck, surface) pair gets its own current page + history (a real Back pile), established
 /// lazily on first touch at the deck's lowest-order page.
@@ -160,7 +160,7 @@ public class DeckNavigationService
         return true;
     }
 
-    /// <summary>D2.8: the most recent STATIC (deck page) entry in this surface's back pile that still exists —
+    /// <summary>The most recent STATIC (deck page) entry in this surface's back pile that still exists —
     /// the deck page a plugin drill/submenu came from. Page up/down anchor for dynamic pages.</summary>
     private DeckPageRef? LastStaticFromHistory(ActionDeck deck, string surfaceId)
     {
@@ -176,7 +176,7 @@ public class DeckNavigationService
         return null;
     }
 
-    /// <summary>B4.7: set EVERY surface of a deck that holds state (hardware/web/MCP) to the same page, pushing each
+    /// <summary>Set EVERY surface of a deck that holds state (hardware/web/MCP) to the same page, pushing each
     /// one's previous page onto its back pile. Drill/↑/↓ widget buttons use it (with <see cref="AllSurfaces"/>, see <c>ExecuteAsync</c>)
     /// so the whole deck follows into a drill instead of only the pressed surface — including a surface already on
     /// the target root, which the per-surface executor's same-root force-sync skips.</summary>
@@ -207,9 +207,9 @@ public class DeckNavigationService
     public IReadOnlyList<(string SurfaceId, DeckPageRef Current)> GetSurfaces(string deckId) =>
         _states.Where(kv => kv.Key.deckId == deckId).Select(kv => (kv.Key.surface, kv.Value.Current)).ToList();
 
-    /// <summary>D2.5 baseline: the (deckId, surfaceId) pairs whose CURRENT page satisfies <paramref name="predicate"/>
-    /// — drill/press force-sync retargets every surface viewing the SAME plugin page instance AND root (B4.7:
-    /// <see cref="DeckService.TargetSurfaces"/>), not only the pressed one, so sibling widget buttons stay reachable.</summary>
+    /// <summary>The (deckId, surfaceId) pairs whose CURRENT page satisfies <paramref name="predicate"/>
+    /// — drill/press force-sync retargets every surface viewing the SAME plugin page instance AND root
+    /// (<see cref="DeckService.TargetSurfaces"/>), not only the pressed one, so sibling widget buttons stay reachable.</summary>
     public IReadOnlyList<(string DeckId, string SurfaceId, DeckPageRef Current)> GetSurfacesViewing(
         Func<DeckPageRef, bool> predicate) =>
         _states.Where(kv => predicate(kv.Value.Current))

@@ -1,7 +1,7 @@
 namespace TelreLia.Core.Decks;
 
 /// <summary>
-/// D2.5: the paging toolkit every plugin page renderer shares (plugin-sdk CATALOG §0.4). Fixed control
+/// The paging toolkit every plugin page renderer shares. Fixed control
 /// templates — a programmer picks from these instead of hand-rolling pagination: a drill-down submenu is
 /// <see cref="PagedPage"/> + <see cref="DrillAction"/>/<see cref="BackAction"/>, the canonical widget layout. The template never executes
 /// anything; the core service interprets the emitted actions.

@@ -1,7 +1,7 @@
 namespace TelreLia.Core.Decks;
 
-/// <summary>D2.5: a surface's position inside a deck ([DeckNavigationService] state). A ref is EITHER a static
-/// deck page (the pre-D2.5 default, carried as a bare page id) OR a dynamic plugin page — never both; e.g. a
+/// <summary>A surface's position inside a deck ([DeckNavigationService] state). A ref is EITHER a static
+/// deck page (the older default, carried as a bare page id) OR a dynamic plugin page — never both; e.g. a
 /// plugin drill is an <c>InstanceId</c> + <c>PluginPageId = "page/submenus/opacity"</c>.
 /// The serialized <see cref="Key"/> is what persists in each surface's history pile: a bare page id for static
 /// (old-pile compatible) or <c>dyn:{instanceId}:{pluginPageId}</c> for dynamic.</summary>
@@ -25,7 +25,7 @@ public sealed record DeckPageRef
         new() { InstanceId = instanceId, PluginPageId = pluginPageId };
 
     /// <summary>Serialized per-surface persistence key: the bare page id (static — backward compatible with the
-    /// pre-D2.5 bare-page-id pile format) or <c>dyn:{instanceId}:{pluginPageId}</c> (dynamic).</summary>
+    /// older bare-page-id pile format) or <c>dyn:{instanceId}:{pluginPageId}</c> (dynamic).</summary>
     public string Key => IsDynamic ? $"{DynamicPrefix}{InstanceId}:{PluginPageId}" : PageId ?? "";
 
     /// <summary>

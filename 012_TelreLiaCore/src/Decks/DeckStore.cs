@@ -8,7 +8,7 @@ public class DeckStore
     public DeckStore(IRepository<ActionDeck> repo) => _repo = repo;
 
     /// <summary>Raised (synchronously, on the saving caller's thread) with the deck id after a successful
-    /// <see cref="SaveAsync"/> (B4.4, "one deck per screen"): the service re-reads its surfaces viewing this
+    /// <see cref="SaveAsync"/>: the service re-reads its surfaces viewing this
     /// deck, so a deleted/renamed page or an externally edited deck (MCP/REST) refreshes every open web + hardware
     /// view right away instead of on the next unrelated push. Delete raises it too (then render → "(deck gone)").</summary>
     public event Action<string>? Changed;

@@ -1,11 +1,11 @@
 namespace TelreLia.Core.Decks;
 
 /// <summary>
-/// Context-driven Action Deck page (design plan section 19.9.9; naming review fragment
-/// deck-control-surface-resolution.md 1.4). Unlike static pages (built at edit time,
+/// Context-driven Action Deck page.
+/// Unlike static pages (built at edit time,
 /// matched by PageMatch rules), a provider's pages are resolved at runtime from an
 /// already-running resource instance: a Media Feed Set instance's feeds, an AI endpoint
-/// instance's conversations (9.4.5 cartwall-tile-reactivity: AI conversation
+/// instance's conversations (AI conversation
 /// surface-driver pages) and so on, without persisting a full copy of the target
 /// application's state into the deck document.
 /// </summary>

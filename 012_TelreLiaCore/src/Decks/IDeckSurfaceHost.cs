@@ -1,7 +1,7 @@
 namespace TelreLia.Core.Decks;
 
 /// <summary>
-/// Per-surface View persistence + trigger dispatch (design plan section 19.9.8). Implemented in Web (DeckSurfaceService).
+/// Per-surface View persistence + trigger dispatch. Implemented in Web (DeckSurfaceService).
 /// </summary>
 public interface IDeckSurfaceHost
 {

@@ -2,7 +2,7 @@ namespace TelreLia.Core.Intercom;
 
 /// <summary>
 /// How a Remote Browser endpoint's occupy/release/take-over request
-/// (POST /remote/{id}/occupy) resolved (design plan section 2.8.9). Reported to the
+/// (POST /remote/{id}/occupy) resolved. Reported to the
 /// requesting browser, which then either loads the live listener session or shows the
 /// "another device holds the controls - Take control?" prompt.
 /// </summary>

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace TelreLia.Core.Media;
 
 /// <summary>
-/// Messages-module-facing view of the single ordered list of MediaSource.Processor scripts
-/// (naming review fragment 2.1; plan section 2.3.1.6). The actual `$script` storage,
+/// Messages-module-facing view of the single ordered list of MediaSource.Processor scripts.
+/// The actual `$script` storage,
 /// distribution, policy gating, and run logic stays in the Web module's ScriptModule
 /// registry, unchanged - this is only the read/by-value-snapshot surface
-/// messages.templates.valueByName needs (Messages Module promotion plan)
+/// messages.templates.valueByName needs
 /// to resolve values published by media processors, so Core stays free of any
 /// Web-module/script-library-model references, following the IScriptDataStore pattern
 /// (Web's ScriptModule registers its implementation).

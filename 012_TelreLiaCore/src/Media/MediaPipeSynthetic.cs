@@ -3,12 +3,12 @@ using System.Text.Json;
 namespace TelreLia.Core.Media;
 
 /// <summary>
-/// Deterministic MediaPipe-shaped landmark data for tests and offline dev (JALLEVIO-0097).
+/// Deterministic MediaPipe-shaped landmark data for tests and offline dev.
 /// </summary>
 public static class MediaPipeSynthetic
 {
     /// <summary>
-    /// Generate one snapshot map compatible with JALLEVIO-0096 processor outputs and SHOW.MEDIA Lua access.
+    /// Generate one snapshot map compatible with the media-processor outputs and SHOW.MEDIA Lua access.
     /// </summary>
     public static Dictionary<string, object?> Generate(
         string processorType,

@@ -4,7 +4,7 @@ using TelreLia.Core.Storage;
 namespace TelreLia.Core.Media;
 
 /// <summary>
-/// Config for publishing landmark / detection data from a LiveKit track (JALLEVIO-0096).
+/// Config for publishing landmark / detection data from a LiveKit track.
 /// </summary>
 public sealed class MediaProcessor : IHasId
 {

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace TelreLia.Core.Media;
 
 /// <summary>
-/// Point-in-time landmark / detection payload for Lua and the web UI (JALLEVIO-0097).
+/// Point-in-time landmark / detection payload for Lua and the web UI.
 /// </summary>
 public sealed class MediaProcessorSnapshot
 {

@@ -1,7 +1,7 @@
 namespace TelreLia.Core.Scheduling;
 
-/// <summary>Best-effort scheduled automation's declarative trigger + misfire handling
-/// (design plan section 6.9). Values are the exact wire strings the scheduling RPC
+/// <summary>Best-effort scheduled automation's declarative trigger + misfire handling.
+/// Values are the exact wire strings the scheduling RPC
 /// surface and JSON persistence use.</summary>
 public static class ScheduleMisfireModes
 {

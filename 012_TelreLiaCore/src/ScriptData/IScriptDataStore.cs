@@ -8,8 +8,7 @@ namespace TelreLia.Core.ScriptData;
 /// (CollectionSlug, RecordId), first-line persistence, per-record optimistic concurrency,
 /// and change notification. Persistence strategy (immediate-durable by default because
 /// sources are authoritative; deferred-but-bounded/coalesced available per-collection) and
-/// observable publication live in the Web-side implementation (ScriptDataModule,
-/// plan 19.1.1/19.1.2).
+/// observable publication live in the Web-side implementation (ScriptDataModule).
 /// </summary>
 public interface IScriptDataStore
 {

@@ -1,8 +1,8 @@
 namespace TelreLia.Core.Settings;
 
 /// <summary>
-/// Applies server settings' TLS/HTTPS config to the running HTTPS admin API bindings
-/// (design plan sections 4.9, 21.3; SSLCertificateBindingPlan.md). Implemented in the Web
+/// Applies server settings' TLS/HTTPS config to the running HTTPS admin API bindings.
+/// Implemented in the Web
 /// module, which owns the cluster runtime's HTTPS JSON-RPC server(s).
 /// </summary>
 public interface IHttpsBindingService

@@ -2,8 +2,8 @@ namespace TelreLia.Core.Spatial;
 
 /// <summary>
 /// Server-push surface for a zone position change that came from a ScriptableZone script move
-/// command (plan section 19.5.5) rather than a UI drag, so a connected Parametric Image Map/
-/// Spatial Tracking Surface/Presentation/XR Mixer view can re-render the same Task 4 coordinate
+/// command rather than a UI drag, so a connected Parametric Image Map/
+/// Spatial Tracking Surface/Presentation/XR Mixer view can re-render the same coordinate
 /// data it already uses for pointer input. Implemented by the host (SpatialTrackingModule)
 /// over its existing SignalR spatial hub, kept here as an interface so Core's
 /// ZoneScriptObjectRegistry/ZoneScriptContextService don't depend on the hub directly.

@@ -2,7 +2,7 @@ namespace TelreLia.Core.Storage;
 
 /// <summary>
 /// Marker across every path-backed repository (endpoints, slots, hotkeys, scripts) so
-/// cluster-wide desired-state distribution (EvlaVel-cluster-design.md section 7b/19.6)
+/// cluster-wide desired-state distribution
 /// can flush a batched mutation before hashing it, and rebind to a new directory without
 /// each multi-MB repository needing its own save-and-reload code path.
 /// </summary>

@@ -51,10 +51,10 @@ public enum DmxFlowPortDirection
 }
 
 /// <summary>
-/// Playback hook the <see cref="CartwallTileTriggerNode"/> uses (design plan section 19.4.7)
+/// Playback hook the <see cref="CartwallTileTriggerNode"/> uses
 /// to start/stop, and check, a Cartwall tile that's configured for DMX play/stop control.
 /// Implemented by the Cartwall feature (Web) so Core stays free of any Cartwall-specific
-/// references; the node holds no player of its own (plan section 19.4.7).
+/// references; the node holds no player of its own.
 /// </summary>
 public interface IDmxFlowCartwallController
 {
@@ -67,13 +67,13 @@ public interface IDmxFlowCartwallController
 }
 
 /// <summary>
-/// Sink the <see cref="SendOscNode"/> uses (design plan section 19.4.10) to transmit one
+/// Sink the <see cref="SendOscNode"/> uses to transmit one
 /// OSC message when its trigger input edge-transitions to active. Implemented by the Web
 /// module (OscModule's UDP client, reusing the same OscMessage/OscValue model and
 /// OscCodec) so Core stays free of any socket/OSC-library references, following the
 /// IDmxFlowCartwallController/IDmxFlowAudioVolumeController pattern. A transmit failure is
 /// logged by the implementation and never propagates into flow evaluation - a logical node
-/// never crashes evaluation (section 19.4.3).
+/// never crashes evaluation.
 /// </summary>
 public interface IDmxFlowOscSender
 {
@@ -84,7 +84,7 @@ public interface IDmxFlowOscSender
 }
 
 /// <summary>
-/// Master volume hook the <see cref="MapToAudioVolumeNode"/> uses (design plan section 19.4.9)
+/// Master volume hook the <see cref="MapToAudioVolumeNode"/> uses
 /// to drive the device master volume from its control input, clamped 0.0-1.0. Implemented by
 /// the Web host (PortAudioAudioEndpoint.ApplyMasterVolume, which handles both plugin-owned
 /// and exclusive-mode backends and silently no-ops when neither is active), so Core stays
@@ -98,16 +98,16 @@ public interface IDmxFlowAudioVolumeController
 
     /// <summary>Sets one Mixer input's fader gain - the value the Mixer's own sources drawer
     /// renders on that input's fader - clamped to the same 0.0-2.0 range the Mixer's per-input
-    /// gain uses. A no-op when no live output endpoint is bound to <paramref name="endpointId"/>
-    /// (design plan section 19.4.9 Mixer per-Input supplement), so a flow routed at an input
+    /// gain uses. A no-op when no live output endpoint is bound to <paramref name="endpointId"/>,
+    /// so a flow routed at an input
     /// that isn't bound keeps loading cleanly.</summary>
     void SetMixerVolume(string endpointId, float volume);
 
     /// <summary>Sets the current gain of every Mixer input currently assigned
     /// <paramref name="groupTag"/> (its own GroupTags list includes it) to <paramref name="volume"/>,
     /// clamped to the same 0.0-2.0 range as <see cref="SetMixerVolume"/> - one flow write to a single
-    /// shared DMX control fans out to every input in the group (design plan section 19.4.9,
-    /// mixer-per-input-control.md object 2). A no-op when no live output endpoint currently carries
+    /// shared DMX control fans out to every input in the group.
+    /// A no-op when no live output endpoint currently carries
     /// <paramref name="groupTag"/>.</summary>
     void SetGroupTagVolume(string groupTag, float volume);
 }
