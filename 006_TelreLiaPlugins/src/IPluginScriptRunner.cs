@@ -7,5 +7,5 @@ public interface IPluginScriptRunner
     /// Starts the script <paramref name="scriptId"/> with <paramref name="args"/> as its data;
     /// problems the plugin should see go to <paramref name="warn"/>.
     /// </summary>
-    void RunCheckInScript(string scriptId, IReadOnlyDictionary<string, object?>? args, Action<string> warn);
+    void RunScript(string scriptId, IReadOnlyDictionary<string, object?>? args, Action<string> warn);
 }

@@ -67,7 +67,7 @@ public static class InteractiveConfig
 
     /// <summary>
     /// Reserved endpoint-properties key holding an Interactive Application
-    /// folder's SMB password, persisted as an ID-1407 <c>password://</c>
+    /// folder's SMB password, persisted as a <c>password://</c>
     /// secret reference rather than plaintext (never user-editable; the API
     /// never echoes its value to the canvas).
     /// </summary>
@@ -203,7 +203,7 @@ public static class InteractiveConfig
             double d => d,
             bool b => b ? 1.0 : 0.0,
             string s when double.TryParse(s, CultureInfo.InvariantCulture, out var d) => d,
-            IConvertible rounded => SafeToDouble(rounded),
+            IConvertible convertible => SafeToDouble(convertible),
             _ => 0.0,
         };
         if (min.HasValue && number < min.Value)

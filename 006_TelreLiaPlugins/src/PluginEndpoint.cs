@@ -223,8 +223,8 @@ public sealed class PluginEndpoint : EndpointBase, IHostBindings, IParkableEndpo
             _interactiveConfig = InteractiveConfig.Parse(interactive, properties.GetValueOrDefault("iaConfig"));
             // Persistence is on only when the property reads "true" in any casing; every other
             // value leaves it off.
-            _persistState = properties.TryGetValue("iaPersistState", out var persistKey) &&
-                            string.Equals(persistKey, "true", StringComparison.OrdinalIgnoreCase);
+            _persistState = properties.TryGetValue("iaPersistState", out var persistValue) &&
+                            string.Equals(persistValue, "true", StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -1354,11 +1354,11 @@ public sealed class PluginEndpoint : EndpointBase, IHostBindings, IParkableEndpo
         string? folderPath;
         if (_mediaFolderResolver is not null)
         {
-            Dictionary<string, string> platform;
+            Dictionary<string, string> properties;
             // Copy under the lock, then resolve outside it, so the resolver never runs while
             // holding the lock and host writes are never blocked by it.
-            lock (_rawProperties) platform = new(_rawProperties, StringComparer.OrdinalIgnoreCase);
-            folderPath = _mediaFolderResolver.Resolve(_interactiveConfig, platform, out var resolveError);
+            lock (_rawProperties) properties = new(_rawProperties, StringComparer.OrdinalIgnoreCase);
+            folderPath = _mediaFolderResolver.Resolve(_interactiveConfig, properties, out var resolveError);
             if (folderPath is null)
             {
                 if (!string.IsNullOrEmpty(resolveError))
@@ -1383,7 +1383,7 @@ public sealed class PluginEndpoint : EndpointBase, IHostBindings, IParkableEndpo
                         ?? ReadConfigBool("includeSubfolders")
                         ?? false;
         // With no maxFiles option, a listing returns at most 2000 files.
-        var maxFiles = ReadOptionInt(options, "maxFiles") ?? 2000;
+        var maxFiles = ReadOptionInt(options, "maxFiles") ?? InteractiveMediaFolder.DefaultMaxFiles;
 
         try
         {
@@ -1483,7 +1483,7 @@ public sealed class PluginEndpoint : EndpointBase, IHostBindings, IParkableEndpo
         }
     }
 
-    /// <summary><c>host.run_script</c> — hand a check-in script to the host's script runner.</summary>
+    /// <summary><c>host.run_script</c> — hand a script to the host's script runner.</summary>
     void IHostBindings.RunScript(string scriptId, IReadOnlyDictionary<string, object?>? args)
     {
         // Parked or closing instances cannot start host scripts.
@@ -1497,7 +1497,7 @@ public sealed class PluginEndpoint : EndpointBase, IHostBindings, IParkableEndpo
         {
             // Messages the runner reports are routed into this instance's log as warnings, so they
             // appear in the plugin's UI log.
-            _scriptRunner.RunCheckInScript(scriptId, args, msg =>
+            _scriptRunner.RunScript(scriptId, args, msg =>
                 ((IHostBindings)this).Log(LuaLogLevel.Warning, msg));
         }
         catch (Exception ex)

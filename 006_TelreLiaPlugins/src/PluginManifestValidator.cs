@@ -163,33 +163,33 @@ public static class PluginManifestValidator
             ValidateInteractive(errors, manifest, interactive);
 
         var endpointIds = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var identity in manifest.Endpoints)
+        foreach (var endpoint in manifest.Endpoints)
         {
             // A malformed id is not added to the seen-set, so invalid ids are never also reported
             // as duplicates.
-            if (string.IsNullOrWhiteSpace(identity.Id) || !MemberIdPattern.IsMatch(identity.Id))
-                errors.Add($"endpoint id '{identity.Id}' is invalid (allowed: [a-z0-9_-])");
-            else if (!endpointIds.Add(identity.Id))
-                errors.Add($"duplicate endpoint id '{identity.Id}'");
+            if (string.IsNullOrWhiteSpace(endpoint.Id) || !MemberIdPattern.IsMatch(endpoint.Id))
+                errors.Add($"endpoint id '{endpoint.Id}' is invalid (allowed: [a-z0-9_-])");
+            else if (!endpointIds.Add(endpoint.Id))
+                errors.Add($"duplicate endpoint id '{endpoint.Id}'");
 
             // Kind and direction parse case-insensitively against the enums, so "Tcp" and "tcp"
             // are both accepted here, unlike the ordinal capability check.
-            if (!Enum.TryParse<EndpointKind>(identity.Kind, true, out _))
-                errors.Add($"endpoint '{identity.Id}' kind '{identity.Kind}' is not a valid endpoint kind");
-            if (!Enum.TryParse<EndpointDirection>(identity.Direction, true, out _))
-                errors.Add($"endpoint '{identity.Id}' direction '{identity.Direction}' is not a valid endpoint direction");
+            if (!Enum.TryParse<EndpointKind>(endpoint.Kind, true, out _))
+                errors.Add($"endpoint '{endpoint.Id}' kind '{endpoint.Kind}' is not a valid endpoint kind");
+            if (!Enum.TryParse<EndpointDirection>(endpoint.Direction, true, out _))
+                errors.Add($"endpoint '{endpoint.Id}' direction '{endpoint.Direction}' is not a valid endpoint direction");
 
             // Endpoint config fields follow the same type and source rules as the top-level
             // configSchema, but duplicate keys are not checked in either.
-            foreach (var field in identity.ConfigSchema)
+            foreach (var field in endpoint.ConfigSchema)
             {
                 if (string.IsNullOrWhiteSpace(field.Key))
-                    errors.Add($"endpoint '{identity.Id}' configSchema field with empty 'key'");
+                    errors.Add($"endpoint '{endpoint.Id}' configSchema field with empty 'key'");
                 if (!KnownFieldTypes.Contains(field.Type))
-                    errors.Add($"endpoint '{identity.Id}' configSchema field '{field.Key}' has unknown type '{field.Type}' " +
+                    errors.Add($"endpoint '{endpoint.Id}' configSchema field '{field.Key}' has unknown type '{field.Type}' " +
                                "(allowed: text, number, ip, toggle, select, password, checkbox-list)");
                 if (field.OptionsSource is { } source && !KnownOptionsSources.Contains(source))
-                    errors.Add($"endpoint '{identity.Id}' configSchema field '{field.Key}' has unknown optionsSource '{source}' " +
+                    errors.Add($"endpoint '{endpoint.Id}' configSchema field '{field.Key}' has unknown optionsSource '{source}' " +
                                "(allowed: network-interfaces, scripts)");
             }
         }

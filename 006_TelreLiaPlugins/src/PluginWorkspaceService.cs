@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace TelreLia.Plugins;
 
 /// <summary>
-/// On-disk plugin-dev workspaces (docs/spec.md §27.12): one directory per
+/// On-disk plugin-dev workspaces: one directory per
 /// workspace — workspace.json metadata + src/ tree + optional chat.json — all
 /// owned by the REST layer (CRUD only; compilation/runtime stays in the app
 /// via PluginHost).
@@ -27,8 +27,8 @@ public sealed class PluginWorkspaceService
 
     /// <summary>
     /// Fires with (workspaceId, kind) after every mutation so live app
-    /// instances can apply the same save+reload as AI edits (docs/spec.md
-    /// §27.12). kinds: "files" (tree write/rename/delete), "chat", "workspace",
+    /// instances can apply the same save+reload as AI edits.
+    /// kinds: "files" (tree write/rename/delete), "chat", "workspace",
     /// "deleted".
     /// </summary>
     public event Action<string, string>? WorkspaceChanged;
@@ -182,7 +182,7 @@ public sealed class PluginWorkspaceService
             buffer.Write(chunk, 0, read);
             // Past 16 MiB the limit is checked on every chunk, so an oversized upload fails during
             // the read instead of buffering the whole stream first.
-            if (buffer.Length > 16 * 1024 * 1024)
+            if (buffer.Length > PluginWorkspaceStructureRules.MaxAssetFileBytes)
             {
                 PluginWorkspaceStructureRules.EnsureWriteAllowed(normalized, buffer.Length);
             }

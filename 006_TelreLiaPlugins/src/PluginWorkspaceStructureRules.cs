@@ -97,11 +97,10 @@ public static class PluginWorkspaceStructureRules
     private static WorkspaceRuleViolation? CheckLocation(string path, string fileName, string ext)
     {
         var isLua = string.Equals(ext, ".lua", StringComparison.OrdinalIgnoreCase);
-        // Despite its name, this holds only the first path segment. Null means the file sits at
-        // the package root.
-        var segments = path.Contains('/') ? path[..path.IndexOf('/')] : null;
+        // Null means the file sits at the package root.
+        var topSegment = path.Contains('/') ? path[..path.IndexOf('/')] : null;
 
-        if (segments is null)
+        if (topSegment is null)
         {
             if (isLua) return null;
             if (fileName.Equals("plugin.json", StringComparison.OrdinalIgnoreCase)) return null;
@@ -114,7 +113,7 @@ public static class PluginWorkspaceStructureRules
 
         // Only the first segment is compared, so lib/sub/x.lua is accepted as well. The check
         // ignores case, so "LIB/x.lua" also counts as lib.
-        if (segments.Equals("lib", StringComparison.OrdinalIgnoreCase))
+        if (topSegment.Equals("lib", StringComparison.OrdinalIgnoreCase))
         {
             if (isLua) return null;
             if (IsMedia(ext))
@@ -122,7 +121,7 @@ public static class PluginWorkspaceStructureRules
             return new WorkspaceRuleViolation(CodeExtensionNotAllowed, $"only .lua modules are allowed under lib/ (require(\"lib.foo\") resolution) — put '{fileName}' under assets/ instead", SuggestAssetPath(fileName, ext));
         }
 
-        if (segments.Equals("assets", StringComparison.OrdinalIgnoreCase))
+        if (topSegment.Equals("assets", StringComparison.OrdinalIgnoreCase))
         {
             if (isLua)
                 return new WorkspaceRuleViolation(CodeLuaOutsideRootOrLib, $"Lua files are only valid at the package root or under lib/ — try 'lib/{fileName}'", $"lib/{fileName}");
@@ -135,7 +134,7 @@ public static class PluginWorkspaceStructureRules
 
         return new WorkspaceRuleViolation(
             CodeDirectoryNotAllowed,
-            $"'{segments}/' is not part of the canonical plugin layout — allowed: plugin.json, *.lua and docs.md at the root, lib/*.lua, and assets/**",
+            $"'{topSegment}/' is not part of the canonical plugin layout — allowed: plugin.json, *.lua and docs.md at the root, lib/*.lua, and assets/**",
             isLua ? $"lib/{fileName}" : SuggestAssetPath(fileName, ext));
     }
 

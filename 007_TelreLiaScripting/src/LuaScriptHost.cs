@@ -323,10 +323,10 @@ end
             // Without a tracker there is no run token, so only the caller's token can cancel the
             // script.
             var run = _runTracker?.Begin(context);
-            using var timeout = run is null
+            using var linkedCts = run is null
                 ? CancellationTokenSource.CreateLinkedTokenSource(ct)
                 : CancellationTokenSource.CreateLinkedTokenSource(ct, run.Token);
-            var executionToken = timeout.Token;
+            var executionToken = linkedCts.Token;
             try
             {
                 var script = new Script(CoreModules.Preset_SoftSandbox);
@@ -370,7 +370,7 @@ end
             {
                 // A cancel that surfaces from inside Lua arrives as a runtime error, so this check
                 // reports it as a cancel rather than as a script fault.
-                if (timeout.IsCancellationRequested || ct.IsCancellationRequested)
+                if (linkedCts.IsCancellationRequested || ct.IsCancellationRequested)
                 {
                     return ScriptResult.Fail("Script cancelled", logs.ToList());
                 }
@@ -387,7 +387,7 @@ end
             {
                 // Host callbacks can fail in other ways once the token fires, for example a
                 // command bus call that gets cancelled. Those failures also count as a cancel.
-                if (timeout.IsCancellationRequested || ct.IsCancellationRequested)
+                if (linkedCts.IsCancellationRequested || ct.IsCancellationRequested)
                 {
                     return ScriptResult.Fail("Script cancelled", logs.ToList());
                 }
@@ -506,10 +506,10 @@ end
             var logs = new ConcurrentQueue<string>();
             var context = runContext ?? new ScriptRunContext { Source = $"unknown:{source.Length}" };
             var run = _runTracker?.Begin(context);
-            using var timeout = run is null
+            using var linkedCts = run is null
                 ? CancellationTokenSource.CreateLinkedTokenSource(ct)
                 : CancellationTokenSource.CreateLinkedTokenSource(ct, run.Token);
-            var executionToken = timeout.Token;
+            var executionToken = linkedCts.Token;
             try
             {
                 var script = new Script(CoreModules.Preset_SoftSandbox);
@@ -548,7 +548,7 @@ end
             }
             catch (ScriptRuntimeException ex)
             {
-                if (timeout.IsCancellationRequested || ct.IsCancellationRequested)
+                if (linkedCts.IsCancellationRequested || ct.IsCancellationRequested)
                 {
                     return ScriptResult.Fail("Script cancelled", logs.ToList());
                 }
@@ -563,7 +563,7 @@ end
             }
             catch (Exception ex)
             {
-                if (timeout.IsCancellationRequested || ct.IsCancellationRequested)
+                if (linkedCts.IsCancellationRequested || ct.IsCancellationRequested)
                 {
                     return ScriptResult.Fail("Script cancelled", logs.ToList());
                 }
@@ -1531,7 +1531,7 @@ end
             var source = view.SourceTrackId;
             var slug = view.ScriptSlug;
             var enabled = view.Enabled;
-            var handle = new Table(script)
+            return new Table(script)
             {
                 ["id"] = id,
                 ["name"] = name,
@@ -1542,8 +1542,6 @@ end
                 ["values"] = DynValue.NewCallback((ctx, cbArgs) => DynValue.NewTable(BuildValueTable()), "processor.values"),
                 ["latest"] = DynValue.NewCallback((ctx, cbArgs) => DynValue.NewTable(BuildValueTable()), "processor.latest")
             };
-
-            return handle;
 
             Table BuildValueTable()
             {

@@ -22,7 +22,7 @@ public sealed class PluginScriptRunner : IPluginScriptRunner
         _logger = logger;
     }
 
-    public void RunCheckInScript(string scriptId, IReadOnlyDictionary<string, object?>? args, Action<string> warn)
+    public void RunScript(string scriptId, IReadOnlyDictionary<string, object?>? args, Action<string> warn)
     {
         _ = RunAsync(scriptId, args, warn);
     }

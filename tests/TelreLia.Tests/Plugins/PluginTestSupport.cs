@@ -53,7 +53,7 @@ internal sealed class PluginTestScriptRunner : IPluginScriptRunner
 {
     public List<string> Runs { get; } = [];
 
-    public void RunCheckInScript(string scriptId, IReadOnlyDictionary<string, object?>? args, Action<string> warn)
+    public void RunScript(string scriptId, IReadOnlyDictionary<string, object?>? args, Action<string> warn)
     {
         lock (Runs) Runs.Add(scriptId);
     }
