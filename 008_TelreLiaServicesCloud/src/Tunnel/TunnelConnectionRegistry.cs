@@ -4,7 +4,6 @@ using TelreLia.Services.Cloud.Data.Model;
 using TelreLia.Services.Cloud.Data.Providers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using TunnelRegistryConnectedServer = TelreLia.Services.Cloud.Data.Model.ConnectedServer;
 
 namespace TelreLia.Services.Cloud.Tunnel;
 
@@ -67,7 +66,7 @@ public sealed class TunnelConnectionRegistry : ITunnelConnectionRegistry
     public bool TryGetLocal(string serverKeyId, out TunnelConnection? connection) =>
         _local.TryGetValue(serverKeyId, out connection);
 
-    public Task<TunnelRegistryConnectedServer?> GetPresenceAsync(string serverKeyId, CancellationToken ct = default) =>
+    public Task<ConnectedServer?> GetPresenceAsync(string serverKeyId, CancellationToken ct = default) =>
         _presence.FindByServerKeyIdAsync(serverKeyId, ct);
 
     public async Task UpsertPresenceAsync(TunnelConnection connection, CancellationToken ct = default)
@@ -75,7 +74,7 @@ public sealed class TunnelConnectionRegistry : ITunnelConnectionRegistry
         var hello = connection.Hello;
         // Id equals ServerKeyId, so each server has at most one presence record, and the upsert
         // moves ownership to this node.
-        var presence = new TunnelRegistryConnectedServer
+        var presence = new ConnectedServer
         {
             Id = connection.ServerKeyId,
             ServerKeyId = connection.ServerKeyId,

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using TelreLia.Services.Cloud.Data.Model;
 using Microsoft.Extensions.Logging;
-using TunnelRegistryConnectedServer = TelreLia.Services.Cloud.Data.Model.ConnectedServer;
 
 namespace TelreLia.Services.Cloud.Tunnel;
 
@@ -10,8 +9,8 @@ namespace TelreLia.Services.Cloud.Tunnel;
 ///
 /// If the target server's tunnel socket lives on the *local* node, the router
 /// talks to the in-process <see cref="ITunnelConnectionRegistry"/> directly.
-/// Otherwise it falls back to the cross-node hop: look up <see cref="TunnelRegistryConnectedServer"/>,
-/// resolve the owner's <see cref="TunnelRegistryConnectedServer.InternalBaseUrl"/>, and POST the same
+/// Otherwise it falls back to the cross-node hop: look up <see cref="ConnectedServer"/>,
+/// resolve the owner's <see cref="ConnectedServer.InternalBaseUrl"/>, and POST the same
 /// command to its <c>/internal/v1/tunnel/{id}/...</c> endpoint. The owning
 /// node answers locally; we just forward the response back.
 /// </summary>
@@ -93,7 +92,7 @@ public sealed class TunnelRouter : ITunnelRouter
     }
 
     private async Task<HttpProxyResponse> HopHttpProxyAsync(
-        TunnelRegistryConnectedServer presence,
+        ConnectedServer presence,
         HttpProxyRequest request,
         CancellationToken ct)
     {
@@ -141,7 +140,7 @@ public sealed class TunnelRouter : ITunnelRouter
     }
 
     private async Task<TunnelFrame> HopRpcAsync(
-        TunnelRegistryConnectedServer presence,
+        ConnectedServer presence,
         string method,
         System.Text.Json.JsonElement args,
         CancellationToken ct)

@@ -60,10 +60,9 @@ namespace TelreLia.Services.Cloud.Data.Providers
                     .ToList();
             }
 
-            var results = await MongoCollection.Find(x => x.AccountId == accountId)
+            return await MongoCollection.Find(x => x.AccountId == accountId)
                 .SortByDescending(x => x.CreatedAt)
                 .ToListAsync(ct);
-            return results;
         }
     }
 }

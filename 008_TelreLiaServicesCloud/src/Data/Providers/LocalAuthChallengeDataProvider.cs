@@ -36,11 +36,10 @@ namespace TelreLia.Services.Cloud.Data.Providers
             // store has none.
             if (MemoryCollection != null)
             {
-                var hit = MemoryCollection.Values.Cast<LocalAuthChallenge>()
+                return MemoryCollection.Values.Cast<LocalAuthChallenge>()
                     .FirstOrDefault(x => x.TokenHash == tokenHash
                                          && !x.Consumed
                                          && x.ExpiresAt > DateTimeOffset.UtcNow);
-                return hit;
             }
 
             return await MongoCollection.Find(x => x.TokenHash == tokenHash
@@ -71,7 +70,7 @@ namespace TelreLia.Services.Cloud.Data.Providers
                 return hit;
             }
 
-            var updated = await MongoCollection.FindOneAndUpdateAsync<LocalAuthChallenge>(
+            return await MongoCollection.FindOneAndUpdateAsync<LocalAuthChallenge>(
                 x => x.TokenHash == tokenHash && !x.Consumed && x.ExpiresAt > DateTimeOffset.UtcNow,
                 Builders<LocalAuthChallenge>.Update.Set(x => x.Consumed, true),
                 new FindOneAndUpdateOptions<LocalAuthChallenge>
@@ -79,7 +78,6 @@ namespace TelreLia.Services.Cloud.Data.Providers
                     ReturnDocument = ReturnDocument.After
                 },
                 ct);
-            return updated;
         }
     }
 }
