@@ -5,7 +5,7 @@ using TelreLia.Io.Storage;
 namespace TelreLia.Plugins;
 
 /// <summary>
-/// Projects <c>autoimage.folder</c>'s SMB password ↔ its persisted ID-1407
+/// Projects <c>autoimage.folder</c>'s SMB password ↔ its persisted
 /// secret reference (write boundary + read-time redaction).
 /// </summary>
 public static class InteractiveFolderSecrets

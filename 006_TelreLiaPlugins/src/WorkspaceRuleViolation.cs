@@ -1,6 +1,6 @@
 namespace TelreLia.Plugins;
 
-/// <summary>Structure-rule violation (docs/spec.md §27): the plugin's global
+/// <summary>Structure-rule violation: the plugin's global
 /// no-mass-delete and role-directory rules, shared by the live agent and REST
 /// file routes.</summary>
 public sealed class WorkspaceRuleViolation

@@ -7,7 +7,7 @@ using MoonSharp.Interpreter;
 namespace TelreLia.Scripting.Runtime;
 
 /// <summary>
-/// The confinement boundary (design.md §1). Owns one <see cref="Script"/> and a
+/// The confinement boundary. Owns one <see cref="Script"/> and a
 /// dispatch loop that is the <b>only</b> place the interpreter runs — so the
 /// single-threaded contract holds by construction, no matter what threads the
 /// core calls in from.
@@ -37,10 +37,10 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
     private long _maxItemTicks;
     private long _totalItemTicks;
     private long _executingSinceTicks; // 0 while idle; read by the heartbeat task
-    private int _activeHttpRequests; // design.md §1b — cap on in-flight requests
+    private int _activeHttpRequests; // cap on in-flight requests
     private long _receiveBytesDropped;
 
-    // plugin.emit token bucket (design.md §1e) — loop-thread only, no
+    // plugin.emit token bucket — loop-thread only, no
     // synchronisation needed. Tokens refill against a monotonic millisecond
     // count; emits beyond the available tokens are dropped and counted.
     private long _emitsDropped;
@@ -70,7 +70,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
         // decided in EnqueueAsync, not by FullMode.
         _channel = Channel.CreateBounded<WorkItem>(new BoundedChannelOptions(_options.QueueCapacity)
         {
-            FullMode = BoundedChannelFullMode.Wait, // control/lifecycle items are never dropped (design.md §1)
+            FullMode = BoundedChannelFullMode.Wait, // control/lifecycle items are never dropped
             SingleReader = false,                   // the loop task and the watchdog-abort handoff both read
             SingleWriter = false,
         });
@@ -144,7 +144,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
     }
 
     /// <summary>Calls <c>connect</c>/<c>tick</c>/<c>disconnect</c>. A failure is re-thrown;
-    /// a failing <c>init</c> or <c>connect</c> also faults the instance (design.md §1).</summary>
+    /// a failing <c>init</c> or <c>connect</c> also faults the instance.</summary>
     public Task<DynValue> InvokeAsync(string function, object?[]? args, CancellationToken ct = default)
     {
         ArgumentException.ThrowIfNullOrEmpty(function);
@@ -321,7 +321,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
     /// <summary>
     /// Adds to the current item's watchdog deadline. This is how a coroutine that
     /// is waiting on the host — an HTTP request in flight — pays for time it was
-    /// not executing for (design.md §1b), since that wait still consumes the item
+    /// not executing for, since that wait still consumes the item
     /// and delays everything queued behind it.
     /// </summary>
     internal void CreditDeadline(long milliseconds)
@@ -429,7 +429,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
     internal void AddReceiveBytesDropped(long bytes) => Interlocked.Add(ref _receiveBytesDropped, bytes);
 
     /// <summary>
-    /// Consumes one <c>plugin.emit</c> token (<c>design.md</c> §1e). Loop-thread
+    /// Consumes one <c>plugin.emit</c> token. Loop-thread
     /// only. An exhausted bucket drops the emit, counts it, and rate-limits a
     /// warning so a sustained flood produces one log line per interval —
     /// <i>also</i> a floodable sink — not one line per dropped event.
@@ -473,7 +473,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
     }
 
     /// <summary>
-    /// Raises the gauge, refusing at the cap (<c>design.md</c> §1b). Interlocked
+    /// Raises the gauge, refusing at the cap. Interlocked
     /// because the decrement lands on the socket reader thread, not the loop —
     /// <c>RequestDropped</c> can fire concurrently with a loop-side increment,
     /// and a lost update here is a permanently wedged instance.
@@ -577,7 +577,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
         }
     }
 
-    /// <summary>Heartbeat watchdog (design.md §1): detects a stall that the
+    /// <summary>Heartbeat watchdog: detects a stall that the
     /// cooperative deadline cannot see because it is inside a non-yielding call.</summary>
     private async Task RunHeartbeatAsync()
     {
@@ -701,7 +701,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
     /// Executes a Lua function. <see cref="Script.Call(DynValue, DynValue[])"/>
     /// cannot be interrupted, so a Lua function is driven as a coroutine with an
     /// auto-yield budget — the only place a runaway handler can be forced back
-    /// under the dispatcher's control (design.md §1).
+    /// under the dispatcher's control.
     /// </summary>
     private DynValue ExecuteWithWatchdog(DynValue fn, object?[]? args, TimeSpan deadline, string name)
     {
@@ -749,7 +749,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
         public required Func<LuaInstanceRuntime, DynValue> Execute { get; init; }
 
         /// <summary>
-        /// Deadlines are <i>per item</i> (<c>design.md</c> §1).
+        /// Deadlines are <i>per item</i>.
         /// </summary>
         public required TimeSpan Deadline { get; init; }
 
@@ -758,7 +758,7 @@ public sealed class LuaInstanceRuntime : IAsyncDisposable
 
         /// <summary>
         /// Safe to drop when the queue is full. Control and lifecycle items must
-        /// never be (design.md §1) — a dropped <c>connect</c> or <c>disconnect</c>
+        /// never be — a dropped <c>connect</c> or <c>disconnect</c>
         /// is an instance that silently stops behaving correctly.
         /// </summary>
         public bool Droppable { get; init; }

@@ -1,9 +1,9 @@
 namespace TelreLia.Scripting.Runtime;
 
 /// <summary>
-/// Tunables for the network-resource hard limits and the console DoS guards
-/// (spec §9 / plan §9). Defaults mirror the plan; per-script overrides come
-/// from the manifest's <c>limits</c> block at admission (plan §10). C# defaults
+/// Tunables for the network-resource hard limits and the console DoS guards.
+/// Per-script overrides come
+/// from the manifest's <c>limits</c> block at admission. C# defaults
 /// are also the fallback when host configuration omits a limit key.
 /// </summary>
 public sealed record LuaRuntimeOptions
@@ -14,10 +14,10 @@ public sealed record LuaRuntimeOptions
     /// </summary>
     public static LuaRuntimeOptions Default { get; } = new();
 
-    /// <summary>DViewEvent queue entries (memory bound, plan §12 P0).</summary>
+    /// <summary>Work-queue entries (memory bound).</summary>
     public int QueueCapacity { get; init; } = 1024;
 
-    /// <summary>Whole-handler work timeout (plan §4.2 watchdog).</summary>
+    /// <summary>Whole-handler work timeout (watchdog).</summary>
     public TimeSpan HandlerDeadline { get; init; } = TimeSpan.FromSeconds(2);
 
     /// <summary>Connect wait budget; expiry raises a connect-failed event.</summary>

@@ -7,7 +7,7 @@ namespace TelreLia.Scripting.Runtime;
 
 /// <summary>
 /// A WebSocket client owned by a Lua instance — the real implementation
-/// behind sock.ws(url, opts). Text frames only (MVP); a masked
+/// behind sock.ws(url, opts). Text frames only; a masked
 /// ClientWebSocket does the HTTP upgrade handshake and the RFC 6455
 /// framing.
 ///
@@ -141,7 +141,7 @@ internal sealed class LuaWebSocket : ILuaSocket
                 }
                 if (result.MessageType != WebSocketMessageType.Text)
                 {
-                    // Binary frames are ignored (MVP is text-only); drop
+                    // Binary frames are ignored (text-only); drop
                     // whatever was buffered so it is not stitched into a
                     // later text message.
                     message.SetLength(0);

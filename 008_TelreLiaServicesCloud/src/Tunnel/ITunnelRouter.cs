@@ -107,7 +107,7 @@ public sealed class TunnelRouter : ITunnelRouter
             {
                 await foreach (var clientFrame in clientFrames.WithCancellation(pumpToken).ConfigureAwait(false))
                 {
-                    // v1: single outbound stream pipe per WebSocket client.
+                    // Single outbound stream pipe per WebSocket client.
                     await connection.SendAsync(new TunnelFrame
                     {
                         Channel = TunnelChannelType.Stream,

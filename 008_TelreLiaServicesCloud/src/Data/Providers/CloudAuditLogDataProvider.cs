@@ -5,11 +5,11 @@ using MongoDB.Driver;
 namespace TelreLia.Services.Cloud.Data.Providers;
 
 /// <summary>
-/// §2.3 audit log. Rows expire at <c>ExpiresAt</c> via a Mongo TTL index.
+/// Cloud audit log. Rows expire at <c>ExpiresAt</c> via a Mongo TTL index.
 /// </summary>
 public class CloudAuditLogDataProvider : BaseDataProvider<CloudAuditLog>
 {
-    /// <summary>30 days, per spec §2.3.</summary>
+    /// <summary>30 days.</summary>
     public static readonly TimeSpan Retention = TimeSpan.FromDays(30);
 
     public CloudAuditLogDataProvider(IMongoDatabase database) : base(database) { }

@@ -4,7 +4,7 @@ using MongoDB.Driver;
 
 namespace TelreLia.Services.Cloud.Data.Providers;
 
-/// <summary>Local-fallback users (spec §2.1). Email carries a unique index.</summary>
+/// <summary>Local-fallback users. Email carries a unique index.</summary>
 public class CloudLocalUserDataProvider : BaseDataProvider<CloudLocalUser>
 {
     public CloudLocalUserDataProvider(IMongoDatabase database) : base(database) { }
