@@ -43,8 +43,8 @@ public class AudioDecoder : IDisposable
         WaveStream sourceStream = extension switch
         {
             ".ogg" => new VorbisWaveReader(filePath),
-            ".mp3" => new Mp3FileReaderBase(filePath, frDecompressor =>
-                new Mp3FrameDecompressor(frDecompressor)),
+            ".mp3" => new Mp3FileReaderBase(filePath, mp3Format =>
+                new Mp3FrameDecompressor(mp3Format)),
             ".wav" => new WaveFileReader(filePath),
             ".aif" or ".aiff" => new AiffFileReader(filePath),
             ".m4a" or ".mp4" or ".aac" or ".flac" => CreateMediaFoundationReader(filePath),
@@ -286,8 +286,8 @@ public static class AudioMetadataReader
         WaveStream sourceStream = extension switch
         {
             ".ogg" => new VorbisWaveReader(filePath),
-            ".mp3" => new Mp3FileReaderBase(filePath, frDecompressor =>
-                new Mp3FrameDecompressor(frDecompressor)),
+            ".mp3" => new Mp3FileReaderBase(filePath, mp3Format =>
+                new Mp3FrameDecompressor(mp3Format)),
             ".wav" => new WaveFileReader(filePath),
             ".aif" or ".aiff" => new AiffFileReader(filePath),
             ".m4a" or ".mp4" or ".aac" or ".flac" => TryCreateMediaFoundationReader(filePath),

@@ -25,7 +25,7 @@ public class AudioPlayer : IDisposable
     /// cancellation source do not interleave.
     /// </summary>
     private readonly object _stateLock = new();
-    private TempoShiftSampleProvider? _soundTouchProcessor;
+    private TempoShiftSampleProvider? _tempoShiftProcessor;
     private float _pitchShiftSemitones = 0;
 
     /// <summary>
@@ -124,7 +124,7 @@ public class AudioPlayer : IDisposable
             // starts.
             lock (_processorLock)
             {
-                if (_soundTouchProcessor != null) _soundTouchProcessor.Tempo = _playbackRate;
+                if (_tempoShiftProcessor != null) _tempoShiftProcessor.Tempo = _playbackRate;
             }
         }
     }
@@ -137,7 +137,7 @@ public class AudioPlayer : IDisposable
             _pitchShiftSemitones = Math.Clamp(value, -24.0f, 24.0f);
             lock (_processorLock)
             {
-                if (_soundTouchProcessor != null) _soundTouchProcessor.PitchSemitones = _pitchShiftSemitones;
+                if (_tempoShiftProcessor != null) _tempoShiftProcessor.PitchSemitones = _pitchShiftSemitones;
             }
         }
     }
@@ -151,7 +151,7 @@ public class AudioPlayer : IDisposable
             _preservePitch = value;
             lock (_processorLock)
             {
-                if (_soundTouchProcessor != null) _soundTouchProcessor.PreservePitch = _preservePitch;
+                if (_tempoShiftProcessor != null) _tempoShiftProcessor.PreservePitch = _preservePitch;
             }
         }
     }
@@ -160,7 +160,7 @@ public class AudioPlayer : IDisposable
     public TimeSpan Duration { get; private set; } = TimeSpan.Zero;
     public TimeSpan Position => _position;
 
-    /// <summary>True when the SoundTouch tempo/pitch processor should be used for decoding.</summary>
+    /// <summary>True when the tempo/pitch processor (TempoShiftSampleProvider) should be used for decoding.</summary>
     public bool IsTempoPitchActive =>
         _playbackRate != 1.0f ||
         _pitchShiftSemitones != 0.0f;
@@ -293,9 +293,8 @@ public class AudioPlayer : IDisposable
             {
                 _decoder = AudioDecoder.Open(FilePath);
                 Duration = _decoder.Duration;
-                // 48000 * 2 is SampleRate * Channels, so _samplesPlayed counts interleaved
-                // samples.
-                if (InPoint.HasValue) { _decoder.Seek(InPoint.Value); _position = InPoint.Value; _samplesPlayed = (long)(InPoint.Value.TotalSeconds * 48000 * 2); }
+                // _samplesPlayed counts interleaved samples.
+                if (InPoint.HasValue) { _decoder.Seek(InPoint.Value); _position = InPoint.Value; _samplesPlayed = (long)(InPoint.Value.TotalSeconds * SampleRate * Channels); }
             }
             // Prefill reads the raw decoder; with tempo or pitch active the processor is only
             // created by the decode loop, so no unprocessed audio is queued ahead of it.
@@ -529,7 +528,7 @@ public class AudioPlayer : IDisposable
         // With no fade running the target is the steady volume, so Volume changes apply without a
         // ramp.
         if (_fadeProgress >= 1.0) return _targetVolume;
-        _fadeSamplesElapsed += 2; // one interleaved stereo frame
+        _fadeSamplesElapsed += Channels; // one interleaved stereo frame
         _fadeProgress = Math.Min(1.0, _fadeSamplesElapsed / _fadeDurationSamples);
         var vol = (float)(_fadeStartVolume + (_targetVolume - _fadeStartVolume) * _fadeProgress);
         if (_fadeProgress >= 1.0)
@@ -549,14 +548,14 @@ public class AudioPlayer : IDisposable
         float[] processedBuffer = new float[8192];
         float[] overlapBuffer = new float[BufferSizeSamples];
 
-        // Pitch/tempo branch: wrap the decoder in the SoundTouch processor.
+        // Pitch/tempo branch: wrap the decoder in the tempo/pitch processor.
         if (IsTempoPitchActive && _decoder != null)
         {
             // The processor is created only here, so whether tempo/pitch processing runs is fixed
             // for the life of this loop.
             lock (_processorLock)
             {
-                _soundTouchProcessor = new TempoShiftSampleProvider(_decoder.GetSampleProvider(), _playbackRate, _pitchShiftSemitones, _preservePitch);
+                _tempoShiftProcessor = new TempoShiftSampleProvider(_decoder.GetSampleProvider(), _playbackRate, _pitchShiftSemitones, _preservePitch);
             }
         }
 
@@ -648,8 +647,8 @@ public class AudioPlayer : IDisposable
                 // the processor from other threads.
                 lock (_processorLock)
                 {
-                    if (_soundTouchProcessor != null && _soundTouchProcessor.IsProcessing)
-                        read = _soundTouchProcessor.Read(processedBuffer, 0, requested);
+                    if (_tempoShiftProcessor != null && _tempoShiftProcessor.IsProcessing)
+                        read = _tempoShiftProcessor.Read(processedBuffer, 0, requested);
                     else
                         read = _decoder?.Read(buffer, 0, requested) ?? 0;
                 }
@@ -657,7 +656,7 @@ public class AudioPlayer : IDisposable
                 if (read > 0)
                 {
                     var chunk = new float[read];
-                    Array.Copy((_soundTouchProcessor?.IsProcessing ?? false) ? processedBuffer : buffer, chunk, read);
+                    Array.Copy((_tempoShiftProcessor?.IsProcessing ?? false) ? processedBuffer : buffer, chunk, read);
                     _bufferQueue.Enqueue(chunk);
                 }
                 else if (read == 0)
@@ -685,8 +684,8 @@ public class AudioPlayer : IDisposable
             CancelLoopCrossfade();
             lock (_processorLock)
             {
-                _soundTouchProcessor?.Dispose();
-                _soundTouchProcessor = null;
+                _tempoShiftProcessor?.Dispose();
+                _tempoShiftProcessor = null;
             }
         }
     }
@@ -908,10 +907,10 @@ public class AudioPlayer : IDisposable
         {
             // The processor reads from the decoder's sample provider, so it is rebuilt on the
             // reseeked decoder with the current tempo, pitch and preserve-pitch settings.
-            if (_soundTouchProcessor != null && _decoder != null)
+            if (_tempoShiftProcessor != null && _decoder != null)
             {
-                _soundTouchProcessor.Dispose();
-                _soundTouchProcessor = new TempoShiftSampleProvider(_decoder.GetSampleProvider(), _playbackRate, _pitchShiftSemitones, _preservePitch);
+                _tempoShiftProcessor.Dispose();
+                _tempoShiftProcessor = new TempoShiftSampleProvider(_decoder.GetSampleProvider(), _playbackRate, _pitchShiftSemitones, _preservePitch);
             }
         }
     }
@@ -937,8 +936,8 @@ public class AudioPlayer : IDisposable
         CancelLoopCrossfade();
         lock (_processorLock)
         {
-            _soundTouchProcessor?.Dispose();
-            _soundTouchProcessor = null;
+            _tempoShiftProcessor?.Dispose();
+            _tempoShiftProcessor = null;
         }
         _decoder?.Dispose();
         _decoder = null;

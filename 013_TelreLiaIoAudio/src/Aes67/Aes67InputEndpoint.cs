@@ -173,17 +173,17 @@ public sealed class Aes67InputEndpoint : EndpointBase, IAudioCaptureEndpoint
             var payload = packet.AsSpan(payloadOffset);
             // The count is of interleaved samples across all channels, not of per-channel frames;
             // for example 288 bytes give 96 samples.
-            int frames = payload.Length / 3;  // L24: every 3 bytes is one sample
-            if (frames == 0) continue;
+            int sampleCount = payload.Length / 3;  // L24: every 3 bytes is one sample
+            if (sampleCount == 0) continue;
 
             // The buffer grows and never shrinks. A tap must copy any data it keeps, because the
             // same array is overwritten by the next packet.
-            if (samples.Length < frames) samples = new float[frames];
+            if (samples.Length < sampleCount) samples = new float[sampleCount];
             RtpPacket.DecodeL24AsFloats(payload, samples);
 
             // Update peak meter with decay.
             float frameMax = 0f;
-            for (int i = 0; i < frames; i++)
+            for (int i = 0; i < sampleCount; i++)
             {
                 float s = Math.Abs(samples[i]);
                 if (s > frameMax) frameMax = s;
@@ -198,7 +198,7 @@ public sealed class Aes67InputEndpoint : EndpointBase, IAudioCaptureEndpoint
             {
                 // The callback runs on the receive loop thread, so a slow tap delays all packets
                 // behind it.
-                try { tap.Deliver(samples, frames); }
+                try { tap.Deliver(samples, sampleCount); }
                 catch { /* taps are best-effort; one bad callback shouldn't kill the loop */ }
             }
         }

@@ -80,13 +80,7 @@ public class AudioAnalysisService : BackgroundService, IAudioAnalysisService
         {
             // Single-pass min/max/RMS; a bad source file falls back to a
             // placeholder instead of failing the analysis queue.
-            float[]? mins;
-            float[]? maxs;
-            float[]? rms;
-            TimeSpan fileDur;
-            int sr;
-            int ch;
-            (mins, maxs, rms, fileDur, sr, ch) = ComputeWaveformBuckets(filePath, width);
+            var (mins, maxs, _, _, _, _) = ComputeWaveformBuckets(filePath, width);
             return RenderWaveform(mins, maxs, width, height);
         }
         catch (Exception ex)
@@ -208,10 +202,10 @@ public class AudioAnalysisService : BackgroundService, IAudioAnalysisService
         try
         {
             const int buckets = 800;
-            var (channels, rms, duration, sr, ch) = ComputePerChannelPeaksAndRms(filePath, buckets);
+            var (peaks, rms, duration, sr, ch) = ComputePerChannelPeaksAndRms(filePath, buckets);
 
             var data = new WaveformPeaksData(
-                Peaks: channels,
+                Peaks: peaks,
                 Rms: rms,
                 DurationMs: (long)duration.TotalMilliseconds,
                 SampleRate: sr,
@@ -236,15 +230,15 @@ public class AudioAnalysisService : BackgroundService, IAudioAnalysisService
     /// peak values into <paramref name="buckets"/>-wide arrays. RMS is the
     /// combined-channel RMS for each bucket.
     /// </summary>
-    private static (float[][] Channels, float[] Rms, TimeSpan Duration, int SampleRate, int ChannelCount)
+    private static (float[][] Peaks, float[] Rms, TimeSpan Duration, int SampleRate, int ChannelCount)
         ComputePerChannelPeaksAndRms(string filePath, int buckets)
     {
         using var reader = AudioDecoder.Open(filePath);
         int channels = reader.Channels;
         // Example: 960000 interleaved samples over 2 channels gives 480000 frames, which is 600
         // frames per bucket at 800 buckets.
-        long totalSamples = reader.TotalSamples / channels;  // frame count (per channel)
-        long samplesPerBucket = Math.Max(1, totalSamples / buckets);
+        long totalFrames = reader.TotalSamples / channels;  // frame count (per channel)
+        long framesPerBucket = Math.Max(1, totalFrames / buckets);
 
         var peaks = new float[channels][];
         for (int c = 0; c < channels; c++) peaks[c] = new float[buckets];
@@ -253,7 +247,7 @@ public class AudioAnalysisService : BackgroundService, IAudioAnalysisService
         var buf = new float[8192];
         float[] running = new float[channels];
         double runningSumSq = 0;
-        long runningSamples = 0;
+        long runningFrames = 0;
         int currentBucket = 0;
 
         // Decoding stops as soon as the last bucket is filled, so the rest of the file is not
@@ -274,27 +268,27 @@ public class AudioAnalysisService : BackgroundService, IAudioAnalysisService
                     if (v > running[c]) running[c] = v;
                     runningSumSq += (double)v * v;
                 }
-                runningSamples++;
+                runningFrames++;
 
-                if (runningSamples >= samplesPerBucket)
+                if (runningFrames >= framesPerBucket)
                 {
                     for (int c = 0; c < channels; c++) peaks[c][currentBucket] = running[c];
                     // RMS is taken over every channel's samples in the bucket, hence the
                     // multiplication by channels.
-                    rms[currentBucket] = (float)Math.Sqrt(runningSumSq / (runningSamples * channels));
+                    rms[currentBucket] = (float)Math.Sqrt(runningSumSq / (runningFrames * channels));
                     Array.Clear(running, 0, channels);
                     runningSumSq = 0;
-                    runningSamples = 0;
+                    runningFrames = 0;
                     currentBucket++;
                 }
             }
         }
 
         // Flush partial bucket and zero-pad remainder.
-        if (currentBucket < buckets && runningSamples > 0)
+        if (currentBucket < buckets && runningFrames > 0)
         {
             for (int c = 0; c < channels; c++) peaks[c][currentBucket] = running[c];
-            rms[currentBucket] = (float)Math.Sqrt(runningSumSq / (runningSamples * channels));
+            rms[currentBucket] = (float)Math.Sqrt(runningSumSq / (runningFrames * channels));
             currentBucket++;
         }
         // Buckets that the audio never reached stay at 0, so the arrays always have exactly
