@@ -217,7 +217,7 @@ public class AudioEngine : BackgroundService
             // 0 means COINIT_MULTITHREADED. S_OK (0), S_FALSE (1, already initialized) and
             // RPC_E_CHANGED_MODE (0x80010106) are all expected, so only other results are logged,
             // and only at debug level.
-            var coHr = CoInitializeEx(IntPtr.Zero, 0);
+            var coHr = CoInitializeEx(IntPtr.Zero, CoinitMultithreaded);
             if (coHr != 0 && coHr != 1 && coHr != unchecked((int)0x80010106))
             {
                 _logger.LogDebug("AudioEngine CoInitializeEx returned 0x{Result:X8}", coHr);
@@ -977,7 +977,7 @@ public class AudioEngine : BackgroundService
             var testStream = new PortAudioSharp.Stream(
                 inParams: null,
                 outParams: outputParams,
-                sampleRate: 48000,
+                sampleRate: SampleRate,
                 framesPerBuffer: 512,
                 streamFlags: PortAudioSharp.StreamFlags.ClipOff,
                 callback: callback,
@@ -1241,7 +1241,7 @@ public class AudioEngine : BackgroundService
             var outputParams = new PortAudioSharp.StreamParameters
             {
                 device = device,
-                channelCount = 2,
+                channelCount = Channels,
                 sampleFormat = PortAudioSharp.SampleFormat.Float32,
                 suggestedLatency = _options.PreferHighDeviceLatency
                     ? deviceInfo.defaultHighOutputLatency
@@ -1273,7 +1273,7 @@ public class AudioEngine : BackgroundService
                     CurrentDeviceIndex = device;
                     CurrentDeviceName = deviceInfo.name;
                     _logger.LogInformation("Audio output started: {SampleRate}Hz, {Channels}ch, {BufferSize} frames, latency {Latency:F3}s",
-                        SampleRate, 2, FramesPerBuffer, latency);
+                        SampleRate, Channels, FramesPerBuffer, latency);
                     return true;
                 }
                 catch (PortAudioSharp.PortAudioException ex)
@@ -1327,7 +1327,7 @@ public class AudioEngine : BackgroundService
         // Wrap in try/catch and keep the stream alive on unexpected errors.
         try
         {
-            var outputSamples = (int)frameCount * 2; // stereo
+            var outputSamples = (int)frameCount * Channels; // stereo
 
             // Reuse buffer — only reallocate if frameCount exceeds previous capacity.
             if (_mixBuffer.Length < outputSamples)
@@ -1389,7 +1389,7 @@ public class AudioEngine : BackgroundService
                 // Rebuilt from frameCount instead of reusing _mixBuffer, because the buffer may be
                 // the thing that failed. Silence is written so the device never plays whatever was
                 // left in the native buffer.
-                var len = (int)frameCount * 2;
+                var len = (int)frameCount * Channels;
                 var silence = new float[len];
                 Marshal.Copy(silence, 0, output, len);
             }
@@ -1590,8 +1590,7 @@ public class AudioEngine : BackgroundService
                 // (stereo cart broadcast to both physical channels). Empty rule list = source is
                 // intentionally muted on this sink.
                 var matrix = routing;
-                var frames2 = frames; // hoist for the inner loop
-                for (int f = 0; f < frames2; f++)
+                for (int f = 0; f < frames; f++)
                 {
                     float sL = stereoTemp[f * 2];
                     float sR = stereoTemp[f * 2 + 1];

@@ -164,7 +164,7 @@ public sealed class NetworkSpeakerService
             return null;
         }
 
-        var speaker = await sonos.DiscoverByIpAsync(ip, 1400, discoveredVia, ct);
+        var speaker = await sonos.DiscoverByIpAsync(ip, SonosSoapClient.DefaultPort, discoveredVia, ct);
         if (speaker is not null)
         {
             // Added by id without clearing the cache. The next non-empty ScanAsync replaces the

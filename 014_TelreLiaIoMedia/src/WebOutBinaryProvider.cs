@@ -49,8 +49,7 @@ public sealed class WebOutBinaryProvider
             }
         }
 
-        var repoDev = TryFindRepoDevElectron();
-        return repoDev;
+        return TryFindRepoDevElectron();
     }
 
     public string MissingMessage()
@@ -91,10 +90,10 @@ public sealed class WebOutBinaryProvider
             // Cuts the path back to the bundle root, e.g. "/Applications/BPMediaNode
             // Desktop.app/Contents/MacOS/evlavel-medianode" becomes "/Applications/BPMediaNode
             // Desktop.app". The +4 is the length of ".app".
-            var coIdx = exe.IndexOf(".app", StringComparison.OrdinalIgnoreCase);
-            if (coIdx >= 0)
+            var appIndex = exe.IndexOf(".app", StringComparison.OrdinalIgnoreCase);
+            if (appIndex >= 0)
             {
-                appRoot = exe[..(coIdx + 4)];
+                appRoot = exe[..(appIndex + 4)];
             }
 
             // "-n" starts a new instance even if one is already running. Everything after "--args"
@@ -119,10 +118,9 @@ public sealed class WebOutBinaryProvider
             // only to a bare "electron" path.
             var workDir = FindToolsDirFromElectron(exe) ?? Path.GetDirectoryName(Path.GetDirectoryName(exe));
             // If launched run-dev script, CWD is the tool folder above scripts/.
-            var scriptPath = exe;
             // Both separators are checked, so a forward-slash path to scripts/run-dev.* also
             // resets the working directory to the tool folder.
-            if (scriptPath.Contains(Path.DirectorySeparatorChar + "scripts" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+            if (exe.Contains(Path.DirectorySeparatorChar + "scripts" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                 exe.Contains("/scripts/", StringComparison.OrdinalIgnoreCase))
             {
                 workDir = Path.GetDirectoryName(Path.GetDirectoryName(exe));

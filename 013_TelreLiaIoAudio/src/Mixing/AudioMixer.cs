@@ -511,7 +511,7 @@ public sealed class AudioMixer : IAudioMixer
             if (_callbackBuffer.Length < count) _callbackBuffer = new float[count];
 
             // The delay line always returns the full count, so the read value is not needed.
-            var read = _delayLine.Read(_callbackBuffer, 0, count);
+            _delayLine.Read(_callbackBuffer, 0, count);
             // Lets the engine add into the same block after master volume and delay.
             _audioEngine?.MixIntoLocalSink(OutputEndpointId, _callbackBuffer, 0, count, Format.Channels);
 

@@ -290,8 +290,7 @@ public class LibraryService : ILibraryService
         var audioFile = await _repo.GetAsync(id.ToString("N"));
         if (audioFile == null) return null;
 
-        var peaks = await _analysisService.GetWaveformPeaksAsync(id, audioFile.FilePath);
-        return peaks;
+        return await _analysisService.GetWaveformPeaksAsync(id, audioFile.FilePath);
     }
 
     public async Task<Stream?> GetWaveformAsync(Guid id)

@@ -45,7 +45,7 @@ public sealed class Smpte2110Endpoint : EndpointBase, IAudioCaptureEndpoint, IAu
     public override EndpointDirection Direction => EndpointDirection.Bidirectional;
     public override string ProviderType => ProviderTypeName;
     public string DeviceName { get; }
-    public int SampleRate => 48000;
+    public int SampleRate => Smpte2110Packing.SampleRateHz;
     public int Channels { get; }
     public float PeakLevel => _peak;
     public IAudioMixer? Mixer => _mixer;
@@ -130,9 +130,9 @@ public sealed class Smpte2110Endpoint : EndpointBase, IAudioCaptureEndpoint, IAu
         var framesPerPacket = Plan.FramesPerPacket;
         // One packet's worth of interleaved samples. For example, 48 frames × 64 channels = 3,072
         // floats.
-        var entryTotal = framesPerPacket * Channels;
-        _txBuffer = new float[entryTotal];
-        _rxBank = new float[entryTotal];
+        var samplesPerPacket = framesPerPacket * Channels;
+        _txBuffer = new float[samplesPerPacket];
+        _rxBank = new float[samplesPerPacket];
         // At least one slot, so the flush logic always has an array to scan.
         _rxSeen = new bool[Math.Max(1, Plan.StreamCount)];
 
@@ -520,9 +520,9 @@ public sealed class Smpte2110EndpointOptions
     /// <summary>NIC / unicast bind address (empty or 0.0.0.0 = any interface).</summary>
     public string BindAddress { get; init; } = "0.0.0.0";
     /// <summary>Multicast Time-to-Live for TX traffic (1–255).</summary>
-    public int Ttl { get; init; } = 16;
+    public int Ttl { get; init; } = Smpte2110Sockets.DefaultTtl;
     /// <summary>DSCP marking (0–63, EF = 46) applied to TX UDP traffic; 0 disables.</summary>
-    public int Dscp { get; init; } = 46;
+    public int Dscp { get; init; } = Smpte2110Sockets.DefaultDscp;
     /// <summary>RX jitter buffer depth in ms (default 4 ms).</summary>
     public double JitterBufferMs { get; init; } = 4.0;
     /// <summary>SSRC change window (ms) before a hard re-lock.</summary>

@@ -13,8 +13,6 @@ namespace TelreLia.Io.Audio.Smpte2110;
 /// </summary>
 internal sealed class Smpte2110Sender : IAsyncDisposable
 {
-    private const int RtpHeaderSize = 12;
-
     private readonly UdpClient _udp;
     private readonly IPEndPoint _destination;
     private readonly SapAnnouncer? _sap;
@@ -85,7 +83,7 @@ internal sealed class Smpte2110Sender : IAsyncDisposable
         // buffer is 12 + 1152 = 1164 bytes.
         var sliceSamples = framesPerPacket * slice.Channels;
         _sliceBuffer = new float[sliceSamples];
-        _wireBuffer = new byte[RtpHeaderSize + sliceSamples * 3]; // L24
+        _wireBuffer = new byte[RtpPacket.HeaderSize + sliceSamples * Smpte2110Packing.BytesPerL24Sample]; // L24
 
         // The rate is fixed at 48000 and BitsPerSample keeps its default of 24, matching the L24
         // encoding.
@@ -97,7 +95,7 @@ internal sealed class Smpte2110Sender : IAsyncDisposable
             MulticastAddress = multicast,
             Port = port,
             PayloadType = payloadType,
-            SampleRate = 48000,
+            SampleRate = Smpte2110Packing.SampleRateHz,
             Channels = slice.Channels,
             PacketTimeMs = packetTimeMs,
             PtpDomain = ptpDomain,
@@ -131,8 +129,8 @@ internal sealed class Smpte2110Sender : IAsyncDisposable
 
         // _wireBuffer and _sequence are shared across calls, so a call must not start before the
         // previous returned task completes.
-        RtpPacket.WriteHeader(_wireBuffer.AsSpan(0, RtpHeaderSize), _payloadType, _sequence, rtpTimestamp, _ssrc);
-        RtpPacket.EncodeFloatsAsL24(slice, _wireBuffer.AsSpan(RtpHeaderSize, sampleCount * 3));
+        RtpPacket.WriteHeader(_wireBuffer.AsSpan(0, RtpPacket.HeaderSize), _payloadType, _sequence, rtpTimestamp, _ssrc);
+        RtpPacket.EncodeFloatsAsL24(slice, _wireBuffer.AsSpan(RtpPacket.HeaderSize, sampleCount * Smpte2110Packing.BytesPerL24Sample));
         // The ushort wraps from 65535 to 0, as RTP sequence numbers do.
         _sequence++;
 

@@ -69,7 +69,7 @@ public sealed class SonosProvider : INetworkSpeakerProvider
                     Name = descriptor.RoomName ?? descriptor.FriendlyName,
                     IpAddress = location.Host,
                     ModelName = descriptor.ModelName,
-                    IsGroupCoordinator = true, // a v1 simplification
+                    IsGroupCoordinator = true, // simplification: group topology is not read
                     DiscoveredVia = DiscoveryMethod.Ssdp,
                 };
                 results.Add(speaker);
@@ -168,7 +168,7 @@ public sealed class SonosProvider : INetworkSpeakerProvider
     /// <summary>
     /// Returns null on any failure, including timeout (5 s), non-Sonos XML or cancellation.
     /// </summary>
-    public async Task<NetworkSpeaker?> DiscoverByIpAsync(string ip, int port = 1400, DiscoveryMethod discoveredVia = DiscoveryMethod.DirectIp, CancellationToken ct = default)
+    public async Task<NetworkSpeaker?> DiscoverByIpAsync(string ip, int port = SonosSoapClient.DefaultPort, DiscoveryMethod discoveredVia = DiscoveryMethod.DirectIp, CancellationToken ct = default)
     {
         var url = $"http://{ip}:{port}/xml/device_description.xml";
         try

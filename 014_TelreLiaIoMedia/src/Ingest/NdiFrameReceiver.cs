@@ -293,7 +293,7 @@ public sealed partial class NdiFrameReceiver : IAsyncDisposable
                     if (_keepAlive.ShouldReconnect(frameType))
                         RecreateRecv("stale video (audio only)", ct);
                 }
-                else if (_keepAlive.ShouldReconnect(frameType == FrameTypeStatusChange ? 0 : frameType))
+                else if (_keepAlive.ShouldReconnect(frameType == FrameTypeStatusChange ? FrameTypeNone : frameType))
                 {
                     var reason = frameType switch
                     {
@@ -520,7 +520,6 @@ public sealed partial class NdiFrameReceiver : IAsyncDisposable
         }
 
         const int targetRate = 48000;
-        var outRate = targetRate;
         var resampled = audio.sample_rate == targetRate ? mono : Resample(mono, audio.sample_rate, targetRate);
         var buf = new byte[resampled.Length * 2];
         for (var i = 0; i < resampled.Length; i++)
@@ -533,7 +532,7 @@ public sealed partial class NdiFrameReceiver : IAsyncDisposable
             buf[i * 2 + 1] = (byte)((v >> 8) & 0xff);
         }
 
-        AudioReceived?.Invoke(new IngestAudioFrame(buf, outRate, 1, resampled.Length));
+        AudioReceived?.Invoke(new IngestAudioFrame(buf, targetRate, 1, resampled.Length));
     }
 
     private static float ReadFloat(IntPtr ptr)
