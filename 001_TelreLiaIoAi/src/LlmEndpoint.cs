@@ -299,7 +299,7 @@ public sealed class LlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemoryHos
             LogMessage("Warning", "Response failed: cancelled");
             throw;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             _logger.LogWarning(ex, "LLM prompt failed on endpoint {Name}", Name);
             _sessions.Fail(session, ex.Message);
@@ -413,7 +413,7 @@ public sealed class LlmEndpoint : EndpointBase, IToolPolicyHost, IAgentMemoryHos
             _events.Publish(Id, "response_failed", new() { ["sessionId"] = session.Id, ["error"] = "cancelled" });
             throw;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             _logger.LogWarning(ex, "Scoped LLM prompt failed on endpoint {Name}", Name);
             _sessions.Fail(session, ex.Message);
