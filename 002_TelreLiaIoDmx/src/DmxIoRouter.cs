@@ -79,6 +79,12 @@ public sealed class DmxIoRouter : IHostedService, IDisposable
 
     private void OnUniverseChanged(object? sender, DmxUniverseChangedEventArgs e)
     {
+        // Outputs that an enabled patch targets get their merged view from OnPatchOutputReady;
+        // raw hub bytes here would overwrite it. Read once per change, not per endpoint.
+        var patchedOutputIds = _hub.PatchEngine.GetPatches()
+            .Where(p => p.Enabled && p.OutputUniverse == e.Universe)
+            .Select(p => p.OutputId)
+            .ToList();
         // Every live physical OUTPUT endpoint bound to this universe runs
         // its own per-patch ADAPTATION (inversion) and PRIORITY (Merge).
         foreach (var ep in _registry.GetByKind(EndpointKind.Dmx))
@@ -96,10 +102,7 @@ public sealed class DmxIoRouter : IHostedService, IDisposable
             // fixture path must NOT also render over it (it would stomp
             // the scattered play with the raw full-board).
             if (_flowEngine.ControlsOutputEndpoint(ep.Id, ep.Name)) continue;
-            // An output that an enabled patch targets gets its merged view from
-            // OnPatchOutputReady; raw hub bytes here would overwrite it.
-            if (_hub.PatchEngine.GetPatches().Any(p => p.Enabled && p.OutputUniverse == e.Universe
-                    && (p.OutputId == ep.Id || p.OutputId.Equals(ep.Name, StringComparison.OrdinalIgnoreCase))))
+            if (patchedOutputIds.Any(id => id == ep.Id || id.Equals(ep.Name, StringComparison.OrdinalIgnoreCase)))
                 continue;
             // Fire-and-forget: the task is not awaited so a slow device cannot stall the hub's
             // event. Failures are logged inside SendSafeAsync, and sends to one endpoint can
