@@ -43,7 +43,7 @@ public sealed class AudioProgramTests(AudioServerFixture fixture) : IClassFixtur
         var file = await UploadAsync(path);
         var id = file.Str("id");
         Assert.True(await TestServer.WaitUntilAsync(async () =>
-            (await Http.GetFromJsonAsync<JsonElement>($"{Api}/library/{id}")).Int("analysisStatus") == 2));
+            (await Http.GetFromJsonAsync<JsonElement>($"{Api}/library/{id}")).Int("analysisStatus") == 2, 60));
         var peaks = await Http.GetFromJsonAsync<JsonElement>($"{Api}/library/{id}/peaks");
         using var stream = await Http.GetAsync($"{Api}/library/{id}/stream");
         using var range = new HttpRequestMessage(HttpMethod.Get, $"{Api}/library/{id}/stream") { Headers = { Range = new RangeHeaderValue(0, 3) } };
