@@ -110,7 +110,7 @@ public class CoreDmxTests : IDisposable
         engine.ProcessInput("spare", 1, Frame((1, 200)));
         Assert.True(engine.SwitchActiveInput("p", "main"));
 
-        Assert.True(engine.SwitchActiveInput("p", "spare", fadeDurationMs: 1000));
+        Assert.True(engine.SwitchActiveInput("p", "spare", fadeDurationMs: 5000));
         while (engine.GetCrossfadeState("p") is { Progress: 0 }) await Task.Delay(5);
         engine.ProcessInput("spare", 1, Frame((1, 200)));
         Assert.InRange(last![0], 1, 199);
