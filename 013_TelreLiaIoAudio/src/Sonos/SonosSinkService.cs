@@ -70,11 +70,19 @@ public sealed class SonosSinkService
 
         var soap = new SonosSoapClient(_httpFactory.CreateClient("sonos"));
         var sink = new SonosStreamSink(speaker, _speakers.PublicBaseUrl, soap, _logger);
-        // The sink is started before it is stored, so a sink that fails to start is never seen by
-        // TryGet.
-        await sink.StartAsync(ct);
+        // The sink is stored before it is started, as the speaker may fetch the stream as soon as
+        // it is told to play. A sink that fails to start is removed again.
         // The indexer overwrites any stale entry for this id.
         _sinks[speakerId] = sink;
+        try
+        {
+            await sink.StartAsync(ct);
+        }
+        catch
+        {
+            _sinks.TryRemove(new KeyValuePair<string, SonosStreamSink>(speakerId, sink));
+            throw;
+        }
         return sink;
     }
 

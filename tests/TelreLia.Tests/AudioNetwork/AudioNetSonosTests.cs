@@ -101,10 +101,8 @@ public sealed class AudioNetSonosTests
             {
                 var segments = context.Request.Url!.AbsolutePath.Split('/');
                 SonosStreamSink? sink = null;
-                // The sink service stores a sink only once the speaker took the play command, and the
-                // speaker may ask for the stream before that.
                 if (segments is not [_, "api", "network-speakers", var id, "stream.wav"]
-                    || !await AudioNetSupport.WaitUntilAsync(() => sinks.TryGet(Uri.UnescapeDataString(id), out sink), TimeSpan.FromSeconds(2)))
+                    || !sinks.TryGet(Uri.UnescapeDataString(id), out sink))
                 {
                     context.Response.StatusCode = 404;
                     context.Response.Close();
