@@ -465,7 +465,8 @@ public class PlayerService : IPlayerService
         entry.Model.FadeStartVolume = entry.AudioPlayer.Volume;
         entry.Model.FadeTargetVolume = request.TargetVolume;
         entry.Model.FadeDurationMs = request.DurationMs;
-        entry.Model.FadeStartedAt = DateTime.UtcNow;
+        var fadeStartedAt = DateTime.UtcNow;
+        entry.Model.FadeStartedAt = fadeStartedAt;
         entry.Model.StopOnFadeComplete = request.StopOnComplete;
         entry.Model.State = Core.Audio.PlayerState.Fading;
 
@@ -475,10 +476,10 @@ public class PlayerService : IPlayerService
         _ = Task.Run(async () =>
         {
             // Waits 50 ms past the fade length so the engine's FadeTo has finished before the
-            // model is settled. If the player was stopped or removed in the meantime, the lookup
-            // fails and nothing is done.
+            // model is settled. If the player was stopped or removed in the meantime, or a newer
+            // fade has replaced this one, nothing is done.
             await Task.Delay(request.DurationMs + 50);
-            if (_players.TryGetValue(id, out var e))
+            if (_players.TryGetValue(id, out var e) && e.Model.FadeStartedAt == fadeStartedAt)
             {
                 e.Model.IsFading = false;
                 e.Model.Volume = request.TargetVolume;
@@ -487,11 +488,15 @@ public class PlayerService : IPlayerService
                 {
                     e.Model.State = Core.Audio.PlayerState.Stopped;
                     PlayerStopped?.Invoke(this, e.Model);
+                    _audioEngine.UnregisterSpatialPlayer(e.AudioPlayer.Id);
+                    _spatialRouter?.UnregisterSpatialPlayer(e.Model.Id);
                     // Unlike StopAsync there is no 100 ms grace here, so the entry disappears at
                     // once after PlayerStopped fires.
-                    _players.TryRemove(id, out _);
-                    _audioEngine.RemovePlayer(e.AudioPlayer.Id);
-                    ReleaseFriendlyId(e.Model.FriendlyId);
+                    if (_players.TryRemove(id, out _))
+                    {
+                        _audioEngine.RemovePlayer(e.AudioPlayer.Id);
+                        ReleaseFriendlyId(e.Model.FriendlyId);
+                    }
                 }
                 else
                 {

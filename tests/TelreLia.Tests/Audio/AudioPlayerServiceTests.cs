@@ -69,6 +69,22 @@ public sealed class AudioPlayerServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_fade_back_up_before_a_stopping_fade_ends_keeps_the_player()
+    {
+        await _engine.StartAsync(CancellationToken.None);
+        Assert.True(await AudioTestSupport.WaitUntilAsync(() => _engine.IsRunning, TimeSpan.FromSeconds(5)));
+        var player = await _service.PlayAsync(new PlayRequest { FileName = Tone("bed.wav", 2), Loop = true });
+        var engineAudio = Assert.Single(_engine.GetActivePlayers());
+
+        Assert.True(await _service.FadeAsync(player.Id, new FadeRequest { TargetVolume = 0f, DurationMs = 300, StopOnComplete = true }));
+        Assert.True(await _service.FadeAsync(player.Id, new FadeRequest { TargetVolume = 1f, DurationMs = 50 }));
+        await Task.Delay(600);
+
+        Assert.Equal(PlayerState.Playing, _service.GetPlayer(player.Id)?.State);
+        Assert.Same(engineAudio, _engine.GetPlayer(engineAudio.Id));
+    }
+
+    [Fact]
     public async Task Master_volume_and_mute_raise_master_changed_only_on_change()
     {
         var raised = 0;

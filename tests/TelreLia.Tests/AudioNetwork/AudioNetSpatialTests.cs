@@ -102,6 +102,26 @@ public sealed class AudioNetSpatialTests : IDisposable
     }
 
     [Fact]
+    public async Task A_spatial_cue_faded_out_with_stop_leaves_the_router()
+    {
+        var voice = Output("Voice", 0, null);
+        await _layouts.SaveLayoutAsync(_layout);
+        using var engine = new AudioEngine(NullLogger<AudioEngine>.Instance) { SpatialRouter = _router };
+        var players = new PlayerService(_services.GetRequiredService<IServiceScopeFactory>(), engine, _layouts, _router);
+        var cue = await players.PlayAsync(new PlayRequest
+        {
+            FileName = AudioNetSupport.WriteTone(Path.Combine(_dir, "fade.wav"), 750, 3),
+            OutputSinkId = "spatial:" + voice.Id,
+        });
+        Assert.True(_router.IsSpatialPlayer(cue.Id));
+
+        Assert.True(await players.FadeAsync(cue.Id, new FadeRequest { TargetVolume = 0f, DurationMs = 100, StopOnComplete = true }));
+
+        Assert.True(await AudioNetSupport.WaitUntilAsync(() => players.GetPlayer(cue.Id) is null, TimeSpan.FromSeconds(5)));
+        Assert.False(_router.IsSpatialPlayer(cue.Id));
+    }
+
+    [Fact]
     public async Task Disabled_speakers_get_no_level_and_dmx_moves_only_enabled_outputs_of_that_universe()
     {
         var dmx = new VirtualDmxEndpoint(1);
