@@ -151,13 +151,6 @@ public class BackupService
                 continue;
             }
 
-            await using (var s = entry.Open())
-            await using (var fs = File.Create(targetPath))
-                await s.CopyToAsync(fs);
-
-            // Update file path to match new location
-            audioFile.FilePath = targetPath;
-
             // The repository is keyed by the id in "N" string form.
             var existing = await _repo.GetAsync(audioFile.Id.ToString("N"));
             // Without overwrite, an existing record is kept and the clip counts as skipped.
@@ -166,6 +159,13 @@ public class BackupService
                 skippedFiles++;
                 continue;
             }
+
+            await using (var s = entry.Open())
+            await using (var fs = File.Create(targetPath))
+                await s.CopyToAsync(fs);
+
+            // Update file path to match new location
+            audioFile.FilePath = targetPath;
 
             await _repo.SaveAsync(audioFile);
             restoredFiles++;

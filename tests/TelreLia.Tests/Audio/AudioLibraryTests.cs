@@ -77,6 +77,12 @@ public sealed class AudioLibraryTests : IDisposable
         Assert.Equal(Path.Combine(restoredPath, $"{file.Id}.wav"), restored!.FilePath);
         Assert.Equal(File.ReadAllBytes(file.FilePath), File.ReadAllBytes(restored.FilePath));
         Assert.Contains("Percussion", await restoredLibrary.GetCategoriesAsync());
+
+        // A clip whose record exists is skipped without overwrite, and no audio is written for it.
+        var movedPath = Path.Combine(_dir, "moved");
+        var again = await new BackupService(repo, categories, movedPath).ImportAsync(await backup.ExportAsync());
+        Assert.Equal((0, 1), (again.RestoredFiles, again.SkippedFiles));
+        Assert.Empty(Directory.GetFiles(movedPath));
     }
 
     [Fact]
