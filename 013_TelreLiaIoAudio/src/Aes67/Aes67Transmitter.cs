@@ -82,6 +82,7 @@ public sealed class Aes67Transmitter : IAsyncDisposable, IAudioSink
         var sdp = Smpte2110SdpBuilder.Build(new Smpte2110SdpInfo
         {
             SessionName = "DalleNix - " + config.Name,
+            SessionId = _ssrc,
             OriginatorAddress = localSourceIp.ToString(),
             MulticastAddress = config.MulticastAddress,
             Port = config.Port,

@@ -86,11 +86,12 @@ internal sealed class Smpte2110Sender : IAsyncDisposable
         _wireBuffer = new byte[RtpPacket.HeaderSize + sliceSamples * Smpte2110Packing.BytesPerL24Sample]; // L24
 
         // The rate is fixed at 48000 and BitsPerSample keeps its default of 24, matching the L24
-        // encoding.
+        // encoding. The SSRC as session id keeps streams made in the same second apart.
         Sdp = Smpte2110SdpBuilder.Build(new Smpte2110SdpInfo
         {
             SessionName = sessionName,
             SessionDescription = $"SMPTE ST 2110-30 ch {slice.StartChannel1Based}-{slice.StartChannel1Based + slice.Channels - 1}",
+            SessionId = _ssrc,
             OriginatorAddress = originator.ToString(),
             MulticastAddress = multicast,
             Port = port,

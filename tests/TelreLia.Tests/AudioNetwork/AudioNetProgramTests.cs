@@ -87,6 +87,7 @@ public sealed class AudioNetProgramTests
             Assert.True(add.IsSuccessStatusCode, await add.Content.ReadAsStringAsync());
 
             using var all = await http.GetAsync("/api/v1/smpte2110/desk-tx/sdp");
+            var first = await http.GetStringAsync("/api/v1/smpte2110/desk-tx/sdp?stream=0");
             var second = await http.GetStringAsync("/api/v1/smpte2110/desk-tx/sdp?stream=1");
             using var beyond = await http.GetAsync("/api/v1/smpte2110/desk-tx/sdp?stream=2");
             using var unknown = await http.GetAsync("/api/v1/smpte2110/no-such-endpoint/sdp");
@@ -95,6 +96,8 @@ public sealed class AudioNetProgramTests
             Assert.Equal(2, (await all.Content.ReadAsStringAsync()).Split("v=0").Length - 1);
             Assert.True(Smpte2110SdpBuilder.TryParse(second, out var sdp), second);
             Assert.Equal(("239.30.2.2", 5006, 8), (sdp.MulticastAddress, sdp.Port, sdp.Channels));
+            // Each stream is its own session: the o= lines differ.
+            Assert.NotEqual(first.Split("\r\n")[1], second.Split("\r\n")[1]);
             Assert.Equal((HttpStatusCode.NotFound, HttpStatusCode.NotFound), (beyond.StatusCode, unknown.StatusCode));
         }
         finally
