@@ -266,7 +266,17 @@ public sealed class WebRtcIngestEndpoint : EndpointBase
         var url = $"ws://127.0.0.1:{server.HttpPort}";
 
         _publisher = new WebRtcIngestPublisher(RoomName, identity, _logger);
-        await _publisher.ConnectAsync(url, token, ct).ConfigureAwait(false);
+        try
+        {
+            await _publisher.ConnectAsync(url, token, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A publisher whose join failed is released here; the capture stays for the next pass.
+            var failed = _publisher; _publisher = null;
+            if (failed is not null) { try { await failed.DisposeAsync().ConfigureAwait(false); } catch { } }
+            throw;
+        }
         IsPublishing = true;
         SetHealth(EndpointHealth.Healthy($"Publishing {SourceLabel} → {RoomName}"));
         _logger.LogInformation("Ingest '{Name}' publishing {Kind} '{Source}' into {Room} on {Server}",

@@ -234,6 +234,7 @@ public sealed class FfmpegRawIngest : IAsyncDisposable
         }
         catch (Exception)
         {
+            try { vl.Stop(); } catch { }
             await StopAsync().ConfigureAwait(false);
             throw;
         }
