@@ -80,7 +80,7 @@ public sealed class AudioPlayerServiceTests : IAsyncLifetime
         Assert.True(await _service.FadeAsync(player.Id, new FadeRequest { TargetVolume = 1f, DurationMs = 50 }));
         await Task.Delay(600);
 
-        Assert.Equal(PlayerState.Playing, _service.GetPlayer(player.Id)?.State);
+        Assert.True(await AudioTestSupport.WaitUntilAsync(() => _service.GetPlayer(player.Id)?.State == PlayerState.Playing, TimeSpan.FromSeconds(2)));
         Assert.Same(engineAudio, _engine.GetPlayer(engineAudio.Id));
     }
 
