@@ -111,7 +111,8 @@ public class CoreDmxTests : IDisposable
         Assert.True(engine.SwitchActiveInput("p", "main"));
 
         Assert.True(engine.SwitchActiveInput("p", "spare", fadeDurationMs: 5000));
-        while (engine.GetCrossfadeState("p") is { Progress: 0 }) await Task.Delay(5);
+        // Past 1% of the fade the blend of 0 and 200 is at least 2, so it cannot round to 0.
+        while (engine.GetCrossfadeState("p") is { Progress: < 0.01f }) await Task.Delay(5);
         engine.ProcessInput("spare", 1, Frame((1, 200)));
         Assert.InRange(last![0], 1, 199);
 
